@@ -1,0 +1,5 @@
+namespace POS.Infrastructure;
+
+public sealed partial class CustomOrderService
+{
+}

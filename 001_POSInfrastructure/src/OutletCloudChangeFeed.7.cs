@@ -1,0 +1,4 @@
+namespace POS.Infrastructure;
+
+public sealed partial class OutletCloudChangeFeed {
+}

@@ -1,0 +1,133 @@
+using Microsoft.Data.SqlClient;
+using POS.Shared.Dtos;
+using System.Collections.Generic;
+using System.Data;
+using System.Text.Json;
+
+namespace POS.OutletHub;
+
+public sealed partial class OutletBootstrapStore
+{
+    /// <summary>
+    /// Loads one retained delivery and returns null when no header row exists for this hub and
+    /// delivery id. Every batch must match its own header row, and batch and change totals must
+    /// equal the header, before the rebuilt delivery is returned.
+    /// </summary>
+    private async System.Threading.Tasks.Task<OutletBootstrapStore.RetainedCloudDelivery> LoadRetainedCloudDeliveryAsync(Microsoft.Data.SqlClient.SqlConnection connection, Microsoft.Data.SqlClient.SqlTransaction transaction, string hubId, System.Guid deliveryId, System.Threading.CancellationToken cancellationToken)
+    {
+        short protocolVersion;
+        int feedSchemaVersion;
+        string contractHash;
+        long previousSequence;
+        long throughSequence;
+        int batchCount;
+        int changeCount;
+        string contentHash;
+        string status;
+        {
+            // UPDLOCK with HOLDLOCK keeps the header row, or the absence of one, locked until the
+            // caller's transaction ends, so no other writer can change it while this delivery is
+            // processed.
+            Microsoft.Data.SqlClient.SqlCommand command = new Microsoft.Data.SqlClient.SqlCommand("SELECT ContractVersion,FeedSchemaVersion,ContractHash,PreviousSequence,ThroughSequence,\r\n       BatchCount,ChangeCount,ContentHash,Status\r\nFROM cloud_sync.HubInboxDeliveries WITH(UPDLOCK,HOLDLOCK)\r\nWHERE HubId=@HubId AND DeliveryId=@DeliveryId;", connection, transaction);
+            await using (command.ConfigureAwait(false))
+            {
+                command.Parameters.AddWithValue("@HubId", (object)hubId);
+                command.Parameters.AddWithValue("@DeliveryId", (object)deliveryId);
+                Microsoft.Data.SqlClient.SqlDataReader reader = await command.ExecuteReaderAsync(System.Data.CommandBehavior.SingleRow, cancellationToken).ConfigureAwait(false);
+                await using (((System.Data.Common.DbDataReader)reader).ConfigureAwait(false))
+                {
+                    if (!await ((System.Data.Common.DbDataReader)reader).ReadAsync(cancellationToken).ConfigureAwait(false))
+                    {
+                        return null;
+                    }
+                    protocolVersion = ((System.Data.Common.DbDataReader)reader).GetInt16(0);
+                    feedSchemaVersion = ((System.Data.Common.DbDataReader)reader).GetInt32(1);
+                    contractHash = ((System.Data.Common.DbDataReader)reader).GetString(2);
+                    previousSequence = ((System.Data.Common.DbDataReader)reader).GetInt64(3);
+                    throughSequence = ((System.Data.Common.DbDataReader)reader).GetInt64(4);
+                    batchCount = ((System.Data.Common.DbDataReader)reader).GetInt32(5);
+                    changeCount = ((System.Data.Common.DbDataReader)reader).GetInt32(6);
+                    contentHash = ((System.Data.Common.DbDataReader)reader).GetString(7);
+                    status = ((System.Data.Common.DbDataReader)reader).GetString(8);
+                }
+            }
+        }
+        // The header count only presizes the list, and the real rows are checked against it
+        // further down.
+        List<OutletCloudSourceTransactionBatchDto> batches = new List<OutletCloudSourceTransactionBatchDto>(batchCount);
+        {
+            // The batch rows are ordered by first journal sequence, then by batch id, which keeps
+            // the list order stable when two batches start at the same sequence.
+            Microsoft.Data.SqlClient.SqlCommand command2 = new Microsoft.Data.SqlClient.SqlCommand("SELECT BatchId,TransactionId,ServerBootId,FirstJournalSequence,LastJournalSequence,\r\n       ChangeCount,ContentHash,PayloadJson\r\nFROM cloud_sync.HubInboxBatches WITH(UPDLOCK,HOLDLOCK)\r\nWHERE HubId=@HubId AND DeliveryId=@DeliveryId\r\nORDER BY FirstJournalSequence,BatchId;", connection, transaction);
+            await using (command2.ConfigureAwait(false))
+            {
+                command2.Parameters.AddWithValue("@HubId", (object)hubId);
+                command2.Parameters.AddWithValue("@DeliveryId", (object)deliveryId);
+                Microsoft.Data.SqlClient.SqlDataReader reader = await command2.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+                await using (((System.Data.Common.DbDataReader)reader).ConfigureAwait(false))
+                {
+                    while (await ((System.Data.Common.DbDataReader)reader).ReadAsync(cancellationToken).ConfigureAwait(false))
+                    {
+                        OutletCloudSourceTransactionBatchDto deserialize = JsonSerializer.Deserialize<OutletCloudSourceTransactionBatchDto>(((System.Data.Common.DbDataReader)reader).GetString(7), OutletBootstrapStore.CloudFeedJson) ?? throw new System.InvalidOperationException("A retained Cloud transaction batch is not valid JSON.");
+                        // The stored JSON has to agree field by field with the columns written
+                        // next to it. The content hash is compared without regard to case, so an
+                        // upper-case and a lower-case hex form count as equal.
+                        if ((deserialize.BatchId != ((System.Data.Common.DbDataReader)reader).GetGuid(0)) || deserialize.SourceTransactionId != ((System.Data.Common.DbDataReader)reader).GetInt64(1) || deserialize.SourceInstanceId != ((System.Data.Common.DbDataReader)reader).GetGuid(2) || deserialize.FirstSequence != ((System.Data.Common.DbDataReader)reader).GetInt64(3) || deserialize.LastSequence != ((System.Data.Common.DbDataReader)reader).GetInt64(4) || deserialize.ChangeCount != ((System.Data.Common.DbDataReader)reader).GetInt32(5) || !deserialize.ContentHash.Equals(((System.Data.Common.DbDataReader)reader).GetString(6), System.StringComparison.OrdinalIgnoreCase))
+                        {
+                            throw new System.InvalidOperationException("A retained Cloud transaction batch no longer matches its immutable staging header.");
+                        }
+
+                        batches.Add(deserialize);
+                    }
+                }
+            }
+        }
+
+        // When there are batches, the outlet scope comes from the first batch. The fallbacks of
+        // zero and the passed hub id only apply when the list is empty, and the next step replaces
+        // them.
+        OutletCloudSourceTransactionBatchDto firstBatch = System.Linq.Enumerable.FirstOrDefault<OutletCloudSourceTransactionBatchDto>((System.Collections.Generic.IEnumerable<OutletCloudSourceTransactionBatchDto>)batches);
+        POS.Shared.Dtos.OutletCloudFeedDeliveryDto value = new OutletCloudFeedDeliveryDto
+        {
+            DeliveryId = deliveryId,
+            ClientTenantId = firstBatch?.ClientTenantId ?? 0,
+            OutletId = firstBatch?.OutletId ?? 0,
+            HubId = firstBatch?.HubId ?? hubId,
+            PreviousSequence = previousSequence,
+            ThroughSequence = throughSequence,
+            ContentHash = contentHash,
+            Batches = batches
+        };
+
+        // A delivery with no batches has nothing to take its scope from, so the current feed scope
+        // is read within the same transaction.
+        if (batches.Count == 0)
+        {
+            POS.Shared.Dtos.OutletCloudFeedDeliveryDto outletCloudFeedDeliveryDto = value;
+            var cmd = await OutletBootstrapStore.ReadCloudFeedScopeAsync(connection, transaction, cancellationToken).ConfigureAwait(false);
+            outletCloudFeedDeliveryDto.ClientTenantId = cmd.ClientTenantId;
+            outletCloudFeedDeliveryDto.OutletId = cmd.OutletId;
+            outletCloudFeedDeliveryDto.HubId = cmd.HubId;
+        }
+
+        // A header row stored without all of its batches fails here. For example, a header that
+        // records 3 batches and 120 changes, with only 2 batch rows totalling 80 changes, is
+        // rejected.
+        if (batches.Count != batchCount || System.Linq.Enumerable.Sum<OutletCloudSourceTransactionBatchDto>((System.Collections.Generic.IEnumerable<OutletCloudSourceTransactionBatchDto>)batches, (System.Func<OutletCloudSourceTransactionBatchDto, int>)((OutletCloudSourceTransactionBatchDto batch) => batch.ChangeCount)) != changeCount)
+        {
+            throw new System.InvalidOperationException("The retained Cloud delivery is incomplete; its checkpoint was not advanced.");
+        }
+
+        // Validation runs on the rebuilt delivery before the protocol check, so a malformed
+        // delivery fails first whatever its protocol version.
+        OutletCloudFeedValidator.ValidateDelivery(value);
+        // This only accepts deliveries recorded under contract version 3, and any other stored
+        // version is rejected.
+        if (protocolVersion != 3)
+        {
+            throw new System.InvalidOperationException($"Retained Cloud delivery protocol {protocolVersion} is incompatible with this Hub.");
+        }
+
+        return new OutletBootstrapStore.RetainedCloudDelivery(value, feedSchemaVersion, contractHash, status);
+    }
+}
