@@ -21,10 +21,10 @@ public sealed partial class CustomOrderService
         // and nothing below runs. This check happens before the transaction opens.
         var replay = await ResolveReplayAsync(request.CommandId, hash, tenant, outlet, ct);
         if (replay is not null) return replay;
-        await using var transaction = await cdv.Database.BeginTransactionAsync(
+        await using var transaction = await db.Database.BeginTransactionAsync(
             System.Data.IsolationLevel.Serializable, ct);
         var order = await ScopedOrderAsync(request.OrderId, tenant, outlet, ct);
-        if (cdw is not null) await cdw.EnsureCloudWriteAllowedAsync(outlet, ct);
+        if (writeGuard is not null) await writeGuard.EnsureCloudWriteAllowedAsync(outlet, ct);
         // Only these three statuses are accepted here. "Completed" is reachable only through
         // LinkInvoiceAsync, which requires full payment and links an invoice.
         if (request.Status is not ("OutForDelivery" or "DeliveryException" or "Ready"))
@@ -49,14 +49,14 @@ public sealed partial class CustomOrderService
                 throw new InvalidOperationException("Invalid delivery status transition.");
             var previous = order.Status;
             order.Status = request.Status;
-            cdv.CustomOrderStatusEvents.Add(Event(order, previous, request.Status,
+            db.CustomOrderStatusEvents.Add(Event(order, previous, request.Status,
                 "Delivery updated", actor, now));
         }
         // The command row is added even when the status did not change. It is saved in the same
         // SaveChanges and transaction as the order edits, so both commit or neither does.
-        cdv.CustomOrderCommands.Add(Command(request.CommandId, tenant, outlet, order.Id,
+        db.CustomOrderCommands.Add(Command(request.CommandId, tenant, outlet, order.Id,
             "Delivery", hash, now));
-        await cdv.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         await transaction.CommitAsync(ct);
         return order;
     }
@@ -71,7 +71,7 @@ public sealed partial class CustomOrderService
         await EnsureScopeAsync(tenant, outlet, ct);
         // The date range is half-open: from is inclusive and to is exclusive. For example, 1 Mar
         // 00:00 to 1 Apr 00:00 covers all of March with no overlap into the next range.
-        var orders = await cdv.CustomOrders.AsNoTracking()
+        var orders = await db.CustomOrders.AsNoTracking()
             .Where(x => x.ClientTenantId == tenant
                 && x.OutletId == outlet
                 && x.CreatedAtUtc >= fromUtc
@@ -104,7 +104,7 @@ public sealed partial class CustomOrderService
         await EnsureScopeAsync(tenant, outlet, ct);
         // Attachments with empty content have been cleared by CleanupImagesAsync and return null
         // here, the same as a missing attachment.
-        return await cdv.CustomOrderAttachments.AsNoTracking()
+        return await db.CustomOrderAttachments.AsNoTracking()
             .SingleOrDefaultAsync(x =>
                 x.Id == attachmentId
                 && x.CustomOrderId == orderId
@@ -114,7 +114,7 @@ public sealed partial class CustomOrderService
     }
 
     private IQueryable<CustomOrderAttachment> StoredImages(int tenant, int outlet) =>
-        cdv.CustomOrderAttachments.Where(x =>
+        db.CustomOrderAttachments.Where(x =>
             x.ClientTenantId == tenant
             && x.OutletId == outlet
             && x.ContentBase64 != "");
@@ -170,9 +170,9 @@ public sealed partial class CustomOrderService
     {
         await EnsureScopeAsync(tenant, outlet, ct);
         ValidateCutoff(cutoff);
-        await using var tx = await cdv.Database.BeginTransactionAsync(
+        await using var tx = await db.Database.BeginTransactionAsync(
             System.Data.IsolationLevel.Serializable, ct);
-        if (cdw is not null) await cdw.EnsureCloudWriteAllowedAsync(outlet, ct);
+        if (writeGuard is not null) await writeGuard.EnsureCloudWriteAllowedAsync(outlet, ct);
         // Each call processes at most 500 photos, oldest first, so a larger backlog needs repeated
         // calls. Include loads the order because the status event below needs it.
         var images = await ExpiredImages(tenant, outlet, cutoff)
@@ -184,7 +184,7 @@ public sealed partial class CustomOrderService
         {
             var order = group.First().CustomOrder!;
             // One event is written per order, with the status unchanged, instead of one per photo.
-            cdv.CustomOrderStatusEvents.Add(Event(order, order.Status, order.Status,
+            db.CustomOrderStatusEvents.Add(Event(order, order.Status, order.Status,
                 $"Removed {group.Count()} expired reference photo(s); order and accounting records retained.",
                 actor, DateTime.UtcNow));
             foreach (var image in group)
@@ -197,7 +197,7 @@ public sealed partial class CustomOrderService
                 image.Kind = "Deleted";
             }
         }
-        await cdv.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
         return new(images.Count, bytes);
     }
@@ -209,7 +209,7 @@ public sealed partial class CustomOrderService
         CancellationToken ct)
     {
         await EnsureScopeAsync(tenant, outlet, ct);
-        return await cdv.CustomOrders.Include(x => x.Lines).Include(x => x.Payments)
+        return await db.CustomOrders.Include(x => x.Lines).Include(x => x.Payments)
             .SingleOrDefaultAsync(x =>
                 x.Id == id
                 && x.ClientTenantId == tenant
@@ -227,7 +227,7 @@ public sealed partial class CustomOrderService
             .Select(x => x.ProductId!.Value).Distinct().ToList();
         // Query filters are bypassed, and tenant, outlet and active state are then checked
         // explicitly. Products without a category never match.
-        var products = await cdv.Products.IgnoreQueryFilters().Include(x => x.Variants)
+        var products = await db.Products.IgnoreQueryFilters().Include(x => x.Variants)
             .Where(x => ids.Contains(x.Id)
                 && x.ClientTenantId == tenant
                 && x.Category != null
@@ -267,9 +267,9 @@ public sealed partial class CustomOrderService
         var hash = Hash(new { request, invoiceId, invoiceNumber });
         var replay = await ResolveReplayAsync(request.CommandId, hash, tenant, outlet, ct);
         if (replay is not null) return replay;
-        await using var tx = await cdv.Database.BeginTransactionAsync(
+        await using var tx = await db.Database.BeginTransactionAsync(
             System.Data.IsolationLevel.Serializable, ct);
-        if (cdw is not null) await cdw.EnsureCloudWriteAllowedAsync(outlet, ct);
+        if (writeGuard is not null) await writeGuard.EnsureCloudWriteAllowedAsync(outlet, ct);
         var order = await GetForInvoiceAsync(tenant, outlet, request.OrderId, ct);
         // Payment is checked only after the status check. An order that is neither ready nor
         // dispatched fails on status first, whatever its balance.
@@ -290,169 +290,26 @@ public sealed partial class CustomOrderService
         order.CompletedAtUtc = now;
         order.UpdatedAtUtc = now;
         AddCompletionAccounting(order, request.CommandId, now);
-        cdv.CustomOrderStatusEvents.Add(Event(order, previous, "Completed",
+        db.CustomOrderStatusEvents.Add(Event(order, previous, "Completed",
             $"Invoice {invoiceNumber} created", actor, now));
-        cdv.CustomOrderCommands.Add(Command(request.CommandId, tenant, outlet, order.Id,
+        db.CustomOrderCommands.Add(Command(request.CommandId, tenant, outlet, order.Id,
             "Complete", hash, now));
-        await cdv.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
         return order;
-    }
-
-    public async Task<CustomOrderBookingProfile?> GetBookingProfileAsync(
-        Guid channelId, CancellationToken ct)
-    {
-        // This lookup takes no tenant. A profile is returned only when both the channel and its
-        // outlet are active; otherwise the result is null.
-        var channel = await cdv.CustomOrderBookingChannels.IgnoreQueryFilters().AsNoTracking()
-            .SingleOrDefaultAsync(x => x.Id == channelId && x.IsActive, ct);
-        if (channel is null) return null;
-        var outlet = await cdv.Outlets.IgnoreQueryFilters().AsNoTracking()
-            .SingleOrDefaultAsync(x => x.Id == channel.OutletId
-                && x.ClientTenantId == channel.ClientTenantId, ct);
-        if (outlet is null || !outlet.IsActive) return null;
-        return new CustomOrderBookingProfile(
-            channel.Id,
-            channel.DisplayName,
-            outlet.Name,
-            outlet.Number,
-            outlet.Address ?? "",
-            outlet.ContactNumber ?? "",
-            outlet.Email,
-            outlet.FacebookUrl,
-            outlet.Instagram,
-            outlet.Twitter,
-            channel.AllowPickup,
-            channel.AllowHomeDelivery,
-            Flavours(channel.FlavoursJson),
-            CakeSizes(channel.CakeSizesJson),
-            Prices(channel.FlavourPricesJson),
-            channel.DefaultProductId,
-            channel.MinimumLeadHours,
-            channel.MinimumAdvancePercent,
-            channel.FreeDeliveryRadiusKm,
-            channel.DeliveryFeePerKm,
-            channel.DailyCapacity,
-            channel.ProofApprovalRequired,
-            WeightPrices(channel.WeightPricesJson),
-            channel.PhotoRetentionHours,
-            channel.MaxPhotos,
-            channel.MaxOriginalPhotoMb,
-            outlet.Discount,
-            outlet.ServiceCharge);
-    }
-
-    public async Task<CustomOrderSettingsDto> GetSettingsAsync(
-        int tenant, int outlet, CancellationToken ct)
-    {
-        await EnsureScopeAsync(tenant, outlet, ct);
-        var channel = await cdv.CustomOrderBookingChannels.AsNoTracking().SingleOrDefaultAsync(
-            x => x.ClientTenantId == tenant && x.OutletId == outlet, ct);
-        // When no channel exists, unsaved defaults are returned, with Id left at its default
-        // value. Nothing is written.
-        channel ??= new CustomOrderBookingChannel
-        {
-            ClientTenantId = tenant,
-            OutletId = outlet
-        };
-        return Settings(channel);
     }
 
     public async Task<CustomOrderSettingsDto> GetIntakeCatalogueAsync(
         int tenant, int outlet, CancellationToken ct)
     {
         await EnsureScopeAsync(tenant, outlet, ct);
-        var channel = await cdv.CustomOrderBookingChannels.AsNoTracking().SingleOrDefaultAsync(
+        var channel = await db.CustomOrderBookingChannels.AsNoTracking().SingleOrDefaultAsync(
             x => x.ClientTenantId == tenant && x.OutletId == outlet, ct);
         channel ??= new CustomOrderBookingChannel
         {
             ClientTenantId = tenant,
             OutletId = outlet
         };
-        return Settings(channel);
-    }
-
-    public async Task<CustomOrderSettingsDto> SaveSettingsAsync(
-        int tenant, int outlet, CustomOrderSettingsDto request, CancellationToken ct)
-    {
-        await EnsureScopeAsync(tenant, outlet, ct);
-        // The Category! inside the query is translated to SQL, so a product with no category
-        // simply does not match.
-        if (request.DefaultProductId is not null
-            && !await cdv.Products.IgnoreQueryFilters().AnyAsync(x =>
-                x.Id == request.DefaultProductId
-                && x.ClientTenantId == tenant
-                && x.Category!.OutletId == outlet
-                && x.IsActive, ct))
-            throw new InvalidOperationException("Default cake product is outside the active outlet.");
-        if (request.DefaultTaxRuleId is not null)
-        {
-            // The tax rule must be active and currently valid: ValidFrom is inclusive, ValidTo is
-            // exclusive, and a null ValidTo means the rule has no end date.
-            var taxRuleAvailable = await cdv.TaxRules.AsNoTracking().AnyAsync(x =>
-                x.Id == request.DefaultTaxRuleId
-                && x.ClientTenantId == tenant
-                && x.IsActive
-                && x.ValidFromUtc <= DateTime.UtcNow
-                && (x.ValidToUtc == null || x.ValidToUtc > DateTime.UtcNow), ct);
-            if (!taxRuleAvailable)
-                throw new InvalidOperationException(
-                    "Default invoice tax must be an active configured tax rule.");
-        }
-        // This query is tracked, unlike the reads above, so the assignments below are saved by
-        // SaveChangesAsync.
-        var channel = await cdv.CustomOrderBookingChannels.SingleOrDefaultAsync(
-            x => x.ClientTenantId == tenant && x.OutletId == outlet, ct);
-        if (channel is null)
-        {
-            channel = new CustomOrderBookingChannel
-            {
-                ClientTenantId = tenant,
-                OutletId = outlet
-            };
-            cdv.CustomOrderBookingChannels.Add(channel);
-        }
-        channel.DisplayName = request.DisplayName.Trim();
-        channel.IsActive = request.IsActive;
-        channel.MinimumLeadHours = request.MinimumLeadHours;
-        channel.MinimumAdvancePercent = request.MinimumAdvancePercent;
-        channel.FreeDeliveryRadiusKm = request.FreeDeliveryRadiusKm;
-        channel.DeliveryFeePerKm = request.DeliveryFeePerKm;
-        channel.DailyCapacity = request.DailyCapacity;
-        channel.AllowPickup = request.AllowPickup;
-        channel.AllowHomeDelivery = request.AllowHomeDelivery;
-        channel.ProofApprovalRequired = request.ProofApprovalRequired;
-        channel.BrandProfileReady = request.BrandProfileReady;
-        channel.OrderingRulesReady = request.OrderingRulesReady;
-        channel.DeliveryReady = request.DeliveryReady;
-        channel.PaymentsReady = request.PaymentsReady;
-        channel.TeamPermissionsReady = request.TeamPermissionsReady;
-        channel.NotificationsReady = request.NotificationsReady;
-        channel.TestOrderReady = request.TestOrderReady;
-        channel.DefaultProductId = request.DefaultProductId;
-        channel.FlavoursJson = JsonSerializer.Serialize(Flavours(
-            request.Flavours.Select(x => x.Trim()).Where(x => x.Length > 0)));
-        channel.CakeSizesJson = JsonSerializer.Serialize(CakeSizes(
-            request.CakeSizes.Select(x => x.Trim()).Where(x => x.Length > 0)));
-        // Entries with a blank flavour or size, or with a price of zero or less, are dropped.
-        // Duplicates are matched ignoring case and the first one wins; for example, "Vanilla/1kg"
-        // at 900 followed by "vanilla/1KG" at 950 keeps 900.
-        channel.FlavourPricesJson = JsonSerializer.Serialize(request.FlavourPrices
-            .Select(x => new CustomOrderFlavourPrice(x.Flavour.Trim(), x.CakeSize.Trim(), x.PricePerKg))
-            .Where(x => x.Flavour.Length > 0 && x.CakeSize.Length > 0 && x.PricePerKg > 0)
-            .GroupBy(x => new { Flavour = x.Flavour.ToLowerInvariant(), CakeSize = x.CakeSize.ToLowerInvariant() })
-            .Select(x => x.First()));
-        // Entries with zero or negative weight or price are dropped, and the first entry for each
-        // Kg is kept. The result is stored in ascending weight order.
-        channel.WeightPricesJson = JsonSerializer.Serialize(request.WeightPrices
-            .Where(x => x.Kg > 0 && x.Price > 0)
-            .DistinctBy(x => x.Kg)
-            .OrderBy(x => x.Kg));
-        channel.PhotoRetentionHours = request.PhotoRetentionHours;
-        channel.MaxPhotos = request.MaxPhotos;
-        channel.MaxOriginalPhotoMb = request.MaxOriginalPhotoMb;
-        channel.DefaultTaxRuleId = request.DefaultTaxRuleId;
-        await cdv.SaveChangesAsync(ct);
         return Settings(channel);
     }
 

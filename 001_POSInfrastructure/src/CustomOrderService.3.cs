@@ -1,7 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using POS.Application.Interfaces.Services;
 using POS.Infrastructure.Data;
-using POS.Infrastructure.Services;
+using POS.Application.Interfaces.Repositories;
 using POS.Shared.Dtos;
 using POS.Shared.Entities;
 using System.Security.Cryptography;
@@ -34,7 +34,7 @@ public sealed partial class CustomOrderService
         // hash differ and is rejected below.
         var fingerprint = JsonSerializer.Serialize(request);
         var hash = Hash(new { channelId, request.SubmissionId, fingerprint });
-        var existing = await cdv.CustomOrderPublicSubmissions.IgnoreQueryFilters()
+        var existing = await db.CustomOrderPublicSubmissions.IgnoreQueryFilters()
             .SingleOrDefaultAsync(x => x.Id == request.SubmissionId, ct);
         // A replay returns the original id without re-running validation, so a shopper whose first
         // attempt succeeded still gets success even if the channel's flavours, sizes or lead time
@@ -61,7 +61,7 @@ public sealed partial class CustomOrderService
              !request.DeliveryPostalCode.All(char.IsDigit)))
             throw new InvalidOperationException("Complete the delivery state, city, PIN code and a valid recipient mobile number.");
 
-        var channel = await cdv.CustomOrderBookingChannels.IgnoreQueryFilters()
+        var channel = await db.CustomOrderBookingChannels.IgnoreQueryFilters()
             .SingleOrDefaultAsync(x => x.Id == channelId && x.IsActive, ct)
             ?? throw new KeyNotFoundException("Booking channel is unavailable.");
         if (request.FulfilmentType == "HomeDelivery")
@@ -95,7 +95,7 @@ public sealed partial class CustomOrderService
                 .ToArray()
         };
         var optimizedJson = JsonSerializer.Serialize(optimized);
-        cdv.CustomOrderPublicSubmissions.Add(new CustomOrderPublicSubmission
+        db.CustomOrderPublicSubmissions.Add(new CustomOrderPublicSubmission
         {
             Id = request.SubmissionId,
             BookingChannelId = channelId,
@@ -106,51 +106,8 @@ public sealed partial class CustomOrderService
             Status = "New",
             CreatedAtUtc = DateTime.UtcNow
         });
-        await cdv.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         return request.SubmissionId;
-    }
-
-    public async Task<CustomOrderCustomerView> GetCustomerViewAsync(Guid token, CancellationToken ct)
-    {
-        // Customer-facing reads look orders up only by the customer token and bypass query
-        // filters, because the shopper has no tenant context; tenant and outlet come from the
-        // order row itself.
-        var order = await cdv.CustomOrders.IgnoreQueryFilters().AsNoTracking()
-            .SingleOrDefaultAsync(x => x.CustomerToken == token, ct)
-            ?? throw new KeyNotFoundException("Customer order link is unavailable.");
-        var outlet = await cdv.Outlets.IgnoreQueryFilters()
-            .Where(x => x.Id == order.OutletId && x.ClientTenantId == order.ClientTenantId)
-            .Select(x => new { x.Name, x.AddressLine1 }).SingleAsync(ct);
-        var packagingCache = await cdv.ProductPackagings.IgnoreQueryFilters().AsNoTracking()
-            .Where(x => x.ClientTenantId == order.ClientTenantId)
-            .Select(x => new { x.ProductId, x.BoxName })
-            .ToArrayAsync(ct);
-        var request = new CustomerOrderRequestSnapshot(order);
-        var latestProof = await cdv.CustomOrderAttachments.IgnoreQueryFilters().AsNoTracking()
-            .Where(x => x.CustomOrderId == order.Id && x.Kind == nameof(CustomOrderAttachmentKind.DesignProof))
-            .OrderByDescending(x => x.CreatedAtUtc).Select(x => (DateTime?)x.CreatedAtUtc).FirstOrDefaultAsync(ct);
-        var timeline = await cdv.CustomOrderStatusEvents.IgnoreQueryFilters().AsNoTracking()
-            .Where(x => x.CustomOrderId == order.Id)
-            .OrderBy(x => x.CreatedAtUtc)
-            .Select(x => new CustomerProgressUpdate(x.NewStatus, x.Reason, x.CreatedAtUtc)).ToListAsync(ct);
-        // Sales are loaded only when linked, and are also constrained to the order's tenant and
-        // outlet so a sale id can never pull in another outlet's sale.
-        async Task<POS.Shared.Dtos.POSSaleDto?> SaleAsync(int? saleId) => saleId is null ? null :
-            CustomOrderFulfilmentSaleMapper.ToFedSaleDto(await cdv.Sales.IgnoreQueryFilters().AsNoTracking()
-                .Include(s => s.Items).ThenInclude(i => i.Product)
-                .Include(s => s.Items).ThenInclude(i => i.Recipe).ThenInclude(r => r!.RecipeIngredients).ThenInclude(i => i.InventoryItem)
-                .SingleAsync(s => s.Id == saleId && s.ClientTenantId == order.ClientTenantId && s.OutletId == order.OutletId, ct), packagingCache);
-        var delivery = request.FulfilmentType == CustomOrderFulfilmentType.HomeDelivery.ToString()
-            ? await cdv.CustomOrderFulfilments.IgnoreQueryFilters().AsNoTracking()
-                .SingleOrDefaultAsync(x => x.CustomOrderId == order.Id && x.ClientTenantId == order.ClientTenantId && x.OutletId == order.OutletId, ct)
-            : null;
-        return new(order.CustomerToken, outlet.Name, order.OrderNumber, order.Status, order.Flavour,
-            $"{order.CakeShape} cake, {order.CakeFinish}",
-            CustomOrderCakeMessageDisplay.ToShopperText(order.PrintedMessage), order.ReferenceImageCount, latestProof,
-            timeline, order.PaymentStatus, await SaleAsync(order.BalanceSaleId), await SaleAsync(order.DepositSaleId),
-            request.PickupDueAtUtc, request, order.UpdatedAtUtc, order.ProofStatus,
-            delivery is null ? null : new(delivery.State, delivery.City, delivery.DispatchBatchId,
-                delivery.DispatchedAtUtc, delivery.DeliveredAtUtc), outlet.AddressLine1);
     }
 
     public async Task<Guid> SubmitCustomerActionAsync(Guid token, CustomOrderCustomerAction request, CancellationToken ct)
@@ -160,19 +117,19 @@ public sealed partial class CustomOrderService
         {
             throw new InvalidOperationException("Customer action is invalid.");
         }
-        var order = await cdv.CustomOrders.IgnoreQueryFilters().AsNoTracking()
+        var order = await db.CustomOrders.IgnoreQueryFilters().AsNoTracking()
             .SingleOrDefaultAsync(x => x.CustomerToken == token, ct)
             ?? throw new KeyNotFoundException("Customer order link is unavailable.");
         // SingleAsync assumes exactly one booking channel per tenant and outlet; zero or several
         // channels throw here.
-        var channel = await cdv.CustomOrderBookingChannels.IgnoreQueryFilters()
+        var channel = await db.CustomOrderBookingChannels.IgnoreQueryFilters()
             .SingleAsync(x => x.ClientTenantId == order.ClientTenantId && x.OutletId == order.OutletId, ct);
         var payload = JsonSerializer.Serialize(new CustomOrderCustomerActionEnvelope(token, request));
         // Actions share the public submission table and its id space with bookings; the hash
         // covers the token and the full action, so reusing an action id with a different note or
         // target is rejected.
         var hash = Hash(new { token, request });
-        var existing = await cdv.CustomOrderPublicSubmissions.IgnoreQueryFilters()
+        var existing = await db.CustomOrderPublicSubmissions.IgnoreQueryFilters()
             .SingleOrDefaultAsync(x => x.Id == request.ActionId, ct);
         if (existing is not null)
         {
@@ -180,7 +137,7 @@ public sealed partial class CustomOrderService
                 throw new InvalidOperationException("Action id was reused with different content.");
             return existing.Id;
         }
-        cdv.CustomOrderPublicSubmissions.Add(new()
+        db.CustomOrderPublicSubmissions.Add(new()
         {
             Id = request.ActionId,
             BookingChannelId = channel.Id,
@@ -191,7 +148,7 @@ public sealed partial class CustomOrderService
             Status = "NewAction",
             CreatedAtUtc = DateTime.UtcNow
         });
-        await cdv.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         return request.ActionId;
     }
 
@@ -204,7 +161,7 @@ public sealed partial class CustomOrderService
         int tenant, int outlet, DateTime afterUtc, CancellationToken ct)
     {
         var statuses = new[] { "New", "NewAction" };
-        var batch = await cdv.CustomOrderPublicSubmissions.IgnoreQueryFilters().AsNoTracking()
+        var batch = await db.CustomOrderPublicSubmissions.IgnoreQueryFilters().AsNoTracking()
             .Where(x => x.ClientTenantId == tenant && x.OutletId == outlet &&
                 statuses.Contains(x.Status) && x.CreatedAtUtc > afterUtc)
             .OrderBy(x => x.CreatedAtUtc).Take(100)
@@ -221,7 +178,7 @@ public sealed partial class CustomOrderService
     {
         // With no ids there is nothing to update, so the save is skipped.
         if (ids.Count == 0) return;
-        var rows = await cdv.CustomOrderPublicSubmissions.IgnoreQueryFilters()
+        var rows = await db.CustomOrderPublicSubmissions.IgnoreQueryFilters()
             .Where(x => x.ClientTenantId == tenant && x.OutletId == outlet && ids.Contains(x.Id) &&
                 (x.Status == "New" || x.Status == "NewAction"))
             .ToListAsync(ct);
@@ -244,13 +201,13 @@ public sealed partial class CustomOrderService
             row.Status = "Imported";
             row.ImportedAtUtc = DateTime.UtcNow;
         }
-        await cdv.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
     }
 
     public async Task RejectStaleApprovalsAsync(
         int tenant, int outlet, IReadOnlyCollection<Guid> ids, CancellationToken ct)
     {
-        var rows = await cdv.CustomOrderPublicSubmissions.IgnoreQueryFilters()
+        var rows = await db.CustomOrderPublicSubmissions.IgnoreQueryFilters()
             .Where(x => x.ClientTenantId == tenant && x.OutletId == outlet && ids.Contains(x.Id) &&
                 x.Status == "NewAction")
             .ToListAsync(ct);
@@ -267,7 +224,7 @@ public sealed partial class CustomOrderService
             }
             row.Status = "StaleApproval";
         }
-        await cdv.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
     }
 
     public async Task<CustomOrder> ImportIncomingAsync(
@@ -291,19 +248,19 @@ public sealed partial class CustomOrderService
         }
         // Import is idempotent on the source submission id within the outlet; a second import
         // returns the order already created.
-        var existing = await cdv.CustomOrders.IgnoreQueryFilters().SingleOrDefaultAsync(
+        var existing = await db.CustomOrders.IgnoreQueryFilters().SingleOrDefaultAsync(
             x => x.ClientTenantId == submission.ClientTenantId && x.OutletId == submission.OutletId &&
                  x.SourceSubmissionId == submission.Id, ct);
         if (existing is not null) return existing;
 
-        var defaultProduct = await cdv.CustomOrderBookingChannels.IgnoreQueryFilters()
+        var defaultProduct = await db.CustomOrderBookingChannels.IgnoreQueryFilters()
             .Where(x => x.ClientTenantId == submission.ClientTenantId && x.OutletId == submission.OutletId)
             .Select(x => x.DefaultProductId).SingleOrDefaultAsync(ct);
         // Tax rate falls back to 0 when the channel has no default product, or when that product
         // is not in this tenant and outlet's categories.
         var taxRate = defaultProduct.HasValue
             ? (int?)defaultProduct.Value is { } productId
-                ? await cdv.Products.IgnoreQueryFilters().Where(x =>
+                ? await db.Products.IgnoreQueryFilters().Where(x =>
                     x.Id == productId && x.ClientTenantId == submission.ClientTenantId &&
                     x.Category != null && x.Category.OutletId == submission.OutletId)
                     .Select(x => x.TaxRate).SingleOrDefaultAsync(ct)
@@ -332,7 +289,7 @@ public sealed partial class CustomOrderService
             ?? throw new InvalidOperationException("Customer action payload is invalid.");
         if (envelope.Request.ActionId != submission.Id)
             throw new InvalidOperationException("Customer action identity mismatch.");
-        var order = await cdv.CustomOrders.IgnoreQueryFilters().SingleOrDefaultAsync(
+        var order = await db.CustomOrders.IgnoreQueryFilters().SingleOrDefaultAsync(
             x => x.CustomerToken == envelope.Token && x.ClientTenantId == submission.ClientTenantId &&
                  x.OutletId == submission.OutletId, ct) ?? throw new KeyNotFoundException(
                     "Customer action order is not present on this Hub.");
@@ -341,7 +298,7 @@ public sealed partial class CustomOrderService
                 submission.Id, order.Id, "Confirmed", envelope.Request.Note,
                 envelope.Request.ExpectedUpdatedAtUtc), "Customer", ct);
         if (envelope.Request.Action == "ApproveProof")
-            return await ProofAsync(submission.ClientTenantId, submission.OutletId, new CustomOrderProofRequest(
+            return await RecordProofAsync(submission.ClientTenantId, submission.OutletId, new CustomOrderProofRequest(
                 submission.Id, order.Id, envelope.Request.Note, [], "Approve",
                 envelope.Request.ExpectedUpdatedAtUtc), "Customer", ct);
         // Change requests have no separate transition method, so replay protection, the
@@ -353,10 +310,10 @@ public sealed partial class CustomOrderService
         if (replay is not null) return replay;
         // Serializable isolation keeps the status check and the command insert atomic against
         // concurrent actions on the same order.
-        await using var tx = await cdv.Database.BeginTransactionAsync(
+        await using var tx = await db.Database.BeginTransactionAsync(
             System.Data.IsolationLevel.Serializable, ct);
-        if (cdw is not null)
-            await cdw.EnsureCloudWriteAllowedAsync(submission.OutletId, ct);
+        if (writeGuard is not null)
+            await writeGuard.EnsureCloudWriteAllowedAsync(submission.OutletId, ct);
         // The order was loaded before the transaction, so this status check uses that earlier
         // read.
         if (order.Status != "ProofApproval")
@@ -365,12 +322,12 @@ public sealed partial class CustomOrderService
         order.UpdatedAtUtc = DateTime.UtcNow;
         // The event records the same old and new status because a change request leaves the order
         // in ProofApproval and only changes ProofStatus.
-        cdv.CustomOrderStatusEvents.Add(Event(order, order.Status, order.Status,
+        db.CustomOrderStatusEvents.Add(Event(order, order.Status, order.Status,
             $"Customer requested design changes: {envelope.Request.Note}", "Customer", order.UpdatedAtUtc));
-        cdv.CustomOrderCommands.Add(Command(
+        db.CustomOrderCommands.Add(Command(
             submission.Id, submission.ClientTenantId, submission.OutletId, order.Id,
             "CustomerAction", hash, order.UpdatedAtUtc));
-        await cdv.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
         return order;
     }
@@ -378,14 +335,14 @@ public sealed partial class CustomOrderService
     private async Task EnsureScopeAsync(int tenant, int outlet, CancellationToken ct)
     {
         if (tenant <= 0 || outlet <= 0 ||
-            !await cdv.Outlets.IgnoreQueryFilters().AnyAsync(x => x.ClientTenantId == tenant && x.Id == outlet, ct))
+            !await db.Outlets.IgnoreQueryFilters().AnyAsync(x => x.ClientTenantId == tenant && x.Id == outlet, ct))
         {
             throw new InvalidOperationException("Outlet does not belong to the active tenant.");
         }
     }
 
     private async Task<CustomOrder> ScopedOrderAsync(Guid id, int tenant, int outlet, CancellationToken ct) =>
-        await cdv.CustomOrders.SingleOrDefaultAsync(
+        await db.CustomOrders.SingleOrDefaultAsync(
             x => x.Id == id && x.ClientTenantId == tenant && x.OutletId == outlet, ct)
             ?? throw new KeyNotFoundException("Custom order was not found in the active outlet.");
 
@@ -395,7 +352,7 @@ public sealed partial class CustomOrderService
         // Guid.Empty is refused so every command has a distinct replay key.
         if (commandId == Guid.Empty)
             throw new InvalidOperationException("A retry-safe command id is required.");
-        var prior = await cdv.CustomOrderCommands.IgnoreQueryFilters().AsNoTracking()
+        var prior = await db.CustomOrderCommands.IgnoreQueryFilters().AsNoTracking()
             .SingleOrDefaultAsync(x => x.Id == commandId, ct);
         if (prior is null) return null;
         // A reused command id must match tenant, outlet and hash; any difference is treated as a
@@ -404,7 +361,7 @@ public sealed partial class CustomOrderService
         {
             throw new InvalidOperationException("Command id was already used with different content or scope.");
         }
-        return await cdv.CustomOrders.IgnoreQueryFilters().SingleAsync(
+        return await db.CustomOrders.IgnoreQueryFilters().SingleAsync(
             x => x.Id == prior.CustomOrderId && x.ClientTenantId == tenant && x.OutletId == outlet, ct);
     }
 }

@@ -90,7 +90,7 @@ public sealed partial class CustomOrderService
     /// are 500 and 680 and the credits are 1000 and 180.
     /// </summary>
     private void AddCompletionAccounting(CustomOrder order, Guid commandId, DateTime now)
-    { var revenue = order.TotalAmount - order.TaxAmount; if (order.PaidAmount > 0) cdv.CustomOrderAccountEntries.Add(Entry(order, commandId, "Completion", "CUSTOMER_ADVANCES", order.PaidAmount, 0, now)); if (order.TotalAmount > order.PaidAmount) cdv.CustomOrderAccountEntries.Add(Entry(order, commandId, "Completion", "CUSTOM_ORDER_RECEIVABLE", order.TotalAmount - order.PaidAmount, 0, now)); cdv.CustomOrderAccountEntries.Add(Entry(order, commandId, "Completion", "CUSTOM_ORDER_REVENUE", 0, revenue, now)); if (order.TaxAmount > 0) cdv.CustomOrderAccountEntries.Add(Entry(order, commandId, "Completion", "OUTPUT_TAX", 0, order.TaxAmount, now)); }
+    { var revenue = order.TotalAmount - order.TaxAmount; if (order.PaidAmount > 0) db.CustomOrderAccountEntries.Add(Entry(order, commandId, "Completion", "CUSTOMER_ADVANCES", order.PaidAmount, 0, now)); if (order.TotalAmount > order.PaidAmount) db.CustomOrderAccountEntries.Add(Entry(order, commandId, "Completion", "CUSTOM_ORDER_RECEIVABLE", order.TotalAmount - order.PaidAmount, 0, now)); db.CustomOrderAccountEntries.Add(Entry(order, commandId, "Completion", "CUSTOM_ORDER_REVENUE", 0, revenue, now)); if (order.TaxAmount > 0) db.CustomOrderAccountEntries.Add(Entry(order, commandId, "Completion", "OUTPUT_TAX", 0, order.TaxAmount, now)); }
     private static CustomOrderAccountEntry Entry(CustomOrder order, Guid command, string type, string account, decimal debit, decimal credit, DateTime at) => new() { Id = Guid.NewGuid(), CustomOrderId = order.Id, ClientTenantId = order.ClientTenantId, OutletId = order.OutletId, CommandId = command, EntryType = type, AccountCode = account, Debit = debit, Credit = credit, PostedAtUtc = at };
     /// <summary>
     /// Methods are matched without regard to case. Any method other than cash, UPI or card posts to
@@ -136,7 +136,7 @@ public sealed partial class CustomOrderService
             WHERE s.CountryCode=N'IN' AND s.IsActive=1
             ORDER BY s.Name,c.Name
             """;
-        var connection = cdv.Database.GetDbConnection();
+        var connection = db.Database.GetDbConnection();
         // Only a connection opened here is closed here, so a connection the context already had
         // open stays open afterwards.
         var close = connection.State != System.Data.ConnectionState.Open;
@@ -203,7 +203,7 @@ public sealed partial class CustomOrderService
     /// here. With no booking channel row, or a null MaxPhotos, the limit is 4.
     /// </summary>
     private async Task ValidatePhotoCountAsync(int tenant, int outlet, int count, CancellationToken ct)
-    { var max = await cdv.CustomOrderBookingChannels.IgnoreQueryFilters().Where(x => x.ClientTenantId == tenant && x.OutletId == outlet).Select(x => x.MaxPhotos).FirstOrDefaultAsync(ct) ?? 4; if (count > max) throw new InvalidOperationException($"This outlet allows up to {max} photos."); }
+    { var max = await db.CustomOrderBookingChannels.IgnoreQueryFilters().Where(x => x.ClientTenantId == tenant && x.OutletId == outlet).Select(x => x.MaxPhotos).FirstOrDefaultAsync(ct) ?? 4; if (count > max) throw new InvalidOperationException($"This outlet allows up to {max} photos."); }
     /// <summary>
     /// The hash covers the JSON text of the value, so renaming or reordering serialized properties
     /// changes it.

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace POS.Infrastructure;
 
-public sealed partial class CustomOrderService(PosDbContext db)
+public sealed partial class CustomOrderService
 {
     public async Task<CustomOrderDetail> GetDetailAsync(
         Guid id,

@@ -21,12 +21,12 @@ public sealed partial class CustomOrderService
         // Tenant filters are bypassed, so the tenant and outlet conditions here are the only
         // scoping. Rows come oldest first, capped at 200; a caller polling with the last
         // CreatedAtUtc will see that row again, since the bound is inclusive.
-        return await cdv.CustomOrderPublicSubmissions.IgnoreQueryFilters().AsNoTracking()
+        return await db.CustomOrderPublicSubmissions.IgnoreQueryFilters().AsNoTracking()
             .Where(x => x.ClientTenantId == tenant && x.OutletId == outlet && (x.Status == "New" || x.Status == "NewAction") && x.CreatedAtUtc >= afterUtc)
             .OrderBy(x => x.CreatedAtUtc)
             .Take(200)
             .Select(x => new IncomingCustomOrderSubmission(
-                x.Id, x.ClientTenantId, x.OutletId, x.Status == "New" ? "Booking" : "CustomerAction",
+                x.Id, x.Status == "New" ? "Booking" : "CustomerAction", x.ClientTenantId, x.OutletId,
                 x.PayloadJson, x.CreatedAtUtc))
             .ToListAsync(ct);
     }
@@ -36,22 +36,22 @@ public sealed partial class CustomOrderService
         await EnsureScopeAsync(tenant, outlet, ct);
         // SingleOrDefault throws if two channel rows exist for one outlet, so first-use creation
         // must not race into duplicates.
-        var s = await cdv.CustomOrderBookingChannels.SingleOrDefaultAsync(x => x.ClientTenantId == tenant && x.OutletId == outlet, ct);
+        var s = await db.CustomOrderBookingChannels.SingleOrDefaultAsync(x => x.ClientTenantId == tenant && x.OutletId == outlet, ct);
         if (s is null)
         {
             // Fields left unset take the entity's defaults; these become the outlet's default
             // settings.
             s = new CustomOrderBookingChannel { Id = Guid.NewGuid(), ClientTenantId = tenant, OutletId = outlet, UpdatedAtUtc = DateTime.UtcNow };
-            cdv.Add(s);
-            await cdv.SaveChangesAsync(ct);
+            db.Add(s);
+            await db.SaveChangesAsync(ct);
         }
         return Settings(s);
     }
 
-    public async Task<CustomOrderCustomerView?> GetCustomerOrderAsync(Guid token, CancellationToken ct)
+    public async Task<CustomOrderCustomerView?> GetCustomerViewAsync(Guid token, CancellationToken ct)
     {
         // Customer token only — no EnsureScope; the token alone selects the order.
-        var order = await cdv.CustomOrders
+        var order = await db.CustomOrders
             .IgnoreQueryFilters()
             .AsNoTracking()
             .SingleOrDefaultAsync(x => x.CustomerToken == token, ct);
@@ -61,7 +61,7 @@ public sealed partial class CustomOrderService
         }
         // Attachments are matched on tenant and outlet as well as order id, because query filters
         // are off. Proofs with empty content are left out, newest first.
-        var attachments = await cdv.CustomOrderAttachments
+        var attachments = await db.CustomOrderAttachments
             .IgnoreQueryFilters()
             .AsNoTracking()
             .Where(x => x.CustomOrderId == order.Id

@@ -1,6 +1,6 @@
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
-using POS.Application.Ports;
+using POS.Application.Interfaces.Services;
 using POS.Shared.Dtos;
 using POS.Shared.Entities;
 
@@ -18,7 +18,7 @@ public sealed partial class CustomOrderService
         // consistent against concurrent commands on the same order; the transaction is disposed
         // before any captured exception is rethrown.
         var transaction=await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct); Exception? original=null; CustomOrder? complete=null;
-        try{if(cloud is not null)await cloud.EnsureCloudWriteAllowedAsync(outlet,ct);var order=await ScopedOrderAsync(request.OrderId,tenant,outlet,ct);
+        try{if(writeGuard is not null)await writeGuard.EnsureCloudWriteAllowedAsync(outlet,ct);var order=await ScopedOrderAsync(request.OrderId,tenant,outlet,ct);
             if(request.ExpectedUpdatedAtUtc is not null)
             {
                 // Compare to the database and report one action-independent stale state.

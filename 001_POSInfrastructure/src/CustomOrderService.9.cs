@@ -2,14 +2,14 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using POS.Shared.Dtos;
 using POS.Shared.Entities;
-using POS.Shared.Enum;
-using POS.Shared.Interfaces;
+using POS.Shared.Enums;
+using POS.Application.Interfaces.Repositories;
 
 namespace POS.Infrastructure;
 
 public sealed partial class CustomOrderService
 {
-    public async Task<CustomOrderSettingsDto> UpsertAsync(int tenant, int outlet, CustomOrderSettingsDto request, CancellationToken ct)
+    public async Task<CustomOrderSettingsDto> SaveSettingsAsync(int tenant, int outlet, CustomOrderSettingsDto request, CancellationToken ct)
     {
         // The scope check runs before any query, so a wrong tenant or outlet fails before settings
         // are read.
@@ -18,9 +18,9 @@ public sealed partial class CustomOrderService
             throw new InvalidOperationException("Custom-order settings are invalid or outside the active outlet.");
         if (request.FreeDeliveryRadiusKm < 0 || request.DeliveryFeePerKm < 0 || !(request.AllowPickup || request.AllowHomeDelivery))
             throw new InvalidOperationException("Delivery rates cannot be negative. Enable at least one fulfilment option.");
-        if (request.DefaultProductId is { } productId && !await _context.Products.IgnoreQueryFilters().AnyAsync(x => x.Id == productId && x.ClientTenantId == tenant && x.Category != null && x.Category.OutletId == outlet && x.IsActive, ct))
+        if (request.DefaultProductId is { } productId && !await db.Products.IgnoreQueryFilters().AnyAsync(x => x.Id == productId && x.ClientTenantId == tenant && x.Category != null && x.Category.OutletId == outlet && x.IsActive, ct))
             throw new InvalidOperationException("The default billing product must be an active product in this outlet.");
-        var channel = await _context.CustomOrderBookingChannels.SingleOrDefaultAsync(x => x.ClientTenantId == tenant && x.OutletId == outlet, ct);
+        var channel = await db.CustomOrderBookingChannels.SingleOrDefaultAsync(x => x.ClientTenantId == tenant && x.OutletId == outlet, ct);
         // Each optional limit falls back from the request to the stored channel and then to a
         // default. With no request value and no channel, retention is 24 hours.
         var retention = request.PhotoRetentionHours ?? channel?.PhotoRetentionHours ?? 24;
@@ -28,10 +28,10 @@ public sealed partial class CustomOrderService
         // A null or zero rule id skips tax checks entirely.
         if (taxRuleId is > 0)
         {
-            if (_taxRules is null) throw new InvalidOperationException("Tax rules are unavailable.");
-            var rule = (await _taxRules.GetTaxRulesAsync(tenant, ct)).FirstOrDefault(x => x.Id == taxRuleId && x.IsActive)
+            if (taxRules is null) throw new InvalidOperationException("Tax rules are unavailable.");
+            var rule = (await taxRules.GetTaxRulesAsync(tenant, ct)).FirstOrDefault(x => x.Id == taxRuleId && x.IsActive)
                 ?? throw new InvalidOperationException("Choose an active GST rule for this client.");
-            var product = await _context.Products.IgnoreQueryFilters().SingleOrDefaultAsync(p => p.Id == request.DefaultProductId && p.ClientTenantId == tenant && p.Category != null && p.Category.OutletId == outlet && p.IsActive, ct);
+            var product = await db.Products.IgnoreQueryFilters().SingleOrDefaultAsync(p => p.Id == request.DefaultProductId && p.ClientTenantId == tenant && p.Category != null && p.Category.OutletId == outlet && p.IsActive, ct);
             // The tax rule is checked against the product in the request, so an inherited rule
             // with no product in the request fails here. The quote and the invoice must carry the
             // same GST rate, type and cess.
@@ -52,7 +52,7 @@ public sealed partial class CustomOrderService
             // A client-supplied channel id is kept, and a new one is generated only when it is
             // empty.
             channel = new CustomOrderBookingChannel { Id = request.ChannelId == Guid.Empty ? Guid.NewGuid() : request.ChannelId, ClientTenantId = tenant, OutletId = outlet };
-            _context.Add(channel);
+            db.Add(channel);
         }
         // Names are trimmed before duplicates are removed, so " Vanilla" and "vanilla" count as
         // one. Anything after the first 20 distinct names is dropped silently, not rejected.
@@ -114,7 +114,7 @@ public sealed partial class CustomOrderService
         channel.FlavoursJson = JsonSerializer.Serialize(flavours);
         channel.CakeSizesJson = JsonSerializer.Serialize(sizes);
         channel.UpdatedAtUtc = DateTime.UtcNow;
-        await _context.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         return Settings(channel);
     }
 }

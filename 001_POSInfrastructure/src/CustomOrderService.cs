@@ -146,9 +146,9 @@ public sealed partial class CustomOrderService(
             Order = order,
             Lines = await db.CustomOrderLines.AsNoTracking().Where(x => x.CustomOrderId == id).OrderBy(x => x.SortOrder).ToListAsync(ct),
             Attachments = await db.CustomOrderAttachments.AsNoTracking().Where(x => x.CustomOrderId == id).OrderBy(x => x.CreatedAtUtc).ToListAsync(ct),
-            Tasks = await db.CustomOrderProductionTasks.AsNoTracking().Where(x => x.CustomOrderId == id).OrderBy(x => x.SortOrder).ToListAsync(ct),
+            Tasks = await db.CustomOrderProductionTasks.AsNoTracking().Where(x => x.CustomOrderId == id).OrderBy(x => x.Sequence).ToListAsync(ct),
             Payments = await db.CustomOrderPayments.AsNoTracking().Where(x => x.CustomOrderId == id).OrderByDescending(x => x.ReceivedAtUtc).ToListAsync(ct),
-            StatusEvents = await db.CustomOrderStatusEvents.AsNoTracking().Where(x => x.CustomOrderId == id).OrderByDescending(x => x.CreatedAtUtc).ToListAsync(ct),
+            StatusEvents = await db.CustomOrderStatusEvents.AsNoTracking().Where(x => x.CustomOrderId == id).OrderByDescending(x => x.ChangedAtUtc).ToListAsync(ct),
             AccountEntries = await db.CustomOrderAccountEntries.AsNoTracking().Where(x => x.CustomOrderId == id).OrderBy(x => x.PostedAtUtc).ToListAsync(ct)
         };
     }

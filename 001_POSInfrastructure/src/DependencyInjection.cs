@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.Configuration;
@@ -105,6 +106,7 @@ public static class DependencyInjection
         });
         services.AddScoped<IPaymentNotificationTransport, PaymentNotificationTransport>();
         services.AddScoped<PaymentNotificationService>();
+        services.AddScoped<DemoRequestEmailSender>();
         services.AddScoped<PlatformBillingService>();
         services.AddScoped<IPrintJobRepository, PrintJobRepository>();
         services.AddScoped<IOperatingExpenseRepository, OperatingExpenseRepository>();

@@ -380,7 +380,7 @@ public static class OutletCloudChangeCatalog
             table,
             keys,
             OutletCloudChangeScopeKind.Global,
-            requiresBeforeImageRouting: false);
+            RequiresBeforeImageRouting: false);
     }
 
     /// <summary>
@@ -396,8 +396,8 @@ public static class OutletCloudChangeCatalog
             table,
             keys,
             OutletCloudChangeScopeKind.Tenant,
-            tenantColumn: tenantColumn,
-            requiresBeforeImageRouting: true);
+            TenantColumn: tenantColumn,
+            RequiresBeforeImageRouting: true);
     }
 
     private static OutletCloudChangeContract GlobalOrTenant(
@@ -408,8 +408,8 @@ public static class OutletCloudChangeCatalog
             table,
             keys,
             OutletCloudChangeScopeKind.GlobalOrTenant,
-            tenantColumn: "ClientTenantId",
-            requiresBeforeImageRouting: true);
+            TenantColumn: "ClientTenantId",
+            RequiresBeforeImageRouting: true);
     }
 
     /// <summary>
@@ -427,7 +427,7 @@ public static class OutletCloudChangeCatalog
             OutletCloudChangeScopeKind.Outlet,
             tenantColumn,
             outletColumn,
-            requiresBeforeImageRouting: true);
+            RequiresBeforeImageRouting: true);
     }
 
     private static OutletCloudChangeContract OptionalOutlet(
@@ -438,9 +438,9 @@ public static class OutletCloudChangeCatalog
             table,
             keys,
             OutletCloudChangeScopeKind.OptionalOutlet,
-            tenantColumn: "ClientTenantId",
-            outletColumn: "OutletId",
-            requiresBeforeImageRouting: true);
+            TenantColumn: "ClientTenantId",
+            OutletColumn: "OutletId",
+            RequiresBeforeImageRouting: true);
     }
 
     /// <summary>
@@ -457,10 +457,10 @@ public static class OutletCloudChangeCatalog
             table,
             keys,
             OutletCloudChangeScopeKind.DualOutlet,
-            tenantColumn: "ClientTenantId",
-            outletColumn: outletColumn,
-            secondaryOutletColumn: secondaryOutletColumn,
-            requiresBeforeImageRouting: true);
+            TenantColumn: "ClientTenantId",
+            OutletColumn: outletColumn,
+            SecondaryOutletColumn: secondaryOutletColumn,
+            RequiresBeforeImageRouting: true);
     }
 
     /// <summary>
@@ -475,10 +475,10 @@ public static class OutletCloudChangeCatalog
             table,
             keys,
             OutletCloudChangeScopeKind.TenantDefaultOutlet,
-            tenantColumn: "ClientTenantId",
-            outletColumn: "OutletId",
-            defaultOutletId: 0,
-            requiresBeforeImageRouting: true);
+            TenantColumn: "ClientTenantId",
+            OutletColumn: "OutletId",
+            DefaultOutletId: 0,
+            RequiresBeforeImageRouting: true);
     }
 
     /// <summary>
@@ -500,12 +500,12 @@ public static class OutletCloudChangeCatalog
             table,
             keys,
             OutletCloudChangeScopeKind.ParentDerived,
-            outletColumn: outletColumn,
-            parentScope: parent,
-            deliveryPolicy: deliveryPolicy,
-            payloadColumn: payloadColumn,
-            payloadHashColumn: payloadHashColumn,
-            requiresBeforeImageRouting: true);
+            OutletColumn: outletColumn,
+            ParentScope: parent,
+            DeliveryPolicy: deliveryPolicy,
+            PayloadColumn: payloadColumn,
+            PayloadHashColumn: payloadHashColumn,
+            RequiresBeforeImageRouting: true);
     }
 
     /// <summary>
@@ -518,13 +518,13 @@ public static class OutletCloudChangeCatalog
             "StaffUserOutlets",
             ["StaffUserId", "OutletId"],
             OutletCloudChangeScopeKind.StaffUserOutlet,
-            outletColumn: "OutletId",
-            parentScope: new OutletCloudChangeParentScope(
+            OutletColumn: "OutletId",
+            ParentScope: new OutletCloudChangeParentScope(
                 "StaffUsers",
                 "StaffUserId",
                 "Id",
                 "ClientTenantId"),
-            requiresBeforeImageRouting: true);
+            RequiresBeforeImageRouting: true);
     }
 
     /// <summary>
@@ -537,14 +537,14 @@ public static class OutletCloudChangeCatalog
             table,
             ["SyncId"],
             OutletCloudChangeScopeKind.Tenant,
-            tenantColumn: "ClientTenantId",
-            authority: OutletCloudChangeAuthority.MixedMasterSnapshot,
-            echoSuppression: new OutletCloudChangeEchoSuppression(
+            TenantColumn: "ClientTenantId",
+            Authority: OutletCloudChangeAuthority.MixedMasterSnapshot,
+            EchoSuppression: new OutletCloudChangeEchoSuppression(
                 OutletCloudChangeEchoSuppressionKind
                     .OriginatingHubOperationReceipt,
                 "SyncId",
                 OutletUploadCoverage.MasterSnapshots),
-            requiresBeforeImageRouting: true);
+            RequiresBeforeImageRouting: true);
     }
 
     /// <summary>
@@ -558,14 +558,14 @@ public static class OutletCloudChangeCatalog
             table,
             ["SyncId"],
             OutletCloudChangeScopeKind.Outlet,
-            tenantColumn: "ClientTenantId",
-            outletColumn: "OutletId",
-            authority: OutletCloudChangeAuthority.MixedMasterSnapshot,
-            echoSuppression: new OutletCloudChangeEchoSuppression(
+            TenantColumn: "ClientTenantId",
+            OutletColumn: "OutletId",
+            Authority: OutletCloudChangeAuthority.MixedMasterSnapshot,
+            EchoSuppression: new OutletCloudChangeEchoSuppression(
                 OutletCloudChangeEchoSuppressionKind
                     .OriginatingHubOperationReceipt,
                 "SyncId",
                 OutletUploadCoverage.CatalogSnapshots),
-            requiresBeforeImageRouting: true);
+            RequiresBeforeImageRouting: true);
     }
 }

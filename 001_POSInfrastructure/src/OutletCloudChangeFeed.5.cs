@@ -5,6 +5,48 @@ public sealed partial class OutletCloudChangeFeed
     private sealed partial record TableMetadata;
 
     /// <summary>
+    /// A table's live columns, primary key and logical schema fingerprint as read from sys.columns.
+    /// </summary>
+    private sealed partial record TableMetadata(
+        string TableName,
+        IReadOnlyList<ColumnMetadata> Columns,
+        IReadOnlyList<string> PrimaryKey,
+        string SchemaHash);
+
+    private sealed record ColumnMetadata(
+        int ColumnId,
+        string Name,
+        string TypeName,
+        short MaxLength,
+        byte Precision,
+        byte Scale,
+        bool IsNullable,
+        bool IsComputed,
+        byte GeneratedAlwaysType,
+        string CollationName);
+
+    /// <summary>
+    /// One dispatched journal row as one audience sees it; ImageMask tells which images that
+    /// audience receives (1 before, 2 after, 3 both).
+    /// </summary>
+    private sealed record JournalRow(
+        long Sequence,
+        Guid EventId,
+        Guid BatchId,
+        string SchemaName,
+        string TableName,
+        string Operation,
+        byte ImageMask,
+        string RecordKeyJson,
+        string? BeforeKeyJson,
+        string? AfterKeyJson,
+        string? BeforeJson,
+        string? AfterJson,
+        string SchemaHash,
+        string? OriginHubId,
+        DateTime DispatchedAtUtc);
+
+    /// <summary>
     /// Routing is captured both before and after a change, so a row that moves between tenants or
     /// outlets can be delivered to the side it left as well as the side it joined.
     /// </summary>

@@ -70,14 +70,14 @@ public sealed class OutletReconciliationService
         string hubId,
         int tenant,
         int outlet,
-        bool local,
-        CancellationToken ct)
+        bool local = false,
+        CancellationToken cancellationToken = default)
     {
         // Pooling is disabled so the session settings and session context set below die with this
         // connection instead of being handed to a later pooled user.
         var builder = new SqlConnectionStringBuilder(cfx) { Pooling = false };
         await using var c = new SqlConnection(builder.ConnectionString);
-        await c.OpenAsync(ct);
+        await c.OpenAsync(cancellationToken);
         // Low deadlock priority and a one-second lock timeout make this read-only capture yield to
         // business writes. A blocked read fails fast instead of stalling the outlet. The session
         // context scopes the session to the tenant and clears super-admin.
@@ -88,20 +88,20 @@ public sealed class OutletReconciliationService
             // The tenant is passed as a parameter, never concatenated, so it always reaches
             // sp_set_session_context as an int value.
             scope.Parameters.AddWithValue("@tenant", tenant);
-            await scope.ExecuteNonQueryAsync(ct);
+            await scope.ExecuteNonQueryAsync(cancellationToken);
         }
 
         // Serializable isolation holds range locks until commit, so every data set and both
         // sequence reads describe one consistent point in time; a lower level could let rows
         // change between queries and produce digests that never match.
-        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, cancellationToken);
         await using (var scope = Cmd(
                          "SELECT COUNT(*) FROM dbo.Outlets WHERE Id=@outlet AND ClientTenantId=@tenant"))
         {
             // Exactly one outlet row must exist for this tenant and outlet pair. Zero means a
             // wrong or foreign outlet, and capture stops before any data is hashed under a scope
             // that does not exist.
-            if (Convert.ToInt32(await scope.ExecuteScalarAsync(ct)) != 1)
+            if (Convert.ToInt32(await scope.ExecuteScalarAsync(cancellationToken)) != 1)
                 throw new InvalidOperationException("Reconciliation outlet scope is invalid.");
         }
 
@@ -122,13 +122,13 @@ public sealed class OutletReconciliationService
             ? "SELECT ISNULL(MAX(LocalSequence),0),CAST(CASE WHEN EXISTS(SELECT 1 FROM dbo.OutletSyncOutbox WHERE Status<>N'Acknowledged')\r\nOR EXISTS(SELECT 1 FROM outlet_sync.Journal WHERE Sequence>(SELECT AcknowledgedSequence FROM outlet_sync.State WHERE Id=1)) THEN 1 ELSE 0 END AS bit)\r\nFROM dbo.OutletSyncOutbox WHERE ClientTenantId=@tenant AND OutletId=@outlet;\r\nSELECT AcknowledgedSequence FROM outlet_sync.State WHERE Id=1;"
             : "SELECT ISNULL(MAX(LocalSequence),0),CAST(0 AS bit) FROM dbo.OutletCloudSyncOperations WHERE ClientTenantId=@tenant AND OutletId=@outlet AND HubId=@hub AND ProcessingStatus=N'Applied';\r\nSELECT ISNULL(MAX(LastSequence),0) FROM outlet_sync.Receipts WHERE ClientTenantId=@tenant AND OutletId=@outlet AND HubId=@hub;";
         await using (var scope = Cmd(sql))
-        await using (var r = await scope.ExecuteReaderAsync(ct))
+        await using (var r = await scope.ExecuteReaderAsync(cancellationToken))
         {
             // Each result set is assumed to have one row. ISNULL turns an empty outbox into 0, but
             // the acknowledged sequence comes straight from outlet_sync.State row 1, so a missing
             // row makes ReadAsync return false and GetInt64 throw.
-            await r.ReadAsync(ct); s.LegacySequence = r.GetInt64(0); s.HasPendingWork = r.GetBoolean(1);
-            await r.NextResultAsync(ct); await r.ReadAsync(ct); s.ReplicationSequence = r.GetInt64(0);
+            await r.ReadAsync(cancellationToken); s.LegacySequence = r.GetInt64(0); s.HasPendingWork = r.GetBoolean(1);
+            await r.NextResultAsync(cancellationToken); await r.ReadAsync(cancellationToken); s.ReplicationSequence = r.GetInt64(0);
         }
 
         // Digests are skipped while work is pending, because the snapshot would only be compared
@@ -137,9 +137,9 @@ public sealed class OutletReconciliationService
         if (!s.HasPendingWork) foreach (var q in Queries)
         {
             await using var scope = Cmd(q.Value);
-            await using var r = await scope.ExecuteReaderAsync(ct);
+            await using var r = await scope.ExecuteReaderAsync(cancellationToken);
             var output = new StringBuilder();
-            while (await r.ReadAsync(ct)) output.Append(r.GetString(0));
+            while (await r.ReadAsync(cancellationToken)) output.Append(r.GetString(0));
             // Each digest is uppercase hex SHA-256 of the UTF-8 JSON text, so both sides must
             // produce byte-identical JSON. Column order, aliases and ORDER BY must therefore stay
             // identical on local and cloud databases.
@@ -148,7 +148,7 @@ public sealed class OutletReconciliationService
 
         // Commit releases the serializable range locks. The transaction is read-only, so
         // committing changes no data.
-        await tx.CommitAsync(ct);
+        await tx.CommitAsync(cancellationToken);
         return s;
 
         // Every command is enlisted in the same transaction. A command without tx on this

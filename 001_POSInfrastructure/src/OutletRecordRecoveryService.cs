@@ -11,7 +11,7 @@ namespace POS.Infrastructure;
 
 public sealed class OutletRecordRecoveryService(string connectionString)
 {
-    public async Task<OutletRecordRecoveryResult> ApplyAsync(OutletRecordRecoveryPackage source, string hub, int tenant, int outlet, bool local, CancellationToken ct = default)
+    public async Task<OutletRecordRecoveryResult> ApplyAsync(OutletRecordRecoveryPackage source, string hub, int tenant, int outlet, bool local = false, CancellationToken cancellationToken = default)
     {
         var result = new OutletRecordRecoveryResult();
         var deleted = new Dictionary<string, List<JsonObject>>(StringComparer.Ordinal);
@@ -20,21 +20,21 @@ public sealed class OutletRecordRecoveryService(string connectionString)
         var resolving = new HashSet<JsonObject>(ReferenceEqualityComparer.Instance);
         var consumed = new HashSet<JsonObject>(ReferenceEqualityComparer.Instance);
         ValidatePackage(source, hub, tenant, outlet);
-        await using var c = new SqlConnection(connectionString); await c.OpenAsync(ct);
-        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        await using var c = new SqlConnection(connectionString); await c.OpenAsync(cancellationToken);
+        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, cancellationToken);
         try
         {
             // The application lock serializes recovery runs across connections. It is owned by the
             // transaction, so commit or rollback releases it. sp_getapplock returns a negative
             // code when the lock is not granted within 15000 ms, and the THROW turns that into an
             // error.
-            await Execute(c, tx, "DECLARE @r int; EXEC @r=sys.sp_getapplock @Resource=N'outlet-record-recovery',@LockMode=N'Exclusive',@LockOwner=N'Transaction',@LockTimeout=15000; IF @r<0 THROW 51450,'Recovery is busy; retry.',1;", ct);
-            var cp = await Checkpoint(c, tx, hub, tenant, outlet, local, ct);
+            await Execute(c, tx, "DECLARE @r int; EXEC @r=sys.sp_getapplock @Resource=N'outlet-record-recovery',@LockMode=N'Exclusive',@LockOwner=N'Transaction',@LockTimeout=15000; IF @r<0 THROW 51450,'Recovery is busy; retry.',1;", cancellationToken);
+            var cp = await Checkpoint(c, tx, hub, tenant, outlet, local, cancellationToken);
             // The package must have been captured at exactly the upload checkpoints the target
             // reports now. Any replicated write between capture and apply changes a sequence, and
             // the apply is then refused.
             if (source.LegacySequence != cp.LegacySequence || source.ReplicationSequence != cp.ReplicationSequence) throw new InvalidOperationException("Recovery waits for matching upload checkpoints.");
-            var tables = await Metadata(c, tx, ct);
+            var tables = await Metadata(c, tx, cancellationToken);
             foreach (var contract in Contracts)
             {
                 var table = tables[contract.Name];
@@ -52,7 +52,7 @@ public sealed class OutletRecordRecoveryService(string connectionString)
                     foreach (var row in table.Source) foreach (var k in key.Where(name => table.Columns.Single(x => x.Name == name).Type == "uniqueidentifier")) if (!Guid.TryParse(row[k]?.GetValue<string>(), out var g) || g == Guid.Empty) throw new InvalidOperationException($"Recovery identity is invalid for {table.Name}.");
                     if (table.Source.Select(row => RecoveryKey(row, key)).Distinct().Count() != table.Source.Count) throw new InvalidOperationException($"Duplicate source identity in {table.Name}.");
                 }
-                table.Local = JsonNode.Parse(await Json(c, tx, contract.BootstrapSql, tenant, outlet, ct))!.AsArray().Select(x => x!.AsObject()).ToList();
+                table.Local = JsonNode.Parse(await Json(c, tx, contract.BootstrapSql, tenant, outlet, cancellationToken))!.AsArray().Select(x => x!.AsObject()).ToList();
                 table.ComparableColumns = table.Columns.Where(x => x.Writable && !x.Identity).Select(x => x.Name).ToArray();
                 // The fingerprint index groups local rows by every writable non-identity column.
                 // Tables without a stable key use it to find matches, and journals and stock
@@ -67,7 +67,7 @@ public sealed class OutletRecordRecoveryService(string connectionString)
             }
             // Deliberate deletions are read inside the same serializable transaction and lock. A
             // deletion recorded after this point cannot slip past the check in Resolve.
-            deleted = await ReadRecoveryDeletions(c, tx, tenant, outlet, local, ct);
+            deleted = await ReadRecoveryDeletions(c, tx, tenant, outlet, local, cancellationToken);
 
             void Conflict(string name) { if (!result.Conflicts.Contains(name)) result.Conflicts.Add(name); }
 
@@ -98,7 +98,7 @@ public sealed class OutletRecordRecoveryService(string connectionString)
                             var fields = catalog.Where(name => table.Columns.Any(x => x.Name == name && x.Writable && !x.Identity) && !table.ForeignKeys.Any(f => f.ChildColumns.Contains(name))).Where(name => Value(row[name]) != Value(match[name])).ToArray();
                             if (fields.Length != 0)
                             {
-                                await RepairAuthoritativeCatalogAsync(c, tx, table, key, row, fields, ct);
+                                await RepairAuthoritativeCatalogAsync(c, tx, table, key, row, fields, cancellationToken);
                                 // The in-memory match is updated so later comparisons in this run
                                 // see the repaired values.
                                 foreach (var field in fields) match[field] = row[field]?.DeepClone();
@@ -134,7 +134,7 @@ public sealed class OutletRecordRecoveryService(string connectionString)
                                 if (Value(targetValue) != Value(match[relationship]))
                                 {
                                     var repair = (JsonObject)row.DeepClone(); repair[relationship] = targetValue;
-                                    await RepairAuthoritativeCatalogAsync(c, tx, table, key, repair, [relationship], ct);
+                                    await RepairAuthoritativeCatalogAsync(c, tx, table, key, repair, [relationship], cancellationToken);
                                     match[relationship] = targetValue?.DeepClone(); repaired = true;
                                 }
                             }
@@ -249,7 +249,7 @@ public sealed class OutletRecordRecoveryService(string connectionString)
                         Conflict(table.Name + ": deliberate deletion retained");
                         return null;
                     }
-                    var insertedRow = await InsertRecoveryRow(c, tx, table, translated, ct);
+                    var insertedRow = await InsertRecoveryRow(c, tx, table, translated, cancellationToken);
                     // The inserted set holds source rows, while consumed holds target rows. The
                     // checks below rely on that split.
                     mapped[row] = insertedRow; inserted.Add(row); consumed.Add(insertedRow);
@@ -268,15 +268,15 @@ public sealed class OutletRecordRecoveryService(string connectionString)
             var triggers = new List<(string Name, string Table)>();
             await using (var cmd = Command(c, tx, "SELECT tr.name,t.name FROM sys.triggers tr JOIN sys.tables t ON t.object_id=tr.parent_id WHERE tr.is_disabled=0 AND t.schema_id=SCHEMA_ID('dbo') ORDER BY t.name,tr.name"))
             {
-                await using var r = await cmd.ExecuteReaderAsync(ct);
-                while (await r.ReadAsync(ct))
+                await using var r = await cmd.ExecuteReaderAsync(cancellationToken);
+                while (await r.ReadAsync(cancellationToken))
                 {
                     var name = r.GetString(0); var owner = r.GetString(1);
                     if (tables.ContainsKey(owner) && (local || !name.StartsWith("TR_CloudFeed_", StringComparison.OrdinalIgnoreCase))) triggers.Add((name, owner));
                 }
             }
             // DISABLE TRIGGER runs inside the transaction, so a rollback also undoes it.
-            foreach (var t in triggers) await Execute(c, tx, $"DISABLE TRIGGER dbo.{Q(t.Name)} ON dbo.{Q(t.Table)};", ct);
+            foreach (var t in triggers) await Execute(c, tx, $"DISABLE TRIGGER dbo.{Q(t.Name)} ON dbo.{Q(t.Table)};", cancellationToken);
             // Order does not matter here because Resolve recurses into parents on demand.
             foreach (var table in tables.Values)
                 foreach (var row in table.Source)
@@ -307,14 +307,14 @@ public sealed class OutletRecordRecoveryService(string connectionString)
                 }
             // Triggers are re-enabled only after every validation passes. On failure the rollback
             // restores them.
-            await ValidateRecoveredJournals(c, tx, tables, inserted, mapped, ct);
-            await AdvanceRecoveryCounters(c, tx, tables, mapped, result, ct);
-            foreach (var t in triggers) await Execute(c, tx, $"ENABLE TRIGGER dbo.{Q(t.Name)} ON dbo.{Q(t.Table)};", ct);
+            await ValidateRecoveredJournals(c, tx, tables, inserted, mapped, cancellationToken);
+            await AdvanceRecoveryCounters(c, tx, tables, mapped, result, cancellationToken);
+            foreach (var t in triggers) await Execute(c, tx, $"ENABLE TRIGGER dbo.{Q(t.Name)} ON dbo.{Q(t.Table)};", cancellationToken);
             // A receipt is written only when something changed. The source hash covers table names
             // and content hashes in ordinal name order. Updated counts share one JSON object with
             // inserted counts, keyed "Updated:" plus the table name.
-            if (result.Inserted.Count > 0 || result.Updated.Count > 0 || result.AdvancedCounters > 0) await Execute(c, tx, "INSERT outlet_sync.RecordRecoveryReceipts(ClientTenantId,OutletId,HubId,SourceHash,LegacySequence,ReplicationSequence,AppliedToHub,InsertedCountsJson,AdvancedCounters)\r\nVALUES(@tenant,@outlet,@hub,@hash,@legacy,@replication,@local,@counts,@counters);", ct, ("@tenant",tenant),("@outlet",outlet),("@hub",hub),("@hash",Hash(JsonSerializer.Serialize(source.Tables.OrderBy(x => x.TableName).Select(x => new { x.TableName, x.ContentHash })))),("@legacy",source.LegacySequence),("@replication",source.ReplicationSequence),("@local",local),("@counts",JsonSerializer.Serialize(result.Inserted.Concat(result.Updated.Select(x => new KeyValuePair<string, int>("Updated:" + x.Key, x.Value))).ToDictionary(x => x.Key, x => x.Value))),("@counters",result.AdvancedCounters));
-            await tx.CommitAsync(ct); return result;
+            if (result.Inserted.Count > 0 || result.Updated.Count > 0 || result.AdvancedCounters > 0) await Execute(c, tx, "INSERT outlet_sync.RecordRecoveryReceipts(ClientTenantId,OutletId,HubId,SourceHash,LegacySequence,ReplicationSequence,AppliedToHub,InsertedCountsJson,AdvancedCounters)\r\nVALUES(@tenant,@outlet,@hub,@hash,@legacy,@replication,@local,@counts,@counters);", cancellationToken, ("@tenant",tenant),("@outlet",outlet),("@hub",hub),("@hash",Hash(JsonSerializer.Serialize(source.Tables.OrderBy(x => x.TableName).Select(x => new { x.TableName, x.ContentHash })))),("@legacy",source.LegacySequence),("@replication",source.ReplicationSequence),("@local",local),("@counts",JsonSerializer.Serialize(result.Inserted.Concat(result.Updated.Select(x => new KeyValuePair<string, int>("Updated:" + x.Key, x.Value))).ToDictionary(x => x.Key, x => x.Value))),("@counters",result.AdvancedCounters));
+            await tx.CommitAsync(cancellationToken); return result;
         }
         finally { await tx.DisposeAsync(); }
     }
@@ -764,24 +764,24 @@ WHERE OBJECT_SCHEMA_NAME(fk.parent_object_id)='dbo' ORDER BY fk.name,f.constrain
         await reader.NextResultAsync(ct); await reader.ReadAsync(ct);
         return (legacy, reader.GetInt64(0));
     }
-    public async Task<OutletRecordRecoveryPackage> CaptureAsync(string hub, int tenant, int outlet, bool local, CancellationToken ct = default)
+    public async Task<OutletRecordRecoveryPackage> CaptureAsync(string hub, int tenant, int outlet, bool local = false, CancellationToken cancellationToken = default)
     {
-        await using var c=new SqlConnection(connectionString);await c.OpenAsync(ct);
-        await using var tx=(SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable,ct);
+        await using var c=new SqlConnection(connectionString);await c.OpenAsync(cancellationToken);
+        await using var tx=(SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable,cancellationToken);
         try
         {
-            var cp=await Checkpoint(c,tx,hub,tenant,outlet,local,ct);
+            var cp=await Checkpoint(c,tx,hub,tenant,outlet,local,cancellationToken);
             var package=new OutletRecordRecoveryPackage{HubId=hub,ClientTenantId=tenant,OutletId=outlet,LegacySequence=cp.LegacySequence,ReplicationSequence=cp.ReplicationSequence,CapturedAtUtc=DateTime.UtcNow};
             foreach(var contract in Contracts)
             {
-                var payload=await Json(c,tx,contract.BootstrapSql,tenant,outlet,ct); var rows=JsonNode.Parse(payload)!.AsArray();
+                var payload=await Json(c,tx,contract.BootstrapSql,tenant,outlet,cancellationToken); var rows=JsonNode.Parse(payload)!.AsArray();
                 // Rows that belong to another outlet are removed. Rows with a null or missing
                 // OutletId are kept.
                 foreach(var item in rows.ToList()){var value=item?["OutletId"]; if(value is not null && value.GetValue<int>()!=outlet) rows.Remove(item);}
                 payload=rows.ToJsonString();using var doc=JsonDocument.Parse(payload);
                 package.Tables.Add(new(){TableName=contract.Name,RowsJson=payload,RowCount=doc.RootElement.GetArrayLength(),ContentHash=Hash(payload)});
             }
-            await tx.CommitAsync(ct);return package;
+            await tx.CommitAsync(cancellationToken);return package;
         }
         finally{await tx.DisposeAsync();}
     }

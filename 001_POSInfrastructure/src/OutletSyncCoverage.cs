@@ -24,7 +24,7 @@ public sealed class OutletSyncCoverage(string connectionString)
             if (table.StartsWith("outlet.", StringComparison.OrdinalIgnoreCase)) report.Tables.Add(new OutletTableCoverageDto(table, "Primary", "Transactional database trigger", "Verified feature snapshot / recovery"));
             else if (table.StartsWith("dbo.", StringComparison.OrdinalIgnoreCase) && OutletSyncCatalog.Tables.FirstOrDefault(x => x.Name.Equals(table[4..], StringComparison.OrdinalIgnoreCase)) is { } contract)
                 report.Tables.Add(new OutletTableCoverageDto(table, contract.Ownership.ToString(),
-                    contract.UploadCoverage == OutletBusinessCoverage.None ? "No Hub upload" : "Business replay: " + contract.UploadCoverage,
+                    contract.UploadCoverage == OutletUploadCoverage.None ? "No Hub upload" : "Business replay: " + contract.UploadCoverage,
                     contract.IsBootstrapped && contract.Ownership is OutletTableOwnership.CloudAuthoritative or OutletTableOwnership.Mixed
                         ? "Committed Cloud operation feed; baseline only for install/recovery"
                         : contract.IsBootstrapped ? "Bootstrap / guarded recovery" : "Not replicated"));

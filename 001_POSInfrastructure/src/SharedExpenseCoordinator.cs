@@ -40,6 +40,106 @@ public sealed class SharedExpenseCoordinator(PosDbContext db, ICurrentUserContex
         return result;
     }
 
+    /// <summary>
+    /// Records an owner's correction of a live shared expense as a Pending correction for every
+    /// outlet that shares it. Each outlet's new share follows its current share of the gross
+    /// (amount plus tax), rounded to paise, with the highest outlet id taking the remainder; tax is
+    /// split the same way. A resent request with the same OperationId returns the stored
+    /// correction. Outlets apply it when they synchronize, and CompleteAsync changes the expense
+    /// once all of them have.
+    /// </summary>
+    public async Task<SharedExpenseCorrectionView> RequestAsync(int tenant, SharedExpenseCorrectionRequest request, CancellationToken ct)
+    {
+        Authorize(tenant);
+        var after = request.After ?? throw new InvalidOperationException("Enter the corrected expense.");
+        if (request.OperationId == Guid.Empty || request.ExpenseSyncId == Guid.Empty)
+            throw new InvalidOperationException("A retry-safe correction id and the shared expense are required.");
+        if (string.IsNullOrWhiteSpace(request.Reason) || request.Reason.Trim().Length > 500)
+            throw new InvalidOperationException("Give a reason of at most 500 characters for the correction.");
+        if (after.Amount < 0 || after.TaxAmount < 0 || after.Amount + after.TaxAmount <= 0
+            || decimal.Round(after.Amount, 2) != after.Amount || decimal.Round(after.TaxAmount, 2) != after.TaxAmount)
+            throw new InvalidOperationException("Enter a positive corrected amount and tax with at most two decimals.");
+        await using var tx = await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+        await LockAsync(db, tenant, request.ExpenseSyncId, ct);
+        var stored = await db.Database.SqlQuery<CorrectionRow>($@"SELECT PayloadJson,Status,LastError FROM dbo.SharedExpenseCorrections WHERE ClientTenantId={tenant} AND OperationId={request.OperationId}").SingleOrDefaultAsync(ct);
+        if (stored != null)
+        {
+            var existing = JsonSerializer.Deserialize<SharedExpenseCorrection>(stored.PayloadJson)!;
+            if (existing.Before.SyncId != request.ExpenseSyncId)
+                throw new InvalidOperationException("This correction id was already used for another expense.");
+            await tx.CommitAsync(ct);
+            return new(existing, [], stored.Status, stored.LastError);
+        }
+        var expense = await db.OperatingExpenses.AsNoTracking().SingleOrDefaultAsync(x => x.ClientTenantId == tenant && x.SyncId == request.ExpenseSyncId
+            && x.OutletId == null && x.FinancialOperationId == null && !x.IsDeleted && x.OutletIdsCsv != "", ct)
+            ?? throw new InvalidOperationException("The shared expense was not found.");
+        if (await db.Database.SqlQuery<int>($@"SELECT COUNT(*) AS Value FROM dbo.SharedExpenseCorrections WHERE ClientTenantId={tenant} AND ExpenseSyncId={expense.SyncId} AND Status=N'Pending'").SingleAsync(ct) > 0)
+            throw new InvalidOperationException("An earlier correction of this expense is still waiting for its outlets to synchronize.");
+        var outlets = expense.OutletIdsCsv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(x => int.TryParse(x, NumberStyles.None, CultureInfo.InvariantCulture, out var id) ? id : 0)
+            .Where(x => x > 0).Distinct().Order().ToList();
+        if (outlets.Count == 0) throw new InvalidOperationException("The shared expense has no outlets.");
+        if (after.OutletIds.Count > 0 && !after.OutletIds.Distinct().Order().SequenceEqual(outlets))
+            throw new InvalidOperationException("A correction cannot change which outlets share the expense.");
+        var parts = new List<SharedExpenseCorrectionPart>();
+        foreach (var outlet in outlets)
+        {
+            var latest = await LatestAsync(db, tenant, outlet, expense.SyncId, ct);
+            var part = new SharedExpenseCorrectionPart { OutletId = outlet, PreviousOperationId = latest?.Correction.OperationId };
+            if (latest != null)
+            {
+                var previous = latest.Correction.Parts.Single(x => x.OutletId == outlet);
+                part.BeforeAmount = previous.AfterAmount;
+                part.BeforeTax = previous.AfterTax;
+            }
+            else
+            {
+                var row = await db.Database.SqlQuery<ShareRow>($@"SELECT Amount,TaxAmount FROM dbo.SharedExpenseReportRows WHERE ClientTenantId={tenant} AND OutletId={outlet} AND ExpenseSyncId={expense.SyncId}").SingleOrDefaultAsync(ct)
+                    ?? throw new InvalidOperationException("The outlet share of this expense is missing. Reconciliation is required.");
+                part.BeforeAmount = row.Amount;
+                part.BeforeTax = row.TaxAmount;
+                part.OriginalPostings = await OutletLegacyExpenseFacts.ReadAsync(db, tenant, outlet, expense.Id, ct);
+            }
+            parts.Add(part);
+        }
+        var beforeGross = parts.Sum(x => x.BeforeAmount + x.BeforeTax);
+        var afterGross = after.Amount + after.TaxAmount;
+        decimal grossLeft = afterGross, taxLeft = after.TaxAmount;
+        for (var i = 0; i < parts.Count; i++)
+        {
+            var last = i == parts.Count - 1;
+            // Without a stored share the gross is split evenly.
+            var share = beforeGross > 0 ? (parts[i].BeforeAmount + parts[i].BeforeTax) / beforeGross : 1m / parts.Count;
+            var gross = last ? grossLeft : decimal.Round(afterGross * share, 2, MidpointRounding.AwayFromZero);
+            var tax = last ? taxLeft : decimal.Round(after.TaxAmount * gross / afterGross, 2, MidpointRounding.AwayFromZero);
+            grossLeft -= gross;
+            taxLeft -= tax;
+            parts[i].AfterAmount = gross - tax;
+            parts[i].AfterTax = tax;
+        }
+        var corrected = OutletSnapshotScalars.Copy(expense);
+        corrected.ExpenseDate = after.ExpenseDate == default ? expense.ExpenseDate : after.ExpenseDate;
+        corrected.Category = after.Category.Trim();
+        corrected.Description = after.Description.Trim();
+        corrected.VendorName = after.VendorName.Trim();
+        corrected.PaymentMethod = after.PaymentMethod.Trim();
+        corrected.Amount = after.Amount;
+        corrected.TaxAmount = after.TaxAmount;
+        corrected.ReferenceNumber = after.ReferenceNumber.Trim();
+        corrected.Notes = after.Notes.Trim();
+        corrected.IsRecurring = after.IsRecurring;
+        corrected.UpdatedAt = DateTime.UtcNow;
+        var correction = new SharedExpenseCorrection
+        {
+            OperationId = request.OperationId, Reason = request.Reason.Trim(), RequestedBy = user.DisplayName,
+            Before = expense, After = corrected, Parts = parts
+        };
+        var payload = JsonSerializer.Serialize(correction);
+        await db.Database.ExecuteSqlInterpolatedAsync($@"INSERT dbo.SharedExpenseCorrections(OperationId,ClientTenantId,ExpenseSyncId,PayloadJson,PayloadHash,Status,CreatedAt) VALUES({correction.OperationId},{tenant},{expense.SyncId},{payload},{OutletStockTransferStore.Hash(correction)},N'Pending',SYSUTCDATETIME())", ct);
+        await tx.CommitAsync(ct);
+        return new(correction, [], "Pending", "");
+    }
+
     internal static async Task LockAsync(PosDbContext db, int tenant, Guid expense, CancellationToken ct)
     {
         var resource = $"SHARED-EXPENSE:{tenant}:{expense:D}";
@@ -166,5 +266,6 @@ public sealed class SharedExpenseCoordinator(PosDbContext db, ICurrentUserContex
             await db.Database.ExecuteSqlInterpolatedAsync($@"UPDATE dbo.SharedExpenseReportRows SET PayloadJson={JsonSerializer.Serialize(correction.After)},Amount={part.AfterAmount},TaxAmount={part.AfterTax} WHERE ClientTenantId={tenant} AND OutletId={part.OutletId} AND ExpenseSyncId={correction.After.SyncId}", ct);
     }
 
+    private sealed class ShareRow { public decimal Amount { get; set; } public decimal TaxAmount { get; set; } }
     private sealed class CorrectionRow { public string PayloadJson { get; set; } = ""; public string Status { get; set; } = ""; public string LastError { get; set; } = ""; }
 }

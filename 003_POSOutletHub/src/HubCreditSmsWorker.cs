@@ -25,7 +25,7 @@ public sealed partial class HubCreditSmsWorker(
                 using var scope = scopeFactory.CreateScope();
                 var store = scope.ServiceProvider.GetRequiredService<OutletHubStateStore>();
                 var status = await store.GetStatusAsync(
-                    includeLanEndpoints: true,
+                    databaseReady: true,
                     cloudReachable: runtimeState.CloudReachable,
                     ct);
                 // Only a paired primary hub that is not permanently local-only and has operational

@@ -23,14 +23,14 @@ public sealed class OutletBootstrapService(
     /// </summary>
     private static readonly SemaphoreSlim BootstrapGate = new(1, 1);
 
-    public async Task EnsureReadyAsync(CancellationToken cancellationToken = default, bool forceRefresh = false)
+    public async Task EnsureReadyAsync(CancellationToken cancellationToken = default, bool forceRefreshEntitlements = false)
     {
         await BootstrapGate.WaitAsync(cancellationToken);
         try
         {
             var scope = await stateStore.GetOperationalScopeAsync(cancellationToken);
             // Already-initialized outlets skip Cloud entirely unless a refresh is forced.
-            if (scope.OperationalDataReady && !forceRefresh)
+            if (scope.OperationalDataReady && !forceRefreshEntitlements)
             {
                 runtimeState.CompleteSync("Outlet data is ready");
                 return;
@@ -91,6 +91,69 @@ public sealed class OutletBootstrapService(
         finally
         {
             // Released on every path, including cancellation, so later calls are never blocked.
+            BootstrapGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Follows the protocol-v3 Cloud feed of a ready Primary: settles retained acknowledgements,
+    /// then pulls, stages, applies and acknowledges deliveries until Cloud reports no more (at
+    /// most ten pulls per call). A checkpoint that needs a baseline is left to EnsureReadyAsync.
+    /// </summary>
+    public async Task SynchronizeCloudFeedAsync(CancellationToken cancellationToken = default)
+    {
+        await BootstrapGate.WaitAsync(cancellationToken);
+        try
+        {
+            var credentials = await stateStore.GetCloudCredentialsAsync(cancellationToken);
+            if (string.IsNullOrWhiteSpace(credentials.Token))
+            {
+                return;
+            }
+
+            using var server = httpClientFactory.CreateClient("OutletHub.Cloud.Sync");
+            server.BaseAddress = new Uri(OutletHubStateStore.NormaliseBaseUrl(credentials.ServerUrl));
+            server.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Hub", credentials.Token);
+            await DrainCloudFeedAcknowledgementsAsync(server, cancellationToken);
+            for (var pull = 0; pull < 10; pull++)
+            {
+                var checkpoint = await bootstrapStore.GetCloudFeedCheckpointAsync(cancellationToken);
+                if (checkpoint.RequiresBaseline || checkpoint.PendingBaselineId is not null)
+                {
+                    return;
+                }
+
+                var request = new OutletCloudFeedPullRequestDto
+                {
+                    HubId = checkpoint.HubId,
+                    ClientTenantId = checkpoint.ClientTenantId,
+                    OutletId = checkpoint.OutletId,
+                    FeedSchemaVersion = checkpoint.FeedSchemaVersion > 0 ? checkpoint.FeedSchemaVersion : OutletCloudFeedValidator.FeedSchemaVersion,
+                    KnownContractHash = checkpoint.ContractHash,
+                    PreviousSequence = checkpoint.LastStagedSequence,
+                    MaxBatches = 100,
+                    MaxBytes = 16 * 1024 * 1024
+                };
+                using var response = await server.PostAsJsonAsync("api/outlet-sync/v3/feed/pull", request, cancellationToken);
+                await EnsureCloudSuccessAsync(response, "Cloud could not deliver outlet changes", cancellationToken);
+                var delivery = await response.Content.ReadFromJsonAsync<OutletCloudFeedPullResponseDto>(cancellationToken)
+                    ?? throw new InvalidOperationException("Cloud returned no outlet change delivery.");
+                await bootstrapStore.StageCloudFeedResponseAsync(request, delivery, cancellationToken);
+                while (await bootstrapStore.ApplyNextStagedCloudFeedDeliveryAsync(cancellationToken) is not null)
+                {
+                }
+
+                await DrainCloudFeedAcknowledgementsAsync(server, cancellationToken);
+                if (!delivery.HasMore || delivery.RequiresBaseline)
+                {
+                    break;
+                }
+            }
+
+            await bootstrapStore.PruneTerminalCloudFeedInboxAsync(cancellationToken: cancellationToken);
+        }
+        finally
+        {
             BootstrapGate.Release();
         }
     }
@@ -168,7 +231,7 @@ public sealed class OutletBootstrapService(
             await bootstrapStore.ApplyCloudFeedBaselineAsync(
                 downloadedBaseline,
                 cancellationToken,
-                initializeFeatureContract: !initializePrimary);
+                markOperationalReady: !initializePrimary);
             await AcknowledgeGstAmendmentsAsync(
                 server,
                 downloadedBaseline.Snapshot,

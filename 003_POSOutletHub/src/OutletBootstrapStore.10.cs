@@ -7,9 +7,9 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
-using POS.Application.Jobs;
 using POS.Infrastructure;
-using POS.Infrastructure.Persistence;
+using POS.Infrastructure;
+using POS.Infrastructure.Data;
 using POS.Shared.Dtos;
 
 namespace POS.OutletHub;
@@ -80,15 +80,4 @@ public sealed partial class OutletBootstrapStore
         JsonObject CloudRow,
         JsonObject? LocalMatchRow,
         long Sequence);
-
-    private sealed partial record CloudFeedIdentityEntry(
-        string TableName,
-        int? ClientTenantId,
-        int? OutletId,
-        string CloudKeyHash,
-        string CloudKeyJson,
-        string LocalKeyHash,
-        string LocalKeyJson,
-        long Sequence,
-        bool IsDeleted);
 }

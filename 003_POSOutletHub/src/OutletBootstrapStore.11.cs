@@ -4,12 +4,12 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using POS.Api;
 using POS.Infrastructure;
-using POS.Infrastructure.Databases;
+using POS.Infrastructure.Data;
 using POS.Shared.Dtos;
 
 namespace POS.OutletHub;
 
-public sealed class OutletBootstrapStore
+public sealed partial class OutletBootstrapStore
 {
     /// <summary>
     /// Holds per-table merge metadata and foreign keys for one replay of the cloud change feed.
@@ -40,7 +40,7 @@ public sealed class OutletBootstrapStore
     /// One change-feed row linking a cloud key to a local key; Sequence orders replay and IsDeleted
     /// marks removals.
     /// </summary>
-    private sealed record CloudFeedIdentityEntry(
+    private sealed partial record CloudFeedIdentityEntry(
         string TableName,
         int? ClientTenantId,
         int? OutletId,

@@ -1,4 +1,5 @@
 using Microsoft.Data.SqlClient;
+using POS.Infrastructure;
 using POS.Shared.Dtos;
 using System.Collections.Generic;
 using System.Data;
@@ -13,7 +14,7 @@ public sealed partial class OutletBootstrapStore
     /// delivery id. Every batch must match its own header row, and batch and change totals must
     /// equal the header, before the rebuilt delivery is returned.
     /// </summary>
-    private async System.Threading.Tasks.Task<OutletBootstrapStore.RetainedCloudDelivery> LoadRetainedCloudDeliveryAsync(Microsoft.Data.SqlClient.SqlConnection connection, Microsoft.Data.SqlClient.SqlTransaction transaction, string hubId, System.Guid deliveryId, System.Threading.CancellationToken cancellationToken)
+    private static async System.Threading.Tasks.Task<OutletBootstrapStore.RetainedCloudDelivery> LoadRetainedCloudDeliveryAsync(Microsoft.Data.SqlClient.SqlConnection connection, Microsoft.Data.SqlClient.SqlTransaction transaction, string hubId, System.Guid deliveryId, System.Threading.CancellationToken cancellationToken)
     {
         short protocolVersion;
         int feedSchemaVersion;

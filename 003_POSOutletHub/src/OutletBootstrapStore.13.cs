@@ -13,7 +13,7 @@ namespace POS.OutletHub;
 public sealed partial class OutletBootstrapStore
 {
 	// Cloud JSON is canonicalized once and hashed as the lookup key.
-	private async Task SeedCloudFeedIdentityMapsAsync(
+	private static async Task SeedCloudFeedIdentityMapsAsync(
 		SqlConnection connection,
 		SqlTransaction transaction,
 		string childTable,
@@ -163,7 +163,7 @@ LEFT JOIN cloud_sync.CloudToLocalIdentityMap target WITH(HOLDLOCK)
 		}
 	}
 
-	private async Task<JsonObject> RewriteCanonicalCloudFeedRowAsync(
+	private static async Task<JsonObject> RewriteCanonicalCloudFeedRowAsync(
 		SqlConnection connection,
 		SqlTransaction transaction,
 		string tableName,

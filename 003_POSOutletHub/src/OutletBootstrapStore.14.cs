@@ -12,6 +12,7 @@ public sealed partial class OutletBootstrapStore
     private enum CloudFeedApplyPhase
     {
         Remove,
+        DeleteOnly = Remove,
         Upsert
     }
 
@@ -45,7 +46,7 @@ public sealed partial class OutletBootstrapStore
         }
     }
 
-    private static async Task UpsertTableAsync(SqlConnection connection, SqlTransaction transaction, OutletBootstrapTableDto table, int expectedClientTenantId, int expectedOutletId, CancellationToken cancellationToken, bool preservePrimaryOperations = false, MergeMetadata? cachedMetadata = null)
+    private static async Task UpsertTableAsync(SqlConnection connection, SqlTransaction transaction, OutletBootstrapTableDto table, int expectedClientTenantId, int expectedOutletId, CancellationToken cancellationToken, bool preservePrimaryOperations = false, MergeMetadata? cachedMetadata = null, bool useCloudIdentity = true)
     {
         using var document = JsonDocument.Parse(table.RowsJson);
         // The payload must be a JSON array whose length equals the declared RowCount. A mismatch
@@ -141,7 +142,9 @@ public sealed partial class OutletBootstrapStore
             throw new InvalidOperationException($"Cloud synchronization key metadata is invalid for {table.TableName}.");
         }
 
-        var insertColumns = requireOriginIdentity
+        // Without cloud identity (authorization parents matched by Code) the local database
+        // assigns identity values, as it does for natural-key and SyncId matches.
+        var insertColumns = requireOriginIdentity || !useCloudIdentity
             ? metadata.InsertColumns.Where(column => !metadata.IdentityColumns.Contains(column, StringComparer.OrdinalIgnoreCase)).ToList()
             : metadata.InsertColumns;
         // SyncId is never updated on a matched row, so the identity that rows are matched by stays
@@ -154,7 +157,7 @@ public sealed partial class OutletBootstrapStore
         // Identity values from the cloud are written only when matching by primary key. When
         // matching by natural key or SyncId, identity columns are left out of the insert list and
         // the local database assigns them.
-        var writeOriginIdentity = metadata.HasIdentity && !requireOriginIdentity;
+        var writeOriginIdentity = metadata.HasIdentity && !requireOriginIdentity && useCloudIdentity;
         var identityOn = writeOriginIdentity ? $"SET IDENTITY_INSERT dbo.{Quote(table.TableName)} ON;" : string.Empty;
         var identityOff = writeOriginIdentity ? $"SET IDENTITY_INSERT dbo.{Quote(table.TableName)} OFF;" : string.Empty;
         // A table whose columns are all key columns gets no WHEN MATCHED clause, since UPDATE SET

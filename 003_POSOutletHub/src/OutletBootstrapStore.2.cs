@@ -8,7 +8,7 @@ public sealed partial class OutletBootstrapStore
     /// </summary>
     public async Task<bool> StageCloudFeedResponseAsync(POS.Shared.Dtos.OutletCloudFeedPullRequestDto request, POS.Shared.Dtos.OutletCloudFeedPullResponseDto response, CancellationToken cancellationToken = default)
     {
-        POS.Shared.Dtos.OutletCloudFeedValidator.ValidatePullResponse(request, response);
+        POS.Infrastructure.OutletCloudFeedValidator.ValidatePullResponse(request, response);
         // An oversized batch fails before any database work. The checkpoint is left untouched, so
         // the same transaction is offered again on the next pull.
         if (response.Error?.Code == "BatchTooLarge")
@@ -114,7 +114,7 @@ public sealed partial class OutletBootstrapStore
             }
 
             var delivery = response.Delivery;
-            var existing = await LoadCloudFeedDeliveryAsync(
+            var existing = await LoadRetainedCloudDeliveryAsync(
                 connection, transaction, scope.HubId, delivery.DeliveryId,
                 cancellationToken);
             // A repeated pull can return a delivery that was already staged. It must match the

@@ -30,7 +30,7 @@ public sealed partial class OutletBootstrapStore
             await AcquireCloudFeedStateLockAsync(connection, transaction, cancellationToken);
             var scope = await ReadCloudFeedScopeAsync(connection, transaction, cancellationToken);
             RequireCloudFeedScope(scope, request.ClientTenantId, request.OutletId, request.HubId);
-            var retained = await LoadCloudFeedDeliveryAsync(
+            var retained = await LoadRetainedCloudDeliveryAsync(
                 connection,
                 transaction,
                 scope.HubId,
@@ -47,7 +47,7 @@ public sealed partial class OutletBootstrapStore
             var checkpoint = await ReadCloudFeedCheckpointRowAsync(
                 connection,
                 transaction,
-                createIfMissing: true,
+                forUpdate: true,
                 cancellationToken);
             RequireCheckpointHub(checkpoint, scope.HubId);
             // A superseded delivery is committed without change here, so only a still-applied
@@ -169,7 +169,7 @@ WHERE Id=1;
                 var checkpoint = await ReadCloudFeedCheckpointRowAsync(
                     connection,
                     transaction,
-                    createIfMissing: true,
+                    forUpdate: true,
                     cancellationToken);
                 RequireCheckpointHub(checkpoint, scope.HubId);
                 // Re-applying the same baseline (same id, content hash and watermark) is
@@ -279,7 +279,7 @@ WHERE HubId=@HubId
                     transaction,
                     refreshTables,
                     cancellationToken);
-                await UpsertScopeRootsAsync(
+                await UpsertSnapshotTablesAsync(
                     connection,
                     transaction,
                     snapshot,
@@ -316,7 +316,7 @@ WHERE HubId=@HubId
                         scope.ClientTenantId,
                         scope.OutletId,
                         cancellationToken,
-                        prefixIdentityAsLocal: isPrimary && scope.OperationalDataReady);
+                        preservePrimaryOperations: isPrimary && scope.OperationalDataReady);
 
                 if (!scope.OperationalDataReady)
                     await ValidateOperationalDataAsync(
@@ -483,7 +483,7 @@ WHERE Id=1;
             var checkpoint = await ReadCloudFeedCheckpointRowAsync(
                 connection,
                 transaction,
-                createIfMissing: true,
+                forUpdate: true,
                 cancellationToken);
             RequireCheckpointHub(checkpoint, scope.HubId);
             // With no pending baseline this is a repeated acknowledgement, accepted only if the
@@ -573,7 +573,7 @@ WHERE Id=1;
             var checkpoint = await ReadCloudFeedCheckpointRowAsync(
                 connection,
                 transaction,
-                createIfMissing: true,
+                forUpdate: true,
                 cancellationToken);
             RequireCheckpointHub(checkpoint, scope.HubId);
             // The rejection must refer to the baseline application still reflected in the

@@ -329,7 +329,7 @@ ORDER BY ThroughSequence,ReceivedAtUtc,DeliveryId;",
         }
 
         return deliveryId.HasValue
-            ? await LoadCloudFeedDeliveryAsync(
+            ? await LoadRetainedCloudDeliveryAsync(
                 connection,
                 transaction,
                 hubId,

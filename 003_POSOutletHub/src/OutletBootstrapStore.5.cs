@@ -16,7 +16,7 @@ using Microsoft.Data.SqlClient;
 using POS.Infrastructure;
 using POS.Shared;
 using POS.Shared.Dtos;
-using POS.Shared.Features.Printing;
+using POS.Shared.Dtos;
 
 namespace POS.OutletHub;
 
@@ -253,7 +253,7 @@ public sealed partial class OutletBootstrapStore
         var contract = changes[0].Contract;
         // Identity mappings for both in-scope images are primed first so the foreign-key
         // translation below can resolve keys created earlier in the batch.
-        await PrimeCloudIdentityMappingsAsync(
+        await SeedCloudFeedIdentityMapsAsync(
             connection,
             transaction,
             contract.TableName,
@@ -267,10 +267,10 @@ public sealed partial class OutletBootstrapStore
         foreach (var prepared in changes)
         {
             var beforeForeignKeys = prepared.BeforeLocal && prepared.Before is not null
-                ? await TranslateCloudForeignKeysAsync(connection, transaction, prepared.Change.TableName, prepared.Before, cancellationToken, replayPlan)
+                ? await RewriteCanonicalCloudFeedRowAsync(connection, transaction, prepared.Change.TableName, prepared.Before, replayPlan, cancellationToken)
                 : null;
             var afterForeignKeys = prepared.AfterLocal && prepared.After is not null
-                ? await TranslateCloudForeignKeysAsync(connection, transaction, prepared.Change.TableName, prepared.After, cancellationToken, replayPlan)
+                ? await RewriteCanonicalCloudFeedRowAsync(connection, transaction, prepared.Change.TableName, prepared.After, replayPlan, cancellationToken)
                 : null;
             // An update whose translated stable key changed, or whose after image left scope, is
             // applied as delete-then-upsert: the old row is removed here and the new one inserted
@@ -316,7 +316,7 @@ public sealed partial class OutletBootstrapStore
         if (changes.Count == 0)
             return;
         var contract = changes[0].Contract;
-        await PrimeCloudIdentityMappingsAsync(
+        await SeedCloudFeedIdentityMapsAsync(
             connection,
             transaction,
             contract.TableName,
@@ -331,7 +331,7 @@ public sealed partial class OutletBootstrapStore
             // Rows leaving scope are skipped here; their removal happens in the remove group.
             if (!prepared.AfterLocal || prepared.After is null)
                 continue;
-            var row = await TranslateCloudForeignKeysAsync(connection, transaction, prepared.Change.TableName, prepared.After, cancellationToken, replayPlan);
+            var row = await RewriteCanonicalCloudFeedRowAsync(connection, transaction, prepared.Change.TableName, prepared.After, replayPlan, cancellationToken);
             translated.Add((prepared, row));
         }
         if (translated.Count == 0)

@@ -57,19 +57,21 @@ public sealed partial class OutletBootstrapStore
         // Foreign keys are translated only for the in-scope images. The untranslated before image
         // is kept for identity bookkeeping.
         JsonObject? translatedBefore = beforeLocal && before != null
-            ? await TranslateCloudForeignKeysAsync(
+            ? await RewriteCanonicalCloudFeedRowAsync(
                 connection,
                 transaction,
                 change.TableName,
                 before,
+                null,
                 cancellationToken)
             : null;
         JsonObject? translatedAfter = afterLocal && after != null
-            ? await TranslateCloudForeignKeysAsync(
+            ? await RewriteCanonicalCloudFeedRowAsync(
                 connection,
                 transaction,
                 change.TableName,
                 after,
+                null,
                 cancellationToken)
             : null;
 

@@ -3,7 +3,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using POS.Infrastructure;
 using POS.Shared.Dtos;
-using POS.Shared.Sync;
+using POS.Shared.Dtos;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;

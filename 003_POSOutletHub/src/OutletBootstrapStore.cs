@@ -6,14 +6,14 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Data.SqlClient;
-using POS.Domain;
-using POS.Domain.Accounting;
-using POS.Domain.Alerts;
-using POS.Domain.Stock;
-using POS.Shared.Contracts.Cloud;
+using POS.Infrastructure;
+using POS.Infrastructure;
+using POS.Infrastructure;
+using POS.Infrastructure;
 using POS.Shared.Dtos;
-using POS.Shared.Dtos.Accounting;
-using POS.Shared.Validation;
+using POS.Shared.Dtos;
+using POS.Shared.Dtos;
+using POS.Shared.Dtos;
 
 namespace POS.OutletHub;
 

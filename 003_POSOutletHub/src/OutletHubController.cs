@@ -225,7 +225,7 @@ public sealed class OutletHubController : ControllerBase
                 // success. A failed backup returns 409 and leaves the mode unchanged, so there is
                 // always a recovery point before cloud sync stops.
                 OutletHubBackupResultDto backup = await backupService.CreateBackupAsync(
-                    force: false,
+                    automatic: false,
                     cancellationToken);
                 if (!backup.IsSuccess)
                 {
@@ -519,7 +519,7 @@ public sealed class OutletHubController : ControllerBase
             try
             {
                 // This backup is forced, unlike the one taken before entering local-only mode.
-                await backupService.CreateBackupAsync(force: true, cancellationToken);
+                await backupService.CreateBackupAsync(automatic: true, cancellationToken);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {

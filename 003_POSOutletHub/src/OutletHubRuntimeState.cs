@@ -73,6 +73,12 @@ public sealed class OutletHubRuntimeState
     }
 
     /// <summary>
+    /// Reports progress against the total given to BeginSync, e.g. 8 of 100 with its detail text.
+    /// </summary>
+    public void ReportSync(long completed, string detail) =>
+        ReportSync(completed, _syncItemsTotal, detail);
+
+    /// <summary>
     /// Reusing the stored total sets completed equal to total, so progress reads 100 and not in
     /// progress.
     /// </summary>

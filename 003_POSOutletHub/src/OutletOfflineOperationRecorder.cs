@@ -1,12 +1,13 @@
 using POS.Application.Interfaces.Services;
 using POS.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Data.SqlClient;
 using POS.Shared.Dtos;
 using POS.Shared.Entities;
 using System.Data;
 using System.ComponentModel.DataAnnotations;
-using POS.Application.Interfaces.Queries;
+using POS.Application.Interfaces.Services;
 using System.Security.Cryptography;
 using System.Text;
 using POS.Infrastructure;
@@ -62,7 +63,7 @@ public sealed class OutletOfflineOperationRecorder(
                 ShiftNumber = invoice.ShiftSession?.ShiftNumber ?? string.Empty,
                 Items = invoice.Items.OrderBy(x => x.Id).Select(OutletSnapshotScalars.Copy).ToList(),
                 Payments = invoice.Payments.Select(OutletSnapshotScalars.Copy).ToList(),
-                StockMovements = (await dbContext.StockMovements.AsNoTracking().Where(x => x.ClientTenantId == tenantId && x.OutletId == scope.OutletId && x.ReferenceType == 2 && x.ReferenceId == invoice.Id).ToListAsync(cancellationToken)).Select(OutletSnapshotScalars.Copy).ToList(),
+                StockMovements = (await dbContext.StockMovements.AsNoTracking().Where(x => x.ClientTenantId == tenantId && x.OutletId == scope.OutletId && x.ReferenceType == POS.Shared.Enums.ReferenceType.Sale && x.ReferenceId == invoice.Id).ToListAsync(cancellationToken)).Select(OutletSnapshotScalars.Copy).ToList(),
                 Allocations = await dbContext.Database.SqlQuery<OutletRetailAllocationDto>($@"
 SELECT a.InvoiceItemId,s.SerialNumber,b.BatchNumber,a.Quantity,a.AllocationType,a.CreatedAt,
        s.WarrantyStartsAt,s.WarrantyEndsAt,
@@ -92,7 +93,7 @@ ORDER BY a.Id").ToListAsync(cancellationToken)
             // Stock movements, serials and batches are attached only to completed receipts.
             if (receipt.Receipt.Status == "Completed")
             {
-                receipt.StockMovements = (await dbContext.StockMovements.AsNoTracking().Where(x => x.ClientTenantId == tenantId && x.OutletId == scope.OutletId && x.ReferenceType == 3 && x.ReferenceId == receipt.Receipt.Id).ToListAsync(cancellationToken)).Select(OutletSnapshotScalars.Copy).ToList();
+                receipt.StockMovements = (await dbContext.StockMovements.AsNoTracking().Where(x => x.ClientTenantId == tenantId && x.OutletId == scope.OutletId && x.ReferenceType == POS.Shared.Enums.ReferenceType.GoodsReceiptNote && x.ReferenceId == receipt.Receipt.Id).ToListAsync(cancellationToken)).Select(OutletSnapshotScalars.Copy).ToList();
                 // The indexer on TrackingModes throws when a line's SyncId has no entry, so every
                 // receipt line needs a tracking mode. The serial numbers are sent to SQL as a
                 // single JSON array parameter and expanded by OPENJSON.
@@ -115,7 +116,7 @@ WHERE j.ProductId=b.ProductId AND ISNULL(j.ProductVariantId,0)=ISNULL(b.ProductV
         {
             if (dbContext.Database.CurrentTransaction == null || returned.Return.ClientTenantId != tenantId || returned.Return.OutletId != scope.OutletId)
                 throw new InvalidOperationException("Purchase return scope and its source transaction are required.");
-            returned.StockMovements = (await dbContext.StockMovements.AsNoTracking().Where(x => x.ClientTenantId == tenantId && x.OutletId == scope.OutletId && x.ReferenceType == 4 && x.ReferenceId == returned.Return.Id).ToListAsync(cancellationToken)).Select(OutletSnapshotScalars.Copy).ToList();
+            returned.StockMovements = (await dbContext.StockMovements.AsNoTracking().Where(x => x.ClientTenantId == tenantId && x.OutletId == scope.OutletId && x.ReferenceType == POS.Shared.Enums.ReferenceType.PurchaseReturn && x.ReferenceId == returned.Return.Id).ToListAsync(cancellationToken)).Select(OutletSnapshotScalars.Copy).ToList();
         }
         if (payload is OutletLegacyExpenseSnapshotDto legacyExpense)
         {

@@ -19,6 +19,21 @@ public sealed partial class OutletPrintAuthenticationService : ILocalPrintAuthen
         this.accessor = accessor;
     }
 
+    /// <summary>
+    /// The user a valid print lease was issued for, as the session procedure would return it,
+    /// limited to the lease's outlet.
+    /// </summary>
+    public async Task<AuthUserDto?> AuthenticateAsync(string token, CancellationToken ct)
+    {
+        var lease = await ReadAsync(token, ct);
+        if (lease is null) return null;
+        await using var connection = new SqlConnection(configuration.GetConnectionString("DefaultConnection"));
+        await connection.OpenAsync(ct);
+        var user = await OutletHubDeviceStore.LoadUserAsync(connection, lease.StaffUserId ?? lease.UserId, lease.StaffUserId, lease.TenantId, lease.OutletId, ct);
+        if (user is not null) user.OutletIds = [lease.OutletId];
+        return user;
+    }
+
     public async Task<OutletPrintIdentity?> ReadAsync(
         string token,
         CancellationToken ct)

@@ -84,6 +84,8 @@ builder.Services.Configure<OutletHubOptions>(
     builder.Configuration.GetSection("OutletHub"));
 builder.Services.Configure<OutletHubBackupOptions>(
     builder.Configuration.GetSection("OutletHubBackup"));
+builder.Services.Configure<TestDatabaseOptions>(
+    builder.Configuration.GetSection(TestDatabaseOptions.SectionName));
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddMemoryCache();
 builder.Services.AddScoped<PlatformMaintenanceService>();
@@ -207,6 +209,7 @@ if (maintenanceActive)
     });
 }
 
+app.UseMiddleware<TestEnvironmentBoundaryMiddleware>();
 app.UseDefaultFiles();
 app.UseStaticFiles();
 app.UseCors("outlet-lan");
@@ -324,7 +327,7 @@ using (var localStateScope = app.Services.CreateScope())
         .GetConnectionString("DefaultConnection")
         ?? throw new InvalidOperationException("ConnectionStrings:DefaultConnection must be configured.");
     var changeFeedReader = new POS.Infrastructure.OutletCloudChangeFeed(connectionString);
-        await changeFeedReader.RefreshAsync(false);
+        await changeFeedReader.RefreshCaptureAsync(false, CancellationToken.None);
     // Schema replication is enabled only when this hub is a paired primary.
     await localStateScope.ServiceProvider
         .GetRequiredService<POS.Infrastructure.OutletSchemaReplication>()

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
+using POS.Infrastructure;
 using POS.Shared.Dtos;
 
 namespace POS.OutletHub;
@@ -102,7 +103,7 @@ public sealed partial class OutletBootstrapStore
                             true,
                             cancellationToken);
                         RequireCheckpointHub(checkpoint, scope.HubId);
-                        RetainedCloudDelivery loaded = await LoadCloudFeedDeliveryAsync(
+                        RetainedCloudDelivery loaded = await LoadRetainedCloudDeliveryAsync(
                             connection,
                             transaction,
                             scope.HubId,
@@ -534,7 +535,7 @@ public sealed partial class OutletBootstrapStore
                     request.ClientTenantId,
                     request.OutletId,
                     request.HubId);
-                RetainedCloudDelivery retained = await LoadCloudFeedDeliveryAsync(
+                RetainedCloudDelivery retained = await LoadRetainedCloudDeliveryAsync(
                     connection,
                     transaction,
                     scope.HubId,

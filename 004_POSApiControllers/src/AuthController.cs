@@ -1,7 +1,7 @@
 using POS.Application.Interfaces.Services;
 using POS.Infrastructure.Data;
 using POS.Infrastructure.Messaging;
-using POS.Infrastructure.WindowsServiceManagement;
+using POS.Api;
 using POS.Shared.Dtos;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

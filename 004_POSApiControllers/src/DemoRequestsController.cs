@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.EntityFrameworkCore;
 using POS.Application.Interfaces.Services;
+using POS.Infrastructure.Billing;
 using POS.Infrastructure.Data;
 using POS.Shared.Dtos;
 using POS.Shared.Entities;
@@ -80,7 +81,13 @@ public sealed class DemoRequestsController(PosDbContext db, DemoRequestEmailSend
         status = Clean(status, 30);
         if (!string.IsNullOrWhiteSpace(status)) query = query.Where(x => x.Status == status);
         if (string.Equals(emailDelivery, "Failed", StringComparison.OrdinalIgnoreCase))
-            query = query.Where(x => x.LatestClientEmailStatus == "Failed");
+            query = query.Where(x => db.DemoRequestActivities
+                .Where(a => a.DemoRequestId == x.Id &&
+                    (a.ActivityType == "Acknowledgement" || a.ActivityType == "DemoDetails") &&
+                    (a.DeliveryStatus == "Sent" || a.DeliveryStatus == "Failed"))
+                .OrderByDescending(a => a.CreatedAt)
+                .Select(a => a.DeliveryStatus)
+                .FirstOrDefault() == "Failed");
         // The total is counted on the filtered query before paging, so it reflects every match
         // rather than the page size.
         var total = await query.CountAsync(token);

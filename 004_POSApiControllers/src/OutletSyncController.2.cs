@@ -90,7 +90,7 @@ END;
     /// &lt;= floor &lt;= last sequence. The lock holds the state until the caller commits, so the
     /// returned watermark cannot move underneath the baseline.
     /// </summary>
-    private static async Task<(long LastSequence,long RetentionFloor,string ContractHash)> ReadFeedBaselineStateAsync(
+    private static async Task<(long ThroughSequence,long RetentionFloorSequence,string ContractHash)> ReadFeedBaselineStateAsync(
         SqlConnection connection,SqlTransaction transaction,CancellationToken cancellationToken)
     {
         await using var command=new SqlCommand("""
@@ -247,21 +247,6 @@ SELECT COALESCE((
         command.Parameters.AddWithValue("@outlet",outletId);
         var value=await command.ExecuteScalarAsync(cancellationToken);
         return Convert.ToInt64(value,System.Globalization.CultureInfo.InvariantCulture);
-    }
-
-    public OutletSyncController(IPosDatabaseEnvironment databaseEnvironment,IInvoiceService invoiceService,
-        IShiftService shiftService,OutletReplayContext replayContext,
-        ITableOrderRepository tableOrderRepository,
-        OutletTransactionImporter transactionImporter,
-        CustomOrderService customOrderService)
-    {
-        zb = invoiceService;
-        zc = shiftService;
-        zd = replayContext;
-        ze = tableOrderRepository;
-        zf = transactionImporter;
-        zg = customOrderService;
-        _connectionString = databaseEnvironment.ConnectionString;
     }
 
     internal static void AddOperationTimestamp(SqlCommand command, DateTime occurredAtUtc)

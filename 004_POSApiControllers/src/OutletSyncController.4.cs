@@ -235,7 +235,7 @@ SELECT @Result;",connection);
     // already-paired Hub registration.
     if(envelope.ClientTenantId!=registration.Value.ClientTenantId||envelope.OutletId!=registration.Value.OutletId)
      throw new InvalidOperationException("The operation actor is outside the paired tenant or outlet.");
-    var replayUser=await BuildReplayPrincipalAsync(connection,envelope,registration.Value.OutletId,cancellationToken)
+    var replayUser=await ActualizeReplayIdentityAsync(connection,envelope,registration.Value.OutletId,cancellationToken)
      ?? throw new UnauthorizedAccessException("The employee who created this offline operation is no longer active or no longer has access to this outlet.");
     // The importer runs as the employee who created the offline operation, not as the Hub. The
     // original principal is restored in finally even when the import throws.
@@ -268,7 +268,7 @@ SELECT @Result;",connection);
       // Protocol 3 clients receive identity mappings only for operations acknowledged in this
       // response, whether newly accepted or duplicates.
       var acknowledgedOperationIds = new HashSet<Guid>(result.AcceptedOperationIds.Concat(result.DuplicateOperationIds));
-      result.IdentityMappings.AddRange(await BuildUploadIdentityMappingsAsync(connection, request.Operations, acknowledgedOperationIds,
+      result.IdentityMappings.AddRange(await ResolveCompletedMappingsAsync(connection, request.Operations, acknowledgedOperationIds,
           registration.Value.ClientTenantId, registration.Value.OutletId, cancellationToken));
   }
   }

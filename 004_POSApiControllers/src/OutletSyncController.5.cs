@@ -8,14 +8,10 @@ using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.SqlClient;
 using POS.Application.Interfaces;
-using POS.Application.ServiceInterfaces;
+using POS.Application.Interfaces.Services;
 using POS.Infrastructure;
-using POS.Infrastructure.Credit;
 using POS.Infrastructure.Data;
 using POS.Infrastructure.Messaging;
-using POS.Infrastructure.Services;
-using POS.Infrastructure.ServiceImpl;
-using POS.Shared.DTOs.Customer;
 using POS.Shared.Dtos;
 using System.Text;
 

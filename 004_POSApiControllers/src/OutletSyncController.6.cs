@@ -23,7 +23,7 @@ public sealed partial class OutletSyncController : ControllerBase
         // order.
         foreach (var operation in operations
                      .Where(operation => completedOperationIds.Contains(operation.OperationId))
-                     .OrderBy(operation => operation.Sequence))
+                     .OrderBy(operation => operation.LocalSequence))
         {
             OutletOfflineOperationEnvelopeDto? envelope = null;
             // Read fills the envelope through ref; it is checked only when references exist.

@@ -5,19 +5,11 @@ using System.Text.Json.Serialization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using POS.Domain.Multitenancy;
-using POS.Domain.Utils;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using POS.Application.Interfaces;
-using POS.Domain.DTOs.Request;
-using POS.Domain.Ecommerce;
-using POS.Domain.Inventory;
-using POS.Domain.Security;
-using POS.Domain.Tenancy;
-using POS.Infrastructure.Services;
 using POS.Shared.Dtos;
 
 namespace POS.Api.Controllers

@@ -10,6 +10,7 @@ using Microsoft.Data.SqlClient;
 using POS.Application.Interfaces.Repositories;
 using POS.Application.Interfaces.Services;
 using POS.Infrastructure;
+using POS.Infrastructure.Data;
 using POS.Shared.Dtos;
 
 namespace POS.Api.Controllers;
@@ -19,6 +20,7 @@ namespace POS.Api.Controllers;
 [Route("api/outlet-sync")]
 [AllowAnonymous]
 public sealed partial class OutletSyncController(
+    IPosDatabaseEnvironment databaseEnvironment,
     IInvoiceService invoiceService,
     IShiftService shiftService,
     OutletReplayContext replayContext,
@@ -28,7 +30,7 @@ public sealed partial class OutletSyncController(
     IConfiguration configuration,
     ILogger<OutletSyncController> logger) : ControllerBase
 {
-    private readonly string _connectionString;
+    private readonly string _connectionString = databaseEnvironment.ConnectionString;
     /// <summary>
     /// Runs on a freshly opened connection so that tenant-filtered reads see only this tenant.
     /// IsSuperAdmin is pinned to 0 on every connection that uses it.

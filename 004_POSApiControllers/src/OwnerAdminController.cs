@@ -457,7 +457,7 @@ public class OwnerAdminController : ControllerBase
 
         var startInfo = new ProcessStartInfo
         {
-            FileName = File.Exists(powerShellPath) ? powerShellPath : "powershell",
+            FileName = System.IO.File.Exists(powerShellPath) ? powerShellPath : "powershell",
             Arguments = $"-NoProfile -ExecutionPolicy Bypass -Command \"{command}\"",
             RedirectStandardOutput = true,
             RedirectStandardError = true,

@@ -9,6 +9,18 @@ namespace POS.Shared.Dtos
         public string RoleName { get; set; } = string.Empty;
 
         public bool IsActive { get; set; }
+
+        public string Code { get; set; } = string.Empty;
+
+        public string Name { get; set; } = string.Empty;
+
+        public string Description { get; set; } = string.Empty;
+
+        public bool IsSystem { get; set; }
+
+        public int UserCount { get; set; }
+
+        public List<string> PermissionCodes { get; set; } = new();
     }
 
     public class PermissionDefinitionDto
@@ -31,6 +43,25 @@ namespace POS.Shared.Dtos
         public string UserName { get; set; } = string.Empty;
 
         public string Password { get; set; } = string.Empty;
+
+        public string AppCode { get; set; } = string.Empty;
+
+        public string? DeviceId { get; set; }
+
+        public string? DeviceName { get; set; }
+
+        public string? Platform { get; set; }
+
+        public string? AppVersion { get; set; }
+
+        public string? HubRole { get; set; }
+
+        /// <summary>
+        /// Set on the second step of an SMS-verified login.
+        /// </summary>
+        public Guid? SmsChallengeId { get; set; }
+
+        public string? SmsOtpCode { get; set; }
     }
 
     public class SubscriptionAppEntitlementDto
@@ -45,6 +76,17 @@ namespace POS.Shared.Dtos
         public bool IsRequired { get; set; } = true;
 
         public int DisplayOrder { get; set; }
+
+        public string DisplayName { get; set; } = string.Empty;
+
+        /// <summary>
+        /// Installations of this app the subscription allows.
+        /// </summary>
+        public int AllowedCount { get; set; }
+
+        public int RegisteredCount { get; set; }
+
+        public int OnlineCount { get; set; }
     }
 
     /// <summary>
@@ -140,6 +182,8 @@ namespace POS.Shared.Dtos
         public List<int> OutletIds { get; set; } = new();
 
         public List<string> PermissionCodes { get; set; } = new();
+
+        public string RuntimeEnvironment { get; set; } = string.Empty;
     }
 
     public class LoginResultDto
@@ -151,6 +195,15 @@ namespace POS.Shared.Dtos
         public string AccessToken { get; set; } = string.Empty;
 
         public string RefreshToken { get; set; } = string.Empty;
+
+        /// <summary>
+        /// The raw session token handed to the client; only its hash is stored.
+        /// </summary>
+        public string SessionToken { get; set; } = string.Empty;
+
+        public bool RequiresSmsCode { get; set; }
+
+        public Guid? SmsChallengeId { get; set; }
 
         /// <summary>
         /// DateTime.MinValue when the row had no expiry.

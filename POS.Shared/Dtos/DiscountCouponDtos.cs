@@ -54,9 +54,9 @@ namespace POS.Shared.Dtos
         public decimal? ApprovalThresholdAmount { get; set; }
 
         /// <summary>
-        /// A whole-number percentage, unlike ApprovalThresholdAmount which is a currency amount.
+        /// A percentage, unlike ApprovalThresholdAmount which is a currency amount.
         /// </summary>
-        public int? ApprovalThresholdPercent { get; set; }
+        public decimal? ApprovalThresholdPercent { get; set; }
 
         public string ActiveDaysCsv { get; set; } = string.Empty;
 
@@ -116,7 +116,7 @@ namespace POS.Shared.Dtos
 
         public decimal? ApprovalThresholdAmount { get; set; }
 
-        public int? ApprovalThresholdPercent { get; set; }
+        public decimal? ApprovalThresholdPercent { get; set; }
 
         public string ActiveDaysCsv { get; set; } = string.Empty;
 

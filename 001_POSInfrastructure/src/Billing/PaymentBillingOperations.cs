@@ -1,11 +1,11 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
-using POS.Application.Commercial;
-using POS.Application.Platform;
-using POS.Application.RazorpayBilling;
+using POS.Application.Interfaces.Services;
+using POS.Shared.Dtos;
+using POS.Shared.Services;
 using POS.Infrastructure.Messaging;
-using POS.Infrastructure.RazorpayBilling;
+using POS.Infrastructure.Data;
 using POS.Shared;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -17,7 +17,7 @@ public sealed record PaymentNoticeResult(string Status, string Reference, string
 public sealed class PaymentNotificationTransport(IHttpClientFactory clients, ISmsTransport sms, IOptions<PaymentNotificationOptions> settings, IOptions<SmsOptions> smsSettings, IHostEnvironment environment) : IPaymentNotificationTransport
 {
     private PaymentNotificationOptions Options => settings.Value;
-    public (bool Ready, string Reason) Ready(string channel, bool test, string recipient)
+    public (bool Ready, string Detail) Ready(string channel, bool test, string recipient)
     {
         if (channel is not ("Email" or "SMS")) return (false, "Unsupported notification channel");
         if (Options.Mode is not ("LocalPreview" or "External")) return (false, "Payment notifications are disabled; configure the platform sender");
@@ -48,7 +48,7 @@ public sealed class PaymentNotificationTransport(IHttpClientFactory clients, ISm
         // Readiness is checked again at send time, so settings changed since queuing stop the send
         // with an exception rather than a failed result.
         var readiness = Ready(n.Channel, n.IsTest, n.Recipient);
-        if (!readiness.Ready) throw new InvalidOperationException(readiness.Reason);
+        if (!readiness.Ready) throw new InvalidOperationException(readiness.Detail);
         if (Options.Mode == "LocalPreview")
         {
             var directory = Path.Combine(environment.ContentRootPath, "App_Data", "payment-notification-preview");
@@ -85,11 +85,11 @@ public sealed class PaymentNotificationTransport(IHttpClientFactory clients, ISm
         {
             if (n.SmsValues.Length != 2) throw new InvalidOperationException("The renewal SMS requires exactly expiry date and portal URL");
             // The provider receives the number without its leading "+".
-            var accepted = await sms.SendAsync(new SmsDelivery("platform-payment:" + n.Id.ToString("N"), smsSettings.Value.EntityId, smsSettings.Value.Header, Options.SmsTemplateId, n.Recipient.TrimStart('+'), n.SmsText)
+            var delivery = await sms.SendAsync(new SmsDelivery("platform-payment:" + n.Id.ToString("N"), smsSettings.Value.EntityId, smsSettings.Value.Header, Options.SmsTemplateId, n.Recipient.TrimStart('+'), n.SmsText)
             {
                 Variables = Options.SmsVariableNames.Zip(n.SmsValues).ToDictionary(x => x.First, x => x.Second)
             }, ct);
-            return accepted.Accepted ? new PaymentNoticeResult("Accepted", accepted.ProviderReference, "SMS provider accepted the request; delivery is not yet confirmed") : new PaymentNoticeResult("Failed", "", "SMS provider rejected the request", accepted.Retryable, accepted.RetryAfterSeconds);
+            return delivery.Accepted ? new PaymentNoticeResult("Accepted", delivery.ProviderReference, "SMS provider accepted the request; delivery is not yet confirmed") : new PaymentNoticeResult("Failed", "", "SMS provider rejected the request", delivery.Retryable, delivery.RetryAfterSeconds);
         }
         using var client = clients.CreateClient("Platform.PaymentEmail");
         using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.resend.com/emails");

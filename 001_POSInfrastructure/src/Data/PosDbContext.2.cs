@@ -7,6 +7,34 @@ namespace POS.Infrastructure.Data;
 
 public partial class PosDbContext : DbContext, IUnitOfWork
 {
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    {
+        base.OnModelCreating(modelBuilder);
+        ConfigureCustomOrders(modelBuilder);
+        Seed(modelBuilder);
+        // Every root entity with a ClientTenantId sees only the signed-in tenant's rows, unless the
+        // filter is bypassed (super admin or no user). IgnoreQueryFilters lifts it where a caller
+        // scopes by hand.
+        var context = System.Linq.Expressions.Expression.Constant(this);
+        var tenantId = System.Linq.Expressions.Expression.Property(context,
+            typeof(PosDbContext).GetProperty(nameof(TenantFilterId), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!);
+        var bypass = System.Linq.Expressions.Expression.Property(context,
+            typeof(PosDbContext).GetProperty(nameof(TenantFilterBypass), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!);
+        foreach (var entityType in modelBuilder.Model.GetEntityTypes().Where(x => x.BaseType is null && !x.IsOwned()))
+        {
+            var property = entityType.ClrType.GetProperty("ClientTenantId");
+            if (property is null || (property.PropertyType != typeof(int) && property.PropertyType != typeof(int?)))
+                continue;
+            var row = System.Linq.Expressions.Expression.Parameter(entityType.ClrType, "row");
+            var rowTenant = System.Linq.Expressions.Expression.Convert(
+                System.Linq.Expressions.Expression.Property(row, property), typeof(int?));
+            var body = System.Linq.Expressions.Expression.OrElse(bypass,
+                System.Linq.Expressions.Expression.Equal(rowTenant, tenantId));
+            modelBuilder.Entity(entityType.ClrType).HasQueryFilter(
+                System.Linq.Expressions.Expression.Lambda(body, row));
+        }
+    }
+
     private static void ConfigureCustomOrders(ModelBuilder modelBuilder)
     {
         var entity = modelBuilder.Entity<CustomOrder>();

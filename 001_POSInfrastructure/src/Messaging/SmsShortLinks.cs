@@ -48,4 +48,42 @@ FROM outlet.CustomOrders o LEFT JOIN outlet.CustomOrderStatusEvents e ON e.Custo
  AND e.ClientTenantId=o.ClientTenantId AND e.OutletId=o.OutletId AND e.ToStatus IN('Completed','Cancelled')
 WHERE o.CustomerToken={token} AND o.ClientTenantId={tenant} AND o.OutletId={outlet}")
             .SingleAsync(ct);
+
+    /// <summary>
+    /// Returns the one short-link code of a document, creating it on first use. A repair link
+    /// lasts until the repair's closure expiry (open repairs never expire); invoice and order links
+    /// last 90 days. A revoked or expired link is not reopened here: the owner renews it.
+    /// </summary>
+    internal static async Task<string> CreateAsync(PosDbContext db, int tenant, int outlet, string documentType,
+        Guid token, CancellationToken ct)
+    {
+        if (documentType is not ("Repair" or "Invoice" or "Order") || token == Guid.Empty)
+            throw new InvalidOperationException("Invalid customer document.");
+        for (var attempt = 0; ; attempt++)
+        {
+            try
+            {
+                // The NOT EXISTS runs under UPDLOCK,HOLDLOCK inside the single INSERT statement, so
+                // two concurrent shares of one document cannot both insert.
+                await db.Database.ExecuteSqlInterpolatedAsync($@"
+INSERT dbo.CustomerShortLinks(Code,ClientTenantId,OutletId,DocumentType,DocumentToken,ExpiresAt)
+SELECT {NewCode()},{tenant},{outlet},{documentType},{token},
+ CASE WHEN {documentType}='Repair' THEN COALESCE((SELECT j.CustomerLinkExpiresAt FROM dbo.Jobsheets j WHERE j.PublicToken={token} AND j.ClientTenantId={tenant}),CONVERT(datetime2,'9999-12-31'))
+ ELSE DATEADD(day,90,SYSUTCDATETIME()) END
+WHERE NOT EXISTS(SELECT 1 FROM dbo.CustomerShortLinks WITH(UPDLOCK,HOLDLOCK)
+ WHERE ClientTenantId={tenant} AND DocumentType={documentType} AND DocumentToken={token});", ct);
+                break;
+            }
+            // A newly drawn code can collide with an existing one; another code is drawn.
+            catch (Microsoft.Data.SqlClient.SqlException e) when (e.Number is 2601 or 2627 && attempt < 2)
+            {
+            }
+        }
+        var link = await db.Database.SqlQuery<ShortLinkRow>($"SELECT Id,Code,ClientTenantId,OutletId,DocumentType,DocumentToken,ExpiresAt,RevokedAt FROM dbo.CustomerShortLinks WHERE ClientTenantId={tenant} AND DocumentType={documentType} AND DocumentToken={token}").SingleAsync(ct);
+        if (link.RevokedAt is not null)
+            throw new InvalidOperationException("This customer link was revoked. Renew it from customer links before sharing again.");
+        if (link.ExpiresAt <= DateTime.UtcNow)
+            throw new InvalidOperationException("The customer access window for this document has closed.");
+        return link.Code;
+    }
 }

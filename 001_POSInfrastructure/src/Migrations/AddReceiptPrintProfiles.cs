@@ -1,9 +1,13 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
+using POS.Infrastructure.Data;
 
 #nullable disable
 
 namespace POS.Infrastructure.Migrations;
 
+[DbContext(typeof(PosDbContext))]
+[Migration("20260707100000_AddReceiptPrintProfiles")]
 public class AddReceiptPrintProfiles : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)

@@ -1,4 +1,6 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
+using POS.Infrastructure.Data;
 
 #nullable disable
 
@@ -8,6 +10,8 @@ namespace POS.Infrastructure.Migrations
     /// Redefines both receipt procedures so DefaultPaperProfile is read with a default and written
     /// on save. CREATE OR ALTER lets this run whether or not the procedures already exist.
     /// </summary>
+    [DbContext(typeof(PosDbContext))]
+    [Migration("20260707103000_FixReceiptTemplateSaveProcedure")]
     public class FixReceiptTemplateSaveProcedure : Migration
     {
         /// <summary>

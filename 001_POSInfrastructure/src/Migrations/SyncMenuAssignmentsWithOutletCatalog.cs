@@ -1,10 +1,14 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
+using POS.Infrastructure.Data;
 
 #nullable disable
 
 namespace POS.Infrastructure.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(PosDbContext))]
+    [Migration("20260505100000_SyncMenuAssignmentsWithOutletCatalog")]
     public class SyncMenuAssignmentsWithOutletCatalog : Migration
     {
         /// <inheritdoc />

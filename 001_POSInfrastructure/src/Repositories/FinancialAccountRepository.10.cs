@@ -9,7 +9,7 @@ public partial class FinancialAccountRepository : IFinancialAccountRepository
 {
     public async Task<Dictionary<int, decimal>> GetBalancesAsync(CancellationToken token, int tenantId, int? outletId)
     {
-        return await _db.FinancialJournalLines.AsNoTracking()
+        return await db.FinancialJournalLines.AsNoTracking()
             .Where(l => l.FinancialAccount.ClientTenantId == tenantId && (!outletId.HasValue || l.FinancialAccount.OutletId == outletId))
             .GroupBy(l => new { l.FinancialAccountId, l.FinancialAccount.AccountType })
             .Select(g => new { g.Key.FinancialAccountId, Balance = g.Key.AccountType == "Asset" || g.Key.AccountType == "Expense" ? g.Sum(x => x.DebitAmount - x.CreditAmount) : g.Sum(x => x.CreditAmount - x.DebitAmount) })
@@ -21,7 +21,7 @@ public partial class FinancialAccountRepository : IFinancialAccountRepository
         // Page size is held to 1 through 10000, while the returned page keeps the caller's own
         // pageNumber and pageSize.
         var sized = Math.Clamp(pageSize, 1, 10000);
-        var lines = _db.FinancialJournalLines.AsNoTracking()
+        var lines = db.FinancialJournalLines.AsNoTracking()
             .Where(l => l.FinancialAccount.ClientTenantId == tenantId && (!outletId.HasValue || l.FinancialAccount.OutletId == outletId));
         if (financialAccountId.HasValue) lines = lines.Where(l => l.FinancialAccountId == financialAccountId.Value);
         if (fromDate.HasValue) lines = lines.Where(l => l.EntryDate >= fromDate.Value);
@@ -42,14 +42,14 @@ public partial class FinancialAccountRepository : IFinancialAccountRepository
                 l.ContraFinancialAccount != null ? l.ContraFinancialAccount.DrawerSessionId : null, l.PostedAtUtc, 0,
                 "Cash", null, string.IsNullOrWhiteSpace(l.Description) ? "Cash Account" : l.Description, l.DrawerSessionId))
             .ToListAsync(token);
-        var sum = await _db.FinancialAccounts.AsNoTracking()
+        var sum = await db.FinancialAccounts.AsNoTracking()
             .Where(x => x.ClientTenantId == tenantId && (x.IsCashAccount || x.AccountType == "Asset" && (x.AccountSubType == "Bank" || x.AccountSubType == "Payment Provider")) && (!outletId.HasValue || x.OutletId == outletId))
             .OrderBy(x => x.AccountType == "Asset" && (x.AccountSubType == "Cash on Hand" || x.IsCashAccount) ? "0" : "1").ThenBy(x => x.Name)
             .Select(x => new FinancialCashbookAccountSummaryDto(
                 x.Id, x.Code, x.Name, x.IsCashAccount ? "Cash" : x.AccountSubType == "Bank" ? "Bank" : "Provider",
-                _db.FinancialJournalLines.Where(y => y.FinancialAccountId == x.Id).Sum(y => y.DebitAmount),
-                _db.FinancialJournalLines.Where(y => y.FinancialAccountId == x.Id).Sum(y => y.CreditAmount),
-                _db.FinancialJournalLines.Where(y => y.FinancialAccountId == x.Id).Sum(y => y.DebitAmount - y.CreditAmount),
+                db.FinancialJournalLines.Where(y => y.FinancialAccountId == x.Id).Sum(y => y.DebitAmount),
+                db.FinancialJournalLines.Where(y => y.FinancialAccountId == x.Id).Sum(y => y.CreditAmount),
+                db.FinancialJournalLines.Where(y => y.FinancialAccountId == x.Id).Sum(y => y.DebitAmount - y.CreditAmount),
                 x.LastPaidAt, x.LastPaidAmount))
             .ToListAsync(token);
         return new FinancialJournalPageDto(items, total, pageNumber, pageSize, sum);
@@ -57,14 +57,14 @@ public partial class FinancialAccountRepository : IFinancialAccountRepository
 
     private async Task MirrorRecurringRuleAsync(int tenantId, RecurringFinancialRuleDto r, CancellationToken token)
     {
-        if (_cloudWriteGuard != null)
-            await _cloudWriteGuard.EnsureCloudWriteAllowedAsync(r.OutletId, token);
+        if (operationalGuard != null)
+            await operationalGuard.EnsureCloudWriteAllowedAsync(r.OutletId, token);
         await LockSettingAsync(tenantId, r.OutletId, token);
         // An existing rule's identity is re-read from storage scoped to tenant and outlet, so a
         // caller cannot point a known Id at another outlet's row; SingleAsync throws when no such
         // row matches.
         var syncId = r.Id > 0
-            ? await _db.Database.SqlQuery<Guid>($"SELECT SyncId AS Value FROM dbo.RecurringFinancialRules WHERE Id={r.Id} AND ClientTenantId={tenantId} AND OutletId={r.OutletId}").SingleAsync(token)
+            ? await db.Database.SqlQuery<Guid>($"SELECT SyncId AS Value FROM dbo.RecurringFinancialRules WHERE Id={r.Id} AND ClientTenantId={tenantId} AND OutletId={r.OutletId}").SingleAsync(token)
             : r.SyncId;
         if (syncId == Guid.Empty)
             throw new InvalidOperationException("Recurring rule identity is required.");
@@ -73,11 +73,11 @@ public partial class FinancialAccountRepository : IFinancialAccountRepository
         var before = await ReadRecurringRuleAsync(tenantId, r.OutletId, syncId, token);
         // SingleAsync throws unless the payment account is an active Asset of this tenant and
         // outlet, so a mismatched account stops the copy before anything is written.
-        var paymentCode = await _db.FinancialAccounts
+        var paymentCode = await db.FinancialAccounts
             .Where(x => x.ClientTenantId == tenantId && x.OutletId == r.OutletId && x.Id == r.PaymentAccountId && x.IsActive && x.AccountType == "Asset")
             .Select(x => x.Code)
             .SingleAsync(token);
-        var expenseCode = await _db.FinancialAccounts
+        var expenseCode = await db.FinancialAccounts
             .Where(x => x.ClientTenantId == tenantId && x.OutletId == r.OutletId && x.Id == r.ExpenseAccountId && x.IsActive && x.AccountType == "Expense")
             .Select(x => x.Code)
             .SingleAsync(token);
@@ -109,7 +109,7 @@ public partial class FinancialAccountRepository : IFinancialAccountRepository
             LastError = before?.LastError ?? ""
         };
         await WriteRecurringRuleAsync(tenantId, r.OutletId, after, token);
-        if (_syncRecorder != null)
-            await _syncRecorder.RecordAsync("RecurringRule", "Snapshot", syncId.ToString(), new OutletRecurringSnapshotDto { ClientTenantId = tenantId, OutletId = r.OutletId, Before = before, After = after }, token);
+        if (recorder != null)
+            await recorder.RecordAsync("RecurringRule", "Snapshot", syncId.ToString(), new OutletRecurringSnapshotDto { ClientTenantId = tenantId, OutletId = r.OutletId, Before = before, After = after }, token);
     }
 }

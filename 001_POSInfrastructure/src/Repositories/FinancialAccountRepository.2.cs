@@ -12,10 +12,10 @@ public partial class FinancialAccountRepository : IFinancialAccountRepository
     {
         // Cash and bank sums cast to decimal? so an entry with no such lines yields 0 instead of
         // failing on an empty SQL SUM.
-        var journalsQuery = _context.FinancialJournals.AsNoTracking()
+        var journalsQuery = db.FinancialJournals.AsNoTracking()
             .Where(x => x.ClientTenantId == tenantId && (!outletId.HasValue || x.OutletId == outletId) &&
                         x.PostingKey != "MIGRATION_RESTORE" &&
-                        !(x.ReferenceType == "OperatingExpenseAdjustment" && x.Description == "Operating expense reversed" && _context.OperatingExpenses.Any(e => e.Id == x.ReferenceId && e.FinancialOperationId.HasValue && _context.FinancialJournals.Any(m => m.ReferenceType == "FinancialOperation" && m.ReferenceId == e.FinancialOperationId.Value && m.PostingKey == "MIGRATION_RESTORE"))));
+                        !(x.ReferenceType == "OperatingExpenseAdjustment" && x.Description == "Operating expense reversed" && db.OperatingExpenses.Any(e => e.Id == x.ReferenceId && e.FinancialOperationId.HasValue && db.FinancialJournals.Any(m => m.ReferenceType == "FinancialOperation" && m.ReferenceId == e.FinancialOperationId.Value && m.PostingKey == "MIGRATION_RESTORE"))));
         // Reversed operating-expense entries are dropped only when the expense's financial
         // operation also has a MIGRATION_RESTORE journal, so normal reversals still appear.
         if (fromDate.HasValue) journalsQuery = journalsQuery.Where(x => x.OccurredAt >= fromDate.Value.Date);
@@ -31,7 +31,7 @@ public partial class FinancialAccountRepository : IFinancialAccountRepository
             {
                 Id = x.Id,
                 OutletId = x.OutletId,
-                OutletName = _context.Outlets.Where(o => o.Id == x.OutletId).Select(o => o.Name).FirstOrDefault() ?? "Business-wide",
+                OutletName = db.Outlets.Where(o => o.Id == x.OutletId).Select(o => o.Name).FirstOrDefault() ?? "Business-wide",
                 ReferenceType = x.ReferenceType,
                 ReferenceId = x.ReferenceId,
                 Description = x.Description,

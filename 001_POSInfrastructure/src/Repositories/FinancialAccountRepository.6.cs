@@ -11,7 +11,6 @@ using POS.Shared.Services;
 
 namespace POS.Infrastructure.Repositories;
 public partial class FinancialAccountRepository:IFinancialAccountRepository{
-PosDbContext db;IOfflineOperationRecorder recorder;IOutletOperationalModeGuard guard;
 /// <summary>
 /// The period dates are cut to whole days, so the MERGE key (tenant, outlet, account, start, end)
 /// matches per day, not per time.
@@ -49,80 +48,7 @@ async Task<int> Execute(string sql,CancellationToken token,params SqlParameter[]
 /// A null value becomes DBNull.Value, because SqlParameter does not send a null as SQL NULL.
 /// </summary>
 static SqlParameter P(string name,object value)=>new(name,value??DBNull.Value);
-public Task PaySupplierAsync(int tenantId,SupplierPaymentRequestDto r,string user,CancellationToken token=default)=>InTransaction(async()=>
-{
-    // An existing payment for this OperationId skips straight to the follow-up step below.
-    var s=await db.SupplierPayments.SingleOrDefaultAsync(x=>x.ClientTenantId==tenantId&&x.OperationId==r.OperationId,token);
-    if(s==null)
-    {
-        // This resource prefix is the same one CaptureFinancialCreateAsync uses, so a supplier
-        // payment and a structured operation that share an OperationId in one tenant lock each
-        // other. Journal commands use a separate prefix.
-        var q=$"GaldaNo.FinancialCommand:{tenantId}:{r.OperationId}";
-        // The app lock is owned by the transaction, so it is held until commit or rollback and
-        // must run inside InTransaction. It is taken before the replay lookup, so two requests
-        // with the same OperationId run one after the other. After 10 seconds sp_getapplock
-        // returns a negative result, and the THROW then raises error 51000.
-        await db.Database.ExecuteSqlInterpolatedAsync($"DECLARE @result int; EXEC @result=sys.sp_getapplock @Resource={q},@LockMode=N'Exclusive',@LockOwner=N'Transaction',@LockTimeout=10000;\r\nIF @result<0 THROW 51000,'Financial operation is busy. Retry its original identity.',1;",token);
-        var hash=JournalCommandHash(new OutletJournalCommandSnapshotDto{ClientTenantId=tenantId,OutletId=r.OutletId,OperationId=r.OperationId,Kind=r.Kind,DebitAccountCode="SUPPLIER",CreditAccountCode=await db.FinancialAccounts.Where(x=>x.Id==r.PaymentAccountId).Select(x=>x.Code).SingleAsync(token),Amount=r.Amount,OccurredAt=r.PaidAt,ReferenceNumber=r.ReferenceNumber,Description=r.Note,OpeningAccountCode=r.InvoiceNumber,OpeningAmount=r.Amount,SupplierSyncId=r.SuppliedId});
-        var existing=await db.Database.SqlQuery<string>($"SELECT RequestHash AS Value FROM dbo.FinancialSyncCommands WHERE ClientTenantId={tenantId} AND OperationId={r.OperationId}").SingleOrDefaultAsync(token);
-        if(existing!=null)
-        {if(!POS.Shared.Services.BillingRequestFingerprint.SameJsonValues(existing,hash))throw new InvalidOperationException("Supplier payment identity already belongs to a different request.");return;}
-        var results=await db.Database.SqlQuery<SupplierPaymentResult>($"EXEC dbo.usp_Finance_PaySupplier {tenantId},{r.OutletId},{r.SuppliedId},{r.PaymentAccountId},{r.Amount},{r.PaidAt},{r.CurrencyId??0},{r.ExchangeRate},{r.CashTotal},{r.BankTotal},{r.InstrumentTotal},{r.ReferenceNumber},{r.Note},{r.OperationId},{r.Kind},{r.ManagerApproved},{r.ClientReference},{user}").ToListAsync(token);
-        // Exactly one result row with a positive PaymentId is required before anything else is
-        // written.
-        if(results.Count!=1||results[0].PaymentId<=0)throw new InvalidOperationException("Supplier payment result was not recorded.");var paymentId=results[0].PaymentId;
-        // The sync record is inserted only after the procedure succeeded, inside the same
-        // transaction and lock.
-        await db.Database.ExecuteSqlInterpolatedAsync($"INSERT dbo.FinancialSyncCommands(ClientTenantId,OutletId,OperationId,Kind,RequestHash) VALUES({tenantId},{r.OutletId},{r.OperationId},{r.Kind},{hash})",token);
-        s=await db.SupplierPayments.AsNoTracking().SingleAsync(x=>x.Id==paymentId,token);
-    }
-    if(r.Kind=="OpeningOutstanding"&&s.SupplierCurrencyId==null)
-    {
-        var supplier=await db.Supplieds.AsNoTracking().SingleAsync(x=>x.Id==r.SuppliedId,token);
-        supplier.CurrentOutstanding=Math.Max(0,supplier.CurrentOutstanding-r.Amount);
-        if(recorder!=null)await recorder.RecordAsync("OpeningOutstanding",nameof(FinancialAccountRepository),supplier.SyncId.ToString(),new{SupplierPaymentSyncId=s.SyncId,SupplierId=supplier.Id,Amount=r.Amount,ActorUserName=user},token);
-    }
-},token);
-public Task AllocateReceivableAsync(int tenantId,ReceivableAllocationDto r,string user,CancellationToken token=default)=>InTransaction(()=>AllocateReceivableCoreAsync(tenantId,r,user,token),token);
 public async Task<List<OutletSupplierAllocationDto>> ReadSupplierAllocationsAsync(int tenant,Guid operation,CancellationToken ct)=>await db.Database.SqlQuery<OutletSupplierAllocationDto>($"SELECT g.SyncId ReceiptSyncId,a.Amount FROM dbo.SupplierPaymentAllocations a\r\nJOIN dbo.SupplierPayments p ON p.Id=a.SupplierPaymentId JOIN dbo.GoodsReceiptNotes g ON g.Id=a.GoodsReceiptNoteId\r\nWHERE p.ClientTenantId={tenant} AND p.OperationId={operation}").ToListAsync(ct);
-public Task SetOpeningBalanceAsync(int tenantId,OpeningBalanceRequestDto r,string user,CancellationToken token=default)=>InTransaction(async()=>
-{
-    // Both the date and the OperationId are required before any lookup, because the OperationId is
-    // the replay key.
-    if(r.AsOf==default||r.OperationId==Guid.Empty)throw new InvalidOperationException("Opening-balance date and identity are required.");
-    var existing=await db.FinancialOpeningBalances.SingleOrDefaultAsync(x=>x.ClientTenantId==tenantId&&x.OperationId==r.OperationId,token);
-    if(existing!=null)
-    {
-        // This picks the lowest posting Id, and within it a LineNumber of 0 sorts last. The
-        // resulting hash has to match the one computed when the balance was first saved.
-        var replayPosting=await db.FinancialPostings.AsNoTracking().Where(x=>x.ClientTenantId==tenantId&&x.OutletId==existing.OutletId&&x.ReferenceType=="OpeningBalance"&&x.ReferenceId==existing.Id).OrderBy(x=>x.Id).ThenBy(x=>x.LineNumber==0?int.MaxValue:x.LineNumber).FirstOrDefaultAsync(token);
-        if(replayPosting==null)throw new InvalidOperationException("Opening balance posting was not recorded.");
-        // The hash is rebuilt from the stored rows, because it depends on ids the procedure
-        // generated. The opening-balance row always contributes zero amounts, and only the posting
-        // carries debit and credit.
-        var hash=OutletOperationIntegrity.Create(tenantId,replayPosting.Id,"OpeningBalance",existing.OutletId,existing.OperationId,existing.AsOf,new[]{("FinancialOpeningBalance",existing.SyncId,existing.AsOf,decimal.Zero,decimal.Zero),("FinancialPosting",replayPosting.SyncId,replayPosting.OccurredAt,replayPosting.DebitAmount,replayPosting.CreditAmount)});
-        var accounts=await db.Database.SqlQuery<string>($"SELECT fa.Code AS [Value] FROM dbo.FinancialOpeningBalances ob JOIN dbo.FinancialAccounts fa ON fa.Id=ob.FinancialAccountId WHERE ob.Id={existing.Id} UNION ALL SELECT fa.Code FROM dbo.FinancialPostings fp JOIN dbo.FinancialAccounts fa ON fa.Id=fp.FinancialAccountId WHERE fp.MigrationIdentity={replayPosting.MigrationIdentity??""}").ToListAsync(token);
-        // A replay is accepted only if the outlet matches, both requested account codes appear
-        // among the stored codes, and the rebuilt hash matches. In that case it returns without
-        // writing.
-        if(existing.OutletId!=r.OutletId||!accounts.Contains(r.DebitAccountCode)||!accounts.Contains(r.CreditAccountCode)||!OutletOperationIntegrity.Same(hash,existing.OperationHash))throw new InvalidOperationException("Opening-balance identity already belongs to a different request.");return;
-    }
-    // These outlet checks, and the guard below, apply only to new requests; a replay has already
-    // returned above.
-    if(r.OutletId<=0||r.IsActive!=true)throw new InvalidOperationException("An active backend outlet is required.");
-    if(guard!=null)await guard.EnsureCloudWriteAllowedAsync(r.OutletId,token);
-    // The authorization uses the absolute amount, so -500 is checked as 500.
-    await UpsertDebitAuthorizationAsync(tenantId,r.OutletId,"OpeningBalance",Math.Abs(r.Amount),"Opening balances",r.Note,user,token);
-    var results=await db.Database.SqlQuery<OpeningBalanceResult>($"EXEC dbo.usp_Finance_SetOpeningBalance {tenantId},{r.OutletId},{r.DebitAccountCode},{r.CreditAccountCode},{r.Amount},{r.AsOf},{r.ExchangeRate},{r.CounterpartyId??0},{r.InvoiceId??0},{r.InvoiceType},{r.InvoiceNumber},{r.ReferenceNumber},{r.Kind},{r.IsReversal},{r.ManagerApproved},{r.ClientReference},{r.Note},{r.OperationId},{user},{r.OriginalSyncId},{r.Label}").ToListAsync(token);
-    if(results.Count!=1||results[0].OpeningBalanceId<=0)throw new InvalidOperationException("Opening-balance result was not recorded.");
-    var row=await db.FinancialOpeningBalances.SingleAsync(x=>x.Id==results[0].OpeningBalanceId,token);
-    var posting=await db.FinancialPostings.SingleAsync(x=>x.ClientTenantId==tenantId&&x.SyncId==results[0].PostingSyncId,token);
-    var op=OutletOperationIntegrity.Create(tenantId,posting.Id,"OpeningBalance",r.OutletId,row.OperationId,row.AsOf,new[]{("FinancialOpeningBalance",row.SyncId,row.AsOf,decimal.Zero,decimal.Zero),("FinancialPosting",posting.SyncId,posting.OccurredAt,posting.DebitAmount,posting.CreditAmount)});
-    // OperationHash can only be set after the procedure has run, because it depends on the posting
-    // Id and SyncIds created there.
-    row.OperationHash=op.Hash;row.SnapshotPayload=r.SnapshotPayload;row.ClientAction=r.ClientAction;await db.SaveChangesAsync(token);
-},token);
 /// <summary>
 /// In a transfer, the destination account is debited and the source account is credited.
 /// </summary>
@@ -146,7 +72,7 @@ Task CaptureJournalAsync(int tenant,int debitId,int creditId,OutletJournalComman
     if(debit==null||credit==null||debit.OutletId==null||debit.OutletId<=0||debit.OutletId!=credit.OutletId)
     throw new InvalidOperationException("Both accounts must belong to the same outlet. Cross-outlet postings require a coordinated settlement.");
     snapshot.ClientTenantId=tenant;snapshot.OutletId=debit.OutletId.Value;snapshot.DebitAccountCode=debit.Code;snapshot.CreditAccountCode=credit.Code;
-    if(guard!=null)await guard.EnsureCloudWriteAllowedAsync(snapshot.OutletId,ct);
+    if(operationalGuard!=null)await operationalGuard.EnsureCloudWriteAllowedAsync(snapshot.OutletId,ct);
     var q=$"GaldaNo.JournalCommand:{tenant}:{snapshot.OperationId}";
     await db.Database.ExecuteSqlInterpolatedAsync($"DECLARE @result int; EXEC @result=sys.sp_getapplock @Resource={q},@LockMode=N'Exclusive',@LockOwner=N'Transaction',@LockTimeout=10000;\r\nIF @result<0 THROW 51000,'Journal command is busy. Retry its original identity.',1;",ct);
     var hash=JournalCommandHash(snapshot);
@@ -187,7 +113,7 @@ try{await action();if(transaction!=null)await transaction.CommitAsync(ct);}catch
 public async Task<List<OutletFinancialPosting>> ReadOperationPostingsAsync(int tenant,Guid operation,CancellationToken ct)=>await db.Database.SqlQuery<OutletFinancialPosting>($"SELECT j.PostingKey,a.Code AccountCode,l.DebitAmount Debit,l.CreditAmount Credit,j.OccurredAt\r\nFROM dbo.FinancialOperations f JOIN dbo.FinancialJournals j ON j.ReferenceType=N'FinancialOperation' AND j.ReferenceId=f.Id AND j.ClientTenantId=f.ClientTenantId\r\nJOIN dbo.FinancialJournalLines l ON l.FinancialJournalId=j.Id JOIN dbo.FinancialAccounts a ON a.Id=l.FinancialAccountId\r\nWHERE f.ClientTenantId={tenant} AND f.OperationId={operation}").ToListAsync(ct);
 Task CaptureFinancialCreateAsync(int tenant,FinancialOperationCreateDto request,string actor,CancellationToken ct)=>InTransaction(async()=>
 {
-    if(guard!=null)await guard.EnsureCloudWriteAllowedAsync(request.OutletId,ct);
+    if(operationalGuard!=null)await operationalGuard.EnsureCloudWriteAllowedAsync(request.OutletId,ct);
     // The JSON round-trip gives a separate copy, so setting ClientTenantId and CounterAccountId
     // does not alter the caller's object.
     var r=System.Text.Json.JsonSerializer.Deserialize<FinancialOperationCreateDto>(System.Text.Json.JsonSerializer.Serialize(request))!;

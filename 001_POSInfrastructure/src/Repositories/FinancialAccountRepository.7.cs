@@ -21,16 +21,16 @@ namespace POS.Infrastructure.Repositories
         {
             await InTransaction(async () =>
             {
-                var identity = await cgq.Database.SqlQuery<ReversalIdentity>(
+                var identity = await db.Database.SqlQuery<ReversalIdentity>(
                     $@"SELECT OperationId,OutletId,ReversedAt FROM dbo.FinancialOperations WHERE Id={id} AND ClientTenantId={tenant}").SingleAsync(ct);
-                if (cgs != null) await cgs.EnsureCloudWriteAllowedAsync(identity.OutletId, ct);
+                if (operationalGuard != null) await operationalGuard.EnsureCloudWriteAllowedAsync(identity.OutletId, ct);
                 await ReverseStructuredCoreAsync(tenant, id, reason, actor, ct);
                 // Read again after the reversal so the snapshot carries the ReversedAt value the
                 // reversal just set, not the earlier one.
-                identity = await cgq.Database.SqlQuery<ReversalIdentity>(
+                identity = await db.Database.SqlQuery<ReversalIdentity>(
                     $@"SELECT OperationId,OutletId,ReversedAt FROM dbo.FinancialOperations WHERE Id={id} AND ClientTenantId={tenant}").SingleAsync(ct);
-                if (cgr != null)
-                    await cgr.RecordAsync("FinancialOperation", "Snapshot", identity.OperationId.ToString(), new OutletFinancialSnapshotDto
+                if (recorder != null)
+                    await recorder.RecordAsync("FinancialOperation", "Snapshot", identity.OperationId.ToString(), new OutletFinancialSnapshotDto
                     {
                         OperationId = identity.OperationId,
                         OutletId = identity.OutletId,
@@ -54,7 +54,7 @@ namespace POS.Infrastructure.Repositories
 
         public async Task SaveReconciliationAsync(int tenantId, BankReconciliationSaveDto r, string user, CancellationToken token = default)
         {
-            var outlet = await cgq.FinancialAccounts.Where(x => x.ClientTenantId == tenantId && x.Id == r.FinancialAccountId)
+            var outlet = await db.FinancialAccounts.Where(x => x.ClientTenantId == tenantId && x.Id == r.FinancialAccountId)
                 .Select(x => x.OutletId).SingleAsync(token);
             // Only accounts tied to an outlet can be reconciled, because the lock and the snapshot
             // are keyed by outlet.
@@ -73,10 +73,10 @@ namespace POS.Infrastructure.Repositories
         {
             return InTransaction(async () =>
             {
-                if (cgs != null) await cgs.EnsureCloudWriteAllowedAsync(outlet, ct);
+                if (operationalGuard != null) await operationalGuard.EnsureCloudWriteAllowedAsync(outlet, ct);
                 // Resolves the account code used as part of the lookup key; SingleAsync throws if
                 // the account does not belong to this tenant and outlet, which stops the save.
-                key.AccountCode = await cgq.FinancialAccounts.Where(x => x.ClientTenantId == tenant && x.OutletId == outlet && x.Id == accountId).Select(x => x.Code).SingleAsync(ct);
+                key.AccountCode = await db.FinancialAccounts.Where(x => x.ClientTenantId == tenant && x.OutletId == outlet && x.Id == accountId).Select(x => x.Code).SingleAsync(ct);
                 // The lock is taken before the before-read so no other writer for this outlet can
                 // change the row between the snapshot and the save.
                 await LockSettingAsync(tenant, outlet, ct);
@@ -86,8 +86,8 @@ namespace POS.Infrastructure.Repositories
                 // written, so the transaction is failed rather than recording an empty after
                 // state.
                 var after = await ReadSettingAsync(tenant, outlet, kind, key, ct) ?? throw new InvalidOperationException("Financial setting was not saved.");
-                if (cgr != null)
-                    await cgr.RecordAsync("FinanceSetting", "Snapshot", kind, new OutletFinanceSettingSnapshotDto
+                if (recorder != null)
+                    await recorder.RecordAsync("FinanceSetting", "Snapshot", kind, new OutletFinanceSettingSnapshotDto
                     {
                         ClientTenantId = tenant,
                         OutletId = outlet,
@@ -104,7 +104,7 @@ namespace POS.Infrastructure.Repositories
         /// within 10 seconds, error 51000 is raised.
         /// </summary>
         public Task LockSettingAsync(int tenant, int outlet, CancellationToken ct)
-            => cgq.Database.ExecuteSqlInterpolatedAsync($@"DECLARE @result int,@resource nvarchar(255)=CONCAT(N'GaldaNo.FinanceSettings:',{tenant},N':',{outlet});
+            => db.Database.ExecuteSqlInterpolatedAsync($@"DECLARE @result int,@resource nvarchar(255)=CONCAT(N'GaldaNo.FinanceSettings:',{tenant},N':',{outlet});
 EXEC @result=sys.sp_getapplock @Resource=@resource,@LockMode=N'Exclusive',@LockOwner=N'Transaction',@LockTimeout=10000;
 IF @result<0 THROW 51000,'Financial settings are busy. Retry this change.',1;", ct);
 
@@ -133,7 +133,7 @@ WHERE b.ClientTenantId={tenant} AND a.OutletId={outlet} AND a.Code={key.AccountC
             };
             // SingleOrDefault returns null when no row exists yet, which is how a first save shows
             // an empty before state; more than one matching row throws.
-            return cgq.Database.SqlQuery<OutletFinanceSettingRow>(sql).SingleOrDefaultAsync(ct);
+            return db.Database.SqlQuery<OutletFinanceSettingRow>(sql).SingleOrDefaultAsync(ct);
         }
 
         /// <summary>
@@ -149,13 +149,13 @@ WHERE b.ClientTenantId={tenant} AND a.OutletId={outlet} AND a.Code={key.AccountC
                 "BankReconciliation" => $@"UPDATE b SET CreatedAt={row.CreatedAt},UpdatedAt={row.UpdatedAt},CompletedAt={row.CompletedAt} FROM dbo.BankReconciliations b JOIN dbo.FinancialAccounts a ON a.Id=b.FinancialAccountId WHERE b.ClientTenantId={tenant} AND a.OutletId={outlet} AND a.Code={row.AccountCode} AND b.StatementDate={row.StartDate}",
                 _ => throw new InvalidOperationException("Unsupported financial setting.")
             };
-            return cgq.Database.ExecuteSqlInterpolatedAsync(sql, ct);
+            return db.Database.ExecuteSqlInterpolatedAsync(sql, ct);
         }
 
         public Task RecordRecurringFailureAsync(int tenant, int outlet, Guid ruleId, CancellationToken ct)
             => InTransaction(async () =>
             {
-                if (cgs != null) await cgs.EnsureCloudWriteAllowedAsync(outlet, ct);
+                if (operationalGuard != null) await operationalGuard.EnsureCloudWriteAllowedAsync(outlet, ct);
                 // Takes the same per-outlet lock as the other writes, so a failure count cannot
                 // interleave with a save or a post of the same rule.
                 await LockSettingAsync(tenant, outlet, ct);
@@ -167,8 +167,8 @@ WHERE b.ClientTenantId={tenant} AND a.OutletId={outlet} AND a.Code={key.AccountC
                 after.FailureCount += 1;
                 after.LastError = "Scheduled expense could not post. Check the accounts, available balance and accounting period.";
                 await WriteRecurringRuleAsync(tenant, outlet, after, ct);
-                if (cgr != null)
-                    await cgr.RecordAsync("RecurringRule", "Snapshot", ruleId.ToString(), new OutletRecurringSnapshotDto
+                if (recorder != null)
+                    await recorder.RecordAsync("RecurringRule", "Snapshot", ruleId.ToString(), new OutletRecurringSnapshotDto
                     {
                         ClientTenantId = tenant,
                         OutletId = outlet,
@@ -179,8 +179,8 @@ WHERE b.ClientTenantId={tenant} AND a.OutletId={outlet} AND a.Code={key.AccountC
 
         public Task SaveRecurringExpenseAsync(int tenantId, RecurringExpenseDto r, CancellationToken token = default) => InTransaction(async () =>
         {
-            if (cgs != null)
-                await cgs.EnsureCloudWriteAllowedAsync(r.OutletId, token);
+            if (operationalGuard != null)
+                await operationalGuard.EnsureCloudWriteAllowedAsync(r.OutletId, token);
             // The rule id is the sync key used by the MERGE, so an empty Guid is refused.
             if (r.Id == Guid.Empty) throw new InvalidOperationException("Recurring rule identity is required.");
             // A rule that auto-posts must also be active, and a rule's end date cannot come before
@@ -216,12 +216,12 @@ WHERE b.ClientTenantId={tenant} AND a.OutletId={outlet} AND a.Code={key.AccountC
             // The payment account must be an Asset and the expense account an Expense account of
             // the same outlet; SingleAsync throws if either code does not match exactly one
             // account.
-            var payment = await cgq.FinancialAccounts.Where(x => x.ClientTenantId == tenantId && x.OutletId == r.OutletId && x.Code == r.PaymentAccountCode && x.AccountType == "Asset").Select(x => x.Id).SingleAsync(token);
-            var expense = await cgq.FinancialAccounts.Where(x => x.ClientTenantId == tenantId && x.OutletId == r.OutletId && x.Code == r.ExpenseAccountCode && x.AccountType == "Expense").Select(x => x.Id).SingleAsync(token);
+            var payment = await db.FinancialAccounts.Where(x => x.ClientTenantId == tenantId && x.OutletId == r.OutletId && x.Code == r.PaymentAccountCode && x.AccountType == "Asset").Select(x => x.Id).SingleAsync(token);
+            var expense = await db.FinancialAccounts.Where(x => x.ClientTenantId == tenantId && x.OutletId == r.OutletId && x.Code == r.ExpenseAccountCode && x.AccountType == "Expense").Select(x => x.Id).SingleAsync(token);
             // HOLDLOCK keeps the key range locked between the match test and the insert, so two
             // concurrent saves of a new rule cannot both insert it. CreatedAt is set only on
             // insert.
-            await cgq.Database.ExecuteSqlInterpolatedAsync($@"MERGE dbo.RecurringFinancialRules WITH(HOLDLOCK) t USING(SELECT {after.SyncId} SyncId) s ON t.SyncId=s.SyncId AND t.ClientTenantId={tenantId} AND t.OutletId={r.OutletId}
+            await db.Database.ExecuteSqlInterpolatedAsync($@"MERGE dbo.RecurringFinancialRules WITH(HOLDLOCK) t USING(SELECT {after.SyncId} SyncId) s ON t.SyncId=s.SyncId AND t.ClientTenantId={tenantId} AND t.OutletId={r.OutletId}
 WHEN MATCHED THEN UPDATE SET Name={after.Name},Category={after.Category},Amount={after.Amount},PaymentAccountId={payment},ExpenseAccountId={expense},Frequency={after.Frequency},NextRunDate={after.NextRunDate},EndDate={after.EndDate},PartyName={after.PartyName},Note={after.Note},AutoPost={after.AutoPost},IsActive={after.IsActive},LastPostedAt={after.LastPostedAt},LastAttemptAt={after.LastAttemptAt},FailureCount={after.FailureCount},LastError={after.LastError},UpdatedAt={after.UpdatedAt}
 WHEN NOT MATCHED THEN INSERT(SyncId,ClientTenantId,OutletId,Name,Category,Amount,PaymentAccountId,ExpenseAccountId,Frequency,NextRunDate,EndDate,PartyName,Note,AutoPost,IsActive,LastPostedAt,LastAttemptAt,FailureCount,LastError,CreatedAt,UpdatedAt)
 VALUES({after.SyncId},{tenantId},{r.OutletId},{after.Name},{after.Category},{after.Amount},{payment},{expense},{after.Frequency},{after.NextRunDate},{after.EndDate},{after.PartyName},{after.Note},{after.AutoPost},{after.IsActive},{after.LastPostedAt},{after.LastAttemptAt},{after.FailureCount},{after.LastError},{after.CreatedAt},{after.UpdatedAt});", token);
@@ -232,7 +232,7 @@ VALUES({after.SyncId},{tenantId},{r.OutletId},{after.Name},{after.Category},{aft
         /// missing is not returned.
         /// </summary>
         public Task<OutletRecurringRuleRow?> ReadRecurringRuleAsync(int tenant, int outlet, Guid syncId, CancellationToken ct)
-            => cgq.Database.SqlQuery<OutletRecurringRuleRow>(
+            => db.Database.SqlQuery<OutletRecurringRuleRow>(
                 $@"SELECT r.SyncId,r.Name,r.Category,r.Amount,p.Code PaymentAccountCode,e.Code ExpenseAccountCode,r.Frequency,
 CONVERT(datetime2,r.NextRunDate) NextRunDate,CONVERT(datetime2,r.EndDate) EndDate,r.PartyName,r.Note,r.AutoPost,r.IsActive,
 r.LastPostedAt,r.LastAttemptAt,r.FailureCount,r.LastError,r.CreatedAt,r.UpdatedAt
@@ -248,9 +248,9 @@ WHERE r.ClientTenantId={tenant} AND r.OutletId={outlet} AND r.SyncId={syncId}").
                 || r.Frequency is not ("Weekly" or "Monthly" or "Quarterly" or "Yearly")
                 || (r.EndDate is not null && r.EndDate.Value < r.NextRunDate && r.AutoPost && r.IsActive) || string.IsNullOrWhiteSpace(r.Name))
                 throw new InvalidOperationException("Invalid recurring rule facts.");
-            int payment = await cgq.FinancialAccounts.Where(x => x.ClientTenantId == tenant && x.OutletId == outlet && x.Code == r.PaymentAccountCode && x.AccountType == "Asset").Select(x => x.Id).SingleAsync(ct);
-            int expense = await cgq.FinancialAccounts.Where(x => x.ClientTenantId == tenant && x.OutletId == outlet && x.Code == r.ExpenseAccountCode && x.AccountType == "Expense").Select(x => x.Id).SingleAsync(ct);
-            await cgq.Database.ExecuteSqlInterpolatedAsync($@"MERGE dbo.RecurringFinancialRules WITH(HOLDLOCK) t USING(SELECT {r.SyncId} SyncId) s ON t.SyncId=s.SyncId AND t.ClientTenantId={tenant} AND t.OutletId={outlet}
+            int payment = await db.FinancialAccounts.Where(x => x.ClientTenantId == tenant && x.OutletId == outlet && x.Code == r.PaymentAccountCode && x.AccountType == "Asset").Select(x => x.Id).SingleAsync(ct);
+            int expense = await db.FinancialAccounts.Where(x => x.ClientTenantId == tenant && x.OutletId == outlet && x.Code == r.ExpenseAccountCode && x.AccountType == "Expense").Select(x => x.Id).SingleAsync(ct);
+            await db.Database.ExecuteSqlInterpolatedAsync($@"MERGE dbo.RecurringFinancialRules WITH(HOLDLOCK) t USING(SELECT {r.SyncId} SyncId) s ON t.SyncId=s.SyncId AND t.ClientTenantId={tenant} AND t.OutletId={outlet}
 WHEN MATCHED THEN UPDATE SET Name={r.Name},Category={r.Category},Amount={r.Amount},PaymentAccountId={payment},ExpenseAccountId={expense},Frequency={r.Frequency},NextRunDate={r.NextRunDate},EndDate={r.EndDate},PartyName={r.PartyName},Note={r.Note},AutoPost={r.AutoPost},IsActive={r.IsActive},LastPostedAt={r.LastPostedAt},LastAttemptAt={r.LastAttemptAt},FailureCount={r.FailureCount},LastError={r.LastError},UpdatedAt={r.UpdatedAt}
 WHEN NOT MATCHED THEN INSERT(SyncId,ClientTenantId,OutletId,Name,Category,Amount,PaymentAccountId,ExpenseAccountId,Frequency,NextRunDate,EndDate,PartyName,Note,AutoPost,IsActive,LastPostedAt,LastAttemptAt,FailureCount,LastError,CreatedAt,UpdatedAt)
 VALUES({r.SyncId},{tenant},{outlet},{r.Name},{r.Category},{r.Amount},{payment},{expense},{r.Frequency},{r.NextRunDate},{r.EndDate},{r.PartyName},{r.Note},{r.AutoPost},{r.IsActive},{r.LastPostedAt},{r.LastAttemptAt},{r.FailureCount},{r.LastError},{r.CreatedAt},{r.UpdatedAt});", ct);
@@ -258,7 +258,7 @@ VALUES({r.SyncId},{tenant},{outlet},{r.Name},{r.Category},{r.Amount},{payment},{
 
         public Task PostRecurringOccurrenceAsync(int tenant, int outlet, Guid ruleId, DateTime today, CancellationToken ct) => InTransaction(async () =>
         {
-            if (cgs != null) await cgs.EnsureCloudWriteAllowedAsync(outlet, ct);
+            if (operationalGuard != null) await operationalGuard.EnsureCloudWriteAllowedAsync(outlet, ct);
             await LockSettingAsync(tenant, outlet, ct);
             var before = await ReadRecurringRuleAsync(tenant, outlet, ruleId, ct) ?? throw new InvalidOperationException("Recurring rule was not found.");
             // Returns without change when the rule is inactive, not auto-posting, not yet due, or
@@ -269,7 +269,7 @@ VALUES({r.SyncId},{tenant},{outlet},{r.Name},{r.Category},{r.Amount},{payment},{
             // maps to for MoneyOut; posting stops with an error rather than booking to a different
             // account than the rule names.
             if (before.ExpenseAccountCode != ExpectedCounterCode("MoneyOut", before.Category)) throw new InvalidOperationException("Recurring category no longer matches its configured expense account.");
-            int paymentId = await cgq.FinancialAccounts.Where(x => x.ClientTenantId == tenant && x.OutletId == outlet && x.Code == before.PaymentAccountCode).Select(x => x.Id).SingleAsync(ct);
+            int paymentId = await db.FinancialAccounts.Where(x => x.ClientTenantId == tenant && x.OutletId == outlet && x.Code == before.PaymentAccountCode).Select(x => x.Id).SingleAsync(ct);
             // The operation id is derived from tenant, outlet, rule and the due date, so posting
             // the same occurrence twice yields the same Guid; only the first 16 bytes of the
             // SHA-256 hash are used because a Guid holds exactly 16 bytes.
@@ -313,8 +313,8 @@ VALUES({r.SyncId},{tenant},{outlet},{r.Name},{r.Category},{r.Amount},{payment},{
             // that case.
             if (after.EndDate?.Date < after.NextRunDate.Date) after.AutoPost = false;
             await WriteRecurringRuleAsync(tenant, outlet, after, ct);
-            if (cgr != null)
-                await cgr.RecordAsync("RecurringRule", "Snapshot", ruleId.ToString(), new OutletRecurringSnapshotDto
+            if (recorder != null)
+                await recorder.RecordAsync("RecurringRule", "Snapshot", ruleId.ToString(), new OutletRecurringSnapshotDto
                 {
                     ClientTenantId = tenant,
                     OutletId = outlet,

@@ -184,7 +184,7 @@ public partial class FinancialAccountRepository : IFinancialAccountRepository
         return result;
     }
 
-    public async Task PaySupplierAsync(int tenantId, SupplierPaymentRequestDto r, CancellationToken token, string? user = null)
+    public async Task PaySupplierAsync(int tenantId, SupplierPaymentRequestDto r, string user, CancellationToken token = default)
     {
         var supplierSyncId = await db.Suppliers.Where(x => x.Id == r.SupplierId && x.ClientTenantId == tenantId)
             .Select(x => x.SyncId)

@@ -38,7 +38,7 @@ SELECT
 """;
         // SingleAsync expects exactly one row, which the scalar-subquery SELECT always returns;
         // aggregates over no rows yield 0 counts and a null LastAuditAt.
-        var metrics = await cgq.Database.SqlQueryRaw<GovernanceMetrics>(sql,
+        var metrics = await db.Database.SqlQueryRaw<GovernanceMetrics>(sql,
             new SqlParameter("@tenant", tenantId),
             P("@outlet", outletId), new SqlParameter("@from", fromDate.Date), new SqlParameter("@to", toDate.Date))
             .SingleAsync(token);
@@ -58,14 +58,14 @@ SELECT o.Id OutletId,o.Name OutletName,
 FROM dbo.Outlets o LEFT JOIN dbo.FinancialAccounts a ON a.OutletId=o.Id AND a.ClientTenantId=@tenant LEFT JOIN dbo.FinancialJournalLines l ON l.FinancialAccountId=a.Id LEFT JOIN dbo.FinancialJournals j ON j.Id=l.FinancialJournalId AND j.OccurredAt>=@from AND j.OccurredAt<@to
 WHERE o.ClientTenantId=@tenant AND o.IsActive=1 AND (@outlet IS NULL OR o.Id=@outlet) GROUP BY o.Id,o.Name ORDER BY o.Name
 """;
-        var kpis = await cgq.Database.SqlQueryRaw<OutletFinancialKpiDto>(kpiSql,
+        var kpis = await db.Database.SqlQueryRaw<OutletFinancialKpiDto>(kpiSql,
             new SqlParameter("@tenant", tenantId), P("@outlet", outletId), new SqlParameter("@from", fromDate.Date), new SqlParameter("@to", toDate.Date)).ToListAsync(token);
 
         // This interpolated SqlQuery turns each embedded value into a parameter rather than text.
         // Only periods in the Closing state are listed; COUNT of the acknowledgement column counts
         // only non-null timestamps, so AcknowledgedHubs lags RequiredHubs until every participant
         // has acknowledged.
-        var periods = await cgq.Database.SqlQuery<PeriodCloseProgressDto>($"""
+        var periods = await db.Database.SqlQuery<PeriodCloseProgressDto>($"""
 SELECT p.Name,p.StartDate,p.EndDate,COUNT(s.HubId) RequiredHubs,COUNT(s.AcknowledgedAtUtc) AcknowledgedHubs
 FROM dbo.AccountingPeriods p LEFT JOIN dbo.OutletPeriodCloseParticipants s ON s.CloseOperationId=p.CloseOperationId AND s.ClientTenantId=p.ClientTenantId
 WHERE p.ClientTenantId={tenantId} AND p.Status=N'Closing' AND p.StartDate<={toDate.Date} AND p.EndDate>={fromDate.Date}
@@ -102,12 +102,12 @@ GROUP BY p.Id,p.Name,p.StartDate,p.EndDate ORDER BY p.StartDate
         // returns false; a true result means the close is handled through coordination and this
         // method returns without executing it. A null Name is sent as an empty string because the
         // procedure parameter is always supplied.
-        await cgq.Database.ExecuteSqlRawAsync("EXEC dbo.usp_Finance_ClosePeriodGoverned @ClientTenantId,@StartDate,@EndDate,@Name,@UpdatedBy",
+        await db.Database.ExecuteSqlRawAsync("EXEC dbo.usp_Finance_ClosePeriodGoverned @ClientTenantId,@StartDate,@EndDate,@Name,@UpdatedBy",
             new List<object> { new SqlParameter("@ClientTenantId", tenantId), new SqlParameter("@StartDate", r.StartDate.Date), new SqlParameter("@EndDate", r.EndDate.Date), new SqlParameter("@Name", r.Name ?? ""), new SqlParameter("@UpdatedBy", user) }, token);
     }
 
     public Task RecordAuditExportAsync(int tenantId, int? outletId, DateTime fromDate, DateTime toDate, string fileName, string hash, int recordCount, string user, CancellationToken token = default)
-        => cgq.Database.ExecuteSqlRawAsync("EXEC dbo.usp_Finance_RecordAuditExport @ClientTenantId,@OutletId,@PeriodFrom,@PeriodTo,@FileName,@ContentHash,@RecordCount,@CreatedBy",
+        => db.Database.ExecuteSqlRawAsync("EXEC dbo.usp_Finance_RecordAuditExport @ClientTenantId,@OutletId,@PeriodFrom,@PeriodTo,@FileName,@ContentHash,@RecordCount,@CreatedBy",
             new List<object> { new SqlParameter("@ClientTenantId", tenantId), new SqlParameter("@OutletId", outletId > 0 ? (object)outletId.Value : DBNull.Value), P("@PeriodFrom", fromDate.Date), P("@PeriodTo", toDate.Date), P("@FileName", fileName), P("@ContentHash", hash), P("@RecordCount", recordCount), P("@CreatedBy", user) }, token);
 
     public async Task<FinancialControlWorkspaceDto> GetControlsAsync(int tenantId, int? outletId, CancellationToken token = default)
@@ -115,26 +115,26 @@ GROUP BY p.Id,p.Name,p.StartDate,p.EndDate ORDER BY p.StartDate
         // A null, zero or negative outlet id becomes DBNull, which the "@outlet IS NULL" tests in
         // the queries below treat as all outlets.
         object outlet = outletId > 0 ? (object)outletId.Value : DBNull.Value;
-        var recurring = await cgq.Database.SqlQueryRaw<RecurringExpenseDto>(
+        var recurring = await db.Database.SqlQueryRaw<RecurringExpenseDto>(
             "SELECT Id,SyncId,ClientTenantId,OutletId,COALESCE(Name,'') Name,COALESCE(Category,'') Category,Amount,PaymentAccountId,ExpenseAccountId,COALESCE(Frequency,'Monthly') Frequency,CONVERT(datetime2,NextRunDate) NextRunDate,CONVERT(datetime2,EndDate) EndDate,COALESCE(PartyName,'') PartyName,COALESCE(Note,'') Note,AutoPost,IsActive,CONVERT(datetime2,LastAttemptAt) LastAttemptAt,FailureCount,COALESCE(LastError,'') LastError FROM dbo.RecurringFinancialRules WHERE ClientTenantId=@tenant AND (@outlet IS NULL OR OutletId=@outlet) ORDER BY IsActive DESC,NextRunDate,Name",
             new SqlParameter("@tenant", tenantId), new SqlParameter("@outlet", outlet)).ToListAsync(token);
         // ActualAmount follows the sign convention of the account type: expense accounts sum debit
         // minus credit and all other accounts sum credit minus debit. PeriodEnd is inclusive,
         // enforced by comparing against the day after it.
-        var budgets = await cgq.Database.SqlQueryRaw<FinancialBudgetDto>(
+        var budgets = await db.Database.SqlQueryRaw<FinancialBudgetDto>(
             "SELECT b.Id,b.ClientTenantId,b.OutletId,b.FinancialAccountId,COALESCE(a.Name,'') AccountName,CONVERT(datetime2,b.PeriodStart) PeriodStart,CONVERT(datetime2,b.PeriodEnd) PeriodEnd,b.BudgetAmount,CAST(COALESCE((SELECT SUM(CASE WHEN lineAccount.AccountType='Expense' THEN l.DebitAmount-l.CreditAmount ELSE l.CreditAmount-l.DebitAmount END) FROM dbo.FinancialJournalLines l JOIN dbo.FinancialJournals j ON j.Id=l.FinancialJournalId JOIN dbo.FinancialAccounts lineAccount ON lineAccount.Id=l.FinancialAccountId WHERE l.FinancialAccountId=b.FinancialAccountId AND j.OccurredAt>=b.PeriodStart AND j.OccurredAt<DATEADD(day,1,b.PeriodEnd)),0) AS decimal(18,2)) ActualAmount,COALESCE(b.Note,'') Note FROM dbo.FinancialBudgets b JOIN dbo.FinancialAccounts a ON a.Id=b.FinancialAccountId WHERE b.ClientTenantId=@tenant AND (@outlet IS NULL OR b.OutletId=@outlet) ORDER BY b.PeriodStart DESC,a.Name",
             new SqlParameter("@tenant", tenantId), new SqlParameter("@outlet", outlet)).ToListAsync(token);
         // Only the 100 most recent allocations are returned, newest first, with Id breaking ties
         // on equal timestamps. PaymentAccountId is always returned as 0 here.
-        var allocations = await cgq.Database.SqlQueryRaw<ReceivableAllocationDto>(
+        var allocations = await db.Database.SqlQueryRaw<ReceivableAllocationDto>(
             "SELECT TOP(100) r.Id,r.ClientTenantId,r.OutletId,r.InvoiceId,COALESCE(i.InvoiceNumber,'') InvoiceNumber,r.Amount,0 PaymentAccountId,r.AllocatedAt,COALESCE(r.ReferenceNumber,'') ReferenceNumber,COALESCE(r.Note,'') Note,r.OperationId FROM dbo.ReceivableAllocations r JOIN dbo.Invoices i ON i.Id=r.InvoiceId WHERE r.ClientTenantId=@tenant AND (@outlet IS NULL OR r.OutletId=@outlet) ORDER BY r.AllocatedAt DESC,r.Id DESC",
             new SqlParameter("@tenant", tenantId), new SqlParameter("@outlet", outlet)).ToListAsync(token);
-        var accountantIntegrations = await cgq.Database.SqlQueryRaw<AccountantIntegrationDto>(
+        var accountantIntegrations = await db.Database.SqlQueryRaw<AccountantIntegrationDto>(
             "SELECT Id,ClientTenantId,COALESCE(Provider,'') Provider,COALESCE(CompanyName,'') CompanyName,COALESCE(ExportFormat,'') ExportFormat,COALESCE(ExternalTenantKey,'') ExternalTenantKey,AutoExport,IsActive FROM dbo.AccountantIntegrations WHERE ClientTenantId=@tenant ORDER BY Provider",
             new SqlParameter("@tenant", tenantId)).ToListAsync(token);
         // Tenant-wide thresholds, those whose OutletId is null, are included even when a specific
         // outlet is selected, so outlet-level rules appear alongside the defaults.
-        var thresholds = await cgq.Database.SqlQueryRaw<FinancialApprovalThresholdDto>(
+        var thresholds = await db.Database.SqlQueryRaw<FinancialApprovalThresholdDto>(
             "SELECT Id,ClientTenantId,OutletId,COALESCE(ActionCode,'') ActionCode,ThresholdAmount,ApproverRoleId,IsActive FROM dbo.FinancialApprovalThresholds WHERE ClientTenantId=@tenant AND (@outlet IS NULL OR OutletId IS NULL OR OutletId=@outlet) ORDER BY ActionCode,OutletId",
             new SqlParameter("@tenant", tenantId), new SqlParameter("@outlet", outlet)).ToListAsync(token);
         return new FinancialControlWorkspaceDto { RecurringExpenses=recurring, Budgets=budgets, ReceivableAllocations=allocations, AccountantIntegrations=accountantIntegrations, ApprovalThresholds=thresholds };

@@ -74,6 +74,25 @@ public class JobsheetRepository(PosDbContext db) : IJobsheetRepository
    });
   int countByStatus(string status)=>countsByStatus.TryGetValue(status,out int count)?count:0;
  }
+
+ /// <summary>
+ /// Every jobsheet matching the search and outlet, in the same order as the paged list.
+ /// </summary>
+ public Task<List<Jobsheet>> GetAsync(string? search,int? outletId,CancellationToken cancellationToken=default)=>
+  db.Jobsheets.AsNoTracking()
+   .Include(x=>x.Outlet)
+   .Include(x=>x.Customer)
+   .Include(x=>x.Invoice)
+   .Where(x=>string.IsNullOrWhiteSpace(search)||x.Number.Contains(search)
+    || x.Customer!=null&&(
+    x.Customer.CodeNumber!=null&&x.Customer.CodeNumber.Contains(search)||
+    x.Customer.Mobile!=null&&x.Customer.Mobile.Contains(search)||
+    (x.Customer.Name+" "+(x.Customer.FirstName??"")+" "+
+     (x.Customer.MiddleName??"")+" "+(x.Customer.LastName??""))
+     .Contains(search)))
+   .Where(x=>!outletId.HasValue||x.OutletId==outletId)
+   .OrderBy(x=>x.Status=="Delivered").ThenByDescending(x=>x.CreatedAt)
+   .ToListAsync(cancellationToken);
  public async Task<List<JobsheetPaymentSummaryDto>> GetPaymentSummariesAsync(IEnumerable<int> jobsheetIds,CancellationToken cancellationToken=default)
  {
   // Ids are de-duplicated and non-positive ids are dropped. An empty list returns early, because

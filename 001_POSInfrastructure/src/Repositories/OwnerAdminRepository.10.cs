@@ -3,7 +3,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using POS.Application.Interfaces.Repositories;
-using POS.Shared.Common;
+using POS.Shared.Utilities;
 using POS.Shared.Dtos;
 using POS.Shared.Entities;
 
@@ -22,7 +22,7 @@ namespace POS.Infrastructure.Repositories
             // The lookup context is switched on only around the procedure call, and the finally
             // block always switches it back, even when the reader throws or returns no row.
             await SetAuthenticationLookupContextAsync(true, cancellationToken);
-            await using var cmd = Db.Database.GetDbConnection().CreateCommand();
+            await using var cmd = context.Database.GetDbConnection().CreateCommand();
             cmd.CommandText = "dbo.usp_Auth_Login";
             cmd.CommandType = System.Data.CommandType.StoredProcedure;
             Add(cmd, "@UserName", request.UserName.Trim());
@@ -56,7 +56,7 @@ namespace POS.Infrastructure.Repositories
                 if (!string.IsNullOrWhiteSpace(accessError))
                     return new LoginResultDto { IsSuccess = false, Message = accessError };
 
-                await using var stampCmd = Db.Database.GetDbConnection().CreateCommand();
+                await using var stampCmd = context.Database.GetDbConnection().CreateCommand();
                 stampCmd.CommandText = """
                     UPDATE dbo.AuthSessions
                     SET DeviceId=@DeviceId, DeviceName=@DeviceName, AppCode=@AppCode, AppVersion=@AppVersion,
@@ -79,7 +79,7 @@ namespace POS.Infrastructure.Repositories
 
         private async Task<bool> ColumnExistsAsync(string columnName, CancellationToken cancellationToken)
         {
-            await using var cmd = Db.Database.GetDbConnection().CreateCommand();
+            await using var cmd = context.Database.GetDbConnection().CreateCommand();
             AttachCurrentTransaction(cmd);
             cmd.CommandText = "SELECT CASE WHEN COL_LENGTH('dbo.OutletHubRegistrations', @ColumnName) IS NULL THEN CAST(0 AS bit) ELSE CAST(1 AS bit) END;";
             Add(cmd, "@ColumnName", columnName);

@@ -24,7 +24,7 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
     /// </summary>
     public async Task<DiscountCouponDto> SaveDiscountCouponAsync(DiscountCouponUpsertDto request, CancellationToken cancellationToken = default)
     {
-        var tenantId = currentTenant.IsSuperAdmin ? (int?)null : currentTenant.ClientTenantId;
+        var tenantId = currentUser.IsSuperAdmin ? (int?)null : currentUser.ClientTenantId;
         // Codes are stored trimmed and upper-cased so the uniqueness check and later lookups
         // ignore case and stray spaces, e.g. " save10 " becomes "SAVE10".
         var code = request.Code.Trim().ToUpperInvariant();

@@ -2,9 +2,9 @@ using System.Data;
 using System.Text.Json;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
-using POS.Application.Exceptions;
+using POS.Shared.Exceptions;
 using POS.Application.Interfaces.Repositories;
-using POS.Infrastructure.Persistence;
+using POS.Infrastructure.Data;
 using POS.Shared.Dtos;
 using POS.Shared.Entities;
 
@@ -32,7 +32,7 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
             return $"{SubscriptionAppCodes.DisplayName(appCode)} could not identify this installation. " +
                    "Restart the app and try again.";
 
-        await using var command = _context.Database.GetDbConnection().CreateCommand();
+        await using var command = context.Database.GetDbConnection().CreateCommand();
         // Runs as one serializable transaction with UPDLOCK/HOLDLOCK, so concurrent sign-ins for
         // the same tenant and app queue up and cannot both take the last free slot. The per-app
         // AllowedCount from the entitlements JSON wins over MaxDevicesPerOutlet, and 0 applies if
@@ -102,7 +102,7 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
 
         // This delete runs after the commit and outside the transaction. It removes the refused
         // session so its token cannot be used.
-        await using var rollback = _context.Database.GetDbConnection().CreateCommand();
+        await using var rollback = context.Database.GetDbConnection().CreateCommand();
         rollback.CommandText = "DELETE FROM dbo.AuthSessions WHERE TokenHash=@TokenHash;";
         Add(rollback, "@TokenHash", sessionTokenHash);
         await rollback.ExecuteNonQueryAsync(cancellationToken);

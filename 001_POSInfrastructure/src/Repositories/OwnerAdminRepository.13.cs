@@ -25,8 +25,8 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
             throw new InvalidOperationException("The menu outlet needs a tenant.");
 
         // A caller with an empty outlet list may write to every outlet of its own tenant.
-        if (!accessor.IsSuperAdmin && (accessor.ClientTenantId != tenant ||
-                                       accessor.OutletIds.Count > 0 && !accessor.OutletIds.Contains(outlet)))
+        if (!currentUser.IsSuperAdmin && (currentUser.ClientTenantId != tenant ||
+                                       currentUser.OutletIds.Count > 0 && !currentUser.OutletIds.Contains(outlet)))
             throw new UnauthorizedAccessException();
 
         await using var tx = await context.Database.BeginTransactionAsync(

@@ -18,7 +18,7 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
         // Only plans that are both active and published are listed, ordered by DisplayOrder and
         // then Name. A plan with no included features gets an empty IncludedFeatureCodes string
         // rather than NULL.
-        await using var command=cgx.Database.GetDbConnection().CreateCommand(); command.CommandText="""
+        await using var command=context.Database.GetDbConnection().CreateCommand(); command.CommandText="""
 SELECT p.Code,p.Name,p.Description,p.MonthlyPrice,p.QuarterlyPrice,p.AnnualPrice,p.Currency,p.MaxOutlets,p.MaxUsers,
  p.MaxDevicesPerOutlet,p.IsActive,p.IsPublished,p.IsFeatured,p.IsCustomQuote,p.BadgeText,p.OfferText,
  p.CallToActionText,p.AccentTheme,p.DisplayOrder,p.AppEntitlementsJson,
@@ -36,11 +36,11 @@ ORDER BY DisplayOrder,Name;
         // Serializable isolation plus HOLDLOCK on the MERGE keeps the existence check and the
         // insert or update atomic. Two concurrent saves of a new code cannot both take the insert
         // branch.
-        await EnsureOpenAsync(cancellationToken); await using var transaction=await cgx.Database.BeginTransactionAsync(IsolationLevel.Serializable,cancellationToken);
+        await EnsureOpenAsync(cancellationToken); await using var transaction=await context.Database.BeginTransactionAsync(IsolationLevel.Serializable,cancellationToken);
         // One batch clears the featured flag on every other plan, upserts the plan row, then syncs
         // its feature rows. The featured reset runs first, so at most one plan stays featured
         // after a featured save.
-        try{await using var command=cgx.Database.GetDbConnection().CreateCommand();command.Transaction=transaction.GetDbTransaction();command.CommandText="""
+        try{await using var command=context.Database.GetDbConnection().CreateCommand();command.Transaction=transaction.GetDbTransaction();command.CommandText="""
 IF @IsFeatured=1
 BEGIN
     UPDATE dbo.SubscriptionPlans
@@ -113,7 +113,7 @@ var catalog=await GetSubscriptionPlanCatalogAsync(cancellationToken);return cata
     {
         // A null clientTenantId is passed on for ResolveSubscriptionTenant to resolve.
         var tenantId=ResolveSubscriptionTenant(clientTenantId);
-        await using var command=cgx.Database.GetDbConnection().CreateCommand();
+        await using var command=context.Database.GetDbConnection().CreateCommand();
         // When a client has several subscriptions, the one shown is picked by status rank: Active,
         // then GracePeriod, PastDue, Trial, then anything else. Ties go to the newest UpdatedAt,
         // then the highest Id. Usage counts include only active outlets and users and enabled
@@ -141,7 +141,7 @@ ORDER BY CASE s.Status WHEN N'Active' THEN 1 WHEN N'GracePeriod' THEN 2 WHEN N'P
         // The first reader is disposed before the feature query runs on the same connection,
         // because a second open reader on that connection would fail.
         var result=ReadSubscription(reader);await reader.DisposeAsync();
-        await using var featureCommand=cgx.Database.GetDbConnection().CreateCommand();
+        await using var featureCommand=context.Database.GetDbConnection().CreateCommand();
         // Lists features that are either enabled for the business or included in its plan, with a
         // flag for each. Core features come first. A feature with neither flag is left out.
         featureCommand.CommandText="""
@@ -161,7 +161,7 @@ ORDER BY f.IsCore DESC,f.Name;
     }
     public async Task<List<SubscriptionEventDto>> GetSubscriptionEventsAsync(int?clientTenantId=null,CancellationToken cancellationToken=default)
     {
-        var tenantId=ResolveSubscriptionTenant(clientTenantId);await using var command=cgx.Database.GetDbConnection().CreateCommand();
+        var tenantId=ResolveSubscriptionTenant(clientTenantId);await using var command=context.Database.GetDbConnection().CreateCommand();
         // Returns at most the 100 newest events. An empty stored PlanName falls back to the
         // current plan name, then to the plan code.
         command.CommandText="""
@@ -179,7 +179,7 @@ ORDER BY e.CreatedAt DESC,e.Id DESC;
     }
     public async Task<List<SubscriptionAlertDto>> GetSubscriptionAlertsAsync(int?clientTenantId=null,CancellationToken cancellationToken=default)
     {
-        var tenantId=ResolveSubscriptionTenant(clientTenantId);await using var command=cgx.Database.GetDbConnection().CreateCommand();
+        var tenantId=ResolveSubscriptionTenant(clientTenantId);await using var command=context.Database.GetDbConnection().CreateCommand();
         // Returns at most 30 alerts, unread ones first, newest first within each group. The cap
         // means older unread alerts can be cut off.
         command.CommandText="""
@@ -194,10 +194,10 @@ ORDER BY CASE WHEN ReadAt IS NULL THEN 0 ELSE 1 END,CreatedAt DESC,Id DESC;
     }
     public async Task MarkSubscriptionAlertReadAsync(long alertId,CancellationToken cancellationToken=default)
     {
-        await using var command=cgx.Database.GetDbConnection().CreateCommand();
+        await using var command=context.Database.GetDbConnection().CreateCommand();
         // Super admins can mark any alert by id. Other callers are limited to alerts of their
         // resolved tenant, so a foreign or unknown id updates no rows and raises no error.
-        command.CommandText=cgy.IsSuperAdmin?"""
+        command.CommandText=currentUser.IsSuperAdmin?"""
 UPDATE dbo.TenantSubscriptionAlerts
 SET ReadAt=COALESCE(ReadAt,SYSUTCDATETIME())
 WHERE Id=@Id;
@@ -208,7 +208,7 @@ WHERE Id=@Id AND ClientTenantId=@ClientTenantId;
 """;Add(command,"@Id",alertId);
         // @ClientTenantId is bound only for the tenant-scoped statement, which is the only one
         // that refers to it.
-        if(!cgy.IsSuperAdmin)Add(command,"@ClientTenantId",ResolveSubscriptionTenant(null));
+        if(!currentUser.IsSuperAdmin)Add(command,"@ClientTenantId",ResolveSubscriptionTenant(null));
         await EnsureOpenAsync(cancellationToken);await command.ExecuteNonQueryAsync(cancellationToken);
     }
 }

@@ -1,4 +1,5 @@
 using System.Data;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using POS.Application.Interfaces.Repositories;
@@ -17,18 +18,18 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
         // Only inserts take a serializable transaction, since only they consume subscription
         // capacity; updates run without one.
         var transaction = request.Id == 0
-            ? await cgx.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, cancellationToken)
+            ? await context.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, cancellationToken)
             : null;
         try
         {
             // Super admins act on the tenant in the request; everyone else is pinned to their own
             // tenant regardless of what they send.
-            var clientTenantId = cgy.IsSuperAdmin ? request.ClientTenantId : cgy.ClientTenantId;
+            var clientTenantId = currentUser.IsSuperAdmin ? request.ClientTenantId : currentUser.ClientTenantId;
             // The capacity check and the insert share the transaction, so the range locks taken in
             // the check hold until commit and two concurrent inserts cannot both pass a limit with
             // one slot left.
             if (request.Id == 0) await EnsureSubscriptionCapacityAsync(clientTenantId, "User", transaction!.GetDbTransaction(), cancellationToken);
-        using var command = cgx.Database.GetDbConnection().CreateCommand();
+        using var command = context.Database.GetDbConnection().CreateCommand();
         command.Transaction = transaction?.GetDbTransaction();
         command.CommandText = "dbo.usp_OwnerAdmin_UpsertStaffUser";
         command.CommandType = CommandType.StoredProcedure;
@@ -42,7 +43,7 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
         // Duplicate outlet ids are removed before joining into a comma list, e.g. [3,3,7] becomes
         // "3,7".
         Add(command, "@OutletIds", string.Join(',', request.OutletIds.Distinct()));
-        Add(command, "@ClientTenantId", cgy.IsSuperAdmin ? request.ClientTenantId.HasValue ? request.ClientTenantId.Value : DBNull.Value : TenantScope);
+        Add(command, "@ClientTenantId", currentUser.IsSuperAdmin ? request.ClientTenantId.HasValue ? request.ClientTenantId.Value : DBNull.Value : TenantScope);
         using var reader = await command.ExecuteReaderAsync(cancellationToken);
         if (!await reader.ReadAsync(cancellationToken)) throw new InvalidOperationException("Staff user was not saved.");
         var result = ReadStaffUser(reader);
@@ -59,7 +60,7 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
     {
         // Null, zero or negative tenant ids are rejected before any database call.
         if (!clientTenantId.HasValue || clientTenantId.Value <= 0) throw new BusinessRuleException("The operation is not linked to a client subscription.");
-        using var command = cgx.Database.GetDbConnection().CreateCommand();
+        using var command = context.Database.GetDbConnection().CreateCommand();
         command.Transaction = transaction;
         // Among several subscription rows the most operational status wins, then the latest
         // updated. A maximum of zero or less means no limit; otherwise creation fails once active
@@ -98,7 +99,7 @@ IF @Maximum>0 AND @Current>=@Maximum
 
     public async Task DeleteStaffUserAsync(int id, CancellationToken cancellationToken = default)
     {
-        using var command = cgx.Database.GetDbConnection().CreateCommand();
+        using var command = context.Database.GetDbConnection().CreateCommand();
         command.CommandText = "dbo.usp_OwnerAdmin_DeleteStaffUser"; command.CommandType = CommandType.StoredProcedure;
         Add(command, "@Id", id); Add(command, "@ClientTenantId", TenantScope);
         // Opening after building the command is fine, since the command only needs an open
@@ -109,7 +110,7 @@ IF @Maximum>0 AND @Current>=@Maximum
 
     public async Task<List<ApprovalRuleDto>> GetApprovalRulesAsync(CancellationToken cancellationToken = default)
     {
-        using var command = cgx.Database.GetDbConnection().CreateCommand();
+        using var command = context.Database.GetDbConnection().CreateCommand();
         command.CommandText = "dbo.usp_OwnerAdmin_GetApprovalRules"; command.CommandType = CommandType.StoredProcedure;
         await EnsureOpenAsync(cancellationToken);
         var rules = new List<ApprovalRuleDto>();
@@ -120,7 +121,7 @@ IF @Maximum>0 AND @Current>=@Maximum
 
     public async Task<ApprovalRuleDto> SaveApprovalRuleAsync(ApprovalRuleUpsertDto request, CancellationToken cancellationToken = default)
     {
-        using var command = cgx.Database.GetDbConnection().CreateCommand();
+        using var command = context.Database.GetDbConnection().CreateCommand();
         command.CommandText = "dbo.usp_OwnerAdmin_SaveApprovalRule"; command.CommandType = CommandType.StoredProcedure;
         Add(command, "@Id", request.Id); Add(command, "@ActionCode", request.ActionCode.Trim());
         Add(command, "@RequiresApproval", request.RequiresApproval);
@@ -141,8 +142,8 @@ IF @Maximum>0 AND @Current>=@Maximum
             throw new InvalidOperationException("Credit approval amount must be positive and have at most two decimal places.");
         // An empty outlet list imposes no outlet restriction here; only super admins and users
         // assigned the outlet pass otherwise.
-        if (!cgy.IsSuperAdmin && cgy.OutletIds.Count > 0 &&
-            !cgy.OutletIds.Contains(request.OutletId))
+        if (!currentUser.IsSuperAdmin && currentUser.OutletIds.Count > 0 &&
+            !currentUser.OutletIds.Contains(request.OutletId))
             throw new UnauthorizedAccessException("This outlet is not assigned to you.");
 
         // Upper bound is exclusive, so the code is always exactly six digits, 100000 to 999999,
@@ -150,23 +151,23 @@ IF @Maximum>0 AND @Current>=@Maximum
         var otpCode = System.Security.Cryptography.RandomNumberGenerator.GetInt32(100000, 1000000).ToString(System.Globalization.CultureInfo.InvariantCulture);
         // The protector purpose string isolates these ciphertexts; changing it makes every
         // previously protected value unreadable.
-        var protectedOtp = (cgz ?? throw new InvalidOperationException("OTP encryption is not configured."))
+        var protectedOtp = (dataProtectionProvider ?? throw new InvalidOperationException("OTP encryption is not configured."))
             .CreateProtector("Galdano.CreditApprovalOtp.v1").Protect(otpCode);
         var approvalId = Guid.NewGuid();
         // A separate purpose keeps the SMS payload readable only by a protector created with this
         // exact string.
-        var smsProtector = cgz.CreateProtector("Galdano.SmsPayload.v1");
+        var smsProtector = dataProtectionProvider.CreateProtector("Galdano.SmsPayload.v1");
         var PayloadAmount = request.Amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
         // Payload is a JSON array of code, request id without hyphens, and amount fixed to two
         // decimals, e.g. 1250.5 becomes "1250.50"; whoever unprotects it depends on this order.
         var smsPayload = smsProtector.Protect(System.Text.Json.JsonSerializer.Serialize(new[]{otpCode,approvalId.ToString("N"),PayloadAmount}));
         // A transaction is started only when none is active, so the request row and its SMS outbox
         // rows are written together; an ambient transaction is left for the caller to commit.
-        await using var ownedTransaction = cgx.Database.CurrentTransaction is null ? await cgx.Database.BeginTransactionAsync(cancellationToken) : null;
-        using var command = cgx.Database.GetDbConnection().CreateCommand();
+        await using var ownedTransaction = context.Database.CurrentTransaction is null ? await context.Database.BeginTransactionAsync(cancellationToken) : null;
+        using var command = context.Database.GetDbConnection().CreateCommand();
         // Read after the possible begin so the command enlists in whichever transaction is now
         // current.
-        command.Transaction = cgx.Database.CurrentTransaction?.GetDbTransaction();
+        command.Transaction = context.Database.CurrentTransaction?.GetDbTransaction();
         // The stored OtpCode column holds a SHA-256 hex digest of the request id concatenated with
         // the code, never the plain code; validation rebuilds the same digest, so the id format
         // and concatenation order must stay identical in both batches.
@@ -256,9 +257,9 @@ WHERE Id = @Id;";
         // compares against the database clock, so clock drift between them shortens or lengthens
         // the window.
         Add(command, "@ExpiresAt", DateTime.UtcNow.AddMinutes(5));
-        Add(command, "@RequestedByUserId", cgy.UserId.HasValue ? cgy.UserId.Value : DBNull.Value);
-        Add(command, "@RequestedByStaffUserId", cgy.StaffUserId.HasValue ? cgy.StaffUserId.Value : DBNull.Value);
-        Add(command, "@RequestedByName", cgy.DisplayName);
+        Add(command, "@RequestedByUserId", currentUser.UserId.HasValue ? currentUser.UserId.Value : DBNull.Value);
+        Add(command, "@RequestedByStaffUserId", currentUser.StaffUserId.HasValue ? currentUser.StaffUserId.Value : DBNull.Value);
+        Add(command, "@RequestedByName", currentUser.DisplayName);
         Add(command, "@ClientTenantId", TenantScope);
         await EnsureOpenAsync(cancellationToken);
         using var reader = await command.ExecuteReaderAsync(cancellationToken);
@@ -272,8 +273,8 @@ WHERE Id = @Id;";
 
     private async Task<ApprovalValidationResultDto> ValidateApprovalOtpCoreAsync(ApprovalOtpValidateDto request, CancellationToken cancellationToken)
     {
-        using var command = cgx.Database.GetDbConnection().CreateCommand();
-        command.Transaction = cgx.Database.CurrentTransaction?.GetDbTransaction();
+        using var command = context.Database.GetDbConnection().CreateCommand();
+        command.Transaction = context.Database.CurrentTransaction?.GetDbTransaction();
         // The batch opens its own transaction with XACT_ABORT so the attempt counter, consumption
         // and audit row commit or roll back together; the UPDLOCK/HOLDLOCK read keeps a second
         // concurrent check on the same request from passing before the first marks it consumed.
@@ -356,7 +357,7 @@ SELECT CAST(1 AS bit) AS IsRequired,
         Add(command, "@RequestId", request.RequestId);
         Add(command, "@Amount", request.Amount);
         Add(command, "@CustomerName", request.CustomerName.Trim());
-        Add(command, "@RequestingUserId", cgy.UserId.HasValue ? cgy.UserId.Value : DBNull.Value);
+        Add(command, "@RequestingUserId", currentUser.UserId.HasValue ? currentUser.UserId.Value : DBNull.Value);
         Add(command, "@ActionCode", request.ActionCode.Trim());
         Add(command, "@OtpCode", request.OtpCode.Trim());
         Add(command, "@OutletId", request.OutletId);

@@ -9,7 +9,7 @@ namespace POS.Infrastructure.Repositories
     {
         private async Task<bool> TableColumnExistsAsync(string columnName, CancellationToken cancellationToken)
         {
-            await using var command = cgx.Database.GetDbConnection().CreateCommand();
+            await using var command = context.Database.GetDbConnection().CreateCommand();
             AttachCurrentTransaction(command);
             // COL_LENGTH returns NULL when either the table or the column is missing, so a missing
             // table also reads as false.

@@ -12,11 +12,11 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
     /// over all tenants. That query supplies setup, stock, subscription and hub figures, matched to
     /// the list by tenant Id.
     /// </summary>
-    public async Task<List<ClientTenantDto>> GetClientTenantsAsync(CancellationToken cancellationToken = default)
+    public async Task<List<ClientTenantDto>> GetClientsAsync(CancellationToken cancellationToken = default)
     {
         // The command is created on the EF context's own connection, so both commands here run on
         // that connection rather than on a separate one.
-        await using var cmd = _context.Database.GetDbConnection().CreateCommand();
+        await using var cmd = context.Database.GetDbConnection().CreateCommand();
         cmd.CommandText = "dbo.usp_SuperAdmin_GetClients";
         cmd.CommandType = CommandType.StoredProcedure;
 
@@ -40,11 +40,11 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
         {
             // RequireHsnForGstBilling is switched here in C# instead of with COL_LENGTH. Only one
             // of two fixed fragments is spliced into the SQL, and a missing column reads as false.
-            var requireHsnSql = await ClientTenantColumnExistsAsync("RequireHsnForGstBilling", cancellationToken)
+            var requireHsnSql = await TableColumnExistsAsync("RequireHsnForGstBilling", cancellationToken)
                 ? "c.RequireHsnForGstBilling"
                 : "CAST(0 AS bit)";
 
-            await using var healthCmd = _context.Database.GetDbConnection().CreateCommand();
+            await using var healthCmd = context.Database.GetDbConnection().CreateCommand();
             // Each OUTER APPLY yields at most one row per tenant: the aggregates always yield
             // exactly one and the TOP (1) blocks yield one or none. The result therefore keeps one
             // row per ClientTenants row, and no join multiplies another block's counts.

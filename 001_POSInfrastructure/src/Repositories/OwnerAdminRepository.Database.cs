@@ -17,7 +17,7 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
     {
         // Every query below reads across all tenants, so the check has to run before any database
         // work starts.
-        if (!cgy.IsSuperAdmin)
+        if (!currentUser.IsSuperAdmin)
         {
             throw new UnauthorizedAccessException("Only Super Admin can view the platform fleet.");
         }
@@ -28,11 +28,11 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
         var clients = await GetClientsAsync(cancellationToken);
         // The readiness column is only selected when it exists in this database. Without it every
         // hub reports not ready instead of the query failing.
-        var readinessSelect = await OutletHubColumnExistsAsync("OperationalDataReady", cancellationToken)
+        var readinessSelect = await ColumnExistsAsync("OperationalDataReady", cancellationToken)
             ? "CAST(ISNULL(h.OperationalDataReady, 0) AS bit)"
             : "CAST(0 AS bit)";
         var hubs = new List<PlatformFleetHubDto>();
-        await using (var command = cgx.Database.GetDbConnection().CreateCommand())
+        await using (var command = context.Database.GetDbConnection().CreateCommand())
         {
             // The command is enlisted in any transaction already open on the shared connection so
             // it can run inside that transaction.
@@ -86,7 +86,7 @@ ORDER BY c.Name, o.Name, h.HubName;";
         }
 
         var entitlementByTenant = new Dictionary<int, List<SubscriptionAppEntitlementDto>>();
-        await using (var command = cgx.Database.GetDbConnection().CreateCommand())
+        await using (var command = context.Database.GetDbConnection().CreateCommand())
         {
             AttachCurrentTransaction(command);
             // This picks exactly one subscription row per tenant. The order of preference is
@@ -224,9 +224,9 @@ WHERE RowNumber = 1;";
             await EnsureOpenAsync(cancellationToken);
             // The client upsert and all follow-up writes share one transaction. A failure in the
             // tax or feature step also rolls back the client row.
-            await using var transaction = await cgx.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted, cancellationToken);
+            await using var transaction = await context.Database.BeginTransactionAsync(IsolationLevel.ReadCommitted, cancellationToken);
 
-            await using (var command = cgx.Database.GetDbConnection().CreateCommand())
+            await using (var command = context.Database.GetDbConnection().CreateCommand())
             {
                 // The command must be enlisted in the open transaction explicitly. A command
                 // created from the raw connection does not pick it up by itself.
@@ -259,7 +259,7 @@ WHERE RowNumber = 1;";
                 // connection, and it cannot execute while this reader is still open.
                 await reader.DisposeAsync();
 
-                await using var taxCommand = cgx.Database.GetDbConnection().CreateCommand();
+                await using var taxCommand = context.Database.GetDbConnection().CreateCommand();
                 taxCommand.Transaction = transaction.GetDbTransaction();
                 // The HSN column is updated through dynamic SQL only when the column exists, so
                 // this batch still compiles against databases that lack it. The legal entity MAIN

@@ -4,7 +4,7 @@ using POS.Application.Interfaces.Services;
 using POS.Infrastructure.Data;
 using POS.Shared.Dtos;
 using POS.Shared.Entities;
-using POS.Shared.Models;
+using POS.Shared.Utilities;
 
 namespace POS.Infrastructure.Repositories;
 

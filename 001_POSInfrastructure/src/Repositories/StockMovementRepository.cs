@@ -233,7 +233,7 @@ public class StockMovementRepository : IStockMovementRepository
             x.ProductId == productId && x.ProductVariantId == productVariantId)
             .Select(x => (int?)x.Quantity).SingleOrDefaultAsync(cancellationToken) ?? 0;
 
-    public async Task<Dictionary<(int ProductId, int? VariantId), int>> GetBalanceSnapshotAsync(
+    public async Task<Dictionary<(int ProductId, int? ProductVariantId), int>> GetBalanceSnapshotAsync(
         CancellationToken cancellationToken = default)
     {
         var query = dbContext.InventoryBalances.AsQueryable();

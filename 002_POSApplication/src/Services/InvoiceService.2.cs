@@ -4,6 +4,7 @@ using POS.Shared.Dtos;
 using POS.Shared.Entities;
 using POS.Shared.Enums;
 using POS.Shared.Exceptions;
+using POS.Shared.Utilities;
 
 namespace POS.Application.Services;
 
@@ -19,7 +20,7 @@ public partial class InvoiceService : IInvoiceService
         // The upper bound is the start of the day after toDate, used exclusively, so the whole
         // last business day is included.
         var toExclusiveUtc = BusinessDateStartUtc(toDate.Date.AddDays(1));
-        var periodInvoices = (await invoices.GetAllAsync(cancellationToken))
+        var periodInvoices = (await _invoiceRepository.GetAllAsync(cancellationToken))
             .Where(invoice => invoice.InvoiceDate >= fromUtc && invoice.InvoiceDate < toExclusiveUtc)
             .Where(invoice => request.OutletId is not > 0 || invoice.OutletId == request.OutletId)
             .ToList();
@@ -30,9 +31,9 @@ public partial class InvoiceService : IInvoiceService
         var cogs = lineFacts.Sum(line => line.CostOfGoodsSold);
         // Repair revenue comes from the financial account turnover, not from invoices, and is read
         // only when the user has a positive client tenant id. Otherwise it is zero.
-        var repairRevenue = currentUser.ClientTenantId is > 0
-            ? await financialAccounts.GetAccountTurnoverAsync(
-                currentUser.ClientTenantId.Value, request.OutletId,
+        var repairRevenue = _currentUser.ClientTenantId is > 0
+            ? await _financialAccountRepository.GetAccountTurnoverAsync(
+                _currentUser.ClientTenantId.Value, request.OutletId,
                 "REPAIR_REVENUE", fromUtc, toExclusiveUtc, cancellationToken)
             : 0m;
         // Margins use sales net revenue plus repair revenue as the denominator. For example, with
@@ -41,7 +42,7 @@ public partial class InvoiceService : IInvoiceService
         var grossProfit = combinedRevenue - cogs;
         // Take caps expenses at 1000 rows, so operating expense totals cover at most that many
         // entries.
-        var expenses = await operatingExpenses.GetAsync(new OperatingExpenseFilterDto
+        var expenses = await _operatingExpenseRepository.GetAsync(new OperatingExpenseFilterDto
         {
             FromDate = fromDate.Date, ToDate = toDate.Date,
             OutletId = request.OutletId is > 0 ? request.OutletId : null, Take = 1000,
@@ -113,12 +114,12 @@ public partial class InvoiceService : IInvoiceService
 
     public Task<InvoiceDetailDto> CreateAsync(
         CreateInvoiceDto request, CancellationToken cancellationToken = default) =>
-        OutletOperationTransaction.RunAsync(unitOfWork, () => CreateAsyncCore(request, cancellationToken), cancellationToken);
+        OutletOperationTransaction.RunAsync(_unitOfWork, () => CreateAsyncCore(request, cancellationToken), cancellationToken);
 
     public Task<InvoiceDetailDto> CollectPaymentAsync(
         int invoiceId, CollectInvoicePaymentDto request,
         CancellationToken cancellationToken = default) =>
-        OutletOperationTransaction.RunAsync(unitOfWork, () => CollectPaymentAsyncCore(invoiceId, request, cancellationToken), cancellationToken);
+        OutletOperationTransaction.RunAsync(_unitOfWork, () => CollectPaymentAsyncCore(invoiceId, request, cancellationToken), cancellationToken);
 
     private async Task<InvoiceDetailDto> CollectPaymentAsyncCore(
         int invoiceId, CollectInvoicePaymentDto request,
@@ -126,12 +127,12 @@ public partial class InvoiceService : IInvoiceService
     {
         // Locking the invoice first serialises concurrent collections on it, so two requests
         // cannot both read the same outstanding balance and overpay it.
-        await invoices.LockCollectionAsync(invoiceId, cancellationToken);
+        await _invoiceRepository.LockCollectionAsync(invoiceId, cancellationToken);
         var commandHash = BillingCommandIdentity.Hash(request.CommandId,
             new { InvoiceId = invoiceId, request });
         // The command lock comes before the replay check below, so a retried command waits for the
         // first attempt and then finds its payment, not a second one.
-        await invoices.LockClientCommandAsync(request.CommandId, cancellationToken);
+        await _invoiceRepository.LockClientCommandAsync(request.CommandId, cancellationToken);
         if (request.Amount <= 0)
         {
             throw new BusinessRuleException("Settlement amount must be greater than zero.");
@@ -141,9 +142,9 @@ public partial class InvoiceService : IInvoiceService
             throw new BusinessRuleException("Collect an outstanding invoice using Cash, Card, or UPI. Credit is the unpaid receivable balance, not a collection method.");
         }
 
-        var invoice = await invoices.GetByIdAsync(invoiceId, cancellationToken)
+        var invoice = await _invoiceRepository.GetByIdAsync(invoiceId, cancellationToken)
             ?? throw new BusinessRuleException("Invoice was not found.");
-        if (!currentUser.IsSuperAdmin && !currentUser.OutletIds.Contains(invoice.OutletId.GetValueOrDefault()))
+        if (!_currentUser.IsSuperAdmin && !_currentUser.OutletIds.Contains(invoice.OutletId.GetValueOrDefault()))
         {
             throw new UnauthorizedAccessException("You do not have access to this invoice's outlet.");
         }
@@ -161,7 +162,7 @@ public partial class InvoiceService : IInvoiceService
         // their own payments.
         var allocatedCollection = invoice.IsSalesReturn
             ? 0
-            : await invoices.GetAllocatedReceivableAsync(invoiceId, cancellationToken);
+            : await _invoiceRepository.GetAllocatedReceivableAsync(invoiceId, cancellationToken);
         var existingSettlement = settledPayment + allocatedCollection;
         // If settlement already exceeds the grand total, the shortfall is clamped to zero and the
         // request is rejected below.
@@ -207,10 +208,10 @@ public partial class InvoiceService : IInvoiceService
                 ? invoice.RefundReferenceNumber : request.ReferenceNumber.Trim();
             invoice.RefundStatus = SettlementStatus(projectedSettlement, invoice.GrandTotal, "Refunded");
         }
-        invoices.Update(invoice);
-        await unitOfWork.SaveChangesAsync(cancellationToken);
+        _invoiceRepository.Update(invoice);
+        await _unitOfWork.SaveChangesAsync(cancellationToken);
         // The offline operation is recorded only after SaveChangesAsync has written the payment.
-        await offlineOperations.RecordAsync("Payment", "Collect", invoice.InvoiceNumber, new OutletPaymentSnapshotDto
+        await _offlineOperationRecorder.RecordAsync("Payment", "Collect", invoice.InvoiceNumber, new OutletPaymentSnapshotDto
         {
             OutletId = invoice.OutletId.GetValueOrDefault(),
             InvoiceNumber = invoice.InvoiceNumber,
@@ -218,7 +219,7 @@ public partial class InvoiceService : IInvoiceService
             Payment = OutletSnapshotScalars.Copy(collectedPayment)
         }, cancellationToken);
         // The invoice is reloaded so the returned DTO reflects what was persisted.
-        var updated = await invoices.GetByIdAsync(invoice.Id, cancellationToken)
+        var updated = await _invoiceRepository.GetByIdAsync(invoice.Id, cancellationToken)
             ?? throw new BusinessRuleException("Invoice was not saved correctly.");
         return updated.ToDetailDto();
     }
@@ -256,9 +257,9 @@ public partial class InvoiceService : IInvoiceService
     private void RequirePermission(string code, string message)
     {
         // Super admins and the OWNER role, matched case-insensitively, skip the permission check.
-        if (!currentUser.IsSuperAdmin &&
-            !string.Equals(currentUser.RoleCode, "OWNER", StringComparison.OrdinalIgnoreCase) &&
-            !currentUser.HasPermission(code))
+        if (!_currentUser.IsSuperAdmin &&
+            !string.Equals(_currentUser.RoleCode, "OWNER", StringComparison.OrdinalIgnoreCase) &&
+            !_currentUser.HasPermission(code))
         {
             throw new UnauthorizedAccessException(message);
         }

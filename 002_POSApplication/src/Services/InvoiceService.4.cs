@@ -4,12 +4,11 @@ using System.Linq;
 using System.Text.Json;
 using POS.Application.Interfaces.Repositories;
 using POS.Application.Interfaces.Services;
-using POS.Shared.Business;
-using POS.Shared.Constants;
+using POS.Shared.Exceptions;
+using POS.Shared.Utilities;
 using POS.Shared.Dtos;
 using POS.Shared.Entities;
 using POS.Shared.Enums;
-using POS.Shared.Response;
 
 namespace POS.Application.Services
 {

@@ -197,9 +197,9 @@ public partial class InvoiceService : IInvoiceService
         CancellationToken cancellationToken = default)
     {
         RequirePermission("pos.bill.create", "You do not have permission to create bills.");
-        var outlet = await _invoices.GetOutletAsync(outletId, cancellationToken)
+        var outlet = await _invoiceRepository.GetOutletAsync(outletId, cancellationToken)
             ?? throw new BusinessRuleException("Selected outlet was not found.");
-        if (!_current.IsSuperAdmin && !CanAccessOutlet(outlet))
+        if (!_currentUser.IsSuperAdmin && !CanAccessOutlet(outlet))
         {
             throw new BusinessRuleException("Selected outlet does not belong to your client account.");
         }
@@ -211,7 +211,7 @@ public partial class InvoiceService : IInvoiceService
             .Where(method => method.HasValue)
             .Select(method => method!.Value)
             .ToList();
-        var tenantId = outlet.ClientTenantId ?? _current.ClientTenantId
+        var tenantId = outlet.ClientTenantId ?? _currentUser.ClientTenantId
             ?? throw new BusinessRuleException("The selected outlet is not assigned to a client account.");
         return await BuildAccountingReadinessAsync(
             tenantId,
@@ -230,10 +230,10 @@ public partial class InvoiceService : IInvoiceService
     {
         // Tenant accounts are ensured before reading, so the checks below see any defaults that
         // step creates.
-        await _accounts.EnsureTenantAccountsAsync(tenantId, cancellationToken);
-        var accounts = await _accounts.GetAccountsAsync(tenantId, outletId, cancellationToken);
-        var mappings = await _accounts.GetMappingsAsync(tenantId, cancellationToken);
-        var periods = await _accounts.GetPeriodsAsync(tenantId, cancellationToken);
+        await _financialAccountRepository.EnsureTenantAccountsAsync(tenantId, cancellationToken);
+        var accounts = await _financialAccountRepository.GetAccountsAsync(tenantId, outletId, cancellationToken);
+        var mappings = await _financialAccountRepository.GetMappingsAsync(tenantId, cancellationToken);
+        var periods = await _financialAccountRepository.GetPeriodsAsync(tenantId, cancellationToken);
         var result = new InvoiceAccountingReadinessDto();
         // All seven tax and revenue accounts are required even if the sale uses only some GST
         // components.
@@ -332,8 +332,8 @@ public partial class InvoiceService : IInvoiceService
     /// list.
     /// </summary>
     private bool CanAccessOutlet(Outlet outlet)
-        => _current.IsSuperAdmin ||
-            (_current.ClientTenantId.HasValue
-                ? outlet.ClientTenantId == _current.ClientTenantId
-                : _current.OutletIds.Contains(outlet.Id));
+        => _currentUser.IsSuperAdmin ||
+            (_currentUser.ClientTenantId.HasValue
+                ? outlet.ClientTenantId == _currentUser.ClientTenantId
+                : _currentUser.OutletIds.Contains(outlet.Id));
 }

@@ -10,22 +10,22 @@ namespace POS.Application.Services;
 
 public partial class InvoiceService : IInvoiceService
 {
-    public async Task<InvoiceDetailDto> CreateAsync(CreateInvoiceDto request, CancellationToken cancellationToken = default)
+    private async Task<InvoiceDetailDto> CreateAsyncCore(CreateInvoiceDto request, CancellationToken cancellationToken = default)
     {
         RequirePermission("pos.bill.create", "You do not have permission to create bills.");
         var requestHash = BillingCommandIdentity.Hash(request.CommandId, request);
-        await _invoices.LockClientCommandAsync(request.CommandId, cancellationToken);
-        var existingByCommand = await _invoices.GetByClientCommandIdAsync(request.CommandId, cancellationToken);
+        await _invoiceRepository.LockClientCommandAsync(request.CommandId, cancellationToken);
+        var existingByCommand = await _invoiceRepository.GetByClientCommandIdAsync(request.CommandId, cancellationToken);
         if (existingByCommand is not null)
         {
-            if (!_tenantContext.IsSuperAdmin && !_tenantContext.OutletIds.Contains(existingByCommand.OutletId ?? 0))
+            if (!_currentUser.IsSuperAdmin && !_currentUser.OutletIds.Contains(existingByCommand.OutletId ?? 0))
                 throw new UnauthorizedAccessException("You do not have access to this invoice's outlet.");
             BillingCommandIdentity.Verify(existingByCommand.ClientCommandHash, requestHash);
             return existingByCommand.ToDetailDto();
         }
-        if (_operationContext.OperationId is { } operationId)
+        if (_replayContext.OperationId is { } operationId)
         {
-            var existingBySource = await _invoices.GetBySourceOperationIdAsync(operationId, cancellationToken);
+            var existingBySource = await _invoiceRepository.GetBySourceOperationIdAsync(operationId, cancellationToken);
             if (existingBySource is not null) return existingBySource.ToDetailDto();
         }
         if (request.IsSalesReturn)
@@ -33,22 +33,22 @@ public partial class InvoiceService : IInvoiceService
         if (request.Items.Count == 0)
             throw new BusinessRuleException("Invoice must contain at least one item.");
 
-        var operationTimeUtc = _operationContext.OccurredAtUtc ?? DateTime.UtcNow;
+        var operationTimeUtc = _replayContext.OccurredAtUtc ?? DateTime.UtcNow;
         var invoiceDate = request.InvoiceDate == default ? operationTimeUtc : request.InvoiceDate;
-        var tenantId = _tenantContext.IsSuperAdmin ? null : _tenantContext.ClientTenantId;
+        var tenantId = _currentUser.IsSuperAdmin ? null : _currentUser.ClientTenantId;
         if (request.OutletId is null or <= 0)
             throw new BusinessRuleException("Select an outlet before saving the invoice.");
-        var outlet = await _invoices.GetOutletAsync(request.OutletId.Value, cancellationToken);
+        var outlet = await _invoiceRepository.GetOutletAsync(request.OutletId.Value, cancellationToken);
         if (outlet is null)
             throw new BusinessRuleException("Selected outlet was not found.");
         if (!outlet.IsActive)
             throw new BusinessRuleException("Selected outlet is inactive.");
-        if (!_tenantContext.IsSuperAdmin && !CanAccessOutlet(outlet))
+        if (!_currentUser.IsSuperAdmin && !CanAccessOutlet(outlet))
             throw new BusinessRuleException("Selected outlet does not belong to your client account.");
         tenantId ??= outlet.ClientTenantId;
         if (!tenantId.HasValue) throw new BusinessRuleException("The selected outlet is not assigned to a client account.");
         var outletId = tenantId.Value;
-        var billingSettings = await _clients.GetReceiptTemplateSettingsAsync(outlet.Id, outletId, cancellationToken);
+        var billingSettings = await _ownerAdminRepository.GetReceiptTemplateSettingsAsync(outlet.Id, outletId, cancellationToken);
         var paymentMethodsUsed = request.Payments
             .Where(payment => payment.Amount > 0)
             .Select(payment => payment.Method)
@@ -58,8 +58,8 @@ public partial class InvoiceService : IInvoiceService
         var accountingReadiness = await BuildAccountingReadinessAsync(outletId, outlet.Id, invoiceDate, paymentMethodsUsed, cancellationToken);
         if (!accountingReadiness.IsReady)
             throw new BusinessRuleException("Accounts are not ready for this invoice: " + string.Join(" ", accountingReadiness.Errors));
-        var currentShift = await _shifts.RequireUsableOpenShiftAsync(outlet.Id, cancellationToken);
-        if (request.CustomerId is not null && await _customers.GetByIdAsync(request.CustomerId.Value, cancellationToken) is null)
+        var currentShift = await _shiftService.RequireUsableOpenShiftAsync(outlet.Id, cancellationToken);
+        if (request.CustomerId is not null && await _customerRepository.GetByIdAsync(request.CustomerId.Value, cancellationToken) is null)
             throw new BusinessRuleException("Selected customer was not found for your client account.");
         var assignment = BillAssignmentDto.From(request.AssignedTo, request.AssignedRole, request.AssignedStaffUserId, request.AssignedStaffName);
 
@@ -67,7 +67,7 @@ public partial class InvoiceService : IInvoiceService
         var previousReturns = new List<Invoice>();
         if (request.IsSalesReturn && request.OriginalInvoiceId is not null)
         {
-            originalInvoice = await _invoices.GetByIdAsync(request.OriginalInvoiceId.Value, cancellationToken)
+            originalInvoice = await _invoiceRepository.GetByIdAsync(request.OriginalInvoiceId.Value, cancellationToken)
                 ?? throw new BusinessRuleException("Original invoice was not found for this sales return.");
 
             if (originalInvoice.IsSalesReturn)
@@ -75,17 +75,17 @@ public partial class InvoiceService : IInvoiceService
             if (originalInvoice.OutletId != outlet.Id)
                 throw new BusinessRuleException("Return must be processed from the original invoice outlet.");
 
-            previousReturns = await _invoices.GetReturnsForOriginalInvoiceAsync(originalInvoice.Id, cancellationToken);
+            previousReturns = await _invoiceRepository.GetReturnsForOriginalInvoiceAsync(originalInvoice.Id, cancellationToken);
         }
 
-        var invoiceNumber = _operationContext.IsReplay
-            ? _operationContext.ReservedDocumentNumber
-            : await _invoices.GetNextInvoiceNumberAsync(outlet.Id, tenantId, cancellationToken);
-        if (_operationContext.IsReplay)
+        var invoiceNumber = _replayContext.IsReplay
+            ? _replayContext.ReservedDocumentNumber
+            : await _invoiceRepository.GetNextInvoiceNumberAsync(outlet.Id, tenantId, cancellationToken);
+        if (_replayContext.IsReplay)
         {
             if (string.IsNullOrWhiteSpace(invoiceNumber))
                 throw new BusinessRuleException("The offline invoice is missing its reserved invoice number.", "Offline invoice number missing");
-            await _invoices.RegisterReplayedInvoiceNumberAsync(outlet.Id, tenantId, invoiceNumber, cancellationToken);
+            await _invoiceRepository.RegisterReplayedInvoiceNumberAsync(outlet.Id, tenantId, invoiceNumber, cancellationToken);
         }
         var merchandiseSubTotal = request.Items.Sum(item => (item.UnitPrice * item.Quantity) - item.Discount);
         var bargainDiscountTotal = Math.Min(Math.Max(0, request.BargainDiscount), merchandiseSubTotal);
@@ -93,7 +93,7 @@ public partial class InvoiceService : IInvoiceService
         var redemptionItems = new List<CouponRedemptionItemDto>();
         foreach (var requestItem in request.Items)
         {
-            var quoteProduct = await _products.GetByIdAsync(requestItem.ProductId, cancellationToken)
+            var quoteProduct = await _productRepository.GetByIdAsync(requestItem.ProductId, cancellationToken)
                 ?? throw new BusinessRuleException($"Product {requestItem.ProductId} not found.");
             redemptionItems.Add(new CouponRedemptionItemDto
             {
@@ -105,7 +105,7 @@ public partial class InvoiceService : IInvoiceService
         if (!string.IsNullOrWhiteSpace(request.CouponCode))
         {
             RequirePermission("pos.coupon.redeem", "You do not have permission to redeem customer coupons.");
-            var coupon = await _clients.QuoteCouponRedemptionAsync(new CouponRedemptionQuoteDto
+            var coupon = await _ownerAdminRepository.QuoteCouponRedemptionAsync(new CouponRedemptionQuoteDto
             {
                 Code = request.CouponCode,
                 OutletId = outlet.Id,
@@ -121,15 +121,15 @@ public partial class InvoiceService : IInvoiceService
             request.CouponName = coupon.Name;
         }
         var discountTotal = couponDiscountTotal + bargainDiscountTotal;
-        var taxOwnerId = _tenantContext.IsSuperAdmin ? (int?)outlet.ClientTenantId : tenantId;
-        if (taxOwnerId is int clientTenantId && await _lockedPeriods.IsLockedAsync(clientTenantId, invoiceDate, cancellationToken))
+        var taxOwnerId = _currentUser.IsSuperAdmin ? (int?)outlet.ClientTenantId : tenantId;
+        if (taxOwnerId is int clientTenantId && await _gstComplianceRepository.IsLockedAsync(clientTenantId, invoiceDate, cancellationToken))
             throw new BusinessRuleException("This GST period is locked or filed. Post the transaction in an open period or create a controlled adjustment.");
-        var gstBilling = await _clients.GetClientTaxProfileAsync(taxOwnerId, cancellationToken);
+        var gstBilling = await _ownerAdminRepository.GetClientTaxProfileAsync(taxOwnerId, cancellationToken);
         var gstEnabled = gstBilling.IsGstRegistered;
-        var allTaxRules = gstEnabled ? await _clients.GetTaxRulesAsync(taxOwnerId, cancellationToken) : [];
+        var allTaxRules = gstEnabled ? await _ownerAdminRepository.GetTaxRulesAsync(taxOwnerId, cancellationToken) : [];
         var taxRules = gstEnabled ? allTaxRules.Where(rule => rule.IsActive).ToList() : [];
         var gstAmendments = gstEnabled
-            ? (await _clients.GetGstAmendmentsAsync(taxOwnerId, cancellationToken))
+            ? (await _ownerAdminRepository.GetGstAmendmentsAsync(taxOwnerId, cancellationToken))
                 .Where(x => x.IsActive)
                 .OrderByDescending(x => x.EffectiveFrom)
                 .ThenByDescending(x => x.Id)
@@ -137,7 +137,7 @@ public partial class InvoiceService : IInvoiceService
             : [];
         var customer = request.CustomerId is null
             ? null
-            : await _customers.GetByIdAsync(request.CustomerId.Value, cancellationToken);
+            : await _customerRepository.GetByIdAsync(request.CustomerId.Value, cancellationToken);
         var customerGstin = gstEnabled ? customer?.Gstin?.Trim().ToUpperInvariant() ?? string.Empty : string.Empty;
         var placeOfSupplyText = gstEnabled ? FirstNonBlank(customer?.PlaceOfSupply, customer?.BillingState, gstBilling.State, outlet.State) : string.Empty;
         var customerLegalName = gstEnabled ? FirstNonBlank(customer?.LegalName, customer?.Name) : string.Empty;
@@ -173,7 +173,7 @@ public partial class InvoiceService : IInvoiceService
         {
             ClientCommandId = request.CommandId,
             ClientCommandHash = requestHash,
-            SourceOperationId = _operationContext.OperationId,
+            SourceOperationId = _replayContext.OperationId,
             InvoiceNumber = invoiceNumber,
             ClientTenantId = taxOwnerId,
             OutletId = outlet.Id,
@@ -210,7 +210,7 @@ public partial class InvoiceService : IInvoiceService
 
         foreach (var item in request.Items)
         {
-            var product = await _products.GetByIdAsync(item.ProductId, cancellationToken)
+            var product = await _productRepository.GetByIdAsync(item.ProductId, cancellationToken)
                 ?? throw new BusinessRuleException($"Product {item.ProductId} not found.");
 
             var variant = item.ProductVariantId is null
@@ -220,13 +220,13 @@ public partial class InvoiceService : IInvoiceService
                 throw new BusinessRuleException($"Variant {item.ProductVariantId} not found for {product.Name}.");
 
             var trackStock = variant?.TrackStock ?? product.TrackStock;
-            if (!_operationContext.IsReplay && request.ExpectedGrandTotal.HasValue &&
+            if (!_replayContext.IsReplay && request.ExpectedGrandTotal.HasValue &&
                 item.UnitPrice != (variant?.SellingPrice > 0 ? variant.SellingPrice : product.SellingPrice))
             {
                 throw new BusinessRuleException("A selling price changed. Refresh checkout before collecting payment.");
             }
 
-            var currentStock = await _movements.GetBalanceAsync(outlet.Id, product.Id, variant?.Id, cancellationToken);
+            var currentStock = await _stockMovementRepository.GetBalanceAsync(outlet.Id, product.Id, variant?.Id, cancellationToken);
             var itemName = variant is null ? product.Name : $"{product.Name} - {variant.Name}";
             if (originalInvoice is not null)
                 ValidateReturnQuantity(originalInvoice, previousReturns, item, itemName);
@@ -237,7 +237,7 @@ public partial class InvoiceService : IInvoiceService
             if (gstEnabled && gstBilling.RequireHsnForGstBilling && string.IsNullOrWhiteSpace(product.HsnCode))
                 throw new BusinessRuleException($"Map HSN/GST for {itemName} before creating a GST invoice, or change the client GST billing policy to allow mapping later.");
             product.UpdatedAt = DateTime.UtcNow;
-            _products.Update(product);
+            _productRepository.Update(product);
 
             var lineSubTotal = item.UnitPrice * item.Quantity - item.Discount;
             var originalItem = request.IsSalesReturn && originalInvoice is not null
@@ -248,14 +248,14 @@ public partial class InvoiceService : IInvoiceService
             var variantName = originalItem?.VariantNameSnapshot;
             var receiptItemName = originalItem?.ReceiptItemNameSnapshot;
             if (string.IsNullOrWhiteSpace(productName))
-                productName = _operationContext.IsReplay && !string.IsNullOrWhiteSpace(item.ProductNameSnapshot)
+                productName = _replayContext.IsReplay && !string.IsNullOrWhiteSpace(item.ProductNameSnapshot)
                     ? item.ProductNameSnapshot.Trim() : product.Name.Trim();
             if (string.IsNullOrWhiteSpace(variantName))
-                variantName = _operationContext.IsReplay && !string.IsNullOrWhiteSpace(item.VariantNameSnapshot)
+                variantName = _replayContext.IsReplay && !string.IsNullOrWhiteSpace(item.VariantNameSnapshot)
                     ? item.VariantNameSnapshot.Trim() : variant?.Name.Trim() ?? string.Empty;
             if (string.IsNullOrWhiteSpace(receiptItemName))
             {
-                if (_operationContext.IsReplay && !string.IsNullOrWhiteSpace(item.ReceiptItemNameSnapshot))
+                if (_replayContext.IsReplay && !string.IsNullOrWhiteSpace(item.ReceiptItemNameSnapshot))
                 {
                     receiptItemName = item.ReceiptItemNameSnapshot.Trim();
                 }
@@ -275,7 +275,7 @@ public partial class InvoiceService : IInvoiceService
             item.VariantNameSnapshot = variantName;
             item.ReceiptItemNameSnapshot = receiptItemName;
             var applicableAmendment = originalItem is null
-                ? gstAmendments.FirstOrDefault(x => x.AppliesTo(invoiceDate, outlet.State ?? supplierStateText, placeOfSupplyText, product.CategoryId, product.HsnCode))
+                ? gstAmendments.FirstOrDefault(x => AmendmentApplies(x, invoiceDate, product.HsnCode))
                 : null;
             var lineTaxRate = !gstEnabled
                 ? 0m
@@ -288,7 +288,7 @@ public partial class InvoiceService : IInvoiceService
                     ? originalItem.CessRate
                     : applicableAmendment?.CessPercent ?? product.CessRate;
             var taxRule = originalItem is null
-                ? taxRules.FirstOrDefault(rule => rule.Matches(productName, product.Category?.Name, product.ShortDescription, product.FullDescription, invoiceDate))
+                ? taxRules.FirstOrDefault(rule => TaxRuleApplies(rule, lineTaxRate, lineCessRate, invoiceDate))
                 : null;
             var commissionPercent = request.IsSalesReturn && originalInvoice is not null
                 ? originalInvoice.Items.FirstOrDefault(sale => sale.ProductId == item.ProductId &&
@@ -346,7 +346,7 @@ public partial class InvoiceService : IInvoiceService
         invoice.CessAmount = invoice.Items.Sum(x => x.CessAmount);
         invoice.GrandTotal = Math.Max(0, invoice.SubTotal - invoice.Discount) + invoice.Tax;
         if (request.ExpectedGrandTotal.HasValue && request.ExpectedGrandTotal.Value != invoice.GrandTotal)
-            throw new BusinessRuleException(_operationContext.IsReplay
+            throw new BusinessRuleException(_replayContext.IsReplay
                 ? "The replayed invoice total differs from the confirmed source checkout. Retain the operation and repair its pricing/tax configuration before retrying."
                 : "The bill total changed. Refresh checkout before collecting payment.");
         var settledAmount = request.IsSalesReturn && request.RefundAmount > 0
@@ -384,11 +384,11 @@ public partial class InvoiceService : IInvoiceService
                 invoice.Payments.Add(payment);
         
         // Save invoice and items
-        await _invoices.AddAsync(invoice, cancellationToken);
-        await _uow.SaveChangesAsync(cancellationToken);
+        await _invoiceRepository.AddAsync(invoice, cancellationToken);
+        await _unitOfWork.SaveChangesAsync(cancellationToken);
 
         // Create stock movements as individual records, not quantity increments.
-        await _movements.LockItemsAsync(
+        await _stockMovementRepository.LockItemsAsync(
             outlet.Id,
             invoice.Items.Select(x => (x.ProductId, x.ProductVariantId)),
             cancellationToken);
@@ -396,18 +396,18 @@ public partial class InvoiceService : IInvoiceService
         {
             var line = invoice.Items.ElementAt(index);
             var sourceItem = request.Items[index];
-            var product = await _products.GetByIdAsync(line.ProductId, cancellationToken)
+            var product = await _productRepository.GetByIdAsync(line.ProductId, cancellationToken)
                 ?? throw new BusinessRuleException($"Product {line.ProductId} not found.");
             if (product.TrackingMode is "Serial" or "Batch")
             {
                 var featureCode = product.TrackingMode == "Serial" ? "SERIAL_IMEI" : "BATCH_EXPIRY";
-                if (!await _featureAccess.IsEnabledAsync(invoice.ClientTenantId, featureCode, cancellationToken))
+                if (!await _tenantFeatureRepository.IsEnabledAsync(invoice.ClientTenantId, featureCode, cancellationToken))
                     throw new UnauthorizedAccessException($"The {product.TrackingMode.ToLowerInvariant()} inventory module is not enabled for this business.");
                 var trackingPermission = product.TrackingMode == "Serial"
                     ? invoice.IsSalesReturn ? "retail.serial.return" : "retail.serial.sell"
                     : invoice.IsSalesReturn ? "retail.batch.return" : "retail.batch.sell";
                 RequirePermission(trackingPermission, $"Your role cannot {(invoice.IsSalesReturn ? "return" : "sell")} {product.TrackingMode.ToLowerInvariant()}-tracked stock.");
-                await _retailInventory.AllocateAsync(
+                await _retailInventoryRepository.AllocateAsync(
                     invoice.ClientTenantId, invoice.OutletId!.Value, line.Id, invoice.OriginalInvoiceId,
                     line.ProductId, line.ProductVariantId, product.TrackingMode, line.Quantity,
                     invoice.IsSalesReturn, product.WarrantyMonths, sourceItem.SerialNumbers, cancellationToken);
@@ -415,11 +415,11 @@ public partial class InvoiceService : IInvoiceService
         }
         foreach (var line in invoice.Items)
         {
-            var product = await _products.GetByIdAsync(line.ProductId, cancellationToken);
+            var product = await _productRepository.GetByIdAsync(line.ProductId, cancellationToken);
             var variant = line.ProductVariantId is null || product is null ? null
                 : product.Variants.FirstOrDefault(v => v.Id == line.ProductVariantId);
             if (!(variant?.TrackStock ?? product?.TrackStock ?? true)) continue;
-            await _movements.AddAsync(new StockMovement
+            await _stockMovementRepository.AddAsync(new StockMovement
             {
                 ClientTenantId = invoice.ClientTenantId,
                 OutletId = invoice.OutletId,
@@ -433,11 +433,11 @@ public partial class InvoiceService : IInvoiceService
                 CreatedAt = operationTimeUtc
             }, cancellationToken);
         }
-        await _uow.SaveChangesAsync(cancellationToken);
+        await _unitOfWork.SaveChangesAsync(cancellationToken);
 
         if (!string.IsNullOrWhiteSpace(invoice.CouponCode) && invoice.Discount > 0)
-            await _clients.MarkCouponRedeemedAsync(invoice.CouponCode, outlet.Id, cancellationToken);
-        var activity = await _activity.RecordAsync("Invoice", "Create", invoice.InvoiceNumber,
+            await _ownerAdminRepository.MarkCouponRedeemedAsync(invoice.CouponCode, outlet.Id, cancellationToken);
+        var activity = await _offlineOperationRecorder.RecordAsync("Invoice", "Create", invoice.InvoiceNumber,
             new OutletOfflineInvoiceOperationDto
             {
                 Request = request, LocalInvoiceId = invoice.Id, LocalInvoiceNumber = invoice.InvoiceNumber,
@@ -446,10 +446,10 @@ public partial class InvoiceService : IInvoiceService
         if (activity.HasValue)
         {
             invoice.SourceOperationId = activity.Value;
-            _invoices.Update(invoice);
-            await _uow.SaveChangesAsync(cancellationToken);
+            _invoiceRepository.Update(invoice);
+            await _unitOfWork.SaveChangesAsync(cancellationToken);
         }
-        var saved = await _invoices.GetByIdAsync(invoice.Id, cancellationToken);
+        var saved = await _invoiceRepository.GetByIdAsync(invoice.Id, cancellationToken);
         return saved?.ToDetailDto() ?? throw new BusinessRuleException("Invoice was not saved correctly.");
     }
 }

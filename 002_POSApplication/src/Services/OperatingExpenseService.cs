@@ -104,7 +104,7 @@ public class OperatingExpenseService : IOperatingExpenseService
         var expense = await _repository.GetByIdAsync(request.Id, cancellationToken)
             ?? throw new BusinessRuleException("Operating expense was not found.");
 
-        var before = expense.Copy();
+        var before = OutletSnapshotScalars.Copy(expense);
         // Authority is checked twice. It is checked here against the stored outlets, and again
         // after the edit against the requested outlets. A user must be allowed to write both where
         // the expense was and where it is going.
@@ -179,7 +179,7 @@ public class OperatingExpenseService : IOperatingExpenseService
                 new OutletLegacyExpenseSnapshotDto
                 {
                     Before = before,
-                    After = expense.Copy()
+                    After = OutletSnapshotScalars.Copy(expense)
                 }, cancellationToken);
         }
 
@@ -275,7 +275,7 @@ public class OperatingExpenseService : IOperatingExpenseService
     {
         var expense = await _repository.GetByIdAsync(id, cancellationToken)
             ?? throw new BusinessRuleException("Operating expense was not found.");
-        var before = expense.Copy();
+        var before = OutletSnapshotScalars.Copy(expense);
         await EnsureExpenseAuthorityAsync(before, cancellationToken);
         if (expense.FinancialOperationId is not null)
         {
@@ -295,7 +295,7 @@ public class OperatingExpenseService : IOperatingExpenseService
                 new OutletLegacyExpenseSnapshotDto
                 {
                     Before = before,
-                    After = expense.Copy()
+                    After = OutletSnapshotScalars.Copy(expense)
                 }, cancellationToken);
         }
     }

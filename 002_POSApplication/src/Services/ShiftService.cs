@@ -328,9 +328,9 @@ public class ShiftService : IShiftService
             }
 
             var operationId = await _offlineOperationRecorder.RecordAsync(
-                operationType: "Shift",
-                actionType: "Open",
-                referenceNumber: shift.ShiftNumber,
+                entityType: "Shift",
+                action: "Open",
+                entityKey: shift.ShiftNumber,
                 payload: new OutletOfflineShiftOpenOperationDto
                 {
                     Request = request,
@@ -478,9 +478,9 @@ public class ShiftService : IShiftService
             await _unitOfWork.SaveChangesAsync(cancellationToken);
 
             await _offlineOperationRecorder.RecordAsync(
-                operationType: "Shift",
-                actionType: "Close",
-                referenceNumber: shift.ShiftNumber,
+                entityType: "Shift",
+                action: "Close",
+                entityKey: shift.ShiftNumber,
                 payload: new OutletOfflineShiftCloseOperationDto
                 {
                     Request = request,

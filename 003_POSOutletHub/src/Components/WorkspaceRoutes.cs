@@ -6,6 +6,7 @@ using POS.Shared.Components.Layout;
 using POS.Shared.Components.Pages;
 using POS.Shared.Components.Shared;
 using POS.Shared.Services;
+using RouteData = Microsoft.AspNetCore.Components.RouteData;
 
 namespace POS.OutletHub.Components;
 

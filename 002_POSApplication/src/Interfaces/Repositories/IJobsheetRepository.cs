@@ -24,9 +24,9 @@ public interface IJobsheetRepository
     Task RecordCollectionAsync(Jobsheet job, JobsheetReceivablePaymentDto request, CancellationToken cancellationToken = default);
     Task<List<Jobsheet>> GetAsync(string? search, int? outletId, CancellationToken cancellationToken = default);
     /// <summary>
-    /// Statuses is a count per status name, returned alongside the page.
+    /// StatusCounts is a count per status name, returned alongside the page.
     /// </summary>
-    Task<(List<Jobsheet> Items, int TotalCount, Dictionary<string,int> Statuses)> GetPageAsync(string? search, int? outletId, string? paymentStatus, string? jobsheetStatus, int pageNumber, int pageSize, CancellationToken cancellationToken = default);
+    Task<(List<Jobsheet> Items, int TotalCount, Dictionary<string,int> StatusCounts)> GetPageAsync(string? search, int? outletId, string? paymentStatus, string? jobsheetStatus, int pageNumber, int pageSize, CancellationToken cancellationToken = default);
     Task<List<JobsheetPaymentSummaryDto>> GetPaymentSummariesAsync(IEnumerable<int> jobsheetIds, CancellationToken cancellationToken = default);
     Task<Jobsheet?> GetByIdAsync(int id, CancellationToken cancellationToken = default);
     Task<Jobsheet?> GetPublicAsync(Guid token, CancellationToken cancellationToken = default);
@@ -36,7 +36,7 @@ public interface IJobsheetRepository
     /// Loads the outlet's numbering series for update, so next-number changes can be saved back
     /// with SaveSeriesAsync.
     /// </summary>
-    Task<JobsheetSeriesSettings> GetSeriesForUpdateAsync(int outletId, CancellationToken cancellationToken = default);
+    Task<JobsheetSeriesSettings?> GetSeriesForUpdateAsync(int outletId, CancellationToken cancellationToken = default);
     /// <summary>
     /// Both the outlet and the client tenant are optional, and the result is null when no template
     /// applies.

@@ -89,7 +89,7 @@ public interface IOwnerAdminService
     Task<List<SubscriptionPlanDto>> GetSubscriptionPlansAsync(CancellationToken cancellationToken = default);
     Task<SubscriptionPlanCatalogDto> GetSubscriptionPlanCatalogAsync(CancellationToken cancellationToken = default);
     Task<SubscriptionPlanDto> SaveSubscriptionPlanAsync(SubscriptionPlanDto request, CancellationToken cancellationToken = default);
-    Task<TenantSubscriptionDto> GetSubscriptionAsync(int? clientTenantId = null, CancellationToken cancellationToken = default);
+    Task<TenantSubscriptionDto?> GetSubscriptionAsync(int? clientTenantId = null, CancellationToken cancellationToken = default);
     Task<List<SubscriptionEventDto>> GetSubscriptionEventsAsync(int? clientTenantId = null, CancellationToken cancellationToken = default);
     Task<List<SubscriptionAlertDto>> GetSubscriptionAlertsAsync(int? clientTenantId = null, CancellationToken cancellationToken = default);
     /// <summary>

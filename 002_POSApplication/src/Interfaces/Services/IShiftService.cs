@@ -12,7 +12,7 @@ public interface IShiftService
     /// take defaults to 50 and caps how many past shifts come back.
     /// </summary>
     Task<List<ShiftSummaryDto>> GetHistoryAsync(int outletId, int take = 50, CancellationToken cancellationToken = default);
-    Task<ShiftSummaryDto> GetByIdAsync(int id, CancellationToken cancellationToken = default);
+    Task<ShiftSummaryDto?> GetByIdAsync(int id, CancellationToken cancellationToken = default);
     Task<ShiftSummaryDto> OpenAsync(OpenShiftDto request, CancellationToken cancellationToken = default);
     Task<ShiftSummaryDto> CloseAsync(CloseShiftDto request, CancellationToken cancellationToken = default);
     /// <summary>

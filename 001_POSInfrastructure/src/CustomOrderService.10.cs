@@ -1,5 +1,0 @@
-namespace POS.Infrastructure;
-
-public sealed partial class CustomOrderService
-{
-}

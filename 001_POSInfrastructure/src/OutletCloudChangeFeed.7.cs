@@ -1,4 +1,0 @@
-namespace POS.Infrastructure;
-
-public sealed partial class OutletCloudChangeFeed {
-}

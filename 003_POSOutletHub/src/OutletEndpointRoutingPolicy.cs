@@ -1,0 +1,52 @@
+namespace POS.OutletHub;
+
+/// <summary>
+/// Which API routes the Hub refuses because Cloud owns them. Paths compare by whole segments,
+/// ignoring case.
+/// </summary>
+public static class OutletEndpointRoutingPolicy
+{
+    /// <summary>
+    /// Tenant-wide catalog and repair configuration: edited in Cloud and synchronized down.
+    /// </summary>
+    private static readonly string[] CloudManagedWritePrefixes =
+    [
+        "/api/categories",
+        "/api/products/uoms",
+        "/api/products/variant-names",
+        "/api/products/compatibility-groups",
+        "/api/jobsheets/fault-definitions",
+        "/api/owner-admin"
+    ];
+
+    private static readonly string[] CloudAccountingPrefixes =
+    [
+        "/api/accounting/periods",
+        "/api/accounting/integrations",
+        "/api/accounting/approval-policies",
+        "/api/accounting/audit-packages"
+    ];
+
+    /// <summary>
+    /// Platform administration and Cloud's own Hub-facing endpoints.
+    /// </summary>
+    private static readonly string[] CloudControlPlanePrefixes =
+    [
+        "/api/super-admin",
+        "/api/subscriptions/payments",
+        "/api/subscriptions/platform-billing",
+        "/api/demo-requests",
+        "/api/outlet-sync"
+    ];
+
+    public static bool IsCloudManagedWrite(string path, string method) =>
+        !(HttpMethods.IsGet(method) || HttpMethods.IsHead(method) || HttpMethods.IsOptions(method))
+        && MatchesAny(path, CloudManagedWritePrefixes);
+
+    public static bool IsCloudAccountingRoute(string path) => MatchesAny(path, CloudAccountingPrefixes);
+
+    public static bool IsCloudControlPlaneRoute(string path) => MatchesAny(path, CloudControlPlanePrefixes);
+
+    private static bool MatchesAny(string path, IEnumerable<string> prefixes) =>
+        prefixes.Any(prefix => new PathString(path).StartsWithSegments(prefix, StringComparison.OrdinalIgnoreCase));
+}
