@@ -1,3 +1,6 @@
+// Left out of the build: this piece reads a master catalogue (GeneralMasters, Flavours, ItemFlavours, ItemSizes,
+// booking-channel Scope) that no migration creates, and repeats GetBookingProfileAsync in another shape.
+#if CUSTOM_ORDER_MASTER_CATALOG
 using System.Globalization;
 using System.Security.Cryptography;
 using POS.Shared.Dtos;
@@ -495,3 +498,4 @@ public sealed partial class CustomOrderService
             .ToArray();
     }
 }
+#endif

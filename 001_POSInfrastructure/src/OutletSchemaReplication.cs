@@ -89,6 +89,46 @@ public sealed class OutletSchemaReplication(string connectionString)
     }
 
     /// <summary>
+    /// Cloud side: the outlet-schema rows of one outlet with the replication checkpoint received
+    /// from its Primary, read in one serializable transaction so the rows match the checkpoint.
+    /// </summary>
+    public async Task<OutletFeatureSnapshot> CaptureFeatureSnapshotAsync(string hubId, int clientTenantId, int outletId, CancellationToken ct)
+    {
+        await using var connection = new SqlConnection(connectionString);
+        await connection.OpenAsync(ct);
+        await using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        await ExecuteAsync(connection, transaction,
+            "EXEC sys.sp_set_session_context @key=N'ClientTenantId',@value=@tenant; EXEC sys.sp_set_session_context @key=N'IsSuperAdmin',@value=0;",
+            ct, ("@tenant", clientTenantId));
+        var snapshot = new OutletFeatureSnapshot { ClientTenantId = clientTenantId, OutletId = outletId };
+        await using (var checkpoint = new SqlCommand(
+            "SELECT ISNULL(MAX(LastSequence),0) FROM outlet_sync.Receipts WHERE HubId=@hub AND ClientTenantId=@tenant AND OutletId=@outlet;",
+            connection, transaction))
+        {
+            checkpoint.Parameters.AddWithValue("@hub", hubId);
+            checkpoint.Parameters.AddWithValue("@tenant", clientTenantId);
+            checkpoint.Parameters.AddWithValue("@outlet", outletId);
+            snapshot.ReplicationSequence = Convert.ToInt64(await checkpoint.ExecuteScalarAsync(ct));
+        }
+        foreach (var table in await ReadTablesAsync(connection, transaction, ct))
+        {
+            // FOR JSON can split long output across rows, so the rows are joined.
+            await using var command = new SqlCommand(
+                $"SELECT * FROM [outlet].{Q(table.Name)} WHERE ClientTenantId=@tenant AND OutletId=@outlet ORDER BY {string.Join(",", table.PrimaryKey.Select(Q))} FOR JSON PATH,INCLUDE_NULL_VALUES;",
+                connection, transaction);
+            command.Parameters.AddWithValue("@tenant", clientTenantId);
+            command.Parameters.AddWithValue("@outlet", outletId);
+            var json = new StringBuilder();
+            await using (var reader = await command.ExecuteReaderAsync(ct))
+                while (await reader.ReadAsync(ct)) json.Append(reader.GetString(0));
+            var rows = json.Length == 0 ? "[]" : json.ToString();
+            snapshot.Tables.Add(new OutletFeatureSnapshotTable { TableName = table.Name, RowsJson = rows, ContentHash = Hash(rows) });
+        }
+        await transaction.CommitAsync(ct);
+        return snapshot;
+    }
+
+    /// <summary>
     /// Throws when an outlet-schema table has no enabled capture trigger or its trigger was built
     /// for another schema of the table.
     /// </summary>

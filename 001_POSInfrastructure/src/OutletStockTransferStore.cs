@@ -129,7 +129,7 @@ public static class OutletStockTransferStore
         if (Hash(stock.Units) != Hash(OutletTrackedStockTransfer.StockSelection(d, !dispatching))) throw new InvalidOperationException("Transfer units differ from the accepted dispatch.");
         // The movement must equal what the accepted document implies, including the fixed reason
         // text, so a retry cannot carry a different quantity, item or timestamp.
-        if (stock.OperationId != (dispatching ? d.Id : receipt!.OperationId) || move.ClientTenantId != tenant || move.OutletId != outlet || move.ProductId != item.Product || move.ProductVariantId != item.Variant || move.Quantity != d.Quantity || move.ReferenceType != ReferenceType.Adjustment || move.MovementType != (dispatching ? MovementType.StockOut : MovementType.StockIn) || move.CreatedAt != (dispatching ? d.DispatchedAt : receipt!.ReceivedAt) || move.Reason != MovementReason(d.Id, dispatching))
+        if (stock.OperationId != (dispatching ? d.Id : receipt!.OperationId) || move.ClientTenantId != tenant || move.OutletId != outlet || move.ProductId != item.Product || move.ProductVariantId != item.Variant || move.Quantity != d.Quantity || move.ReferenceType != ReferenceType.Adjustment || move.MovementType != (dispatching ? StockMovementType.StockOut : StockMovementType.StockIn) || move.CreatedAt != (dispatching ? d.DispatchedAt : receipt!.ReceivedAt) || move.Reason != MovementReason(d.Id, dispatching))
             throw new InvalidOperationException("Transfer movement differs from its accepted document.");
         // A stored dispatch means the stock was already applied; applying again must report the
         // command as already present, otherwise the document and movement have diverged.

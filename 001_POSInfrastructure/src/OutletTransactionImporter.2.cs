@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using POS.Shared.Dtos;
 using POS.Shared.Entities;
 
@@ -21,8 +22,8 @@ public sealed partial class OutletTransactionImporter
         var operation = envelope.Operation;
         // Drops entities tracked by an earlier import on this context so that SaveChangesAsync
         // writes only what this snapshot produces.
-        _db.ChangeTracker.Clear();
-        await using var transaction = await _db.Database.BeginTransactionAsync(
+        db.ChangeTracker.Clear();
+        await using var transaction = await db.Database.BeginTransactionAsync(
             System.Data.IsolationLevel.Serializable,
             cancellationToken);
 
@@ -35,7 +36,7 @@ public sealed partial class OutletTransactionImporter
             // Re-proves the claim under UPDLOCK/HOLDLOCK inside this transaction, so a worker
             // whose lease lapsed or was taken over matches zero rows. The tenant and outlet
             // filters keep one outlet's claim from being used for another.
-            var claim = await _db.Database.ExecuteSqlInterpolatedAsync($@"
+            var claim = await db.Database.ExecuteSqlInterpolatedAsync($@"
 UPDATE dbo.OutletCloudSyncOperations WITH (UPDLOCK,HOLDLOCK)
 SET LastError=N''
 WHERE OperationId={operation.OperationId} AND ClientTenantId={tenant} AND OutletId={outlet}
@@ -49,7 +50,7 @@ WHERE OperationId={operation.OperationId} AND ClientTenantId={tenant} AND Outlet
             // set before any entity is written and is cleared again on both commit and rollback.
             await SetCloudFeedOriginAsync(operation.OperationId, sqlTransaction, cancellationToken);
 
-            var outletExists = await _db.Outlets.AnyAsync(
+            var outletExists = await db.Outlets.AnyAsync(
                 x => x.Id == outlet && x.ClientTenantId == tenant,
                 cancellationToken);
             if (!outletExists)
@@ -65,7 +66,7 @@ WHERE OperationId={operation.OperationId} AND ClientTenantId={tenant} AND Outlet
             if (envelope.CatalogReferenceVersion == 1 && operation.EntityType != "Catalog")
             {
                 envelope.PayloadJson = await OutletCatalogIdentity.ResolveAsync(
-                    _db, envelope.PayloadJson, envelope.CatalogReferences, tenant, outlet, cancellationToken);
+                    db, envelope.PayloadJson, envelope.CatalogReferences, tenant, outlet, cancellationToken);
             }
 
             // The entity type picks both the DTO shape and the handler. An unknown type throws, so
@@ -91,7 +92,7 @@ WHERE OperationId={operation.OperationId} AND ClientTenantId={tenant} AND Outlet
                 "JobsheetSeries" => await ApplyJobsheetSeriesAsync(
                     Read<OutletJobsheetSeriesSnapshotDto>(envelope), tenant, outlet, cancellationToken),
                 "Customer" or "Supplier" => await OutletMasterImporter.ApplyAsync(
-                    _db, operation.EntityType, envelope.PayloadJson, tenant, cancellationToken),
+                    db, operation.EntityType, envelope.PayloadJson, tenant, cancellationToken),
                 "PurchaseOrder" => await ApplyPurchaseOrderAsync(
                     Read<OutletPurchaseOrderSnapshotDto>(envelope), tenant, outlet, cancellationToken),
                 "GoodsReceiptNote" => await ApplyGoodsReceiptAsync(
@@ -131,10 +132,10 @@ WHERE OperationId={operation.OperationId} AND ClientTenantId={tenant} AND Outlet
 
             // Handler changes are flushed before the status update so that a save failure rolls
             // back with the operation still in Processing.
-            await _db.SaveChangesAsync(cancellationToken);
+            await db.SaveChangesAsync(cancellationToken);
             // The Applied mark and the CloudEntityId are written in the same transaction as the
             // facts, so both commit together or not at all.
-            await _db.Database.ExecuteSqlInterpolatedAsync($@"
+            await db.Database.ExecuteSqlInterpolatedAsync($@"
 UPDATE dbo.OutletCloudSyncOperations
 SET ProcessingStatus=N'Applied',CloudEntityId={entityId},ProcessedAtUtc=SYSUTCDATETIME(),LastError=N''
 WHERE OperationId={operation.OperationId} AND ClientTenantId={tenant} AND OutletId={outlet};",

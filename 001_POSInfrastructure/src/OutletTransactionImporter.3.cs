@@ -104,7 +104,7 @@ public sealed partial class OutletTransactionImporter
             if (source.ClientTenantId != tenant || source.OutletId != outlet || source.ReferenceType != ReferenceType.Sale ||
                 source.Quantity <= 0 || !snapshot.Items.Any(x => x.ProductId == source.ProductId &&
                 x.ProductVariantId == source.ProductVariantId && x.Quantity == source.Quantity) ||
-                source.MovementType != (invoice.IsSalesReturn ? MovementType.SalesReturn : MovementType.Sales))
+                source.MovementType != (invoice.IsSalesReturn ? StockMovementType.SalesReturn : StockMovementType.Sales))
                 throw new InvalidOperationException("Stock movement does not match the recorded invoice.");
             // invoice.Id is only known after the first SaveChangesAsync, so movements are built
             // after the invoice is saved.

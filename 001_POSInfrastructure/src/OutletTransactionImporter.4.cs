@@ -14,7 +14,7 @@ public sealed partial class OutletTransactionImporter
     {
         // Paged by id: callers pass the highest id they imported as afterId; ordering by Id before
         // Take(200) makes each page follow on from the last.
-        var orders = await _db.TableOrders
+        var orders = await db.TableOrders
             .AsNoTracking()
             .Include(x => x.DiningTable)
             .Include(x => x.Items)
@@ -33,7 +33,7 @@ public sealed partial class OutletTransactionImporter
         var customerIds = orders.Select(o => o.CustomerId).ToArray();
         // The tenant filter keeps a customer of another tenant from lending its sync identifier,
         // so such orders export a null CustomerSyncId.
-        var customers = await _db.Customers
+        var customers = await db.Customers
             .Where(x => x.ClientTenantId == tenant && customerIds.Contains(x.Id))
             .Select(x => new { x.Id, x.SyncId })
             .ToDictionaryAsync(x => x.Id, x => x.SyncId, cancellationToken);
@@ -72,7 +72,7 @@ public sealed partial class OutletTransactionImporter
             // Catalog references are captured one snapshot at a time, awaiting each call on the
             // same context.
             snapshot.CatalogReferences = await OutletCatalogIdentity.CaptureAsync(
-                _db, snapshot, tenant, outlet, cancellationToken);
+                db, snapshot, tenant, outlet, cancellationToken);
             snapshot.CatalogReferenceVersion = 1;
         }
         return snapshots;

@@ -139,8 +139,10 @@ public sealed class OutletBootstrapService(
                 var delivery = await response.Content.ReadFromJsonAsync<OutletCloudFeedPullResponseDto>(cancellationToken)
                     ?? throw new InvalidOperationException("Cloud returned no outlet change delivery.");
                 await bootstrapStore.StageCloudFeedResponseAsync(request, delivery, cancellationToken);
-                while (await bootstrapStore.ApplyNextStagedCloudFeedDeliveryAsync(cancellationToken) is not null)
+                var applied = await bootstrapStore.ApplyNextStagedCloudFeedDeliveryAsync(cancellationToken);
+                while (applied is not null)
                 {
+                    applied = await bootstrapStore.ApplyNextStagedCloudFeedDeliveryAsync(cancellationToken);
                 }
 
                 await DrainCloudFeedAcknowledgementsAsync(server, cancellationToken);

@@ -467,7 +467,7 @@ public sealed class OutletHubController : ControllerBase
             }
 
             HttpResponseMessage response = await client.PostAsJsonAsync(
-                "api/outlet-sync/enroll",
+                $"api/outlet-sync/{Uri.EscapeDataString(enrollmentRequest.SyncCode)}/hub/enroll",
                 enrollmentRequest,
                 cancellationToken);
             if (!response.IsSuccessStatusCode)

@@ -16,6 +16,7 @@ using Microsoft.AspNetCore.Diagnostics.HealthChecks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
 using System.Net;
+using System.Threading.RateLimiting;
 using System.Reflection;
 
 // Early, side-effect-light diagnostics. Test runtimes switch to their own
@@ -174,6 +175,18 @@ if (!maintenanceActive)
     builder.Services.AddHostedService<POS.OutletHub.OutletHubUpdateWorker>();
 }
 builder.Services.AddApplication().AddInfrastructure(builder.Configuration);
+// The replay context is one scoped instance: outlet sync replays through it and the services read it.
+builder.Services.AddScoped<OutletReplayContext>();
+builder.Services.AddScoped<IOutletReplayContext>(provider => provider.GetRequiredService<OutletReplayContext>());
+// The policies that the public and SMS endpoints name, each a fixed window per client address.
+builder.Services.AddRateLimiter(options =>
+{
+    options.RejectionStatusCode = StatusCodes.Status429TooManyRequests;
+    foreach (var (policy, permits) in new[] { ("demo-request", 5), ("sms-auth", 5), ("public-document", 60) })
+        options.AddPolicy(policy, context => RateLimitPartition.GetFixedWindowLimiter(
+            context.Connection.RemoteIpAddress?.ToString() ?? string.Empty,
+            _ => new FixedWindowRateLimiterOptions { PermitLimit = permits, Window = TimeSpan.FromMinutes(1) }));
+});
 builder.Services.AddScoped<IOfflineOperationRecorder, POS.OutletHub.OutletOfflineOperationRecorder>();
 builder.Services.AddScoped<IOutletOperationalModeGuard, POS.OutletHub.OutletHubOperationalModeGuard>();
 
@@ -213,6 +226,7 @@ app.UseMiddleware<TestEnvironmentBoundaryMiddleware>();
 app.UseDefaultFiles();
 app.UseStaticFiles();
 app.UseCors("outlet-lan");
+app.UseRateLimiter();
 app.UseAuthentication();
 app.UseMiddleware<TenantEntitlementMiddleware>();
 app.UseAuthorization();

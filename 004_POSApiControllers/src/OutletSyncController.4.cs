@@ -336,6 +336,17 @@ public async Task<IActionResult> RecoveryCheckpoint([FromServices]POS.Infrastruc
  return Ok(checkpoint);
 }
 
+/// <summary>
+/// The outlet-schema rows that a first-time Primary applies before it starts capturing its own
+/// changes.
+/// </summary>
+[HttpGet("feature-snapshot")]
+public async Task<ActionResult<POS.Infrastructure.OutletFeatureSnapshot>> FeatureSnapshot(CancellationToken cancellationToken)
+{
+ var hub=await AuthenticateHubAsync(cancellationToken);if(hub is null||!hub.Value.Enabled||hub.Value.HubRole!="Primary")return Unauthorized();
+ return Ok(await new POS.Infrastructure.OutletSchemaReplication(_connectionString).CaptureFeatureSnapshotAsync(hub.Value.HubId,hub.Value.ClientTenantId,hub.Value.OutletId,cancellationToken));
+}
+
 [HttpPost("period-close/acknowledge")]
 public async Task<IActionResult> AcknowledgePeriodClose(OutletPeriodCloseFenceDto fence,CancellationToken cancellationToken)
 {

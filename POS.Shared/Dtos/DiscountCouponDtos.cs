@@ -84,6 +84,8 @@ namespace POS.Shared.Dtos
     {
         public int Id { get; set; }
 
+        public int? OutletId { get; set; }
+
         public List<int> OutletIds { get; set; } = new();
 
         public int? CustomerId { get; set; }

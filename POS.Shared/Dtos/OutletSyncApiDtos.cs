@@ -259,31 +259,4 @@ namespace POS.Shared.Dtos
 
         public DateTime EntitlementExpiresAtUtc { get; set; }
     }
-
-    /// <summary>
-    /// The envelope of the SmartPOS hub endpoints: a success flag, a message and the payload.
-    /// </summary>
-    public class ApiResponse<T>
-    {
-        public bool Success { get; set; }
-
-        public string Message { get; set; } = string.Empty;
-
-        public T? Data { get; set; }
-    }
-
-    public class SmartPosHubLocateResponseDto
-    {
-    }
-
-    public class OutletHubPeerEcomCatalogMapRowDto
-    {
-    }
-
-    public class OutletProvisionStatusSetRequestDto
-    {
-        public int OutletId { get; set; }
-
-        public string? ProvisionStatus { get; set; }
-    }
 }

@@ -114,25 +114,6 @@ namespace POS.Shared.Dtos
         public OutletRecurringRuleRow After { get; set; } = new();
     }
 
-    public class RecurringFinancialRuleDto
-    {
-        public int Id { get; set; }
-        public Guid SyncId { get; set; }
-        public int OutletId { get; set; }
-        public string Name { get; set; } = string.Empty;
-        public string Category { get; set; } = string.Empty;
-        public decimal Amount { get; set; }
-        public int PaymentAccountId { get; set; }
-        public int ExpenseAccountId { get; set; }
-        public string Frequency { get; set; } = string.Empty;
-        public DateTime NextRunDate { get; set; }
-        public DateTime? EndDate { get; set; }
-        public string PartyName { get; set; } = string.Empty;
-        public string Note { get; set; } = string.Empty;
-        public bool AutoPost { get; set; }
-        public bool IsActive { get; set; }
-    }
-
     public class OutletBankStatementRow
     {
         public DateTime StatementDate { get; set; }
@@ -160,7 +141,7 @@ namespace POS.Shared.Dtos
     /// Verified gateway payment facts; the JSON of this record is hashed, so its members are
     /// positional and fixed.
     /// </summary>
-    public sealed record OutletGatewayEvidenceDto(Guid PublicId, int PaymentOrderId, int ClientTenantId, int OutletId, string DocumentType,
+    public sealed record OutletGatewayEvidenceDto(Guid PublicId, long PaymentOrderId, int ClientTenantId, int OutletId, string DocumentType,
         Guid DocumentToken, decimal Amount, string ProviderTransactionId, string UtrNumber, DateTime ReceivedAt, string ConfirmedBy);
 
     public class OutletGatewaySnapshotDto
@@ -225,44 +206,11 @@ namespace POS.Shared.Dtos
         public OutletInvoiceSnapshotDto? Snapshot { get; set; }
     }
 
-    public class OutletTableOrderItemSnapshotDto
-    {
-        public Guid SyncId { get; set; }
-        public int ProductId { get; set; }
-        public string ProductName { get; set; } = string.Empty;
-        public int Quantity { get; set; }
-        public decimal UnitPrice { get; set; }
-        public string Notes { get; set; } = string.Empty;
-        public bool StockDeducted { get; set; }
-        public string ModifiersJson { get; set; } = string.Empty;
-        public decimal ModifiersTotal { get; set; }
-        public DateTime? VoidedAt { get; set; }
-        public string VoidReason { get; set; } = string.Empty;
-    }
-
     public class OutletTableOrderSnapshotDto
     {
         public TableOrder? Order { get; set; }
         public List<TableOrderItem> OrderItems { get; set; } = new();
-        public int Id { get; set; }
-        public Guid SyncId { get; set; }
         public Guid? CustomerSyncId { get; set; }
-        public string CustomerName { get; set; } = string.Empty;
-        public string CustomerPhone { get; set; } = string.Empty;
-        public string CustomerAddress { get; set; } = string.Empty;
-        public DateTime? OrderReceivedAt { get; set; }
-        public DateTime? EstimatedReadyAt { get; set; }
-        public DateTime? ClosedAt { get; set; }
-        public string FulfillmentStatus { get; set; } = string.Empty;
-        public string OrderSource { get; set; } = string.Empty;
-        public string ExternalOrderStatus { get; set; } = string.Empty;
-        public string ExternalOrderId { get; set; } = string.Empty;
-        public string ExternalCustomerName { get; set; } = string.Empty;
-        public string ExternalCustomerMobile { get; set; } = string.Empty;
-        public DateTime? LastSyncTime { get; set; }
-        public List<OutletTableOrderItemSnapshotDto> Items { get; set; } = new();
-        public int CatalogReferenceVersion { get; set; }
-        public List<OutletCatalogReference> CatalogReferences { get; set; } = new();
 
         /// <summary>
         /// Captures the order and its lines as detached scalar copies for the outlet outbox.
@@ -324,5 +272,25 @@ namespace POS.Shared.Dtos
         public Dictionary<string, int> MissingStableRecords { get; set; } = new();
         public List<string> RequiresAggregateContract { get; set; } = new();
         public List<string> Conflicts { get; set; } = new();
+    }
+
+    /// <summary>
+    /// An approval decision taken at an outlet, as written to ApprovalAuditLogs there.
+    /// </summary>
+    public class OutletApprovalAuditDto
+    {
+        public Guid SyncId { get; set; }
+        public string ActionCode { get; set; } = string.Empty;
+        public string ActionName { get; set; } = string.Empty;
+        public bool IsRequired { get; set; }
+        public bool IsApproved { get; set; }
+        public int? ApprovedByStaffUserId { get; set; }
+        public string ApprovedByName { get; set; } = string.Empty;
+        public string OutletName { get; set; } = string.Empty;
+        public string BillToken { get; set; } = string.Empty;
+        public string TableCode { get; set; } = string.Empty;
+        public string Message { get; set; } = string.Empty;
+        public string Reason { get; set; } = string.Empty;
+        public DateTime CreatedAt { get; set; }
     }
 }

@@ -22,5 +22,6 @@ namespace POS.Shared.Entities
         public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
         public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
         public ICollection<MenuProduct> Products { get; set; } = new List<MenuProduct>();
+        public ICollection<MenuCategory> Categories { get; set; } = new List<MenuCategory>();
     }
 }

@@ -6,7 +6,7 @@ namespace POS.Shared.Entities
     public class PrintBridgeStatus
     {
         public int Id { get; set; }
-        public int ClientTenantId { get; set; }
+        public int? ClientTenantId { get; set; }
         public int? OutletId { get; set; }
         public string BridgeName { get; set; } = string.Empty;
         public string MachineName { get; set; } = string.Empty;

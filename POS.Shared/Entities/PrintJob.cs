@@ -6,8 +6,8 @@ namespace POS.Shared.Entities
     public class PrintJob
     {
         public int Id { get; set; }
-        public int ClientTenantId { get; set; }
-        public int OutletId { get; set; }
+        public int? ClientTenantId { get; set; }
+        public int? OutletId { get; set; }
         public int? PrintRouteId { get; set; }
         public string PrintType { get; set; } = string.Empty;
         public string Title { get; set; } = string.Empty;

@@ -20,7 +20,6 @@ namespace POS.Shared.Entities
         public string BarcodeLabelName { get; set; } = string.Empty;
         public string Barcode { get; set; } = string.Empty;
         public string UniversalBarcode { get; set; } = string.Empty;
-        public string CustomBarcode { get; set; } = string.Empty;
         public string BrandName { get; set; } = string.Empty;
         public string CompanyName { get; set; } = string.Empty;
         public string ProductCode { get; set; } = string.Empty;

@@ -7,6 +7,7 @@ namespace POS.Infrastructure.Migrations;
 /// <summary>
 /// Up uses CREATE OR ALTER, so running it again replaces the procedure rather than failing.
 /// </summary>
+[Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(Data.PosDbContext))]
 [Migration("20260705173000_AddPrintJobClaimProcedure")]
 public class AddPrintJobClaimProcedure : Migration
 {

@@ -4,9 +4,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace POS.Infrastructure.Migrations;
 
-/// <summary>
-/// Purge needs no DbContext attribute because it only runs raw SQL.
-/// </summary>
+[Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(Data.PosDbContext))]
 [Migration("20260706161000_AddPrintJobRetentionCleanup")]
 public class AddPrintJobRetentionCleanup : Migration
 {

@@ -4,6 +4,7 @@ using POS.Application.Interfaces.Services;
 using POS.Infrastructure.Data;
 using POS.Shared.Dtos;
 using POS.Shared.Entities;
+using POS.Shared.Enums;
 
 namespace POS.Infrastructure.Repositories;
 
@@ -27,113 +28,91 @@ public sealed class DashboardRepository : IDashboardRepository
         // whose ClientTenantId is unset.
         int? tenantId = _currentUser.IsSuperAdmin ? null : _currentUser.ClientTenantId;
 
-        var productsQuery = _db.Products.AsNoTracking().Where(x => !x.IsDeleted);
+        var productsQuery = _db.Products.AsNoTracking().Where(x => x.IsActive);
         if (tenantId.HasValue)
             productsQuery = productsQuery.Where(x => x.ClientTenantId == tenantId.Value);
 
         var categoriesQuery = _db.Categories
             .AsNoTracking()
-            .Where(x => !x.IsDeleted && (!tenantId.HasValue || x.ClientTenantId == tenantId.Value));
+            .Where(x => x.IsActive && (!tenantId.HasValue || x.ClientTenantId == tenantId.Value));
 
         var customersQuery = _db.Customers
             .AsNoTracking()
-            .Where(x => !x.IsDeleted && (!tenantId.HasValue || x.ClientTenantId == tenantId.Value));
+            .Where(x => x.IsActive && (!tenantId.HasValue || x.ClientTenantId == tenantId.Value));
 
+        // Sales returns are credit notes, so only sales count as invoices here.
         var invoiceQuery = _db.Invoices
             .AsNoTracking()
-            .Where(x => !x.IsDeleted && (!tenantId.HasValue || x.ClientTenantId == tenantId.Value));
+            .Where(x => !x.IsSalesReturn && (!tenantId.HasValue || x.ClientTenantId == tenantId.Value));
         var operatingExpenseQuery = _db.OperatingExpenses
             .AsNoTracking()
-            .Where(x => !tenantId.HasValue || x.ClientTenantId == tenantId.Value);
+            .Where(x => !x.IsDeleted && (!tenantId.HasValue || x.ClientTenantId == tenantId.Value));
 
-        // Expenses are loaded into memory once, because their sync ids feed the shared adjustment
-        // and the day and month totals are summed from this list.
-        var expenses = await operatingExpenseQuery.ToListAsync(token);
-        // Sync ids of deleted expenses are kept too, so their shared adjustments still count.
-        var sharedIds = expenses.Select(x => x.SyncId).Distinct().ToArray();
-        // Casting to decimal? makes SumAsync return null on no rows, which becomes 0. Without a
-        // tenant the adjustment is 0.
-        var sharedAdjustment = tenantId.HasValue
-            ? await _db.SharedRecordAccesses
-                .AsNoTracking()
-                .Where(x => x.ClientTenantId == tenantId.Value && x.EntityType == "OperatingExpense" && sharedIds.Contains(x.RecordSyncId))
-                .Select(x => (decimal?)x.AmountAdjustment)
-                .SumAsync(token) ?? 0
-            : 0;
-        // The same whole adjustment is added to both the day and the month total, not split by
-        // date. With 50 spent today and an adjustment of 10, today shows 60.
-        var todayExpense = expenses
-            .Where(x => !x.IsDeleted && x.ExpenseDate >= today && x.ExpenseDate < tomorrow)
-            .Sum(x => x.Amount) + (_currentUser.IsSuperAdmin ? 0 : sharedAdjustment);
-        var monthExpense = expenses
-            .Where(x => !x.IsDeleted && x.ExpenseDate >= monthStart && x.ExpenseDate < tomorrow)
-            .Sum(x => x.Amount) + (_currentUser.IsSuperAdmin ? 0 : sharedAdjustment);
+        var todayExpense = await operatingExpenseQuery
+            .Where(x => x.ExpenseDate >= today && x.ExpenseDate < tomorrow)
+            .SumAsync(x => (decimal?)x.Amount, token) ?? 0m;
+        var monthExpense = await operatingExpenseQuery
+            .Where(x => x.ExpenseDate >= monthStart && x.ExpenseDate < tomorrow)
+            .SumAsync(x => (decimal?)x.Amount, token) ?? 0m;
 
-        var lowStockQuery = _db.ProductClientStocks
+        // A stock row is low when a tracked, active product with a reorder level holds no more
+        // than that level at its outlet.
+        var lowStockQuery = _db.InventoryBalances
             .AsNoTracking()
-            .Where(x => !x.IsDeleted && x.SaleUnit == SaleUnit.Unit)
-            .Where(x => tenantId.HasValue ? x.ClientTenantId == tenantId.Value : !x.ClientTenantId.HasValue)
-            .Where(x => x.MinimumStockThreshold > 0 && x.StockQuantity <= x.MinimumStockThreshold)
-            .Join(
-                _db.Products.Where(product => !product.IsDeleted),
-                stock => stock.ProductId,
-                product => product.Id,
-                (stock, product) => new { Product = product, stock.StockQuantity });
+            .Where(x => x.Product != null && x.Product.IsActive && x.Product.TrackStock && x.Product.ReorderLevel > 0 &&
+                        x.Quantity <= x.Product.ReorderLevel &&
+                        (!tenantId.HasValue || x.Product.ClientTenantId == tenantId.Value));
 
-        // Only the first 10 by name are listed, while LowStockProductsCount counts them all.
-        // Fields the dashboard does not use are filled with fixed values.
         var lowStockProducts = await lowStockQuery
-            .OrderBy(x => x.Product.Name)
+            .OrderBy(x => x.Product!.Name)
             .Take(10)
             .Select(x => new InventoryProductDto
             {
-                Id = x.Product.Id,
-                Name = x.Product.Name,
-                Sku = null,
-                Barcode = null,
-                Type = "Sell",
-                CategoryId = null,
+                ProductId = x.ProductId,
+                ProductVariantId = x.ProductVariantId,
+                ProductName = x.Product!.Name,
+                VariantName = x.ProductVariant == null ? "" : x.ProductVariant.Name,
+                DisplayName = x.ProductVariant == null ? x.Product.Name : x.Product.Name + " / " + x.ProductVariant.Name,
+                Barcode = x.Product.Barcode,
                 CategoryName = x.Product.Category == null ? "" : x.Product.Category.Name,
-                SaleUnit = null,
-                SalePrice = x.Product.SalePrice,
-                CostPrice = 0m,
-                MinimumStockThreshold = x.Product.MinimumStockThreshold,
+                TrackingMode = x.Product.TrackingMode,
+                PurchasePrice = x.Product.PurchasePrice,
+                SellingPrice = x.Product.SellingPrice,
+                StockQuantity = x.Quantity,
+                ReorderLevel = x.Product.ReorderLevel,
+                TrackStock = true,
+                IsLowStock = true,
                 IsActive = true,
-                IsDeleted = false,
-                CurrentStock = x.StockQuantity,
-                HasStockRecord = true,
-                CreatedAt = DateTime.UtcNow,
-                UpdatedAt = DateTime.UtcNow,
+                IsOutOfStock = x.Quantity <= 0
             })
             .ToListAsync(token);
 
-        // Newest 10 invoices for the tenant, deleted ones excluded.
         var recentInvoices = await invoiceQuery
-            .OrderByDescending(x => x.CreatedAt)
+            .OrderByDescending(x => x.InvoiceDate)
             .Take(10)
             .Select(x => new InvoiceListDto
             {
                 Id = x.Id,
-                SyncId = x.SyncId,
                 InvoiceNumber = x.InvoiceNumber,
-                Type = (int)x.Type,
-                CustomerId = x.CustomerId,
-                CreatedAt = x.CreatedAt,
-                TotalAmount = x.TotalAmount,
-                TaxAmount = x.TaxAmount,
-                DiscountAmount = x.DiscountAmount,
-                Status = (int)x.Status,
-                ReferenceInvoiceId = x.ReferenceInvoiceId,
-                PendingSyncCount = x.PendingSyncCount,
-                CustomerName = x.Customer == null ? null : x.Customer.Name,
-                IsDeleted = x.IsDeleted,
-                DeletedAt = x.DeletedAt,
-                UpdatedAt = x.UpdatedAt
+                OutletId = x.OutletId,
+                CustomerName = x.Customer == null ? "" : x.Customer.Name,
+                ServiceMode = x.ServiceMode,
+                InvoiceDate = x.InvoiceDate,
+                SubTotal = x.SubTotal,
+                Discount = x.Discount,
+                Tax = x.Tax,
+                GrandTotal = x.GrandTotal
             })
             .ToListAsync(token);
 
-        // Each count and sum is a separate query awaited in turn; one DbContext cannot run two
-        // queries at once.
+        // What is still owed on each sale after its payments and receivable allocations; fully
+        // paid or overpaid invoices add nothing.
+        var pendingReceivables = await _db.Database.SqlQuery<decimal>($@"SELECT CAST(COALESCE(SUM(CASE WHEN b.Balance>0 THEN b.Balance ELSE 0 END),0) AS decimal(18,2)) AS Value
+FROM (SELECT i.GrandTotal
+        -COALESCE((SELECT SUM(p.Amount) FROM dbo.Payments p WHERE p.InvoiceId=i.Id),0)
+        -COALESCE((SELECT SUM(a.Amount) FROM dbo.ReceivableAllocations a WHERE a.InvoiceId=i.Id),0) Balance
+      FROM dbo.Invoices i WHERE i.IsSalesReturn=0 AND ({tenantId} IS NULL OR i.ClientTenantId={tenantId})) b").SingleAsync(token);
+
         return new DashboardSummaryDto
         {
             TotalProducts = await productsQuery.CountAsync(token),
@@ -141,45 +120,33 @@ public sealed class DashboardRepository : IDashboardRepository
             TotalCustomers = await customersQuery.CountAsync(token),
 
             TodayInvoicesCount = await invoiceQuery
-                .Where(x => x.CreatedAt >= today && x.CreatedAt < tomorrow)
+                .Where(x => x.InvoiceDate >= today && x.InvoiceDate < tomorrow)
                 .CountAsync(token),
 
+            // Pending means not yet fully paid; approved means settled.
             TodayPendingInvoicesCount = await invoiceQuery
-                .Where(x => x.Status == InvoiceStatus.Pending
-                            && x.CreatedAt >= today
-                            && x.CreatedAt < tomorrow)
+                .Where(x => x.PaymentStatus != PaymentStatus.Paid
+                            && x.InvoiceDate >= today
+                            && x.InvoiceDate < tomorrow)
                 .CountAsync(token),
 
             TodayApprovedInvoicesCount = await invoiceQuery
-                .Where(x => x.Status == InvoiceStatus.Approved
-                            && x.CreatedAt >= today
-                            && x.CreatedAt < tomorrow)
+                .Where(x => x.PaymentStatus == PaymentStatus.Paid
+                            && x.InvoiceDate >= today
+                            && x.InvoiceDate < tomorrow)
                 .CountAsync(token),
 
             TodaySales = await invoiceQuery
-                .Where(x => x.CreatedAt >= today && x.CreatedAt < tomorrow)
-                .SumAsync(x => (decimal?)x.TotalAmount, token) ?? 0m,
+                .Where(x => x.InvoiceDate >= today && x.InvoiceDate < tomorrow)
+                .SumAsync(x => (decimal?)x.GrandTotal, token) ?? 0m,
             MonthSales = await invoiceQuery
-                .Where(x => x.CreatedAt >= monthStart && x.CreatedAt < tomorrow)
-                .SumAsync(x => (decimal?)x.TotalAmount, token) ?? 0m,
+                .Where(x => x.InvoiceDate >= monthStart && x.InvoiceDate < tomorrow)
+                .SumAsync(x => (decimal?)x.GrandTotal, token) ?? 0m,
 
-            PendingReceivables = await invoiceQuery
-                .Where(x => x.TotalAmount > 0)
-                .Select(x => x.TotalAmount
-                    - (x.Payments!
-                        .Where(payment => tenantId.HasValue ? payment.ClientTenantId == tenantId.Value : !payment.IsDeleted)
-                        .SelectMany(payment => payment.Allocations!)
-                        .Where(allocation => tenantId.HasValue ? allocation.ClientTenantId == tenantId.Value : !allocation.IsDeleted)
-                        .Sum(allocation => (decimal?)allocation.AmountApplied) ?? 0m)
-                    - (x.ReceivableAllocations!
-                        .Where(allocation => tenantId.HasValue ? allocation.ClientTenantId == tenantId.Value : !allocation.IsDeleted)
-                        .Sum(allocation => (decimal?)allocation.AmountApplied) ?? 0m))
-                .Where(balance => balance > 0)
-                .SumAsync(balance => (decimal?)balance, token) ?? 0m,
+            PendingReceivables = pendingReceivables,
             LowStockProductsCount = await lowStockQuery.CountAsync(token),
             TodayOperatingExpense = todayExpense,
             MonthOperatingExpense = monthExpense,
-            SharedExpenseAdjustment = _currentUser.IsSuperAdmin ? 0 : sharedAdjustment,
 
             LowStockProducts = lowStockProducts,
             RecentInvoices = recentInvoices

@@ -7,15 +7,6 @@ namespace POS.Infrastructure.Repositories;
 
 public partial class FinancialAccountRepository : IFinancialAccountRepository
 {
-    public async Task<Dictionary<int, decimal>> GetBalancesAsync(CancellationToken token, int tenantId, int? outletId)
-    {
-        return await db.FinancialJournalLines.AsNoTracking()
-            .Where(l => l.FinancialAccount.ClientTenantId == tenantId && (!outletId.HasValue || l.FinancialAccount.OutletId == outletId))
-            .GroupBy(l => new { l.FinancialAccountId, l.FinancialAccount.AccountType })
-            .Select(g => new { g.Key.FinancialAccountId, Balance = g.Key.AccountType == "Asset" || g.Key.AccountType == "Expense" ? g.Sum(x => x.DebitAmount - x.CreditAmount) : g.Sum(x => x.CreditAmount - x.DebitAmount) })
-            .ToDictionaryAsync(x => x.FinancialAccountId, x => x.Balance, token);
-    }
-
     public async Task<FinancialJournalPageDto> GetDailyMoneyJournalAsync(CancellationToken token, int tenantId, int? outletId, int? financialAccountId, DateTime? fromDate, DateTime? toDate, string paymentMethod, int pageNumber, int pageSize)
     {
         // Page size is held to 1 through 10000, while the returned page keeps the caller's own
@@ -53,63 +44,5 @@ public partial class FinancialAccountRepository : IFinancialAccountRepository
                 x.LastPaidAt, x.LastPaidAmount))
             .ToListAsync(token);
         return new FinancialJournalPageDto(items, total, pageNumber, pageSize, sum);
-    }
-
-    private async Task MirrorRecurringRuleAsync(int tenantId, RecurringFinancialRuleDto r, CancellationToken token)
-    {
-        if (operationalGuard != null)
-            await operationalGuard.EnsureCloudWriteAllowedAsync(r.OutletId, token);
-        await LockSettingAsync(tenantId, r.OutletId, token);
-        // An existing rule's identity is re-read from storage scoped to tenant and outlet, so a
-        // caller cannot point a known Id at another outlet's row; SingleAsync throws when no such
-        // row matches.
-        var syncId = r.Id > 0
-            ? await db.Database.SqlQuery<Guid>($"SELECT SyncId AS Value FROM dbo.RecurringFinancialRules WHERE Id={r.Id} AND ClientTenantId={tenantId} AND OutletId={r.OutletId}").SingleAsync(token)
-            : r.SyncId;
-        if (syncId == Guid.Empty)
-            throw new InvalidOperationException("Recurring rule identity is required.");
-        // The stored row is read before writing so created time, posting history and failure count
-        // carry over and the snapshot can hold both states; before is null for a new rule.
-        var before = await ReadRecurringRuleAsync(tenantId, r.OutletId, syncId, token);
-        // SingleAsync throws unless the payment account is an active Asset of this tenant and
-        // outlet, so a mismatched account stops the copy before anything is written.
-        var paymentCode = await db.FinancialAccounts
-            .Where(x => x.ClientTenantId == tenantId && x.OutletId == r.OutletId && x.Id == r.PaymentAccountId && x.IsActive && x.AccountType == "Asset")
-            .Select(x => x.Code)
-            .SingleAsync(token);
-        var expenseCode = await db.FinancialAccounts
-            .Where(x => x.ClientTenantId == tenantId && x.OutletId == r.OutletId && x.Id == r.ExpenseAccountId && x.IsActive && x.AccountType == "Expense")
-            .Select(x => x.Code)
-            .SingleAsync(token);
-        // The expense account must be the one the category maps to, so the stored rule cannot post
-        // a category against an unrelated expense code.
-        if (expenseCode != ExpectedCounterCode("MoneyOut", r.Category))
-            throw new InvalidOperationException("The recurring category and expense account must agree.");
-        var now = DateTime.UtcNow;
-        var after = new OutletRecurringRuleRow
-        {
-            SyncId = syncId,
-            Name = r.Name,
-            Category = r.Category,
-            Amount = r.Amount,
-            PaymentAccountCode = paymentCode,
-            ExpenseAccountCode = expenseCode,
-            Frequency = r.Frequency,
-            NextRunDate = r.NextRunDate.Date,
-            EndDate = r.EndDate?.Date,
-            PartyName = r.PartyName,
-            Note = r.Note,
-            AutoPost = r.AutoPost,
-            IsActive = r.IsActive,
-            CreatedAt = before?.CreatedAt ?? now,
-            UpdatedAt = now,
-            LastPostedAt = before?.LastPostedAt,
-            LastAttemptAt = before?.LastAttemptAt,
-            FailureCount = before?.FailureCount ?? 0,
-            LastError = before?.LastError ?? ""
-        };
-        await WriteRecurringRuleAsync(tenantId, r.OutletId, after, token);
-        if (recorder != null)
-            await recorder.RecordAsync("RecurringRule", "Snapshot", syncId.ToString(), new OutletRecurringSnapshotDto { ClientTenantId = tenantId, OutletId = r.OutletId, Before = before, After = after }, token);
     }
 }

@@ -33,7 +33,7 @@ public partial class FinancialAccountRepository : IFinancialAccountRepository
                 OutletId = x.OutletId,
                 OutletName = db.Outlets.Where(o => o.Id == x.OutletId).Select(o => o.Name).FirstOrDefault() ?? "Business-wide",
                 ReferenceType = x.ReferenceType,
-                ReferenceId = x.ReferenceId,
+                ReferenceId = x.ReferenceId ?? 0,
                 Description = x.Description,
                 OccurredAt = x.OccurredAt,
                 DebitAmount = x.Lines.Sum(l => l.DebitAmount),

@@ -179,52 +179,12 @@ WHERE b.ClientTenantId={tenant} AND a.OutletId={outlet} AND a.Code={key.AccountC
 
         public Task SaveRecurringExpenseAsync(int tenantId, RecurringExpenseDto r, CancellationToken token = default) => InTransaction(async () =>
         {
-            if (operationalGuard != null)
-                await operationalGuard.EnsureCloudWriteAllowedAsync(r.OutletId, token);
-            // The rule id is the sync key used by the MERGE, so an empty Guid is refused.
-            if (r.Id == Guid.Empty) throw new InvalidOperationException("Recurring rule identity is required.");
             // A rule that auto-posts must also be active, and a rule's end date cannot come before
             // its first run.
             if (r.Amount <= 0 || r.NextRunDate == default || r.Frequency is not ("Weekly" or "Monthly" or "Quarterly" or "Yearly")
                 || (r.EndDate is not null && r.EndDate.Value < r.NextRunDate) || (r.AutoPost && !r.IsActive) || string.IsNullOrWhiteSpace(r.Name))
                 throw new InvalidOperationException("Invalid recurring rule facts.");
-            await EnsureOutlet(tenantId, r.OutletId, token);
-            await LockSettingAsync(tenantId, r.OutletId, token);
-            var before = await ReadRecurringRuleAsync(tenantId, r.OutletId, r.Id, token);
-            var after = new OutletRecurringRuleRow
-            {
-                SyncId = r.Id,
-                Name = r.Name.Trim(),
-                Category = r.Category.Trim(),
-                Amount = r.Amount,
-                PaymentAccountCode = r.PaymentAccountCode.Trim(),
-                ExpenseAccountCode = r.ExpenseAccountCode.Trim(),
-                Frequency = r.Frequency,
-                NextRunDate = r.NextRunDate.Date,
-                EndDate = r.EndDate?.Date,
-                PartyName = r.PartyName.Trim(),
-                Note = r.Note.Trim(),
-                AutoPost = r.AutoPost,
-                IsActive = r.IsActive,
-                LastPostedAt = before?.LastPostedAt,
-                LastAttemptAt = r.IsActive ? before?.LastAttemptAt : null,
-                FailureCount = r.IsActive ? before?.FailureCount ?? 0 : 0,
-                LastError = r.IsActive ? before?.LastError ?? "" : "",
-                CreatedAt = before?.CreatedAt ?? r.CreatedAt.ToUniversalTime(),
-                UpdatedAt = r.UpdatedAt.ToUniversalTime()
-            };
-            // The payment account must be an Asset and the expense account an Expense account of
-            // the same outlet; SingleAsync throws if either code does not match exactly one
-            // account.
-            var payment = await db.FinancialAccounts.Where(x => x.ClientTenantId == tenantId && x.OutletId == r.OutletId && x.Code == r.PaymentAccountCode && x.AccountType == "Asset").Select(x => x.Id).SingleAsync(token);
-            var expense = await db.FinancialAccounts.Where(x => x.ClientTenantId == tenantId && x.OutletId == r.OutletId && x.Code == r.ExpenseAccountCode && x.AccountType == "Expense").Select(x => x.Id).SingleAsync(token);
-            // HOLDLOCK keeps the key range locked between the match test and the insert, so two
-            // concurrent saves of a new rule cannot both insert it. CreatedAt is set only on
-            // insert.
-            await db.Database.ExecuteSqlInterpolatedAsync($@"MERGE dbo.RecurringFinancialRules WITH(HOLDLOCK) t USING(SELECT {after.SyncId} SyncId) s ON t.SyncId=s.SyncId AND t.ClientTenantId={tenantId} AND t.OutletId={r.OutletId}
-WHEN MATCHED THEN UPDATE SET Name={after.Name},Category={after.Category},Amount={after.Amount},PaymentAccountId={payment},ExpenseAccountId={expense},Frequency={after.Frequency},NextRunDate={after.NextRunDate},EndDate={after.EndDate},PartyName={after.PartyName},Note={after.Note},AutoPost={after.AutoPost},IsActive={after.IsActive},LastPostedAt={after.LastPostedAt},LastAttemptAt={after.LastAttemptAt},FailureCount={after.FailureCount},LastError={after.LastError},UpdatedAt={after.UpdatedAt}
-WHEN NOT MATCHED THEN INSERT(SyncId,ClientTenantId,OutletId,Name,Category,Amount,PaymentAccountId,ExpenseAccountId,Frequency,NextRunDate,EndDate,PartyName,Note,AutoPost,IsActive,LastPostedAt,LastAttemptAt,FailureCount,LastError,CreatedAt,UpdatedAt)
-VALUES({after.SyncId},{tenantId},{r.OutletId},{after.Name},{after.Category},{after.Amount},{payment},{expense},{after.Frequency},{after.NextRunDate},{after.EndDate},{after.PartyName},{after.Note},{after.AutoPost},{after.IsActive},{after.LastPostedAt},{after.LastAttemptAt},{after.FailureCount},{after.LastError},{after.CreatedAt},{after.UpdatedAt});", token);
+            await MirrorRecurringRuleAsync(tenantId, r, token);
         }, token);
 
         /// <summary>
@@ -322,6 +282,73 @@ VALUES({r.SyncId},{tenant},{outlet},{r.Name},{r.Category},{r.Amount},{payment},{
                     After = after
                 }, ct);
         }, ct);
+
+        public async Task<Dictionary<int, decimal>> GetBalancesAsync(CancellationToken token, int tenantId, int? outletId)
+        {
+            return await db.FinancialJournalLines.AsNoTracking()
+                .Where(l => l.FinancialAccount.ClientTenantId == tenantId && (!outletId.HasValue || l.FinancialAccount.OutletId == outletId))
+                .GroupBy(l => new { l.FinancialAccountId, l.FinancialAccount.AccountType })
+                .Select(g => new { g.Key.FinancialAccountId, Balance = g.Key.AccountType == "Asset" || g.Key.AccountType == "Expense" ? g.Sum(x => x.DebitAmount - x.CreditAmount) : g.Sum(x => x.CreditAmount - x.DebitAmount) })
+                .ToDictionaryAsync(x => x.FinancialAccountId, x => x.Balance, token);
+        }
+
+        private async Task MirrorRecurringRuleAsync(int tenantId, RecurringExpenseDto r, CancellationToken token)
+        {
+            if (operationalGuard != null)
+                await operationalGuard.EnsureCloudWriteAllowedAsync(r.OutletId, token);
+            await LockSettingAsync(tenantId, r.OutletId, token);
+            // An existing rule's identity is re-read from storage scoped to tenant and outlet, so a
+            // caller cannot point a known Id at another outlet's row; SingleAsync throws when no such
+            // row matches.
+            var syncId = r.Id > 0
+                ? await db.Database.SqlQuery<Guid>($"SELECT SyncId AS Value FROM dbo.RecurringFinancialRules WHERE Id={r.Id} AND ClientTenantId={tenantId} AND OutletId={r.OutletId}").SingleAsync(token)
+                : r.SyncId;
+            if (syncId == Guid.Empty)
+                throw new InvalidOperationException("Recurring rule identity is required.");
+            // The stored row is read before writing so created time, posting history and failure count
+            // carry over and the snapshot can hold both states; before is null for a new rule.
+            var before = await ReadRecurringRuleAsync(tenantId, r.OutletId, syncId, token);
+            // SingleAsync throws unless the payment account is an active Asset of this tenant and
+            // outlet, so a mismatched account stops the copy before anything is written.
+            var paymentCode = await db.FinancialAccounts
+                .Where(x => x.ClientTenantId == tenantId && x.OutletId == r.OutletId && x.Id == r.PaymentAccountId && x.IsActive && x.AccountType == "Asset")
+                .Select(x => x.Code)
+                .SingleAsync(token);
+            var expenseCode = await db.FinancialAccounts
+                .Where(x => x.ClientTenantId == tenantId && x.OutletId == r.OutletId && x.Id == r.ExpenseAccountId && x.IsActive && x.AccountType == "Expense")
+                .Select(x => x.Code)
+                .SingleAsync(token);
+            // The expense account must be the one the category maps to, so the stored rule cannot post
+            // a category against an unrelated expense code.
+            if (expenseCode != ExpectedCounterCode("MoneyOut", r.Category))
+                throw new InvalidOperationException("The recurring category and expense account must agree.");
+            var now = DateTime.UtcNow;
+            var after = new OutletRecurringRuleRow
+            {
+                SyncId = syncId,
+                Name = r.Name,
+                Category = r.Category,
+                Amount = r.Amount,
+                PaymentAccountCode = paymentCode,
+                ExpenseAccountCode = expenseCode,
+                Frequency = r.Frequency,
+                NextRunDate = r.NextRunDate.Date,
+                EndDate = r.EndDate?.Date,
+                PartyName = r.PartyName,
+                Note = r.Note,
+                AutoPost = r.AutoPost,
+                IsActive = r.IsActive,
+                CreatedAt = before?.CreatedAt ?? now,
+                UpdatedAt = now,
+                LastPostedAt = before?.LastPostedAt,
+                LastAttemptAt = before?.LastAttemptAt,
+                FailureCount = before?.FailureCount ?? 0,
+                LastError = before?.LastError ?? ""
+            };
+            await WriteRecurringRuleAsync(tenantId, r.OutletId, after, token);
+            if (recorder != null)
+                await recorder.RecordAsync("RecurringRule", "Snapshot", syncId.ToString(), new OutletRecurringSnapshotDto { ClientTenantId = tenantId, OutletId = r.OutletId, Before = before, After = after }, token);
+        }
 
         private sealed class CashAccountRow
         {

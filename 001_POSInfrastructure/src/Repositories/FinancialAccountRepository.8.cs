@@ -42,9 +42,9 @@ public partial class FinancialAccountRepository : IFinancialAccountRepository
         CancellationToken cancellationToken = default)
     {
         CashCountReconciliationResultDto result;
-        if (syncOwnership is not null)
+        if (operationalGuard is not null)
         {
-            await syncOwnership.EnsureCloudWriteAllowedAsync(request.OutletId, cancellationToken);
+            await operationalGuard.EnsureCloudWriteAllowedAsync(request.OutletId, cancellationToken);
         }
 
         // Ensures the tenant's system accounts exist before the cash account lookup, which

@@ -125,126 +125,14 @@ WHERE b.ClientTenantId={tenant} AND a.OutletId={outlet} AND b.ImportBatchId={bat
 ORDER BY b.Id
 """).ToListAsync(ct);
 
+    /// <summary>
+    /// The physical count is posted as a cash-variance operation inside one transaction, so its
+    /// application lock and the posting commit together.
+    /// </summary>
     public async Task<CashCountReconciliationResultDto> ReconcileCashCountAsync(int tenantId, CashCountReconciliationRequestDto request, string user, CancellationToken cancellationToken = default)
     {
         CashCountReconciliationResultDto? result = null;
-        await InTransaction(async () =>
-        {
-            if (operationalGuard is not null)
-                await operationalGuard.EnsureCloudWriteAllowedAsync(request.OutletId, cancellationToken);
-            await LockSettingAsync(tenantId, request.OutletId, cancellationToken);
-            // The shift id is accepted either as a repair id or as a cash drawer session id.
-            var shiftExists = await db.Database.SqlQuery<bool>($"""
-SELECT CASE WHEN EXISTS(SELECT 1 FROM dbo.OutletShiftRepairs WHERE ClientTenantId={tenantId} AND OutletId={request.OutletId} AND RepairId={request.ShiftRepairId})
-OR EXISTS(SELECT 1 FROM dbo.OutletCashDrawerSessions WHERE ClientTenantId={tenantId} AND OutletId={request.OutletId} AND SessionId={request.ShiftRepairId})
-THEN CAST(1 AS bit) ELSE CAST(0 AS bit) END AS Value
-""").SingleAsync(cancellationToken);
-            if (!shiftExists)
-                throw new KeyNotFoundException("The repaired outlet cash sheet was not found.");
-            var cashName = await CashAccountNameAsync(tenantId, request, cancellationToken);
-            // SingleAsync throws unless exactly one CASH interval exists across both sources. A
-            // sheet that is still open ends at the current UTC time.
-            var interval = await db.Database.SqlQuery<DateTimeInterval>($"""
-SELECT OpenedAt AS [From],COALESCE(ClosedAt,SYSUTCDATETIME()) AS [To]
-FROM dbo.OutletCashSheets
-WHERE ClientTenantId={tenantId} AND OutletId={request.OutletId} AND OperationId={request.ShiftRepairId} AND DrawerCode=N'CASH'
-UNION ALL
-SELECT OpenedAt,COALESCE(ClosedAt,SYSUTCDATETIME())
-FROM dbo.OutletCashDrawerSessions
-WHERE ClientTenantId={tenantId} AND OutletId={request.OutletId} AND SessionId={request.ShiftRepairId} AND DrawerCode=N'CASH'
-""").SingleAsync(cancellationToken);
-            // The balance is the sum of debit minus credit over every journal line of the account,
-            // or 0 when it has none.
-            var balance = await CashBalanceAsync(request.CashAccountId, cancellationToken);
-            // For example, counted 950 against a balance of 1000 gives -50. That posts Debit cash
-            // 50 and Credit Miscellaneous expenses 50. Counted 1030 gives +30, which posts Debit
-            // Miscellaneous expenses 30 and Credit cash 30.
-            var drawer = request.CountedCash - balance;
-            // A zero difference gives an empty reason and no adjustment. A nonzero difference with
-            // no reason takes the fixed text as its reason, so an adjustment is still posted.
-            var reason = drawer == 0 ? ""
-                : string.IsNullOrWhiteSpace(request.DifferenceReason) ? "Cash count difference needs a reason."
-                : request.DifferenceReason.Trim();
-            if (!string.IsNullOrWhiteSpace(reason))
-            {
-                var adjustment = new AccountingAdjustmentCreateDto
-                {
-                    ClientTenantId = tenantId,
-                    OutletId = request.OutletId,
-                    Date = DateTime.UtcNow,
-                    Reference = $"CASH-COUNT-{request.ShiftRepairId}",
-                    Description = $"Cash count: {reason}",
-                    CreatedBy = user,
-                    Lines =
-                    [
-                        drawer < 0 ? new() { Account = cashName, Debit = -drawer, Description = reason, IsSelected = true } : new() { Account = "Miscellaneous expenses", Debit = drawer, Description = reason, IsSelected = true },
-                        drawer < 0 ? new() { Account = "Miscellaneous expenses", Credit = -drawer, Description = reason, IsSelected = true } : new() { Account = cashName, Credit = drawer, Description = reason, IsSelected = true }
-                    ]
-                };
-                // An empty operation id gets a fresh Guid, so such a request never matches an
-                // earlier command row.
-                var operationId = request.OperationId == Guid.Empty ? Guid.NewGuid() : request.OperationId;
-                var fingerprint = BillingRequestFingerprint.CanonicalJson(new { request.OutletId, request.ShiftRepairId, CountedCash = request.CountedCash, request.CashAccountId, Reason = reason });
-                var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(fingerprint)));
-                var adjustmentJson = JsonSerializer.Serialize(adjustment);
-                var stored = await db.Database.SqlQuery<string?>($"""
-SELECT RequestHash AS Value FROM dbo.FinancialSyncCommands
-WHERE ClientTenantId={tenantId} AND OperationId={operationId}
-""").SingleOrDefaultAsync(cancellationToken);
-                // A matching stored hash skips the item, count and command inserts. The adjustment
-                // and journal below are written on every call that reaches this block.
-                if (stored is not null && stored != hash)
-                    throw new InvalidOperationException("Cash reconciliation identity already belongs to different content.");
-                if (stored is null)
-                {
-                    // Distinct stops a duplicated item code in one request from inserting twice.
-                    foreach (var item in (request.AttestationItemCodes ?? []).Distinct())
-                        await db.Database.ExecuteSqlInterpolatedAsync($"""
-INSERT dbo.OutletCashReconciliationItems(ClientTenantId,OutletId,ShiftRepairId,ItemCode)
-VALUES({tenantId},{request.OutletId},{request.ShiftRepairId},{item})
-""", cancellationToken);
-                    await db.Database.ExecuteSqlInterpolatedAsync($"""
-INSERT dbo.OutletCashCounts(ClientTenantId,OutletId,ShiftRepairId,CountedCash,CashAccountId)
-VALUES({tenantId},{request.OutletId},{request.ShiftRepairId},{request.CountedCash},{request.CashAccountId})
-""", cancellationToken);
-                    await db.Database.ExecuteSqlInterpolatedAsync($"""
-INSERT dbo.FinancialSyncCommands(ClientTenantId,OutletId,OperationId,Kind,RequestHash,SourceAccountId,SourceCashBalance,DestinationAccountId)
-VALUES({tenantId},{request.OutletId},{operationId},N'CashCount',{hash},{request.CashAccountId},{balance},{request.CashAccountId})
-""", cancellationToken);
-                }
-                if (operationalGuard is not null)
-                    await FinanceOperationalLedger.RecordAsync(db, tenantId, request.OutletId, operationId, "CashCount",
-                        System.Text.UTF8Encoding.UTF8.GetBytes(fingerprint), System.Text.UTF8Encoding.UTF8.GetBytes(adjustmentJson), user, cancellationToken);
-                // SCOPE_IDENTITY is read in the same batch, so it returns this insert's id. An
-                // outlet id of 0 is stored as NULL. The row starts unposted and is marked posted
-                // only after its lines and journal exist within the transaction.
-                var id = await db.Database.SqlQuery<int>($"""
-INSERT INTO dbo.AccountingAdjustments(
-    ClientTenantId,Date,OutletId,Reference,Description,CreatedBy,CreatedAt,IsPosted)
-VALUES({tenantId},SYSUTCDATETIME(),NULLIF({request.OutletId},0),{adjustment.Reference},{adjustment.Description},{user},SYSUTCDATETIME(),0);
-SELECT CONVERT(int,SCOPE_IDENTITY()) AS Value;
-""").SingleAsync(cancellationToken);
-                foreach (var line in adjustment.Lines)
-                    await db.Database.ExecuteSqlInterpolatedAsync($"""
-INSERT INTO dbo.AdjustmentLines(AdjustmentId,AccountName,Debit,Credit,Description,IsSelected)
-VALUES({id},{line.Account},{line.Debit},{line.Credit},{line.Description ?? ""},{line.IsSelected})
-""", cancellationToken);
-                await db.Database.ExecuteSqlInterpolatedAsync($"""
-INSERT INTO dbo.AccountingAuditJournals(
-    ClientTenantId,OutletId,TransactionType,LedgerId,JournalDate,DebitAccount,CreditAccount,Amount,Narration,
-    DebitAccountCode,CreditAccountCode,SourceDocumentType,SourceDocumentNo,SourceDocumentId,PostingMethod,PostingBatchNo,PostedBy,PostedAt,TransactionCode,BaseAmount)
-VALUES({tenantId},NULLIF({request.OutletId},0),'Journal_Entry',{$"MANUAL-{id}"},SYSUTCDATETIME(),
-{(drawer < 0 ? cashName : "Miscellaneous expenses")},{(drawer < 0 ? "Miscellaneous expenses" : cashName)},{Math.Abs(drawer)},{adjustment.Description},
-{(drawer < 0 ? "CASH" : "MSCEXP")},{(drawer < 0 ? "MSCEXP" : "CASH")},N'ValidatedCorrection',{id},{operationId},N'Correction',{$"MANUAL-{id}"},{user},SYSUTCDATETIME(),{$"ADJ-{id}"},{Math.Abs(drawer)})
-""", cancellationToken);
-                await db.Database.ExecuteSqlInterpolatedAsync($"""
-UPDATE dbo.AccountingAdjustments SET IsPosted=1 WHERE Id={id}
-""", cancellationToken);
-            }
-            // The adjustment id is read back as the highest id carrying this shift's reference.
-            // Difference, DrawerAdjustment and SaleCorrection all hold the same value.
-            result = new CashCountReconciliationResultDto { ExpectedCash = balance, CountedCash = request.CountedCash, Difference = request.CountedCash - balance, DrawerAdjustment = drawer, SaleCorrection = drawer, AccountingAdjustmentId = string.IsNullOrWhiteSpace(reason) ? null : await db.Database.SqlQuery<int>($"SELECT MAX(Id) AS Value FROM dbo.AccountingAdjustments WHERE ClientTenantId={tenantId} AND Reference={"CASH-COUNT-" + request.ShiftRepairId}").SingleAsync(cancellationToken) };
-        }, cancellationToken);
+        await InTransaction(async () => result = await CaptureCashCountVarianceAsync(tenantId, request, user, cancellationToken), cancellationToken);
         return result ?? throw new InvalidOperationException("Cash reconciliation did not produce a result.");
     }
     Task<decimal> CashBalanceAsync(int accountId, CancellationToken cancellationToken) => db.Database.SqlQuery<decimal>($"""

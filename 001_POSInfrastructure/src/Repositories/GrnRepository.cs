@@ -53,6 +53,7 @@ public partial class GrnRepository : IGrnRepository
     private IQueryable<GoodsReceiptNote> ScopedGrns() => _currentUser is { IsSuperAdmin: false, ClientTenantId: not null } ? _dbContext.GoodsReceiptNotes.Where(x => x.ClientTenantId == _currentUser.ClientTenantId) : _dbContext.GoodsReceiptNotes;
     private IQueryable<Product> ScopedProducts() => _currentUser is { IsSuperAdmin: false, ClientTenantId: not null } ? _dbContext.Products.Where(x => x.ClientTenantId == _currentUser.ClientTenantId) : _dbContext.Products;
     private IQueryable<ProductVariant> ScopedVariants() => _currentUser is { IsSuperAdmin: false, ClientTenantId: not null } ? _dbContext.ProductVariants.Where(x => x.ClientTenantId == _currentUser.ClientTenantId) : _dbContext.ProductVariants;
+    private IQueryable<Supplier> ScopedSuppliers() => _currentUser is { IsSuperAdmin: false, ClientTenantId: not null } ? _dbContext.Suppliers.Where(x => x.ClientTenantId == _currentUser.ClientTenantId) : _dbContext.Suppliers;
 
     public async Task<List<Supplier>> GetSuppliersAsync(int? outletId = null, CancellationToken cancellationToken = default)
     {

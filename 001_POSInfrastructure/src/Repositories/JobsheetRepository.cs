@@ -22,21 +22,16 @@ public class JobsheetRepository(PosDbContext db) : IJobsheetRepository
 
  public async Task<(List<Jobsheet> Items,int TotalCount,Dictionary<string,int> StatusCounts)> GetPageAsync(string? search,int? outletId,string? paymentStatus,string? jobsheetStatus,int pageNumber,int pageSize,CancellationToken cancellationToken=default)
  {
+  // A delivered jobsheet is settled when its delivery left nothing outstanding or the
+  // receivable payments have covered the balance to within 0.01.
+  var settled = db.Database.SqlQuery<int>($"SELECT d.JobsheetId AS Value FROM dbo.JobsheetDeliveries d OUTER APPLY(SELECT SUM(x.Amount) Paid FROM dbo.JobsheetReceivablePayments x WHERE x.JobsheetId=d.JobsheetId)p WHERE d.IsOutstanding=0 OR d.BalanceAmount-COALESCE(p.Paid,0)<=0.01");
   var query = db.Jobsheets.AsNoTracking()
    .Include(x=>x.Outlet)
-   .Include(x=>x.Customer)
-   .Include(x=>x.Invoice)
-   .Where(x=>string.IsNullOrWhiteSpace(search)||x.Number.Contains(search)
-    || x.Customer!=null&&(
-    x.Customer.CodeNumber!=null&&x.Customer.CodeNumber.Contains(search)||
-    x.Customer.Mobile!=null&&x.Customer.Mobile.Contains(search)||
-    (x.Customer.Name+" "+(x.Customer.FirstName??"")+" "+
-     (x.Customer.MiddleName??"")+" "+(x.Customer.LastName??""))
-     .Contains(search)))
+   .Where(x=>string.IsNullOrWhiteSpace(search)||x.JobsheetNumber.Contains(search)
+    ||x.CustomerName.Contains(search)||x.Mobile.Contains(search))
    .Where(x=>!outletId.HasValue||x.OutletId==outletId)
-   .Where(x=>paymentStatus!="paid"||x.Status=="Delivered"&&x.Invoice!=null&&x.Invoice.PaidAmount>x.Invoice.TotalAmount-0.01m)
-   .Where(x=>paymentStatus!="pending"||x.Status=="Delivered"&&
-    (x.Invoice==null||x.Invoice.PaidAmount<x.Invoice.TotalAmount-0.01m))
+   .Where(x=>paymentStatus!="paid"||x.Status=="Delivered"&&settled.Contains(x.Id))
+   .Where(x=>paymentStatus!="pending"||x.Status=="Delivered"&&!settled.Contains(x.Id))
    .Where(x=>jobsheetStatus!="closed"||x.Status=="Delivered")
    .Where(x=>jobsheetStatus!="active"||x.Status!="Delivered")
    .Where(x=>jobsheetStatus!="cancelled"||x.Status=="Cancelled")
@@ -59,7 +54,7 @@ public class JobsheetRepository(PosDbContext db) : IJobsheetRepository
   int promisedCount=countsByStatus.TryGetValue("Promised",out int promised)?promised:0;
   int repairedCount=countsByStatus.TryGetValue("Repaired",out int repaired)?repaired:0;
   return(items,totalCount,
-   new()
+   new Dictionary<string,int>
    {
     ["Received"]=countByStatus("Received"),
     ["InRepair"]=countByStatus("InRepair"),
@@ -81,15 +76,8 @@ public class JobsheetRepository(PosDbContext db) : IJobsheetRepository
  public Task<List<Jobsheet>> GetAsync(string? search,int? outletId,CancellationToken cancellationToken=default)=>
   db.Jobsheets.AsNoTracking()
    .Include(x=>x.Outlet)
-   .Include(x=>x.Customer)
-   .Include(x=>x.Invoice)
-   .Where(x=>string.IsNullOrWhiteSpace(search)||x.Number.Contains(search)
-    || x.Customer!=null&&(
-    x.Customer.CodeNumber!=null&&x.Customer.CodeNumber.Contains(search)||
-    x.Customer.Mobile!=null&&x.Customer.Mobile.Contains(search)||
-    (x.Customer.Name+" "+(x.Customer.FirstName??"")+" "+
-     (x.Customer.MiddleName??"")+" "+(x.Customer.LastName??""))
-     .Contains(search)))
+   .Where(x=>string.IsNullOrWhiteSpace(search)||x.JobsheetNumber.Contains(search)
+    ||x.CustomerName.Contains(search)||x.Mobile.Contains(search))
    .Where(x=>!outletId.HasValue||x.OutletId==outletId)
    .OrderBy(x=>x.Status=="Delivered").ThenByDescending(x=>x.CreatedAt)
    .ToListAsync(cancellationToken);

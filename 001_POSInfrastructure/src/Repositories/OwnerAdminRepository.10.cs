@@ -52,7 +52,7 @@ namespace POS.Infrastructure.Repositories
                 // under the signed-in user's tenant.
                 await SetTenantContextAsync(result.User.ClientTenantId, cancellationToken);
                 await EnrichAuthIdentityAsync(result.User, cancellationToken);
-                var accessError = await ValidateLoginInstallationAsync(result.User, request, sessionTokenHash, cancellationToken);
+                var accessError = await TryRegisterAppSessionAsync(result.User, request, sessionTokenHash, cancellationToken);
                 if (!string.IsNullOrWhiteSpace(accessError))
                     return new LoginResultDto { IsSuccess = false, Message = accessError };
 

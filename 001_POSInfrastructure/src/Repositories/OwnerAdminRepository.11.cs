@@ -78,7 +78,8 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
         coupon.ActiveEndTime = request.ActiveEndTime;
         // A time with unspecified kind is read as server-local before conversion, so StartsAt and
         // ExpiresAt are always stored as UTC.
-        coupon.StartsAt = (request.StartsAt.Kind != DateTimeKind.Unspecified ? request.StartsAt : DateTime.SpecifyKind(request.StartsAt, DateTimeKind.Local)).ToUniversalTime();
+        var startsAt = request.StartsAt ?? DateTime.UtcNow;
+        coupon.StartsAt = (startsAt.Kind != DateTimeKind.Unspecified ? startsAt : DateTime.SpecifyKind(startsAt, DateTimeKind.Local)).ToUniversalTime();
         coupon.ExpiresAt = request.ExpiresAt.HasValue
             ? (request.ExpiresAt.Value.Kind != DateTimeKind.Unspecified ? request.ExpiresAt.Value : DateTime.SpecifyKind(request.ExpiresAt.Value, DateTimeKind.Local)).ToUniversalTime()
             : null;
@@ -96,10 +97,26 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
         return ToDiscountCouponDto(saved, 0m);
     }
 
-    public async Task<MenuAssignmentsDto> SaveMenuAssignmentAsync(MenuAssignmentUpsertDto request, CancellationToken ct = default)
+    public async Task<MenuAssignmentsDto> SaveMenuAssignmentsAsync(MenuAssignmentUpsertDto request, CancellationToken ct = default)
     {
         // SingleAsync throws if no menu has this Id.
         var outlet = await context.Menus.Where(x => x.Id == request.MenuId).Select(x => x.OutletId).SingleAsync(ct);
-        return await WriteMenusAsync(outlet, () => GetMenusAsync(outlet, ct), ct);
+        return await GuardedOutletCatalogWrite(outlet, async () =>
+        {
+            await ExecuteProcedureAsync("dbo.usp_OwnerAdmin_SaveMenuAssignments", ct, ("@MenuId", request.MenuId),
+                ("@CategoryIds", string.Join(',', request.CategoryIds.Distinct())), ("@ProductIds", string.Join(',', request.ProductIds.Distinct())),
+                ("@ClientTenantId", TenantScope));
+            return await GetMenuAssignmentsAsync(request.MenuId, ct);
+        }, ct);
+    }
+
+    /// <summary>
+    /// Coupons of the caller's client; a super admin works with the platform coupons, which have
+    /// no client.
+    /// </summary>
+    private IQueryable<DiscountCoupon> TenantDiscountCoupons()
+    {
+        var tenantId = currentUser.IsSuperAdmin ? (int?)null : currentUser.ClientTenantId;
+        return context.DiscountCoupons.Where(x => x.ClientTenantId == tenantId);
     }
 }

@@ -549,79 +549,79 @@ namespace POS.Infrastructure.Repositories
         /// </summary>
         private sealed class ClientTenantHealthSnapshot
         {
-            public bool OwnerIsActive { get; init; }
-            public DateTime? OwnerLinkedAt { get; init; }
-            public DateTime? OwnerLastLoginAt { get; init; }
-            public int OutletCount { get; init; }
-            public int ActiveOutletCount { get; init; }
-            public DateTime? FirstOutletCreatedAt { get; init; }
-            public int StaffUserCount { get; init; }
-            public int ActiveStaffUserCount { get; init; }
-            public DateTime? FirstStaffUserCreatedAt { get; init; }
-            public int MenuCount { get; init; }
-            public int ActiveMenuCount { get; init; }
-            public DateTime? FirstMenuCreatedAt { get; init; }
-            public int ActiveCategoryCount { get; init; }
-            public int ActiveProductCount { get; init; }
-            public int PricedProductCount { get; init; }
-            public int HsnMappedProductCount { get; init; }
-            public int UomConfiguredProductCount { get; init; }
-            public int CostedProductCount { get; init; }
-            public int ReorderConfiguredProductCount { get; init; }
-            public int CommissionProductCount { get; init; }
-            public int StockedProductCount { get; init; }
-            public int ActiveSupplierCount { get; init; }
-            public int CompletedGrnCount { get; init; }
-            public int ActiveCustomerCount { get; init; }
-            public int OperatingExpenseCount { get; init; }
-            public int VariantProductCount { get; init; }
-            public int SerialTrackedProductCount { get; init; }
-            public int AvailableSerialCount { get; init; }
-            public int BatchTrackedProductCount { get; init; }
-            public int ActiveBatchCount { get; init; }
-            public int PrintRouteCount { get; init; }
-            public int OnlinePrintBridgeCount { get; init; }
-            public int RegisteredHubCount { get; init; }
-            public int HubCoveredOutletCount { get; init; }
-            public int OperationalHubCount { get; init; }
-            public int OnlineHubCount { get; init; }
-            public long PendingHubUploadCount { get; init; }
-            public long FailedHubOperationCount { get; init; }
-            public DateTime? LastHubSeenAt { get; init; }
-            public bool RequireHsnForGstBilling { get; init; }
-            public DateTime? SubscriptionEndsAt { get; init; }
-            public DateTime? SubscriptionGraceEndsAt { get; init; }
-            public DateTime? TrialEndsAt { get; init; }
-            public decimal? LatestInvoiceTotal { get; init; }
-            public DateTime? LatestInvoiceAt { get; init; }
-            public DateTime? LatestGrnAt { get; init; }
-            public DateTime? LatestShiftAt { get; init; }
-            public bool? LatestApprovalIsApproved { get; init; }
-            public DateTime? LatestApprovalAt { get; init; }
-            public string HubLastError { get; init; } = string.Empty;
-            public bool IsGstRegistered { get; init; } = true;
-            public string Gstin { get; init; } = string.Empty;
-            public string LegalName { get; init; } = string.Empty;
-            public string BusinessProfileCode { get; init; } = "GENERAL_RETAIL";
-            public string ProvisioningStatus { get; init; } = "PendingSetup";
-            public string SubscriptionStatus { get; init; } = "Trial";
-            public string SubscriptionPlanCode { get; init; } = "TRIAL";
-            public string SubscriptionPlanName { get; init; } = "Free trial";
-            public string SubscriptionBillingCycle { get; init; } = "Trial";
-            public int SubscriptionMaxOutlets { get; init; } = 1;
-            public int SubscriptionMaxUsers { get; init; } = 5;
-            public int SubscriptionMaxDevicesPerOutlet { get; init; } = 2;
-            public List<string> EnabledFeatureCodes { get; init; } = new();
-            public string LatestInvoiceNumber { get; init; } = string.Empty;
-            public string LatestInvoiceOutletName { get; init; } = string.Empty;
-            public string LatestGrnNumber { get; init; } = string.Empty;
-            public string LatestGrnOutletName { get; init; } = string.Empty;
-            public string LatestGrnStatus { get; init; } = string.Empty;
-            public string LatestShiftNumber { get; init; } = string.Empty;
-            public string LatestShiftOutletName { get; init; } = string.Empty;
-            public string LatestShiftStatus { get; init; } = string.Empty;
-            public string LatestApprovalActionName { get; init; } = string.Empty;
-            public string LatestApprovalOutletName { get; init; } = string.Empty;
+            public bool OwnerIsActive { get; set; }
+            public DateTime? OwnerLinkedAt { get; set; }
+            public DateTime? OwnerLastLoginAt { get; set; }
+            public int OutletCount { get; set; }
+            public int ActiveOutletCount { get; set; }
+            public DateTime? FirstOutletCreatedAt { get; set; }
+            public int StaffUserCount { get; set; }
+            public int ActiveStaffUserCount { get; set; }
+            public DateTime? FirstStaffUserCreatedAt { get; set; }
+            public int MenuCount { get; set; }
+            public int ActiveMenuCount { get; set; }
+            public DateTime? FirstMenuCreatedAt { get; set; }
+            public int ActiveCategoryCount { get; set; }
+            public int ActiveProductCount { get; set; }
+            public int PricedProductCount { get; set; }
+            public int HsnMappedProductCount { get; set; }
+            public int UomConfiguredProductCount { get; set; }
+            public int CostedProductCount { get; set; }
+            public int ReorderConfiguredProductCount { get; set; }
+            public int CommissionProductCount { get; set; }
+            public int StockedProductCount { get; set; }
+            public int ActiveSupplierCount { get; set; }
+            public int CompletedGrnCount { get; set; }
+            public int ActiveCustomerCount { get; set; }
+            public int OperatingExpenseCount { get; set; }
+            public int VariantProductCount { get; set; }
+            public int SerialTrackedProductCount { get; set; }
+            public int AvailableSerialCount { get; set; }
+            public int BatchTrackedProductCount { get; set; }
+            public int ActiveBatchCount { get; set; }
+            public int PrintRouteCount { get; set; }
+            public int OnlinePrintBridgeCount { get; set; }
+            public int RegisteredHubCount { get; set; }
+            public int HubCoveredOutletCount { get; set; }
+            public int OperationalHubCount { get; set; }
+            public int OnlineHubCount { get; set; }
+            public long PendingHubUploadCount { get; set; }
+            public long FailedHubOperationCount { get; set; }
+            public DateTime? LastHubSeenAt { get; set; }
+            public bool RequireHsnForGstBilling { get; set; }
+            public DateTime? SubscriptionEndsAt { get; set; }
+            public DateTime? SubscriptionGraceEndsAt { get; set; }
+            public DateTime? TrialEndsAt { get; set; }
+            public decimal? LatestInvoiceTotal { get; set; }
+            public DateTime? LatestInvoiceAt { get; set; }
+            public DateTime? LatestGrnAt { get; set; }
+            public DateTime? LatestShiftAt { get; set; }
+            public bool? LatestApprovalIsApproved { get; set; }
+            public DateTime? LatestApprovalAt { get; set; }
+            public string HubLastError { get; set; } = string.Empty;
+            public bool IsGstRegistered { get; set; } = true;
+            public string Gstin { get; set; } = string.Empty;
+            public string LegalName { get; set; } = string.Empty;
+            public string BusinessProfileCode { get; set; } = "GENERAL_RETAIL";
+            public string ProvisioningStatus { get; set; } = "PendingSetup";
+            public string SubscriptionStatus { get; set; } = "Trial";
+            public string SubscriptionPlanCode { get; set; } = "TRIAL";
+            public string SubscriptionPlanName { get; set; } = "Free trial";
+            public string SubscriptionBillingCycle { get; set; } = "Trial";
+            public int SubscriptionMaxOutlets { get; set; } = 1;
+            public int SubscriptionMaxUsers { get; set; } = 5;
+            public int SubscriptionMaxDevicesPerOutlet { get; set; } = 2;
+            public List<string> EnabledFeatureCodes { get; set; } = new();
+            public string LatestInvoiceNumber { get; set; } = string.Empty;
+            public string LatestInvoiceOutletName { get; set; } = string.Empty;
+            public string LatestGrnNumber { get; set; } = string.Empty;
+            public string LatestGrnOutletName { get; set; } = string.Empty;
+            public string LatestGrnStatus { get; set; } = string.Empty;
+            public string LatestShiftNumber { get; set; } = string.Empty;
+            public string LatestShiftOutletName { get; set; } = string.Empty;
+            public string LatestShiftStatus { get; set; } = string.Empty;
+            public string LatestApprovalActionName { get; set; } = string.Empty;
+            public string LatestApprovalOutletName { get; set; } = string.Empty;
         }
 
         /// <summary>

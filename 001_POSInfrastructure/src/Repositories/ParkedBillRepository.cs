@@ -94,10 +94,15 @@ public class ParkedBillRepository : IParkedBillRepository
             .ExecuteUpdateAsync(
                 setters => setters
                     .SetProperty(x => x.Status, status)
-                    .SetProperty(x => x.UpdatedAtUtc, utcNow)
-                    .SetProperty(x => x.UpdatedByUserId, userId)
-                    .SetProperty(x => x.UpdatedByStaffUserId, staffUserId)
-                    .SetProperty(x => x.UpdatedByName, actorName),
+                    .SetProperty(x => x.UpdatedAt, utcNow)
+                    .SetProperty(x => x.RecalledByUserId, x => status == "Recalled" ? userId : x.RecalledByUserId)
+                    .SetProperty(x => x.RecalledByStaffUserId, x => status == "Recalled" ? staffUserId : x.RecalledByStaffUserId)
+                    .SetProperty(x => x.RecalledByName, x => status == "Recalled" ? actorName : x.RecalledByName)
+                    .SetProperty(x => x.RecalledAt, x => status == "Recalled" ? utcNow : x.RecalledAt)
+                    .SetProperty(x => x.RemovedByUserId, x => status == "Removed" ? userId : x.RemovedByUserId)
+                    .SetProperty(x => x.RemovedByStaffUserId, x => status == "Removed" ? staffUserId : x.RemovedByStaffUserId)
+                    .SetProperty(x => x.RemovedByName, x => status == "Removed" ? actorName : x.RemovedByName)
+                    .SetProperty(x => x.RemovedAt, x => status == "Removed" ? utcNow : x.RemovedAt),
                 cancellationToken);
 
         // False means the bill is missing or is no longer Open.

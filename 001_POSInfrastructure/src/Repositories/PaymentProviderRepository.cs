@@ -1,6 +1,7 @@
 using System.Data;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using POS.Application.Interfaces.Repositories;
 using POS.Infrastructure.Data;
 using POS.Shared.Dtos;

@@ -75,7 +75,7 @@ public class ApiPipelineTests
         http.Request.Method = method;
         http.Request.Path = path;
         if (user is not null) http.User = PosClaims.CreatePrincipal(user, SessionAuthenticationHandler.SchemeName);
-        return (http, new CurrentUserContext(new HttpContextAccessor { HttpContext = http }));
+        return (http, new CurrentUserContext(new RequestAccessor(http)));
     }
 
     private static AuthUserDto TenantOwner => new()

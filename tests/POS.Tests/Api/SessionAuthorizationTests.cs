@@ -13,6 +13,15 @@ using POS.Tests.Admin;
 
 namespace POS.Tests.Api;
 
+/// <summary>
+/// The request's context for one CurrentUserContext. HttpContextAccessor keeps a single
+/// async-local context, so two of them in one test would share the last request.
+/// </summary>
+internal sealed class RequestAccessor(HttpContext context) : IHttpContextAccessor
+{
+    public HttpContext? HttpContext { get; set; } = context;
+}
+
 public class SessionAuthorizationTests
 {
     private sealed class SchemeOptions : IOptionsMonitor<AuthenticationSchemeOptions>
@@ -71,8 +80,7 @@ public class SessionAuthorizationTests
         var (result, _) = await AuthenticateAsync("Bearer  live-token ", Cashier);
 
         Assert.True(result.Succeeded);
-        var accessor = new HttpContextAccessor { HttpContext = new DefaultHttpContext { User = result.Principal! } };
-        var user = new CurrentUserContext(accessor);
+        var user = new CurrentUserContext(new RequestAccessor(new DefaultHttpContext { User = result.Principal! }));
         Assert.Equal(41, user.UserId);
         Assert.Equal(41, user.StaffUserId);
         Assert.Equal(7, user.ClientTenantId);
@@ -87,7 +95,7 @@ public class SessionAuthorizationTests
     [Fact]
     public void Without_a_signed_in_user_the_current_user_has_no_identity_or_permissions()
     {
-        var user = new CurrentUserContext(new HttpContextAccessor { HttpContext = new DefaultHttpContext() });
+        var user = new CurrentUserContext(new RequestAccessor(new DefaultHttpContext()));
 
         Assert.Null(user.UserId);
         Assert.Null(user.ClientTenantId);
@@ -126,6 +134,17 @@ public class SessionAuthorizationTests
         var result = await authorization.AuthorizeAsync(user, null, "permission:grn.receive");
 
         Assert.Equal(allowed, result.Succeeded);
+    }
+
+    [Fact]
+    public void A_super_admin_holds_the_SuperAdmin_role_whatever_the_role_code_spelling()
+    {
+        var superAdmin = Signed("SUPER_ADMIN", "Platform");
+        var owner = Signed("OWNER", "Owner", "*");
+
+        Assert.True(superAdmin.IsInRole("SuperAdmin"));
+        Assert.Equal("SUPER_ADMIN", new CurrentUserContext(new RequestAccessor(new DefaultHttpContext { User = superAdmin })).RoleCode);
+        Assert.False(owner.IsInRole("SuperAdmin"));
     }
 
     [Fact]

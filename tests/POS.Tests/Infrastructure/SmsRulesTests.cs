@@ -1,6 +1,10 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.Internal;
+using Microsoft.Extensions.Options;
 using POS.Infrastructure.Messaging;
 using POS.Shared.Utilities;
 
@@ -46,6 +50,38 @@ public class SmsRulesTests
         }
         Assert.All(SmsModuleCatalog.All.SelectMany(m => m.Events), code => SmsTemplateCatalog.Get(code));
         Assert.Throws<InvalidOperationException>(() => SmsTemplateCatalog.Get("ZB_UNKNOWN"));
+    }
+
+    [Fact]
+    public void Provider_routing_honours_the_local_inbox_switch_and_refuses_unsafe_or_ambiguous_setups()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "pos-sms-" + Guid.NewGuid().ToString("N"));
+        var msg91 = new Msg91SmsTransport(new HttpClient(), "key");
+        IServiceProvider Services(SmsOptions options, string environment, params SmsProviderRegistration[] registrations)
+        {
+            var services = new ServiceCollection();
+            services.AddSingleton(Options.Create(options));
+            services.AddSingleton<IHostEnvironment>(new HostingEnvironment { EnvironmentName = environment, ContentRootPath = root });
+            foreach (var registration in registrations) services.AddSingleton(registration);
+            return services.BuildServiceProvider();
+        }
+        var registered = new SmsProviderRegistration("MSG91", _ => msg91);
+        try
+        {
+            Assert.Same(msg91, SmsProviderRegistration.Resolve(Services(new SmsOptions { Provider = "msg91" }, "Production", registered)));
+            Assert.False(SmsProviderRegistration.Resolve(Services(new SmsOptions { Provider = "MSG91" }, "Production", registered), "Disabled").IsAvailable);
+            var local = new SmsOptions { Provider = "MSG91", UseLocalInbox = true, PublicBaseUrl = "http://localhost:5000" };
+            Assert.Equal("LocalInbox", SmsProviderRegistration.Resolve(Services(local, "Development", registered), "MSG91").ProviderCode);
+            // The local inbox never captures messages outside Development or for a public site.
+            Assert.Throws<InvalidOperationException>(() => SmsProviderRegistration.Resolve(Services(local, "Production", registered)));
+            Assert.Throws<InvalidOperationException>(() => SmsProviderRegistration.Resolve(Services(new SmsOptions { UseLocalInbox = true, PublicBaseUrl = "https://shop.example" }, "Development")));
+            Assert.Throws<InvalidOperationException>(() => SmsProviderRegistration.Resolve(Services(new SmsOptions { Provider = "Other" }, "Production", registered)));
+            Assert.Throws<InvalidOperationException>(() => SmsProviderRegistration.Resolve(Services(new SmsOptions { Provider = "MSG91" }, "Production", registered, new("msg91", _ => msg91))));
+        }
+        finally
+        {
+            if (Directory.Exists(root)) Directory.Delete(root, true);
+        }
     }
 
     [Fact]

@@ -46,7 +46,6 @@ public interface IOwnerAdminRepository
     /// </summary>
     Task<List<DiscountCouponDto>> GetDiscountCouponsAsync(bool activeOnly = false, int? outletId = null, CancellationToken cancellationToken = default);
     Task<DiscountCouponDto> SaveDiscountCouponAsync(DiscountCouponUpsertDto request, CancellationToken cancellationToken = default);
-    Task SetDiscountCouponStatusAsync(int id, bool isActive, CancellationToken cancellationToken = default);
     Task DeleteDiscountCouponAsync(int id, CancellationToken cancellationToken = default);
     /// <summary>
     /// Quotes a coupon without redeeming it; bestOffer is passed to the implementation, which
@@ -86,7 +85,6 @@ public interface IOwnerAdminRepository
     Task<ReceiptTemplateSettingsDto> SaveReceiptTemplateSettingsAsync(ReceiptTemplateSettingsDto request, CancellationToken cancellationToken = default);
     Task<List<PrintRouteDto>> GetPrintRoutesAsync(int? outletId = null, CancellationToken cancellationToken = default);
     Task<PrintRouteDto> SavePrintRouteAsync(PrintRouteUpsertDto request, CancellationToken cancellationToken = default);
-    Task CreatePrintRouteAsync(PrintRouteUpsertDto request, CancellationToken cancellationToken = default);
     Task DeletePrintRouteAsync(int id, CancellationToken cancellationToken = default);
     Task<List<ClientTenantDto>> GetClientsAsync(CancellationToken cancellationToken = default);
     Task<PlatformFleetDashboardDto> GetPlatformFleetAsync(CancellationToken cancellationToken = default);
@@ -109,13 +107,6 @@ public interface IOwnerAdminRepository
     Task<List<PermissionDto>> GetPermissionsAsync(CancellationToken cancellationToken = default);
     Task<List<RoleDto>> GetRolesAsync(CancellationToken cancellationToken = default);
     Task<RoleDto> SaveRoleAsync(RoleUpsertDto request, CancellationToken cancellationToken = default);
-    Task UpsertRoleAsync(UpsertRoleRequestDto request, CancellationToken cancellationToken = default);
-    Task<List<PermissionDefinitionDto>> GetPermissionCatalogAsync(CancellationToken cancellationToken = default);
-    Task RefreshUserPermissionCacheAsync(CancellationToken cancellationToken = default);
-    Task<OwnerWorkspaceSummaryDto> GetWorkspaceSummaryAsync(CancellationToken cancellationToken = default);
-    Task<List<UserDto>> GetUsersAsync(CancellationToken cancellationToken = default);
-    Task UpsertUserAsync(UpsertUserRequestDto request, CancellationToken cancellationToken = default);
-    Task ResetUserPasswordAsync(ResetUserPasswordRequestDto request, CancellationToken cancellationToken = default);
     Task<List<StaffUserDto>> GetStaffUsersAsync(CancellationToken cancellationToken = default);
     Task<StaffUserDto> SaveStaffUserAsync(StaffUserUpsertDto request, CancellationToken cancellationToken = default);
     Task DeleteStaffUserAsync(int id, CancellationToken cancellationToken = default);
@@ -146,8 +137,4 @@ public interface IOwnerAdminRepository
     /// Logout is keyed by the same session token hash used at login.
     /// </summary>
     Task LogoutAsync(string sessionTokenHash, CancellationToken cancellationToken = default);
-    Task<LoginResultDto> AuthenticateAsync(LoginRequestDto request, CancellationToken cancellationToken = default);
-    Task<LoginResultDto> RefreshLoginAsync(string refreshToken, CancellationToken cancellationToken = default);
-    Task<AuthUserDto?> ValidateTokenAsync(string accessToken, CancellationToken cancellationToken = default);
-    Task<AuthUserDto?> GetAuthUserByNameAsync(string userName, CancellationToken cancellationToken = default);
 }

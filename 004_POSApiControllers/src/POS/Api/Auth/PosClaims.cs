@@ -22,6 +22,11 @@ public static class PosClaims
     /// </summary>
     public const string AllPermissions = "*";
 
+    /// <summary>
+    /// The role that [Authorize(Roles = ...)] names for super admins.
+    /// </summary>
+    public const string SuperAdminRole = "SuperAdmin";
+
     public static ClaimsPrincipal CreatePrincipal(AuthUserDto user, string authenticationType)
     {
         var claims = new List<Claim>
@@ -46,7 +51,16 @@ public static class PosClaims
 
         claims.AddRange(user.PermissionCodes.Select(permission => new Claim(Permission, permission)));
         claims.AddRange(user.OutletIds.Select(outlet => new Claim(Outlet, outlet.ToString())));
-        return new ClaimsPrincipal(new ClaimsIdentity(claims, authenticationType));
+        var identity = new ClaimsIdentity(claims, authenticationType);
+        var principal = new ClaimsPrincipal(identity);
+        // Role checks name the super admin role "SuperAdmin", whichever spelling the account's
+        // role code uses; the role code stays the first role claim.
+        if (IsSuperAdmin(principal) && !principal.IsInRole(SuperAdminRole))
+        {
+            identity.AddClaim(new Claim(ClaimTypes.Role, SuperAdminRole));
+        }
+
+        return principal;
     }
 
     /// <summary>
