@@ -12,19 +12,9 @@ namespace POS.Shared.Entities
         public Guid? TransactionGroupId { get; set; }
         public string ReferenceType { get; set; } = string.Empty;
         public int? ReferenceId { get; set; }
-        public string? ReferenceNumber { get; set; }
         public string PostingKey { get; set; } = string.Empty;
-        public string? SourceModule { get; set; }
-        public string? SourceType { get; set; }
-        public Guid? SourceId { get; set; }
-        public int? ShiftId { get; set; }
-        public string? PaymentMethod { get; set; }
-        public string? PartyName { get; set; }
         public string Description { get; set; } = string.Empty;
-        public decimal TotalAmount { get; set; }
-        public string? Status { get; set; }
         public DateTime OccurredAt { get; set; }
-        public DateTime? RecordedAt { get; set; }
         public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
         public string? CreatedBy { get; set; }
         public List<FinancialJournalLine> Lines { get; set; } = new();

@@ -19,17 +19,17 @@ namespace POS.Shared.Entities
         public string Address { get; set; } = string.Empty;
         public string PrinterModel { get; set; } = string.Empty;
         public string NativePrinterLanguage { get; set; } = "ZPL";
-        public short NativePrinterDpi { get; set; } = 203;
-        public short NativePrintRotation { get; set; } = 0;
+        public int? NativePrinterDpi { get; set; } = 203;
+        public int? NativePrintRotation { get; set; } = 0;
         public string NativeMediaTracking { get; set; } = "GapTag";
         /// <summary>
         /// The gap and offsets are measured in tenths of a millimetre: 25 means 2.5 mm.
         /// </summary>
-        public short NativeRollGapTenthsMm { get; set; } = 0;
-        public short NativeOffsetXTenthsMm { get; set; } = 0;
-        public short NativeOffsetYTenthsMm { get; set; } = 0;
-        public short NativePrintSpeed { get; set; } = 5;
-        public byte NativePrintDarkness { get; set; } = 3;
+        public int? NativeRollGapTenthsMm { get; set; } = 0;
+        public int? NativeOffsetXTenthsMm { get; set; } = 0;
+        public int? NativeOffsetYTenthsMm { get; set; } = 0;
+        public int? NativePrintSpeed { get; set; } = 5;
+        public int? NativePrintDarkness { get; set; } = 3;
         public int Copies { get; set; } = 1;
         public string PaperProfile { get; set; } = "Thermal80";
         public string PrintTemplate { get; set; } = "Standard";

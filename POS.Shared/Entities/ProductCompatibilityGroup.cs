@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations.Schema;
+
 namespace POS.Shared.Entities
 {
     /// <summary>
@@ -10,9 +12,12 @@ namespace POS.Shared.Entities
         public int? ClientTenantId { get; set; }
         public string Code { get; set; } = string.Empty;
         public string Name { get; set; } = string.Empty;
+        [Column("Description")]
         public string SupportedModels { get; set; } = string.Empty;
         public bool IsActive { get; set; } = true;
+        [Column("CreatedAtUtc")]
         public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+        [Column("UpdatedAtUtc")]
         public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
         public ICollection<Product> Products { get; set; } = new List<Product>();
     }

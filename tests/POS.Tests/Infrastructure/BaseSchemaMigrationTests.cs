@@ -1,5 +1,8 @@
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
 using POS.Infrastructure.Data;
 
@@ -26,5 +29,72 @@ public class BaseSchemaMigrationTests
         // database never gets its tables or procedures.
         Assert.Equal(declared, applied);
         Assert.Equal(["20260430080000_CreateBaseSchema", "20260430090000_AddOwnerAdminPermissions"], applied.Take(2));
+    }
+
+    [Fact]
+    public void EveryMappedTableIsCreatedByAMigration()
+    {
+        using var context = NewContext();
+        var created = MigrationSql(context)
+            .SelectMany(sql => Regex.Matches(sql, @"CREATE\s+TABLE\s+(?:\[?(\w+)\]?\.)?\[?(\w+)\]?", RegexOptions.IgnoreCase))
+            .Select(match => (match.Groups[1].Success ? match.Groups[1].Value : "dbo") + "." + match.Groups[2].Value)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+        var missing = context.Model.GetEntityTypes()
+            .Where(entity => entity.GetTableName() is not null)
+            .Select(entity => (entity.GetSchema() ?? "dbo") + "." + entity.GetTableName())
+            .Where(table => !created.Contains(table))
+            .ToList();
+
+        Assert.Empty(missing);
+    }
+
+    [Fact]
+    public void BaseSchemaInsertsTheModelsSeedRows()
+    {
+        using var context = NewContext();
+        var baseSql = MigrationSql(context).First();
+
+        // Seed data is kept only in the design-time model.
+        var model = context.GetService<IDesignTimeModel>().Model;
+        foreach (var entity in model.GetEntityTypes().Where(entity => entity.GetSeedData().Any()))
+        {
+            var insert = Regex.Match(baseSql, $@"INSERT INTO dbo\.{entity.GetTableName()}\(([^)]*)\)\s*VALUES(.*?);", RegexOptions.Singleline);
+            Assert.True(insert.Success, $"{entity.GetTableName()} seed rows are not inserted.");
+            var columns = insert.Groups[1].Value.Split(',');
+            var rows = Regex.Matches(insert.Groups[2].Value, @"\(([^()]*)\)")
+                .Select(row => row.Groups[1].Value.Split(','))
+                .ToList();
+
+            // Every inserted column of a seed row carries the value the model seeds.
+            foreach (var seed in entity.GetSeedData())
+                Assert.Contains(rows, row => columns.Select((column, index) => SqlLiteral(seed[column.Trim('[', ']')]) == row[index].Trim()).All(same => same));
+        }
+    }
+
+    private static string SqlLiteral(object? value) => value switch
+    {
+        null => "NULL",
+        string text => $"N'{text}'",
+        bool flag => flag ? "1" : "0",
+        DateTime date => $"'{date:yyyyMMdd}'",
+        _ => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)!
+    };
+
+    private static PosDbContext NewContext() => new(new DbContextOptionsBuilder<PosDbContext>()
+        .UseSqlServer("Server=unused.invalid;Database=none").Options);
+
+    /// <summary>
+    /// The SQL of every migration's Up, in the order EF Core applies them.
+    /// </summary>
+    private static IEnumerable<string> MigrationSql(PosDbContext context)
+    {
+        var migrations = context.GetService<IMigrationsAssembly>();
+        var generator = context.GetService<IMigrationsSqlGenerator>();
+        foreach (var id in context.Database.GetMigrations())
+        {
+            var migration = migrations.CreateMigration(migrations.Migrations[id], "Microsoft.EntityFrameworkCore.SqlServer");
+            yield return string.Join("\n", generator.Generate(migration.UpOperations).Select(command => command.CommandText));
+        }
     }
 }
