@@ -1,6 +1,3 @@
-// Left out of the build: this piece reads a master catalogue (GeneralMasters, Flavours, ItemFlavours, ItemSizes,
-// booking-channel Scope) that no migration creates, and repeats GetBookingProfileAsync in another shape.
-#if CUSTOM_ORDER_MASTER_CATALOG
 using System.Globalization;
 using System.Security.Cryptography;
 using POS.Shared.Dtos;
@@ -9,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace POS.Infrastructure;
 
-public sealed partial class CustomOrderService
+public sealed partial class CustomOrderService(PosDbContext db)
 {
     public async Task<CustomOrderDetail> GetDetailAsync(
         Guid id,
@@ -498,4 +495,3 @@ public sealed partial class CustomOrderService
             .ToArray();
     }
 }
-#endif

@@ -46,6 +46,6 @@ public static class OutletHubConsoleEndpoints
     }
 
     private static string Page(string body) =>
-        "<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>GaldaNo Outlet Hub</title></head>"
-        + $"<body><h1>GaldaNo Outlet Hub</h1>{body}</body></html>";
+        "<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>Outlet Hub</title></head>"
+        + $"<body><h1>Outlet Hub</h1>{body}</body></html>";
 }

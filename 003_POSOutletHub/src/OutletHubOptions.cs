@@ -12,11 +12,7 @@ public sealed class OutletHubOptions
 
     public string HubName { get; set; } = Environment.MachineName;
 
-    public string ServiceDisplayName { get; set; } = "GaldaNo Outlet Hub";
-
     public string ListenUrl { get; set; } = "http://0.0.0.0:5167";
-
-    public string? WorkspaceApiBaseUrl { get; set; }
 
     /// <summary>
     /// The Cloud API used when the Hub is paired without an explicit address.

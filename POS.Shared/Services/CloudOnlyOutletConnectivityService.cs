@@ -17,7 +17,7 @@ namespace POS.Shared.Services
             {
                 Mode = "CloudOnly",
                 CloudApiBaseUrl = apiBaseAddress.ToString(),
-                ActiveEndpointLabel = "Online · GaldaNo Cloud"
+                ActiveEndpointLabel = "Online · Cloud"
             };
         }
 

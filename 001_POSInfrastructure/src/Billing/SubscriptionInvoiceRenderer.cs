@@ -7,7 +7,7 @@ namespace POS.Infrastructure.Billing;
 
 /// <summary>
 /// Renders the GST tax invoice of an activated subscription payment as HTML (receipt page) and as
-/// an A4 PDF (e-mail attachment), and the GaldaNo wordmark used in both.
+/// an A4 PDF (e-mail attachment), and the logo used in both.
 /// </summary>
 public static class SubscriptionInvoiceRenderer
 {
@@ -51,7 +51,7 @@ public static class SubscriptionInvoiceRenderer
         return $$"""
 <!doctype html><html><head><meta charset="utf-8"><title>Tax invoice {{E(d.InvoiceNumber)}}</title></head>
 <body style="font-family:Arial,sans-serif;color:#173743;max-width:720px;margin:24px auto">
-<img src="data:image/png;base64,{{Convert.ToBase64String(BrandLogo())}}" width="170" alt="GaldaNo">
+<img src="data:image/png;base64,{{Convert.ToBase64String(BrandLogo())}}" width="170" alt="Logo">
 <h1 style="font-size:22px">Tax invoice</h1>
 {{(d.IsTestMode ? "<p style=\"padding:8px;background:#fff2ce\">TEST MODE · No real money was collected.</p>" : "")}}
 <p><b>{{E(q.IssuerName)}}</b><br>{{E(q.IssuerAddress)}}<br>{{E(q.TaxLabel)}}IN: {{E(q.IssuerTaxId)}}</p>
@@ -109,7 +109,7 @@ public static class SubscriptionInvoiceRenderer
         canvas.DrawRoundRect(new SKRoundRect(new SKRect(0, 0, 340, 80), 18), fill);
         using var text = new SKPaint { Color = SKColors.White, IsAntialias = true };
         using var font = new SKFont(SKTypeface.FromFamilyName(null, SKFontStyle.Bold), 44);
-        canvas.DrawText("GaldaNo", 170, 56, SKTextAlign.Center, font, text);
+        canvas.DrawText("POS", 170, 56, SKTextAlign.Center, font, text);
         using var image = surface.Snapshot();
         using var png = image.Encode(SKEncodedImageFormat.Png, 100);
         return png.ToArray();

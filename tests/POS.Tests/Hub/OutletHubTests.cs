@@ -97,7 +97,7 @@ public class OutletHubBackupTests
     private static OutletHubBackupService Service(string directory) => new(
         new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
-            ["ConnectionStrings:DefaultConnection"] = "Server=localhost;Database=GaldaNoOutletHub;Trusted_Connection=True"
+            ["ConnectionStrings:DefaultConnection"] = "Server=localhost;Database=PosOutletHub;Trusted_Connection=True"
         }).Build(),
         Options.Create(new OutletHubBackupOptions { Directory = directory }));
 
