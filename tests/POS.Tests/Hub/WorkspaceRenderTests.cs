@@ -38,4 +38,22 @@ public class WorkspaceRenderTests
         // Restoring waits for the browser: nothing asks for the user while prerendering.
         Assert.Empty(auth.CallsTo(nameof(IClientAuthService.GetCurrentUserAsync)));
     }
+
+    [Fact]
+    public async Task The_hub_serves_the_scripts_that_the_workspace_page_loads()
+    {
+        // The static assets as the Hub's start maps them, from the manifest its build writes.
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions
+        {
+            ApplicationName = typeof(WorkspaceApp).Assembly.GetName().Name,
+            ContentRootPath = AppContext.BaseDirectory
+        });
+        await using var app = builder.Build();
+        app.MapStaticAssets();
+        var served = ((IEndpointRouteBuilder)app).DataSources.SelectMany(source => source.Endpoints)
+            .OfType<RouteEndpoint>().Select(endpoint => endpoint.RoutePattern.RawText).ToList();
+
+        Assert.Contains("_framework/blazor.web.js", served);
+        Assert.Contains("_content/MudBlazor/MudBlazor.min.js", served);
+    }
 }
