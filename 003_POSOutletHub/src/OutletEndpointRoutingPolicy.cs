@@ -19,6 +19,20 @@ public static class OutletEndpointRoutingPolicy
         "/api/owner-admin"
     ];
 
+    /// <summary>
+    /// Owner-admin writes that stay on the Hub: rows the outlet owns (tables, menus, invoice series,
+    /// approval audit and OTP requests) and a coupon quote, which writes nothing.
+    /// </summary>
+    private static readonly string[] OutletOwnedAdminWritePrefixes =
+    [
+        "/api/owner-admin/tables",
+        "/api/owner-admin/menus",
+        "/api/owner-admin/settings/invoice-series",
+        "/api/owner-admin/discount-coupons/quote",
+        "/api/owner-admin/approval-rules/validate",
+        "/api/owner-admin/approval-otp"
+    ];
+
     private static readonly string[] CloudAccountingPrefixes =
     [
         "/api/accounting/periods",
@@ -41,7 +55,7 @@ public static class OutletEndpointRoutingPolicy
 
     public static bool IsCloudManagedWrite(string path, string method) =>
         !(HttpMethods.IsGet(method) || HttpMethods.IsHead(method) || HttpMethods.IsOptions(method))
-        && MatchesAny(path, CloudManagedWritePrefixes);
+        && MatchesAny(path, CloudManagedWritePrefixes) && !MatchesAny(path, OutletOwnedAdminWritePrefixes);
 
     public static bool IsCloudAccountingRoute(string path) => MatchesAny(path, CloudAccountingPrefixes);
 

@@ -13,13 +13,16 @@ public partial class PosDbContext : DbContext, IUnitOfWork
         ConfigureCustomOrders(modelBuilder);
         Seed(modelBuilder);
         // Every root entity with a ClientTenantId sees only the signed-in tenant's rows, unless the
-        // filter is bypassed (super admin or no user). IgnoreQueryFilters lifts it where a caller
-        // scopes by hand.
+        // filter is bypassed (super admin or no user). Tables the Cloud change catalog marks
+        // GlobalOrTenant also show their shared NULL-tenant rows, and archived outlets stay hidden
+        // from everyone. IgnoreQueryFilters lifts it where a caller scopes by hand.
         var context = System.Linq.Expressions.Expression.Constant(this);
         var tenantId = System.Linq.Expressions.Expression.Property(context,
             typeof(PosDbContext).GetProperty(nameof(TenantFilterId), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!);
         var bypass = System.Linq.Expressions.Expression.Property(context,
             typeof(PosDbContext).GetProperty(nameof(TenantFilterBypass), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!);
+        var sharedTables = OutletCloudChangeCatalog.Contracts.Where(x => x.ScopeKind == OutletCloudChangeScopeKind.GlobalOrTenant)
+            .Select(x => x.TableName).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var entityType in modelBuilder.Model.GetEntityTypes().Where(x => x.BaseType is null && !x.IsOwned()))
         {
             var property = entityType.ClrType.GetProperty("ClientTenantId");
@@ -30,6 +33,12 @@ public partial class PosDbContext : DbContext, IUnitOfWork
                 System.Linq.Expressions.Expression.Property(row, property), typeof(int?));
             var body = System.Linq.Expressions.Expression.OrElse(bypass,
                 System.Linq.Expressions.Expression.Equal(rowTenant, tenantId));
+            if (sharedTables.Contains(entityType.GetTableName() ?? ""))
+                body = System.Linq.Expressions.Expression.OrElse(body, System.Linq.Expressions.Expression.Equal(
+                    rowTenant, System.Linq.Expressions.Expression.Constant(null, typeof(int?))));
+            if (entityType.ClrType == typeof(Outlet))
+                body = System.Linq.Expressions.Expression.AndAlso(System.Linq.Expressions.Expression.Not(
+                    System.Linq.Expressions.Expression.Property(row, nameof(Outlet.IsDeleted))), body);
             modelBuilder.Entity(entityType.ClrType).HasQueryFilter(
                 System.Linq.Expressions.Expression.Lambda(body, row));
         }

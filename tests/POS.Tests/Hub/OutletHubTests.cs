@@ -164,7 +164,8 @@ public class OutletHubRuleTests
     [InlineData("/api/categories", "GET", false)]
     [InlineData("/api/products/uoms/4", "DELETE", true)]
     [InlineData("/api/products/12", "PUT", false)]
-    [InlineData("/api/OWNER-ADMIN/menus", "POST", true)]
+    [InlineData("/api/OWNER-ADMIN/menus", "POST", false)]
+    [InlineData("/api/owner-admin/discount-coupons", "POST", true)]
     public void Shared_configuration_writes_belong_to_cloud(string path, string method, bool cloudManaged)
     {
         Assert.Equal(cloudManaged, OutletEndpointRoutingPolicy.IsCloudManagedWrite(path, method));
