@@ -21,10 +21,10 @@ public static class OutletEndpointRoutingPolicy
 
     private static readonly string[] CloudAccountingPrefixes =
     [
-        "/api/accounting/periods",
-        "/api/accounting/integrations",
-        "/api/accounting/approval-policies",
-        "/api/accounting/audit-packages"
+        "/api/financial-accounts/periods",
+        "/api/financial-accounts/integrations",
+        "/api/financial-accounts/approval-thresholds",
+        "/api/financial-accounts/audit-packages"
     ];
 
     /// <summary>

@@ -1,7 +1,15 @@
 using System.Diagnostics;
 using System.Reflection;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Abstractions;
+using Microsoft.AspNetCore.Mvc.Filters;
+using POS.Api.Auth;
+using POS.Api.Controllers;
+using POS.OutletHub;
+using POS.Shared.Dtos;
+using POS.Shared.Exceptions;
 
 namespace POS.Tests.Hub;
 
@@ -32,8 +40,7 @@ public class HostCompositionTests
         }
     }
 
-    [Fact]
-    public void Every_controller_and_component_dependency_is_registered()
+    private static readonly Lazy<IServiceProvider> Hub = new(() =>
     {
         var capture = new HostCapture();
         using (DiagnosticListener.AllListeners.Subscribe(capture))
@@ -42,8 +49,13 @@ public class HostCompositionTests
             var run = Record.Exception(() => start.Invoke(null, [new[] { "--environment=Development", "--RuntimeEnvironment=Test" }]));
             Assert.IsType<OperationCanceledException>(run?.InnerException);
         }
+        return capture.Services!;
+    });
 
-        var registered = capture.Services!.GetRequiredService<IServiceProviderIsService>();
+    [Fact]
+    public void Every_controller_and_component_dependency_is_registered()
+    {
+        var registered = Hub.Value.GetRequiredService<IServiceProviderIsService>();
         var assemblies = new[]
         {
             typeof(POS.Api.Controllers.AuthController).Assembly,
@@ -62,5 +74,43 @@ public class HostCompositionTests
             .Select(dependency => $"{dependency.type.Name} needs {dependency.Item2.Name}");
 
         Assert.Empty(missing);
+    }
+
+    /// <summary>
+    /// A request runs through the Hub's write filter into the accounts controller, built from the
+    /// Hub's services as MVC builds it. The super admin names no client or outlet, so the service
+    /// stops before the database; Cloud's accounting routes end at the filter.
+    /// </summary>
+    [Fact]
+    public async Task Accounts_requests_reach_the_service_unless_the_route_belongs_to_cloud()
+    {
+        await using var scope = Hub.Value.CreateAsyncScope();
+        async Task<(ActionExecutingContext Context, bool Reached)> Send(string method, string path)
+        {
+            var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+            http.Request.Method = method;
+            http.Request.Path = path;
+            http.User = PosClaims.CreatePrincipal(new AuthUserDto { UserId = 1, RoleCode = "SuperAdmin", UserType = "SuperAdmin" }, SessionAuthenticationHandler.SchemeName);
+            scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = http;
+            var controller = ActivatorUtilities.CreateInstance<FinancialAccountsController>(scope.ServiceProvider);
+            var context = new ActionExecutingContext(new ActionContext(http, new Microsoft.AspNetCore.Routing.RouteData(), new ActionDescriptor()), [], new Dictionary<string, object?>(), controller);
+            var reached = false;
+            await ActivatorUtilities.CreateInstance<OutletRecoveryWriteFilter>(scope.ServiceProvider).OnActionExecutionAsync(context, async () =>
+            {
+                reached = true;
+                await controller.GetSummary(null, null);
+                return new ActionExecutedContext(context, [], controller);
+            });
+            return (context, reached);
+        }
+
+        var error = await Assert.ThrowsAsync<BusinessRuleException>(() => Send("GET", "/api/financial-accounts/summary"));
+        Assert.Equal("Select a client or outlet.", error.Message);
+        foreach (var path in new[] { "/api/financial-accounts/periods/close", "/api/financial-accounts/integrations", "/api/financial-accounts/approval-thresholds", "/api/financial-accounts/audit-packages" })
+        {
+            var (context, reached) = await Send("POST", path);
+            Assert.False(reached);
+            Assert.Equal(503, Assert.IsType<ObjectResult>(context.Result).StatusCode);
+        }
     }
 }
