@@ -193,7 +193,8 @@ public sealed partial class OutletSyncController : ControllerBase
             return Conflict(LegacyDownloadRejected());
         await using var connection = new SqlConnection(_connectionString);
         await connection.OpenAsync(cancellationToken);
-        // This path runs without a transaction or tenant security context, unlike bootstrap.
+        await SetTenantSecurityContextAsync(connection, registration.Value.TenantId, cancellationToken);
+        // This path runs without a transaction, unlike bootstrap.
         var current = await BuildSnapshotAsync(connection, registration.Value.TenantId, registration.Value.OutletId, cancellationToken);
         // A missing or blank hash never equals the current one, so the full snapshot is returned.
         // The comparison ignores case and surrounding spaces.
@@ -214,6 +215,7 @@ public sealed partial class OutletSyncController : ControllerBase
 
         await using var connection = new SqlConnection(_connectionString);
         await connection.OpenAsync(cancellationToken);
+        await SetTenantSecurityContextAsync(connection, registration.Value.TenantId, cancellationToken);
         var current = await BuildSnapshotAsync(
             connection,
             registration.Value.TenantId,

@@ -289,6 +289,7 @@ WHERE r.ClientTenantId=@tenant AND r.SourceOutletId=@outlet AND (@after IS NULL 
         await feed.DispatchCommittedAsync(cancellationToken);
         await using var connection=new SqlConnection(_connectionString);
         await connection.OpenAsync(cancellationToken);
+        await SetTenantSecurityContextAsync(connection,registration.Value.TenantId,cancellationToken);
         // Serializable isolation together with the feed lock keeps the feed state, authority
         // epoch, checkpoint and snapshot consistent with one another at throughSequence.
         await using var transaction=(SqlTransaction)await connection.BeginTransactionAsync(
