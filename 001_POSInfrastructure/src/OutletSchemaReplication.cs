@@ -2,7 +2,9 @@ using System.Data;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.Data.SqlClient;
+using POS.Shared.Dtos;
 
 namespace POS.Infrastructure;
 
@@ -126,6 +128,108 @@ public sealed class OutletSchemaReplication(string connectionString)
         }
         await transaction.CommitAsync(ct);
         return snapshot;
+    }
+
+    /// <summary>
+    /// Hub side: one journal transaction as it is uploaded, after the Hub's acknowledged sequence.
+    /// </summary>
+    public static OutletJournalBatchDto CreateJournalBatch(string hubId, long acknowledgedSequence, Guid batchId, List<OutletJournalEntryDto> entries) => new()
+    {
+        HubId = hubId, BatchId = batchId, PreviousSequence = acknowledgedSequence,
+        LastSequence = entries[^1].Sequence, ContentHash = Hash(JsonSerializer.Serialize(entries)), Entries = entries
+    };
+
+    /// <summary>
+    /// What Cloud checks before it opens a connection: 1 to 512 entries in rising Sequence order
+    /// ending at LastSequence, which lies past the receipt the batch follows, and content that
+    /// matches its hash. Null when the batch passes, else the reason.
+    /// </summary>
+    public static string? CheckJournalBatch(OutletJournalBatchDto? batch)
+    {
+        if (batch is null || batch.BatchId == Guid.Empty || string.IsNullOrWhiteSpace(batch.HubId) || batch.Entries is not { Count: > 0 and <= 512 })
+            return "A journal batch needs its Hub, its BatchId and 1 to 512 entries.";
+        if (batch.PreviousSequence < 0 || batch.LastSequence <= batch.PreviousSequence)
+            return $"Batch {batch.BatchId} ends at sequence {batch.LastSequence}, which does not follow receipt {batch.PreviousSequence}.";
+        if (batch.Entries[^1].Sequence != batch.LastSequence || batch.Entries.Zip(batch.Entries.Skip(1)).Any(x => x.First.Sequence >= x.Second.Sequence))
+            return $"The entries of batch {batch.BatchId} are not in Sequence order ending at {batch.LastSequence}.";
+        return string.Equals(Hash(JsonSerializer.Serialize(batch.Entries)), batch.ContentHash, StringComparison.OrdinalIgnoreCase)
+            ? null : $"Batch {batch.BatchId} failed its content check.";
+    }
+
+    /// <summary>
+    /// Cloud side: applies one journal batch of a Primary to the outlet tables in one transaction
+    /// and records its receipt. A batch already received answers its stored receipt. Otherwise it
+    /// must follow the Hub's last receipt, every entry must carry the schema hash of Cloud's own
+    /// table and every row must belong to the Hub's outlet. After images are written by key; an
+    /// empty after image deletes the before rows.
+    /// </summary>
+    public async Task<OutletJournalReceiptDto> ApplyJournalBatchAsync(string hubId, int clientTenantId, int outletId, OutletJournalBatchDto batch, CancellationToken ct)
+    {
+        if (CheckJournalBatch(batch) is { } problem) throw new InvalidOperationException(problem);
+        await using var connection = new SqlConnection(connectionString);
+        await connection.OpenAsync(ct);
+        await using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        await ExecuteAsync(connection, transaction,
+            "EXEC sys.sp_set_session_context @key=N'ClientTenantId',@value=@tenant; EXEC sys.sp_set_session_context @key=N'IsSuperAdmin',@value=0;",
+            ct, ("@tenant", clientTenantId));
+        var receipt = new OutletJournalReceiptDto
+        {
+            HubId = hubId, BatchId = batch.BatchId, ClientTenantId = clientTenantId, OutletId = outletId,
+            LastSequence = batch.LastSequence, ContentHash = batch.ContentHash.ToUpperInvariant()
+        };
+        long last;
+        // The Hub's receipts stay locked to the commit, so two uploads cannot both follow one receipt.
+        await using (var command = new SqlCommand("""
+SELECT ClientTenantId,OutletId,LastSequence,ContentHash,AppliedAtUtc FROM outlet_sync.Receipts WITH(UPDLOCK,HOLDLOCK) WHERE HubId=@hub AND BatchId=@batch;
+SELECT ISNULL(MAX(LastSequence),0) FROM outlet_sync.Receipts WITH(UPDLOCK,HOLDLOCK) WHERE HubId=@hub AND ClientTenantId=@tenant AND OutletId=@outlet;
+""", connection, transaction))
+        {
+            command.Parameters.AddWithValue("@hub", hubId);
+            command.Parameters.AddWithValue("@batch", batch.BatchId);
+            command.Parameters.AddWithValue("@tenant", clientTenantId);
+            command.Parameters.AddWithValue("@outlet", outletId);
+            await using var reader = await command.ExecuteReaderAsync(ct);
+            if (await reader.ReadAsync(ct))
+            {
+                if (reader.GetInt32(0) != clientTenantId || reader.GetInt32(1) != outletId || reader.GetInt64(2) != batch.LastSequence
+                    || !string.Equals(reader.GetString(3), batch.ContentHash, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidOperationException($"Batch {batch.BatchId} was already received with other content; nothing was applied.");
+                receipt.AppliedAtUtc = reader.GetDateTime(4);
+                return receipt;
+            }
+            await reader.NextResultAsync(ct);
+            await reader.ReadAsync(ct);
+            last = reader.GetInt64(0);
+        }
+        if (last != batch.PreviousSequence)
+            throw new InvalidOperationException($"Batch {batch.BatchId} follows receipt {batch.PreviousSequence}, but Cloud's last receipt from this Hub is {last}; nothing was applied.");
+
+        var tables = (await ReadTablesAsync(connection, transaction, ct)).ToDictionary(x => "outlet." + x.Name, StringComparer.OrdinalIgnoreCase);
+        foreach (var entry in batch.Entries)
+        {
+            if (!tables.TryGetValue(entry.TableName, out var table) || !string.Equals(table.SchemaHash, entry.SchemaHash, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException($"{entry.TableName} (sequence {entry.Sequence}) does not match Cloud's outlet schema; nothing was applied.");
+            var after = Rows(entry.AfterJson);
+            if (Rows(entry.BeforeJson).Concat(after).Any(row => row?["ClientTenantId"]?.GetValue<int>() != clientTenantId || row?["OutletId"]?.GetValue<int>() != outletId))
+                throw new InvalidOperationException($"{entry.TableName} (sequence {entry.Sequence}) holds rows of another outlet; nothing was applied.");
+            await ExecuteAsync(connection, transaction, after.Count == 0 ? DeleteByKeySql(table) : WriteByKeySql(table), ct,
+                ("@rows", after.Count == 0 ? entry.BeforeJson : entry.AfterJson), ("@tenant", clientTenantId), ("@outlet", outletId));
+        }
+
+        await using (var insert = new SqlCommand(
+            "INSERT outlet_sync.Receipts(HubId,BatchId,ClientTenantId,OutletId,LastSequence,ContentHash) OUTPUT inserted.AppliedAtUtc VALUES(@hub,@batch,@tenant,@outlet,@last,@hash);",
+            connection, transaction))
+        {
+            insert.Parameters.AddWithValue("@hub", hubId);
+            insert.Parameters.AddWithValue("@batch", batch.BatchId);
+            insert.Parameters.AddWithValue("@tenant", clientTenantId);
+            insert.Parameters.AddWithValue("@outlet", outletId);
+            insert.Parameters.AddWithValue("@last", batch.LastSequence);
+            insert.Parameters.AddWithValue("@hash", receipt.ContentHash);
+            receipt.AppliedAtUtc = (DateTime)(await insert.ExecuteScalarAsync(ct))!;
+        }
+        await transaction.CommitAsync(ct);
+        return receipt;
     }
 
     /// <summary>
@@ -315,6 +419,33 @@ BEGIN
         FROM outlet_sync.Journal WHERE BatchId=@batchId)>67108864
         THROW 51242,'An outlet transaction would exceed the 64 MiB replication envelope; the change was rolled back.',1;
 END;
+""";
+    }
+
+    private static JsonArray Rows(string? json) => string.IsNullOrWhiteSpace(json) ? new JsonArray() : JsonNode.Parse(json)?.AsArray() ?? new JsonArray();
+
+    private static string Shape(IEnumerable<ColumnMetadata> columns) => string.Join(",", columns.Select(x => $"{Q(x.Name)} {SqlType(x)} {SqlLiteral("$." + x.Name)}"));
+
+    private static string KeyMatch(TableMetadata table) => string.Join(" AND ", table.PrimaryKey.Select(x => $"t.{Q(x)}=s.{Q(x)}"));
+
+    private static string DeleteByKeySql(TableMetadata table) =>
+        $"DELETE t FROM [outlet].{Q(table.Name)} t WHERE t.ClientTenantId=@tenant AND t.OutletId=@outlet AND EXISTS(SELECT 1 FROM OPENJSON(@rows) WITH({Shape(table.Columns.Where(x => table.PrimaryKey.Contains(x.Name)))}) s WHERE {KeyMatch(table)});";
+
+    /// <summary>
+    /// Updates the rows of this outlet by key and inserts the rest. A key held by another outlet's
+    /// row is not matched, so its insert fails on the primary key and the batch rolls back.
+    /// </summary>
+    private static string WriteByKeySql(TableMetadata table)
+    {
+        var columns = table.Columns.Where(x => !x.IsComputed).ToList();
+        var names = string.Join(",", columns.Select(x => Q(x.Name)));
+        var set = string.Join(",", columns.Where(x => !table.PrimaryKey.Contains(x.Name)).Select(x => $"{Q(x.Name)}=s.{Q(x.Name)}"));
+        return $"""
+MERGE [outlet].{Q(table.Name)} AS t
+USING (SELECT {names} FROM OPENJSON(@rows) WITH({Shape(columns)})) AS s
+ON {KeyMatch(table)} AND t.ClientTenantId=@tenant AND t.OutletId=@outlet
+{(set.Length == 0 ? "" : "WHEN MATCHED THEN UPDATE SET " + set)}
+WHEN NOT MATCHED THEN INSERT({names}) VALUES({string.Join(",", columns.Select(x => "s." + Q(x.Name)))});
 """;
     }
 

@@ -259,4 +259,61 @@ namespace POS.Shared.Dtos
 
         public DateTime EntitlementExpiresAtUtc { get; set; }
     }
+
+    /// <summary>
+    /// One source transaction (BatchId) of a Primary's outlet-schema journal, its entries in
+    /// Sequence order and never split. PreviousSequence is the Hub's AcknowledgedSequence, which
+    /// must be the LastSequence of its last Cloud receipt; ContentHash is the SHA-256 hex of the
+    /// entries' JSON.
+    /// </summary>
+    public class OutletJournalBatchDto
+    {
+        public string HubId { get; set; } = string.Empty;
+
+        public Guid BatchId { get; set; }
+
+        public long PreviousSequence { get; set; }
+
+        public long LastSequence { get; set; }
+
+        public string ContentHash { get; set; } = string.Empty;
+
+        public List<OutletJournalEntryDto> Entries { get; set; } = new();
+    }
+
+    /// <summary>
+    /// One outlet_sync.Journal row: a statement's before and after row images of one outlet table.
+    /// </summary>
+    public class OutletJournalEntryDto
+    {
+        public long Sequence { get; set; }
+
+        public string TableName { get; set; } = string.Empty;
+
+        public string SchemaHash { get; set; } = string.Empty;
+
+        public string BeforeJson { get; set; } = "[]";
+
+        public string AfterJson { get; set; } = "[]";
+    }
+
+    /// <summary>
+    /// Cloud's outlet_sync.Receipts row for an applied journal batch.
+    /// </summary>
+    public class OutletJournalReceiptDto
+    {
+        public string HubId { get; set; } = string.Empty;
+
+        public Guid BatchId { get; set; }
+
+        public int ClientTenantId { get; set; }
+
+        public int OutletId { get; set; }
+
+        public long LastSequence { get; set; }
+
+        public string ContentHash { get; set; } = string.Empty;
+
+        public DateTime AppliedAtUtc { get; set; }
+    }
 }
