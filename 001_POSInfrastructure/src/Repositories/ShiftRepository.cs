@@ -82,11 +82,12 @@ WHERE su.Id={staffUserId} AND su.IsActive=1 AND r.IsActive=1
             .ToListAsync(cancellationToken);
 
     /// <summary>
-    /// Shifts opened inside the period, for one outlet or, with no outlet, every outlet in scope.
+    /// Shifts opened inside the period, for one outlet or, with no outlet or a non-positive one,
+    /// every outlet in scope.
     /// </summary>
     public Task<List<ShiftSession>> GetForPeriodAsync(int? outletId, DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken = default)
         => ScopedShifts().AsNoTracking().Include(x => x.Outlet)
-            .Where(x => (outletId == null || x.OutletId == outletId) && x.OpenedAt >= fromUtc && x.OpenedAt <= toUtc)
+            .Where(x => (outletId == null || outletId <= 0 || x.OutletId == outletId) && x.OpenedAt >= fromUtc && x.OpenedAt <= toUtc)
             .OrderBy(x => x.OpenedAt)
             .ToListAsync(cancellationToken);
 
@@ -95,7 +96,8 @@ WHERE su.Id={staffUserId} AND su.IsActive=1 AND r.IsActive=1
     /// window, the same match the shift backfill used for older invoices.
     /// </summary>
     public Task<List<Invoice>> GetInvoicesAsync(int shiftSessionId, int outletId, DateTime fromUtc, DateTime toUtc, CancellationToken cancellationToken = default)
-        => _dbContext.Invoices.AsNoTracking().Include(x => x.Payments)
+        => _dbContext.Invoices.AsNoTracking().Include(x => x.Outlet).Include(x => x.Customer)
+            .Include(x => x.Items).Include(x => x.Payments).Include(x => x.ReceivableAllocations)
             .Where(x => x.ShiftSessionId == shiftSessionId
                 || (x.ShiftSessionId == null && x.OutletId == outletId && x.InvoiceDate >= fromUtc && x.InvoiceDate <= toUtc))
             .ToListAsync(cancellationToken);
@@ -103,7 +105,7 @@ WHERE su.Id={staffUserId} AND su.IsActive=1 AND r.IsActive=1
     public Task<int> GetOpenParkedBillCountAsync(int outletId, int? heldByUserId, int? heldByStaffUserId, CancellationToken cancellationToken = default)
         => _dbContext.ParkedBills
             .Where(x => x.OutletId == outletId && x.Status == "Open"
-                && (heldByStaffUserId != null ? x.HeldByStaffUserId == heldByStaffUserId : heldByUserId == null || x.HeldByUserId == heldByUserId))
+                && (heldByStaffUserId != null ? x.HeldByStaffUserId == heldByStaffUserId : heldByUserId == null || x.HeldByUserId == heldByUserId && x.HeldByStaffUserId == null))
             .CountAsync(cancellationToken);
 
     public Task AddAsync(ShiftSession shift, CancellationToken cancellationToken = default)

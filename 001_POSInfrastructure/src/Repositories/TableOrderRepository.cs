@@ -51,7 +51,8 @@ public class TableOrderRepository : ITableOrderRepository
 
     public Task<List<DiningTable>> GetTablesAsync(CancellationToken cancellationToken = default)
         => ScopedTables()
-            .Include(x => x.Orders.Where(o => o.ClosedAt == null)).ThenInclude(o => o.Items)
+            .Include(x => x.Orders.Where(o => o.ClosedAt == null)).ThenInclude(o => o.Items).ThenInclude(i => i.Product)
+            .Include(x => x.Orders.Where(o => o.ClosedAt == null)).ThenInclude(o => o.Items).ThenInclude(i => i.ProductVariant)
             .Where(x => x.IsActive)
             .OrderBy(x => x.OutletId).ThenBy(x => x.Section).ThenBy(x => x.Code)
             .AsSplitQuery()

@@ -102,18 +102,8 @@ public partial class InvoiceService : IInvoiceService
                 LineSubTotal = (requestItem.UnitPrice * requestItem.Quantity) - requestItem.Discount
             });
         }
-        if (!string.IsNullOrWhiteSpace(request.CouponCode))
+        if (await GetActiveCouponForUpdateAsync(request.CouponCode, outlet.Id, request.CustomerId, redemptionItems, cancellationToken) is { } coupon)
         {
-            RequirePermission("pos.coupon.redeem", "You do not have permission to redeem customer coupons.");
-            var coupon = await _ownerAdminRepository.QuoteCouponRedemptionAsync(new CouponRedemptionQuoteDto
-            {
-                Code = request.CouponCode,
-                OutletId = outlet.Id,
-                CustomerId = request.CustomerId,
-                SubTotal = merchandiseSubTotal,
-                Items = redemptionItems
-            }, false, cancellationToken) ?? throw new BusinessRuleException(
-                "Coupon is not valid, expired, or no longer redeemable.");
             couponDiscountTotal = coupon.QuotedDiscount > 0
                 ? coupon.QuotedDiscount
                 : CalculateCouponDiscount(coupon, merchandiseSubTotal);

@@ -63,7 +63,7 @@ namespace POS.Application.Services
         /// variant is unknown is left out; any other failed check throws, so no partial quote is
         /// returned.
         /// </summary>
-        private CounterCheckoutQuote BuildCheckoutQuote(CounterCheckoutQuoteRequest request, CounterCheckoutContext context, DiscountCouponDto? coupon)
+        private async Task<CounterCheckoutQuote> BuildCheckoutQuoteAsync(CounterCheckoutQuoteRequest request, CounterCheckoutContext context, CancellationToken cancellationToken)
         {
             var outlet = context.Outlet;
             var profile = context.Profile;
@@ -93,8 +93,11 @@ namespace POS.Application.Services
             }
 
             quote.SubTotal = lines.Sum(x => x.LineTotal);
+            // A quote with no lines has nothing for a coupon to price, so its fallback can still run.
+            var coupon = quote.Items.Count == 0 ? null : await GetActiveCouponForUpdateAsync(request.CouponCode, outlet.Id, request.CustomerId,
+                quote.Items.Select(x => new CouponRedemptionItemDto { ProductId = x.ProductId, CategoryId = context.Products[x.ProductId].CategoryId, LineSubTotal = x.UnitPrice * x.Quantity }).ToList(), cancellationToken);
             quote.Discount = coupon is not null
-                ? CalculateCouponDiscount(coupon, quote.SubTotal)
+                ? Math.Min(coupon.QuotedDiscount, quote.SubTotal)
                 : CalculateManualDiscount(request.DiscountType, request.DiscountValue, quote.SubTotal);
             quote.CouponCode = coupon is not null && quote.Discount > 0 ? coupon.Code.Trim().ToUpperInvariant() : null;
             // The bill discount is spread over the lines in proportion to their value, the last
@@ -156,10 +159,11 @@ namespace POS.Application.Services
         }
 
         /// <summary>
-        /// A blank code means no coupon. Otherwise the code must name an active coupon, matched
-        /// without regard to case, and the caller must be allowed to redeem coupons.
+        /// A blank code means no coupon. Otherwise the caller must be allowed to redeem coupons, and
+        /// the coupon is priced on the bill's lines by the owner-admin quote (dates, caps, minimum
+        /// bill, product, category and outlet scope); one that gives no discount is refused.
         /// </summary>
-        private async Task<DiscountCouponDto?> GetActiveCouponForUpdateAsync(string? couponCode, CancellationToken cancellationToken)
+        private async Task<DiscountCouponDto?> GetActiveCouponForUpdateAsync(string? couponCode, int outletId, int? customerId, List<CouponRedemptionItemDto> items, CancellationToken cancellationToken)
         {
             if (string.IsNullOrWhiteSpace(couponCode))
             {
@@ -167,10 +171,15 @@ namespace POS.Application.Services
             }
 
             RequirePermission("pos.coupon.redeem", "You do not have permission to redeem customer coupons.");
-            var code = couponCode.Trim();
-            return (await _ownerAdminRepository.GetDiscountCouponsAsync(true, null, cancellationToken))
-                .FirstOrDefault(coupon => string.Equals(coupon.Code, code, StringComparison.OrdinalIgnoreCase))
-                ?? throw new BusinessRuleException("Coupon is not valid, expired, or no longer redeemable.");
+            return await _ownerAdminRepository.QuoteCouponRedemptionAsync(new CouponRedemptionQuoteDto
+            {
+                Code = couponCode,
+                OutletId = outletId,
+                CustomerId = customerId,
+                SubTotal = items.Sum(x => x.LineSubTotal),
+                Items = items
+            }, false, cancellationToken) ?? throw new BusinessRuleException(
+                "Coupon is not valid, expired, or no longer redeemable.");
         }
 
         /// <summary>

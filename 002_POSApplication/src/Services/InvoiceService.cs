@@ -109,13 +109,8 @@ namespace POS.Application.Services
                     "Attach a completed checkout to a restaurant table after switching back to Restaurant mode.");
             }
 
-            var coupon =
-                await GetActiveCouponForUpdateAsync(
-                    request.CouponCode,
-                    cancellationToken);
-
             var quote =
-                BuildCheckoutQuote(request, context, coupon);
+                await BuildCheckoutQuoteAsync(request, context, cancellationToken);
 
             // If any request line resolved to an item, the quote is returned as is. The fallback
             // path runs only when nothing resolved.
@@ -125,7 +120,7 @@ namespace POS.Application.Services
             }
 
             // The fallback rebuilds the request with substitute items, copying every other field.
-            // The same context and coupon are reused, so nothing is loaded a second time.
+            // The same context is reused; the coupon is priced on the substitute lines.
             var fallback =
                 CounterCheckoutItemResolver.BuildUnresolvedFallbackItems(
                     request.Items,
@@ -150,7 +145,7 @@ namespace POS.Application.Services
                 TicketLabel = request.TicketLabel
             };
 
-            return BuildCheckoutQuote(fallbackRequest, context, coupon);
+            return await BuildCheckoutQuoteAsync(fallbackRequest, context, cancellationToken);
         }
 
         public async Task<List<InvoiceListDto>> GetAllAsync(

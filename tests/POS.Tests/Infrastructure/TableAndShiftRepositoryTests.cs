@@ -1,5 +1,8 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using POS.Application.Interfaces.Repositories;
+using POS.Application.Interfaces.Services;
+using POS.Application.Services;
 using POS.Infrastructure.Data;
 using POS.Infrastructure.Repositories;
 using POS.Shared.Entities;
@@ -75,9 +78,31 @@ public sealed class TableAndShiftRepositoryTests : IDisposable
     }
 
     [Fact]
-    public async Task An_open_shift_is_found_by_its_staff_owner_before_its_user()
+    public async Task The_tables_list_shows_each_open_items_product_and_variant()
+    {
+        var product = new Product { Name = "Biryani", ClientTenantId = 1, OutletId = _outlet.Id, Category = new Category { Name = "Mains", ClientTenantId = 1 } };
+        var variant = new ProductVariant { ClientTenantId = 1, Product = product, Name = "Family", StockQuantity = 4 };
+        Order("POS", "", 5).Items.Add(new TableOrderItem { Product = product, ProductVariant = variant, Quantity = 2, UnitPrice = 300 });
+        _db.SaveChanges();
+        _db.ChangeTracker.Clear();
+        var work = new TestWork();
+        var service = new TableOrderService(new TableOrderRepository(_db, _user), Fake<IProductRepository>.Create().Object,
+            Fake<IShiftService>.Create().Object, _user, work.Recorder.Object, work.UnitOfWork.Object);
+
+        var item = Assert.Single(Assert.Single(await service.GetTablesAsync()).Items);
+
+        // The variant's stock plus the two already on the order.
+        Assert.Equal(("Biryani", "Family", 6), (item.ProductName, item.VariantName, item.AvailableStock));
+    }
+
+    [Fact]
+    public async Task An_open_shift_and_its_parked_bills_are_matched_by_staff_owner_before_user()
     {
         var now = DateTime.UtcNow;
+        // Staff id 7 holds a bill as user id 7 too; the owner with user id 7 holds one of their own.
+        _db.ParkedBills.AddRange(
+            new ParkedBill { ClientTenantId = 1, OutletId = _outlet.Id, HeldByUserId = 7 },
+            new ParkedBill { ClientTenantId = 1, OutletId = _outlet.Id, HeldByUserId = 7, HeldByStaffUserId = 7 });
         _db.ShiftSessions.AddRange(
             new ShiftSession { ClientTenantId = 1, OutletId = _outlet.Id, OpenedByUserId = 7, OpenedByStaffUserId = 3, ShiftNumber = "S-1", OpenedAt = now.AddHours(-2) },
             new ShiftSession { ClientTenantId = 1, OutletId = _outlet.Id, OpenedByUserId = 7, ShiftNumber = "S-2", OpenedAt = now.AddHours(-1) },
@@ -88,5 +113,6 @@ public sealed class TableAndShiftRepositoryTests : IDisposable
         Assert.Equal("S-1", (await repository.GetOpenShiftAsync(_outlet.Id, 7, 3))!.ShiftNumber);
         Assert.Equal("S-2", (await repository.GetOpenShiftAsync(_outlet.Id, 7, null))!.ShiftNumber);
         Assert.Null(await repository.GetOpenShiftAsync(_outlet.Id, 7, 4));
+        Assert.Equal((1, 1), (await repository.GetOpenParkedBillCountAsync(_outlet.Id, 7, null), await repository.GetOpenParkedBillCountAsync(_outlet.Id, 7, 7)));
     }
 }

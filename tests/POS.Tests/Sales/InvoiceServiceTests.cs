@@ -1,6 +1,10 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 using POS.Application.Interfaces.Repositories;
 using POS.Application.Interfaces.Services;
 using POS.Application.Services;
+using POS.Infrastructure.Data;
+using POS.Infrastructure.Repositories;
 using POS.Shared.Dtos;
 using POS.Shared.Entities;
 using POS.Shared.Enums;
@@ -11,9 +15,10 @@ namespace POS.Tests.Sales;
 
 /// <summary>
 /// Invoices through InvoiceService with in-test repositories: GST split, bill discount
-/// allocation, settlement rules, collections and the sales report.
+/// allocation, settlement rules, collections and the sales report. Coupon quotes and shift reads
+/// run the project's repositories on an in-memory SQLite database.
 /// </summary>
-public class InvoiceServiceTests
+public class InvoiceServiceTests : IDisposable
 {
     private readonly Fake<IInvoiceRepository> _invoices = Fake<IInvoiceRepository>.Create();
     private readonly Fake<IOwnerAdminRepository> _admin = Fake<IOwnerAdminRepository>.Create();
@@ -33,6 +38,7 @@ public class InvoiceServiceTests
         new() { Id = 2, OutletId = 5, Name = "Tea", HsnCode = "0902", TaxRate = 5, SellingPrice = 50, PurchasePrice = 20 }
     ];
     private Invoice? _saved;
+    private SqliteConnection? _connection;
 
     public InvoiceServiceTests()
     {
@@ -53,10 +59,29 @@ public class InvoiceServiceTests
         _accounts.On["GetPeriodsAsync"] = _ => new List<AccountingPeriodDto>();
     }
 
-    private InvoiceService Service() => new(
+    public void Dispose() => _connection?.Dispose();
+
+    /// <summary>
+    /// The project's model in an in-memory SQLite database holding the rows given; coupons are
+    /// quoted from it by OwnerAdminRepository.
+    /// </summary>
+    private PosDbContext Database(params object[] rows)
+    {
+        _connection = new SqliteConnection("Data Source=:memory:");
+        _connection.Open();
+        var db = new PosDbContext(new DbContextOptionsBuilder<PosDbContext>().UseSqlite(_connection).Options);
+        db.Database.EnsureCreated();
+        db.AddRange(rows);
+        db.SaveChanges();
+        var coupons = new OwnerAdminRepository(db, _user);
+        _admin.On["QuoteCouponRedemptionAsync"] = args => coupons.QuoteCouponRedemptionAsync((CouponRedemptionQuoteDto)args[0]!, (bool)args[1]!);
+        return db;
+    }
+
+    private InvoiceService Service(IShiftRepository? shifts = null) => new(
         _invoices.Object, _admin.Object, _customers.Object, _products.Object, _movements.Object,
         Fake<IRetailInventoryRepository>.Create().Object, Fake<ITenantFeatureRepository>.Create().Object,
-        _shifts.Object, _shiftService.Object, _expenses.Object, _accounts.Object,
+        shifts ?? _shifts.Object, _shiftService.Object, _expenses.Object, _accounts.Object,
         Fake<IGstComplianceRepository>.Create().Object, _user, _work.Recorder.Object, new TestReplayContext(), _work.UnitOfWork.Object);
 
     private static CreateInvoiceDto Sale(decimal discount, decimal paid) => new()
@@ -164,10 +189,7 @@ public class InvoiceServiceTests
     public async Task Counter_quote_applies_a_percent_coupon_before_gst_and_refuses_a_table_outside_restaurant_mode()
     {
         _user.Permissions.Add("pos.coupon.redeem");
-        _admin.On["GetDiscountCouponsAsync"] = _ => new List<DiscountCouponDto>
-        {
-            new() { Code = "TEN", Name = "Ten off", DiscountType = "Percent", Value = 10, IsActive = true }
-        };
+        Database(new DiscountCoupon { Code = "TEN", Name = "Ten off", DiscountType = "Percent", Value = 10, StartsAt = DateTime.UtcNow.AddDays(-1) });
         var request = new CounterCheckoutQuoteRequest
         {
             OutletId = 5, CouponCode = "ten", SaleMode = "Retail",
@@ -186,6 +208,63 @@ public class InvoiceServiceTests
 
         request.DiningTableId = 3;
         await Assert.ThrowsAsync<BusinessRuleException>(() => Service().QuoteCounterCheckoutAsync(request));
-        Assert.Single(_admin.CallsTo("GetDiscountCouponsAsync"));
+        Assert.Single(_admin.CallsTo("QuoteCouponRedemptionAsync"));
+    }
+
+    [Fact]
+    public async Task Counter_quote_prices_a_coupon_on_its_category_and_minimum_bill_as_the_sale_does()
+    {
+        _user.Permissions.Add("pos.coupon.redeem");
+        var beans = new Category { Id = 3, Name = "Beans" };
+        _catalog[0].CategoryId = beans.Id;
+        Database(_outlet, beans, new DiscountCoupon { ClientTenantId = 7, Code = "BEANS", Name = "Beans", DiscountType = "Percent", Value = 10, MinimumSubtotal = 200, CategoryId = beans.Id, StartsAt = DateTime.UtcNow.AddDays(-1) });
+        var request = new CounterCheckoutQuoteRequest { OutletId = 5, CouponCode = "BEANS", Items = [new() { ProductId = 1, Quantity = 2 }, new() { ProductId = 2, Quantity = 1 }] };
+
+        var quote = await Service().QuoteCounterCheckoutAsync(request);
+        var sale = Sale(discount: 0, paid: quote.GrandTotal);
+        sale.CouponCode = "BEANS";
+        sale.ExpectedGrandTotal = quote.GrandTotal;
+        var invoice = await Service().CreateAsync(sale);
+
+        // 10% of the beans' 200 only, not of the 250 bill; the sale charges the quoted total.
+        Assert.Equal((20m, 20m), (quote.Discount, invoice.Discount));
+        Assert.Equal(quote.GrandTotal, invoice.GrandTotal);
+        request.Items.RemoveAt(0);
+        await Assert.ThrowsAsync<BusinessRuleException>(() => Service().QuoteCounterCheckoutAsync(request));
+    }
+
+    [Fact]
+    public async Task A_shifts_invoices_list_their_outlet_customer_items_and_allocated_payments()
+    {
+        var beans = new Category { Id = 3, Name = "Beans" };
+        _catalog[0].CategoryId = beans.Id;
+        var shift = new ShiftSession { ClientTenantId = 7, OutletId = 5, ShiftNumber = "S-1", OpenedAt = DateTime.UtcNow.AddHours(-1) };
+        var invoice = new Invoice { ClientTenantId = 7, OutletId = 5, ShiftSession = shift, Customer = new Customer { Name = "Asha", PhoneNumber = "9800000001" }, InvoiceNumber = "INV-1", InvoiceDate = DateTime.UtcNow, GrandTotal = 500 };
+        invoice.Items.Add(new InvoiceItem { ProductId = 1, Quantity = 3 });
+        invoice.Payments.Add(new Payment { Amount = 300 });
+        invoice.ReceivableAllocations.Add(new ReceivableAllocation { ClientTenantId = 7, OutletId = 5, Amount = 200 });
+        var db = Database(_outlet, beans, _catalog[0], invoice);
+        db.ChangeTracker.Clear();
+
+        var listed = Assert.Single(await Service(new ShiftRepository(db, _user)).GetByShiftAsync(shift.Id));
+
+        Assert.Equal(("Indiranagar", "Asha", 3, 500m), (listed.OutletName, listed.CustomerName, listed.ItemCount, listed.PaidAmount));
+    }
+
+    [Fact]
+    public async Task A_sales_report_for_outlet_zero_reconciles_the_shifts_of_every_outlet()
+    {
+        var db = Database(_outlet, new Outlet { Id = 6, ClientTenantId = 7, Name = "Jayanagar" },
+            new ShiftSession { ClientTenantId = 7, OutletId = 5, ShiftNumber = "S-1", OpenedAt = DateTime.UtcNow },
+            new ShiftSession { ClientTenantId = 7, OutletId = 6, ShiftNumber = "S-2", OpenedAt = DateTime.UtcNow });
+        _invoices.On["GetAllAsync"] = _ => new List<Invoice>();
+        _expenses.On["GetAsync"] = _ => new List<OperatingExpense>();
+
+        var report = await Service(new ShiftRepository(db, _user)).GetSalesReportAsync(new SalesReportRequestDto
+        {
+            Period = "custom", FromDate = DateTime.Today.AddDays(-1), ToDate = DateTime.Today.AddDays(1), OutletId = 0
+        });
+
+        Assert.Equal(new[] { (5, 1), (6, 1) }, report.DailyReconciliation.Select(x => (x.OutletId, x.OpenShiftCount)));
     }
 }
