@@ -72,6 +72,59 @@ public class BaseSchemaMigrationTests
         }
     }
 
+    [Fact]
+    public void EveryColumnTheJournalPageReadsExistsOnFinancialJournals()
+    {
+        // The columns of dbo.FinancialJournals j that FinancialAccountRepository.GetJournalPageAsync
+        // selects and filters on.
+        string[] read = ["Id", "ClientTenantId", "OutletId", "ReferenceNumber", "OccurredAt", "RecordedAt", "SourceModule", "SourceType",
+            "SourceId", "ShiftId", "PaymentMethod", "PartyName", "Description", "TotalAmount", "Status", "CreatedBy"];
+
+        Assert.Empty(read.Except(TableColumns("FinancialJournals")));
+    }
+
+    /// <summary>
+    /// The columns that the migrations' CREATE TABLE and ALTER TABLE ... ADD statements give a dbo table.
+    /// </summary>
+    internal static HashSet<string> TableColumns(string table)
+    {
+        using var context = NewContext();
+        var columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var sql in MigrationSql(context))
+        {
+            foreach (Match create in Regex.Matches(sql, $@"CREATE\s+TABLE\s+(?:\[?dbo\]?\.)?\[?{table}\]?\s*\(", RegexOptions.IgnoreCase))
+            {
+                // The definitions are split at the commas outside parentheses; each starts with its name.
+                var (depth, start) = (0, create.Index + create.Length);
+                for (var i = start; depth >= 0; i++)
+                {
+                    if (sql[i] == '(') depth++;
+                    else if (sql[i] == ')') depth--;
+                    if ((sql[i] != ',' || depth != 0) && depth >= 0) continue;
+                    var name = Regex.Match(sql[start..i], @"^\s*\[?(\w+)").Groups[1].Value;
+                    if (!Regex.IsMatch(name, "^(CONSTRAINT|PRIMARY|UNIQUE|INDEX|FOREIGN|CHECK)$", RegexOptions.IgnoreCase)) columns.Add(name);
+                    start = i + 1;
+                }
+            }
+            foreach (Match add in Regex.Matches(sql, $@"ALTER\s+TABLE\s+(?:\[?dbo\]?\.)?\[?{table}\]?\s+ADD\s+\[?(\w+)", RegexOptions.IgnoreCase))
+                if (!add.Groups[1].Value.Equals("CONSTRAINT", StringComparison.OrdinalIgnoreCase)) columns.Add(add.Groups[1].Value);
+        }
+        return columns;
+    }
+
+    /// <summary>
+    /// The parameters, in declared order, of a procedure's last definition in the migrations.
+    /// </summary>
+    internal static List<string> ProcedureParameters(string procedure)
+    {
+        using var context = NewContext();
+        var definition = MigrationSql(context)
+            .SelectMany(sql => Regex.Matches(sql, $@"CREATE\s+(?:OR\s+ALTER\s+)?PROC(?:EDURE)?\s+{Regex.Escape(procedure)}\b(.*?)\bAS\b", RegexOptions.IgnoreCase | RegexOptions.Singleline))
+            .LastOrDefault();
+        Assert.True(definition is not null, $"No migration creates {procedure}.");
+        return Regex.Matches(definition.Groups[1].Value, @"@\w+").Select(match => match.Value).ToList();
+    }
+
     private static string SqlLiteral(object? value) => value switch
     {
         null => "NULL",
@@ -81,13 +134,13 @@ public class BaseSchemaMigrationTests
         _ => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)!
     };
 
-    private static PosDbContext NewContext() => new(new DbContextOptionsBuilder<PosDbContext>()
+    internal static PosDbContext NewContext() => new(new DbContextOptionsBuilder<PosDbContext>()
         .UseSqlServer("Server=unused.invalid;Database=none").Options);
 
     /// <summary>
     /// The SQL of every migration's Up, in the order EF Core applies them.
     /// </summary>
-    private static IEnumerable<string> MigrationSql(PosDbContext context)
+    internal static IEnumerable<string> MigrationSql(PosDbContext context)
     {
         var migrations = context.GetService<IMigrationsAssembly>();
         var generator = context.GetService<IMigrationsSqlGenerator>();
