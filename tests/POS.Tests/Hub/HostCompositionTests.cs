@@ -13,11 +13,13 @@ using POS.Shared.Exceptions;
 
 namespace POS.Tests.Hub;
 
+// The start is captured from every host built in the process, so hosts are built one at a time.
 /// <summary>
 /// Runs the Hub's start up to builder.Build() in Development, which validates every registered
 /// service, then checks what the container does not validate: the services that controllers and
 /// components ask for.
 /// </summary>
+[Collection("Hub host")]
 public class HostCompositionTests
 {
     private sealed class HostCapture : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object?>>

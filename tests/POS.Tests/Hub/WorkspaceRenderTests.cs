@@ -12,6 +12,7 @@ namespace POS.Tests.Hub;
 /// Renders the workspace's route tree on the server, as the first request sees it before the
 /// browser connects.
 /// </summary>
+[Collection("Hub host")]
 public class WorkspaceRenderTests
 {
     private sealed class SignedOut : AuthenticationStateProvider
