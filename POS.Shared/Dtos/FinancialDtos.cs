@@ -57,15 +57,16 @@ namespace POS.Shared.Dtos
 
     /// <summary>
     /// One journal with its totals. Recent-activity lists fill the reference and debit/credit
-    /// figures; the journal page fills the source and payment columns.
+    /// figures; the journal page fills the source and payment columns from SQL, which reads only
+    /// the mapped members.
     /// </summary>
     public class FinancialJournalDto
     {
         public long Id { get; set; }
         public int? OutletId { get; set; }
         public string OutletName { get; set; } = string.Empty;
-        public string ReferenceType { get; set; } = string.Empty;
-        public int ReferenceId { get; set; }
+        [NotMapped] public string ReferenceType { get; set; } = string.Empty;
+        [NotMapped] public int ReferenceId { get; set; }
         public string ReferenceNumber { get; set; } = string.Empty;
         public string Description { get; set; } = string.Empty;
         public DateTime OccurredAt { get; set; }
@@ -76,10 +77,10 @@ namespace POS.Shared.Dtos
         public int? ShiftId { get; set; }
         public string? PaymentMethod { get; set; }
         public string PartyName { get; set; } = string.Empty;
-        public decimal DebitAmount { get; set; }
-        public decimal CreditAmount { get; set; }
-        public decimal MoneyInAmount { get; set; }
-        public decimal MoneyOutAmount { get; set; }
+        [NotMapped] public decimal DebitAmount { get; set; }
+        [NotMapped] public decimal CreditAmount { get; set; }
+        [NotMapped] public decimal MoneyInAmount { get; set; }
+        [NotMapped] public decimal MoneyOutAmount { get; set; }
         public decimal TotalAmount { get; set; }
         public string Status { get; set; } = string.Empty;
         public string? CreatedBy { get; set; }

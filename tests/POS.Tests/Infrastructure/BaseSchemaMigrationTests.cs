@@ -5,6 +5,7 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
 using POS.Infrastructure.Data;
+using POS.Shared.Dtos;
 
 namespace POS.Tests.Infrastructure;
 
@@ -81,6 +82,18 @@ public class BaseSchemaMigrationTests
             "SourceId", "ShiftId", "PaymentMethod", "PartyName", "Description", "TotalAmount", "Status", "CreatedBy"];
 
         Assert.Empty(read.Except(TableColumns("FinancialJournals")));
+    }
+
+    [Fact]
+    public async Task A_journal_page_row_reads_from_the_columns_the_page_selects()
+    {
+        // The page's select list, as FinancialAccountRepository.GetJournalPageAsync names it.
+        await using var context = new PosDbContext(new DbContextOptionsBuilder<PosDbContext>().UseSqlite("Data Source=:memory:").Options);
+        var row = await context.Database.SqlQueryRaw<FinancialJournalDto>("SELECT 7 Id,2 OutletId,'Main' OutletName,'INV-7' ReferenceNumber,"
+            + "'2026-12-01' OccurredAt,NULL RecordedAt,'' SourceModule,'Invoice' SourceType,'7' SourceId,NULL ShiftId,NULL PaymentMethod,"
+            + "'' PartyName,'Sale' Description,250.0 TotalAmount,'' Status,NULL CreatedBy").SingleAsync();
+
+        Assert.Equal((7L, "INV-7", 250m), (row.Id, row.ReferenceNumber, row.TotalAmount));
     }
 
     /// <summary>
