@@ -66,6 +66,7 @@ public sealed class PaymentNotificationTransport(IHttpClientFactory clients, ISm
                     // The inline logo reference is swapped for a data URI so the saved HTML shows
                     // the logo without the attachment.
                     await JsonSerializer.SerializeAsync(file, new { Saved = true, n.Id, n.Channel, n.Recipient, n.Subject, Html = n.Html.Replace("cid:galdano-logo", "data:image/png;base64," + Convert.ToBase64String(SubscriptionInvoiceRenderer.BrandLogo())), Sms = n.SmsText, n.InvoiceNumber, Pdf = Convert.ToBase64String(n.InvoicePdf) }, cancellationToken: ct);
+                    await file.DisposeAsync();
                     File.Move(temporary, path, false);
                 }
                 catch (IOException) when (File.Exists(path))
