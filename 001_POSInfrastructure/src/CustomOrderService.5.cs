@@ -241,11 +241,11 @@ public sealed partial class CustomOrderService(PosDbContext db)
         return await (
             from link in db.Outlets.AsNoTracking()
             where link.IsActive && link.ParentOutletId == outletId
-            join category in db.GeneralMasters.AsNoTracking()
-                on link.BusinessTypeId equals category.BusinessTypeId
-            where category.ClientTenantId == tenantId
+            where db.GeneralMasters.AsNoTracking().Any(category =>
+                category.BusinessTypeId == link.BusinessTypeId
+                  && category.ClientTenantId == tenantId
                   && (category.OutletId == null || category.OutletId == outletId)
-                  && category.EventName == "Cake Subcategory"
+                  && category.EventName == "Cake Subcategory")
             join sub in db.GeneralMasters.AsNoTracking()
                 on link.BusinessTypeId equals sub.BusinessTypeId
             where sub.ClientTenantId == tenantId
