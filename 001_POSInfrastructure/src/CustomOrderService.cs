@@ -274,7 +274,7 @@ public sealed partial class CustomOrderService(
         if (writeGuard != null) await writeGuard.EnsureCloudWriteAllowedAsync(outlet, ct);
         // Completed is always rejected here, so the completion branch further down, with its
         // accounting entries, is never reached through this method.
-        if (request.Status == "Completed") throw new InvalidOperationException("Use final invoicing to complete an order.");
+        if (string.Equals(request.Status, "Completed", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Use final invoicing to complete an order.");
         // The order is reloaded from the database before its timestamp is compared, so the check
         // reads the stored value and not a value cached in the context.
         if (request.ExpectedUpdatedAtUtc.HasValue) {
@@ -291,26 +291,27 @@ public sealed partial class CustomOrderService(
             .Select(x => (bool?)x.ProofApprovalRequired).FirstOrDefaultAsync(ct) ?? true;
         // This gate runs before the transition table is consulted, so a move into Production is
         // refused for a missing advance or proof even when the table would allow it.
-        if (request.Status == "Production" &&
+        if (string.Equals(request.Status, "Production", StringComparison.OrdinalIgnoreCase) &&
             (order.PaidAmount < order.AdvanceRequired || (proofRequired && order.ProofStatus != "Approved"))) {
             throw new InvalidOperationException("Record the required advance and design approval before production.");
         }
-        // The target status is matched ignoring case, but the request's own spelling is what gets
-        // stored in order.Status.
+        // The target status is matched ignoring case, and the spelling from the transition table is
+        // what gets stored in order.Status.
         if (!Transitions.TryGetValue(order.Status, out var allowed) ||
             !allowed.Contains(request.Status, StringComparer.OrdinalIgnoreCase)) {
             throw new InvalidOperationException($"Custom order cannot move from {order.Status} to {request.Status}.");
         }
+        var target = allowed.First(x => string.Equals(x, request.Status, StringComparison.OrdinalIgnoreCase));
         var from = order.Status;
         var now = DateTime.UtcNow;
-        order.Status = request.Status;
+        order.Status = target;
         order.UpdatedAtUtc = now;
-        if (request.Status == "Confirmed") order.ConfirmedAtUtc = now;
-        if (request.Status == "Completed") {
+        if (target == "Confirmed") order.ConfirmedAtUtc = now;
+        if (target == "Completed") {
             order.CompletedAtUtc = now;
             AddCompletionAccounting(order, request.CommandId, now);
         }
-        db.CustomOrderStatusEvents.Add(Event(order, from, request.Status, request.Note, actor, now));
+        db.CustomOrderStatusEvents.Add(Event(order, from, target, request.Note, actor, now));
         db.CustomOrderCommands.Add(Command(request.CommandId, tenant, outlet, order.Id, "Transition", hash, now));
         await db.SaveChangesAsync(ct);
         await transaction.CommitAsync(ct);
