@@ -249,7 +249,7 @@ public partial class PosDbContext : DbContext, IUnitOfWork
             {
                 var startingQuantity = movement.MovementType switch
                 {
-                    StockMovementType.Out => movement.Quantity,
+                    StockMovementType.Out => 0,
                     StockMovementType.In => 0,
                     StockMovementType.Adjustment => 0,
                     _ => 0
