@@ -220,7 +220,7 @@ public static class GstProductRemapCoordinator
         foreach (var product in matched)
         {
             var item = facts[product.SyncId];
-            ValidateProductFacts(item, product.HsnCode, product.GstType, product.TaxRate, product.CessRate, command.Command);
+            ValidateProductFacts(item, product.HsnCode ?? string.Empty, product.GstType, product.TaxRate, product.CessRate, command.Command);
             product.GstType = item.AfterGstType;
             product.TaxRate = item.AfterTaxRate;
             product.CessRate = item.AfterCessRate;
