@@ -99,9 +99,10 @@ public static class HubCreditSms
         {
             var prefix = $"hub-credit:{outlet}:{request.ApprovalId:D}:%";
             // Ticks and the fixed two-decimal amount keep the fingerprint stable for identical
-            // content. Any changed field changes the hash and so the key.
+            // content. Any changed field other than the code changes the hash and so the key; the
+            // code itself stays out of the key and travels only in the protected payload.
             var material = FormattableString.Invariant(
-                $"{request.ApprovalId:D}|{request.Otp}|{request.Amount:0.00}|{request.ExpiresAt.Ticks}|{request.ApproverRoleId}");
+                $"{request.ApprovalId:D}|{request.Amount:0.00}|{request.ExpiresAt.Ticks}|{request.ApproverRoleId}");
             var fingerprint = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(material)));
             var commandPrefix = $"hub-credit:{outlet}:{request.ApprovalId:D}:{fingerprint}:";
             var existing = await db.Database.SqlQuery<int>($"""
