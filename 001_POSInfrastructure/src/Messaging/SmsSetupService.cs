@@ -278,7 +278,7 @@ WHEN NOT MATCHED THEN INSERT(Code,DltTemplateId,Enabled) VALUES({setting.Code},{
         // does not report that nothing was queued. UPDLOCK,HOLDLOCK keeps a concurrent call from
         // passing the same check.
         await db.Database.ExecuteSqlInterpolatedAsync($@"INSERT dbo.SmsOutbox(ClientTenantId,OutletId,TemplateCode,Recipient,ShopName,DocumentType,DocumentToken,EventKey,ExpiresAt)
-SELECT {invoice.ClientTenantId},{invoice.OutletId},'ZB_PAYMENT_REMINDER',{invoice.Customer.PhoneNumber},{invoice.Outlet.Name},'Invoice',{invoice.PublicToken},{key},DATEADD(hour,24,SYSUTCDATETIME())
+SELECT {invoice.ClientTenantId},{invoice.OutletId},'ZB_PAYMENT_REMINDER',{invoice.Customer.PhoneNumber},{invoice.Outlet?.Name ?? ""},'Invoice',{invoice.PublicToken},{key},DATEADD(hour,24,SYSUTCDATETIME())
 WHERE NOT EXISTS(SELECT 1 FROM dbo.SmsOutbox WITH(UPDLOCK,HOLDLOCK) WHERE ClientTenantId={invoice.ClientTenantId}
  AND (EventKey={key} OR (DocumentToken={invoice.PublicToken} AND TemplateCode='ZB_PAYMENT_REMINDER' AND CreatedAt>DATEADD(hour,-24,SYSUTCDATETIME()))));", ct);
         await reminderTransaction.CommitAsync(ct);
