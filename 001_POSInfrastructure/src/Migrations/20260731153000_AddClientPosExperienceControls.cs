@@ -22,6 +22,9 @@ SET PreferredPosExperience =
  /// Drops the columns in reverse order of how they were added. Dropping a column whose default
  /// constraint still exists fails in SQL Server.
  /// </summary>
- protected override void Down(MigrationBuilder migrationBuilder){migrationBuilder.Sql(@"IF COL_LENGTH('dbo.ClientTenants','CanUseRetailPos') IS NOT NULL ALTER TABLE dbo.ClientTenants DROP COLUMN CanUseRetailPos;
+ protected override void Down(MigrationBuilder migrationBuilder){migrationBuilder.Sql(@"IF OBJECT_ID(N'dbo.DF_ClientTenants_CanUseRetailPos','D') IS NOT NULL ALTER TABLE dbo.ClientTenants DROP CONSTRAINT DF_ClientTenants_CanUseRetailPos;
+IF COL_LENGTH('dbo.ClientTenants','CanUseRetailPos') IS NOT NULL ALTER TABLE dbo.ClientTenants DROP COLUMN CanUseRetailPos;
+IF OBJECT_ID(N'dbo.DF_ClientTenants_CanUseFoodPos','D') IS NOT NULL ALTER TABLE dbo.ClientTenants DROP CONSTRAINT DF_ClientTenants_CanUseFoodPos;
 IF COL_LENGTH('dbo.ClientTenants','CanUseFoodPos') IS NOT NULL ALTER TABLE dbo.ClientTenants DROP COLUMN CanUseFoodPos;
+IF OBJECT_ID(N'dbo.DF_ClientTenants_PreferredPosExperience','D') IS NOT NULL ALTER TABLE dbo.ClientTenants DROP CONSTRAINT DF_ClientTenants_PreferredPosExperience;
 IF COL_LENGTH('dbo.ClientTenants','PreferredPosExperience') IS NOT NULL ALTER TABLE dbo.ClientTenants DROP COLUMN PreferredPosExperience;");}}}
