@@ -200,6 +200,7 @@ END");
 
     protected override void Down(MigrationBuilder migrationBuilder)
     {
+        migrationBuilder.Sql(AddApprovalPinValidation.ValidateApprovalPinSql);
         migrationBuilder.Sql(@"DROP PROCEDURE IF EXISTS dbo.usp_OwnerAdmin_GetApprovalAuditLogs;");
         migrationBuilder.Sql(@"DROP TABLE IF EXISTS dbo.ApprovalAuditLogs;");
     }

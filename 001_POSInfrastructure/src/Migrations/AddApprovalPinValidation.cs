@@ -9,9 +9,10 @@ namespace POS.Infrastructure.Migrations;
 [Migration("20260430103000_AddApprovalPinValidation")]
 public class AddApprovalPinValidation : Migration
 {
-    protected override void Up(MigrationBuilder migrationBuilder)
-    {
-        migrationBuilder.Sql(@"
+    /// <summary>
+    /// AddApprovalAuditLog's Down restores this definition.
+    /// </summary>
+    internal const string ValidateApprovalPinSql = @"
 CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_ValidateApprovalPin
     @ActionCode nvarchar(80),
     @Pin nvarchar(12),
@@ -89,7 +90,11 @@ BEGIN
         DECLARE @ErrorState int = ERROR_STATE();
         RAISERROR(@ErrorMessage, @ErrorSeverity, @ErrorState);
     END CATCH
-END");
+END";
+
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+        migrationBuilder.Sql(ValidateApprovalPinSql);
     }
 
     protected override void Down(MigrationBuilder migrationBuilder)
