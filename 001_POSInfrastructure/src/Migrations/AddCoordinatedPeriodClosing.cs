@@ -23,7 +23,9 @@ CREATE TABLE dbo.OutletPeriodCloseFences(
  CloseOperationId uniqueidentifier NOT NULL PRIMARY KEY,ClientTenantId int NOT NULL,OutletId int NOT NULL,
  LegacyCheckpoint bigint NOT NULL,FeatureCheckpoint bigint NOT NULL);
 EXEC(N'ALTER SECURITY POLICY Security.TenantFoundationPolicy ADD FILTER PREDICATE Security.fn_TenantAccess(ClientTenantId) ON dbo.OutletPeriodCloseParticipants');
-EXEC(N'ALTER SECURITY POLICY Security.TenantFoundationPolicy ADD BLOCK PREDICATE Security.fn_TenantAccess(ClientTenantId) ON dbo.OutletPeriodCloseParticipants AFTER INSERT');", false);
+EXEC(N'ALTER SECURITY POLICY Security.TenantFoundationPolicy ADD BLOCK PREDICATE Security.fn_TenantAccess(ClientTenantId) ON dbo.OutletPeriodCloseParticipants AFTER INSERT');
+EXEC(N'ALTER SECURITY POLICY Security.TenantFoundationPolicy ADD FILTER PREDICATE Security.fn_TenantAccess(ClientTenantId) ON dbo.OutletPeriodCloseFences');
+EXEC(N'ALTER SECURITY POLICY Security.TenantFoundationPolicy ADD BLOCK PREDICATE Security.fn_TenantAccess(ClientTenantId) ON dbo.OutletPeriodCloseFences AFTER INSERT');", false);
         // Blocks journal writes dated in a Closed period, and in a Closing period unless the
         // session sets OutletFinancialReplay to 1. Both old and new rows are checked, so moving a
         // journal out of a frozen period also fails.
