@@ -28,7 +28,7 @@ public sealed class AddCustomOrderDeliveryState : Migration
         // that still has a default. Both steps are skipped if the column is already gone.
         migrationBuilder.Sql(@"IF COL_LENGTH('outlet.CustomOrders','DeliveryState') IS NOT NULL
 BEGIN
-    IF OBJECT_ID('DF_CustomOrders_DeliveryState','D') IS NOT NULL
+    IF OBJECT_ID('outlet.DF_CustomOrders_DeliveryState','D') IS NOT NULL
         ALTER TABLE outlet.CustomOrders DROP CONSTRAINT DF_CustomOrders_DeliveryState;
     ALTER TABLE outlet.CustomOrders DROP COLUMN DeliveryState;
 END");

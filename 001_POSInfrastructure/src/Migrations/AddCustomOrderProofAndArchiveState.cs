@@ -34,7 +34,7 @@ IF COL_LENGTH('outlet.CustomOrders','DeletedAt') IS NULL
     {
         migrationBuilder.Sql(@"IF COL_LENGTH('outlet.CustomOrders','DesignStatus') IS NOT NULL
 BEGIN
-    IF OBJECT_ID('DF_CustomOrders_DesignStatus','D') IS NOT NULL
+    IF OBJECT_ID('outlet.DF_CustomOrders_DesignStatus','D') IS NOT NULL
         ALTER TABLE outlet.CustomOrders DROP CONSTRAINT DF_CustomOrders_DesignStatus;
     ALTER TABLE outlet.CustomOrders DROP COLUMN DesignStatus;
 END;
