@@ -192,7 +192,31 @@ DROP TABLE IF EXISTS outlet.CustomOrderLines;
 DROP TABLE IF EXISTS outlet.CustomOrders;
 DELETE dbo.RolePermissions WHERE PermissionId IN(SELECT Id FROM dbo.Permissions WHERE Code LIKE N'customorders.%');
 DELETE dbo.Permissions WHERE Code LIKE N'customorders.%';
-DELETE dbo.TenantFeatures WHERE FeatureCode IN(N'CUSTOM_ORDERS',N'NAV_CUSTOM_ORDERS');
+-- Without tenant context the RLS filter hides tenant feature rows, so remove
+-- them one tenant at a time.
+DECLARE @PreviousCustomOrderTenant sql_variant=SESSION_CONTEXT(N'ClientTenantId');
+DECLARE @CustomOrderTenant int;
+DECLARE custom_order_tenants CURSOR LOCAL FAST_FORWARD FOR
+ SELECT Id FROM dbo.ClientTenants;
+BEGIN TRY
+ OPEN custom_order_tenants;
+ FETCH NEXT FROM custom_order_tenants INTO @CustomOrderTenant;
+ WHILE @@FETCH_STATUS=0
+ BEGIN
+  EXEC sys.sp_set_session_context @key=N'ClientTenantId',@value=@CustomOrderTenant;
+  DELETE dbo.TenantFeatures WHERE ClientTenantId=@CustomOrderTenant AND FeatureCode IN(N'CUSTOM_ORDERS',N'NAV_CUSTOM_ORDERS');
+  FETCH NEXT FROM custom_order_tenants INTO @CustomOrderTenant;
+ END;
+ CLOSE custom_order_tenants;
+ DEALLOCATE custom_order_tenants;
+ EXEC sys.sp_set_session_context @key=N'ClientTenantId',@value=@PreviousCustomOrderTenant;
+END TRY
+BEGIN CATCH
+ IF CURSOR_STATUS('local','custom_order_tenants')>=0 CLOSE custom_order_tenants;
+ IF CURSOR_STATUS('local','custom_order_tenants')>=-1 DEALLOCATE custom_order_tenants;
+ EXEC sys.sp_set_session_context @key=N'ClientTenantId',@value=@PreviousCustomOrderTenant;
+ THROW;
+END CATCH;
 DELETE dbo.SubscriptionPlanFeatures WHERE FeatureCode IN(N'CUSTOM_ORDERS',N'NAV_CUSTOM_ORDERS');
 DELETE dbo.FeatureDefinitions WHERE Code IN(N'CUSTOM_ORDERS',N'NAV_CUSTOM_ORDERS');");
     }

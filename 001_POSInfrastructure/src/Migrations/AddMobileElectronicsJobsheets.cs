@@ -69,7 +69,9 @@ INSERT dbo.JobsheetTemplateSettings(ClientTenantId,HeaderTitle,HeaderText,Footer
     {
         // LIKE N'jobsheet.%' also matches codes added later under the same prefix.
         migrationBuilder.Sql(@"DELETE rp FROM dbo.RolePermissions rp JOIN dbo.Permissions p ON p.Id=rp.PermissionId WHERE p.Code LIKE N'jobsheet.%'; DELETE dbo.Permissions WHERE Code LIKE N'jobsheet.%';
+EXEC sys.sp_set_session_context @key=N'IsSuperAdmin', @value=1;
 DELETE dbo.TenantFeatures WHERE FeatureCode IN(N'JOBSHEETS',N'NAV_JOBSHEETS'); DELETE dbo.SubscriptionPlanFeatures WHERE FeatureCode IN(N'JOBSHEETS',N'NAV_JOBSHEETS'); DELETE dbo.FeatureDefinitions WHERE Code IN(N'JOBSHEETS',N'NAV_JOBSHEETS');
+EXEC sys.sp_set_session_context @key=N'IsSuperAdmin', @value=NULL;
 DROP TABLE dbo.Jobsheets; DROP TABLE dbo.JobsheetTemplateSettings; DROP TABLE dbo.JobsheetSeriesSettings;", suppressTransaction: false);
     }
 }

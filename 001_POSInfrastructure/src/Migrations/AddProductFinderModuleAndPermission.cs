@@ -52,7 +52,9 @@ AND NOT EXISTS(SELECT 1 FROM dbo.RolePermissions existing WHERE existing.RoleId=
         migrationBuilder.Sql("""
 DELETE rolePermission FROM dbo.RolePermissions rolePermission JOIN dbo.Permissions permission ON permission.Id=rolePermission.PermissionId WHERE permission.Code=N'products.search.view';
 DELETE FROM dbo.Permissions WHERE Code=N'products.search.view';
+EXEC sys.sp_set_session_context @key=N'IsSuperAdmin', @value=1;
 DELETE FROM dbo.TenantFeatures WHERE FeatureCode=N'NAV_PRODUCT_SEARCH';
+EXEC sys.sp_set_session_context @key=N'IsSuperAdmin', @value=NULL;
 DELETE FROM dbo.SubscriptionPlanFeatures WHERE FeatureCode=N'NAV_PRODUCT_SEARCH';
 DELETE FROM dbo.FeatureDefinitions WHERE Code=N'NAV_PRODUCT_SEARCH';
 """);

@@ -153,7 +153,9 @@ END");
    // drop the column while the default is bound to it.
    m.Sql(@"DROP FUNCTION dbo.fn_SmsPlanFeatureAllowed;
 DELETE dbo.SubscriptionPlanFeatures WHERE FeatureCode LIKE 'SMS_MODULE_%' OR FeatureCode='SMS_SCHEDULED';
+EXEC sys.sp_set_session_context @key=N'IsSuperAdmin', @value=1;
 DELETE dbo.TenantFeatures WHERE FeatureCode LIKE 'SMS_MODULE_%' OR FeatureCode='SMS_SCHEDULED';
+EXEC sys.sp_set_session_context @key=N'IsSuperAdmin', @value=NULL;
 DELETE dbo.FeatureDefinitions WHERE Code LIKE 'SMS_MODULE_%' OR Code='SMS_SCHEDULED';
 ALTER TABLE dbo.OutletSmsSettings DROP CONSTRAINT DF_OutletSmsSettings_Scheduled;
 ALTER TABLE dbo.OutletSmsSettings DROP COLUMN ScheduledEnabled;");

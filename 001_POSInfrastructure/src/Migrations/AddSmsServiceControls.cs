@@ -92,7 +92,9 @@ DROP FUNCTION dbo.fn_SmsAllowed;
 DROP FUNCTION dbo.fn_SmsSubscriptionAllowed;
 DROP TABLE dbo.OutletSmsSettings;
 DELETE dbo.SubscriptionPlanFeatures WHERE FeatureCode='SMS_NOTIFICATIONS';
+EXEC sys.sp_set_session_context @key=N'IsSuperAdmin', @value=1;
 DELETE dbo.TenantFeatures WHERE FeatureCode='SMS_NOTIFICATIONS';
+EXEC sys.sp_set_session_context @key=N'IsSuperAdmin', @value=NULL;
 DELETE dbo.FeatureDefinitions WHERE Code='SMS_NOTIFICATIONS';");
     }
 }

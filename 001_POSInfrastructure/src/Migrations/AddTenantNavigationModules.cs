@@ -62,7 +62,9 @@ AND NOT EXISTS(SELECT 1 FROM dbo.TenantFeatures tf WHERE tf.ClientTenantId=c.Id 
     {
         migrationBuilder.Sql("""
 DELETE FROM dbo.SubscriptionPlanFeatures WHERE FeatureCode LIKE N'NAV[_]%';
+EXEC sys.sp_set_session_context @key=N'IsSuperAdmin', @value=1;
 DELETE FROM dbo.TenantFeatures WHERE FeatureCode LIKE N'NAV[_]%';
+EXEC sys.sp_set_session_context @key=N'IsSuperAdmin', @value=NULL;
 DELETE FROM dbo.FeatureDefinitions WHERE Code LIKE N'NAV[_]%';
 """);
     }

@@ -64,7 +64,9 @@ CLOSE tenants; DEALLOCATE tenants;");
     protected override void Down(MigrationBuilder migrationBuilder)
     {
         // The plan and tenant rows are deleted before the definition they name.
-        migrationBuilder.Sql(@"DELETE FROM dbo.TenantFeatures WHERE FeatureCode=N'NAV_ACCOUNTS';
+        migrationBuilder.Sql(@"EXEC sys.sp_set_session_context @key=N'IsSuperAdmin', @value=1;
+DELETE FROM dbo.TenantFeatures WHERE FeatureCode=N'NAV_ACCOUNTS';
+EXEC sys.sp_set_session_context @key=N'IsSuperAdmin', @value=NULL;
 DELETE FROM dbo.SubscriptionPlanFeatures WHERE FeatureCode=N'NAV_ACCOUNTS';
 DELETE FROM dbo.FeatureDefinitions WHERE Code=N'NAV_ACCOUNTS';");
     }
