@@ -161,11 +161,13 @@ END');
     /// <summary>
     /// Removes the two triggers, the allocation table and the two routing columns. The default
     /// constraint on PaymentReference is found by lookup and dropped before its column, because SQL
-    /// Server will not drop a column that still has a bound default.
+    /// Server will not drop a column that still has a bound default. The GRN completion trigger is
+    /// restored as CompleteAccountingWorkspace created it, which reads neither routing column.
     /// </summary>
     protected override void Down(MigrationBuilder migrationBuilder)
     {
         migrationBuilder.Sql("""
+EXEC(N'CREATE OR ALTER TRIGGER dbo.trg_Finance_GrnComplete ON dbo.GoodsReceiptNotes AFTER UPDATE AS BEGIN SET NOCOUNT ON;DECLARE @Id int,@Tenant int,@Outlet int,@Total decimal(18,2),@Paid decimal(18,2),@At datetime2;DECLARE c CURSOR LOCAL FAST_FORWARD FOR SELECT i.Id,i.ClientTenantId,i.OutletId,i.GrandTotal,i.AmountPaid,COALESCE(i.CompletedAt,i.UpdatedAt) FROM inserted i JOIN deleted d ON d.Id=i.Id WHERE i.ClientTenantId IS NOT NULL AND i.Status=''Completed'' AND d.Status<>''Completed'';OPEN c;FETCH NEXT FROM c INTO @Id,@Tenant,@Outlet,@Total,@Paid,@At;WHILE @@FETCH_STATUS=0 BEGIN DECLARE @Inventory int=(SELECT Id FROM dbo.FinancialAccounts WHERE ClientTenantId=@Tenant AND OutletId=@Outlet AND Code=''INVENTORY''),@Payable int=(SELECT Id FROM dbo.FinancialAccounts WHERE ClientTenantId=@Tenant AND OutletId=@Outlet AND Code=''SUPPLIER_PAYABLE''),@Tender int=(SELECT TOP 1 FinancialAccountId FROM dbo.PaymentAccountMappings WHERE ClientTenantId=@Tenant AND OutletId=@Outlet AND PaymentMethod=''Cash'');EXEC dbo.usp_Finance_PostAccounts @Tenant,@Outlet,''GRN'',@Id,''PURCHASE'',''Inventory received from supplier'',@At,@Inventory,@Payable,@Total;IF @Paid>0 EXEC dbo.usp_Finance_PostAccounts @Tenant,@Outlet,''GRN'',@Id,''PAYMENT'',''Supplier payment at receiving'',@At,@Payable,@Tender,@Paid;FETCH NEXT FROM c INTO @Id,@Tenant,@Outlet,@Total,@Paid,@At;END CLOSE c;DEALLOCATE c;END');
 DROP TRIGGER IF EXISTS dbo.trg_SupplierPayment_AllocateFifo;
 DROP TRIGGER IF EXISTS dbo.trg_Grn_PreventDuplicateSupplierInvoice;
 IF OBJECT_ID(N'dbo.SupplierPaymentAllocations',N'U') IS NOT NULL DROP TABLE dbo.SupplierPaymentAllocations;
