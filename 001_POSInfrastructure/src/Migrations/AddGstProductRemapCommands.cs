@@ -258,13 +258,13 @@ END;');
 
 IF EXISTS(SELECT 1 FROM sys.security_policies WHERE name=N'TenantFoundationPolicy' AND schema_id=SCHEMA_ID(N'Security'))
 BEGIN
-    IF NOT EXISTS(SELECT 1 FROM sys.security_predicates WHERE target_object_id=OBJECT_ID(N'dbo.GstProductRemapCommands') AND operation_desc=N'FILTER')
+    IF NOT EXISTS(SELECT 1 FROM sys.security_predicates WHERE target_object_id=OBJECT_ID(N'dbo.GstProductRemapCommands') AND predicate_type_desc=N'FILTER')
         EXEC(N'ALTER SECURITY POLICY Security.TenantFoundationPolicy ADD FILTER PREDICATE Security.fn_TenantAccess(ClientTenantId) ON dbo.GstProductRemapCommands');
     IF NOT EXISTS(SELECT 1 FROM sys.security_predicates WHERE target_object_id=OBJECT_ID(N'dbo.GstProductRemapCommands') AND operation_desc=N'AFTER INSERT')
         EXEC(N'ALTER SECURITY POLICY Security.TenantFoundationPolicy ADD BLOCK PREDICATE Security.fn_TenantAccess(ClientTenantId) ON dbo.GstProductRemapCommands AFTER INSERT');
     IF NOT EXISTS(SELECT 1 FROM sys.security_predicates WHERE target_object_id=OBJECT_ID(N'dbo.GstProductRemapCommands') AND operation_desc=N'AFTER UPDATE')
         EXEC(N'ALTER SECURITY POLICY Security.TenantFoundationPolicy ADD BLOCK PREDICATE Security.fn_TenantAccess(ClientTenantId) ON dbo.GstProductRemapCommands AFTER UPDATE');
-    IF NOT EXISTS(SELECT 1 FROM sys.security_predicates WHERE target_object_id=OBJECT_ID(N'dbo.GstProductRemapApplications') AND operation_desc=N'FILTER')
+    IF NOT EXISTS(SELECT 1 FROM sys.security_predicates WHERE target_object_id=OBJECT_ID(N'dbo.GstProductRemapApplications') AND predicate_type_desc=N'FILTER')
         EXEC(N'ALTER SECURITY POLICY Security.TenantFoundationPolicy ADD FILTER PREDICATE Security.fn_TenantAccess(ClientTenantId) ON dbo.GstProductRemapApplications');
     IF NOT EXISTS(SELECT 1 FROM sys.security_predicates WHERE target_object_id=OBJECT_ID(N'dbo.GstProductRemapApplications') AND operation_desc=N'AFTER INSERT')
         EXEC(N'ALTER SECURITY POLICY Security.TenantFoundationPolicy ADD BLOCK PREDICATE Security.fn_TenantAccess(ClientTenantId) ON dbo.GstProductRemapApplications AFTER INSERT');
