@@ -439,6 +439,21 @@ BEGIN
             THROW 51022, 'This Owner Admin username is already linked to another client. Use a different username or edit that client instead.', 1;
         END
 
+        IF @OwnerAuthUserId IS NOT NULL
+           AND NOT EXISTS (
+               SELECT 1
+               FROM dbo.ClientTenants
+               WHERE OwnerAuthUserId = @OwnerAuthUserId
+                 AND Id = @ClientId)
+           AND NOT EXISTS (
+               SELECT 1
+               FROM dbo.AuthUsers
+               WHERE Id = @OwnerAuthUserId
+                 AND RoleCode = 'OWNER')
+        BEGIN
+            THROW 51022, 'This Owner Admin username is already used by another login. Use a different username.', 1;
+        END
+
         IF @ClientId = 0
         BEGIN
             INSERT INTO dbo.ClientTenants (Code, Name, ContactName, ContactPhone, ContactEmail, Country, City, State, IsActive)
