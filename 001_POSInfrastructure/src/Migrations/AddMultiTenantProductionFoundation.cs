@@ -391,6 +391,10 @@ END;
         migrationBuilder.Sql("""
 IF EXISTS (SELECT 1 FROM sys.security_policies WHERE name=N'TenantFoundationPolicy')
     DROP SECURITY POLICY Security.TenantFoundationPolicy;
+DROP TRIGGER IF EXISTS dbo.trg_Outlets_Provisioning;
+DROP TRIGGER IF EXISTS dbo.trg_InvoiceSeries_Provisioning;
+DROP TRIGGER IF EXISTS dbo.trg_Products_Provisioning;
+DROP PROCEDURE IF EXISTS dbo.usp_TenantProvisioning_Refresh;
 DROP TABLE IF EXISTS dbo.InventoryBalances;
 DROP TABLE IF EXISTS dbo.TenantProvisioningSteps;
 DROP TABLE IF EXISTS dbo.TenantSubscriptions;
