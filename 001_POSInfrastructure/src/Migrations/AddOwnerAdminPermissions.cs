@@ -389,7 +389,7 @@ BEGIN
             VALUES (LTRIM(RTRIM(@FullName)),
                     LTRIM(RTRIM(ISNULL(@PhoneNumber, ''))),
                     LTRIM(RTRIM(ISNULL(@Email, ''))),
-                    HASHBYTES('SHA2_256', CONVERT(varbinary(max), ISNULL(@Pin, ''))),
+                    CASE WHEN @Pin IS NULL OR LTRIM(RTRIM(@Pin)) = '' THEN NULL ELSE HASHBYTES('SHA2_256', CONVERT(varbinary(max), @Pin)) END,
                     @RoleId,
                     @IsActive);
             SET @StaffUserId = SCOPE_IDENTITY();
