@@ -141,8 +141,8 @@ END
 
     /// <summary>
     /// An Id of 0 or less inserts a new route, and a positive Id updates that route. An update
-    /// whose Id does not match the client changes nothing, and the final SELECT still returns that
-    /// Id's row. The SELECT filters by Id alone, so the returned row can belong to another client.
+    /// whose Id does not match the client changes nothing, and the final SELECT returns no row.
+    /// The SELECT filters by Id and client, so it never returns another client's row.
     /// Out-of-range tuning values are clamped or reset here, so stored routes always stay within
     /// the same bounds as jobs.
     /// </summary>
@@ -253,7 +253,8 @@ BEGIN
 """ + PrintRouteSelectColumns + """
         FROM dbo.PrintRoutes pr
         LEFT JOIN dbo.Outlets o ON o.Id = pr.OutletId
-        WHERE pr.Id = @Id;
+        WHERE pr.Id = @Id
+          AND (@ClientTenantId IS NULL OR pr.ClientTenantId = @ClientTenantId);
 
         COMMIT TRANSACTION;
     END TRY
