@@ -23,8 +23,8 @@ public class AddReceiptPrintProfiles : Migration
             defaultValue: "Thermal80");
 
         // Backfills a profile by print type. Receipt, KOT, Kitchen and CashDrawer routes get
-        // Thermal80, and every other type gets A4. Only rows whose profile is null or blank after
-        // trimming are touched, so a profile that is already set is never overwritten.
+        // Thermal80, and every other type gets A4. Only rows that hold the Thermal80 column default,
+        // or a profile that is null or blank after trimming, are touched.
         migrationBuilder.Sql("""
             UPDATE dbo.PrintRoutes
             SET PaperProfile =
@@ -32,7 +32,7 @@ public class AddReceiptPrintProfiles : Migration
                     WHEN PrintType IN (N'Receipt', N'KOT', N'Kitchen', N'CashDrawer') THEN N'Thermal80'
                     ELSE N'A4'
                 END
-            WHERE PaperProfile IS NULL OR LTRIM(RTRIM(PaperProfile)) = N'';
+            WHERE PaperProfile IS NULL OR LTRIM(RTRIM(PaperProfile)) = N'' OR PaperProfile = N'Thermal80';
             """);
 
         // Inserts the setting only when the key is absent. This keeps a value that was already
@@ -290,7 +290,8 @@ public class AddReceiptPrintProfiles : Migration
                            pr.IsActive
                     FROM dbo.PrintRoutes pr
                     LEFT JOIN dbo.Outlets o ON o.Id = pr.OutletId
-                    WHERE pr.Id = @Id;
+                    WHERE pr.Id = @Id
+                      AND (@ClientTenantId IS NULL OR pr.ClientTenantId = @ClientTenantId);
 
                     COMMIT TRANSACTION;
                 END TRY
@@ -530,7 +531,8 @@ public class AddReceiptPrintProfiles : Migration
                            pr.IsActive
                     FROM dbo.PrintRoutes pr
                     LEFT JOIN dbo.Outlets o ON o.Id = pr.OutletId
-                    WHERE pr.Id = @Id;
+                    WHERE pr.Id = @Id
+                      AND (@ClientTenantId IS NULL OR pr.ClientTenantId = @ClientTenantId);
 
                     COMMIT TRANSACTION;
                 END TRY
