@@ -38,7 +38,7 @@ BEGIN
 
         IF @AuthUserId IS NULL
         BEGIN
-            SELECT TOP (1) @StaffUserId = su.Id
+            SELECT @StaffUserId = CASE WHEN COUNT(*) = 1 THEN MIN(su.Id) END
             FROM dbo.StaffUsers su
             WHERE su.IsActive = 1
               AND (LOWER(su.UserName) = @CleanUserName OR LOWER(su.PhoneNumber) = @CleanUserName OR LOWER(su.Email) = @CleanUserName)
