@@ -111,6 +111,12 @@ BEGIN
         FROM dbo.AuthUsers
         WHERE LOWER(UserName) = @CleanOwnerUserName;
 
+        IF @OwnerAuthUserId IS NOT NULL
+           AND NOT EXISTS (SELECT 1 FROM dbo.AuthUsers WHERE Id = @OwnerAuthUserId AND ClientTenantId = @ClientId AND @ClientId <> 0)
+        BEGIN
+            THROW 51002, 'Owner user name is already in use by another account.', 1;
+        END
+
         IF @ClientId = 0
         BEGIN
             INSERT INTO dbo.ClientTenants (Code, Name, ContactName, ContactPhone, ContactEmail, City, State, IsActive)
