@@ -176,7 +176,7 @@ public class AddTenantScopeToOwnerSetup : Migration
 
                         WHILE @Index <= @TableCount
                         BEGIN
-                            DECLARE @GeneratedCode nvarchar(20) = CONCAT(@Section, '-', @NextNumber);
+                            DECLARE @GeneratedCode nvarchar(max) = CONCAT(@Section, '-', @NextNumber);
                             WHILE EXISTS (SELECT 1 FROM dbo.DiningTables WHERE Code = @GeneratedCode)
                             BEGIN
                                 SET @NextNumber += 1;
