@@ -134,7 +134,7 @@ BEGIN SET NOCOUNT ON;
   EXEC dbo.usp_Finance_PostPair @Tenant,@Outlet,''JobsheetDelivery'',@Id,''ADVANCE_APPLIED'',''Customer advance applied'',@At,''CUSTOMER_ADVANCE'',''REPAIR_REVENUE'',@Advance,@By;
   EXEC dbo.usp_Finance_PostPair @Tenant,@Outlet,''JobsheetDelivery'',@Id,''CASH_RECEIPT'',''Repair payment received in cash'',@At,''CASH'',''REPAIR_REVENUE'',@Cash,@By;
   EXEC dbo.usp_Finance_PostPair @Tenant,@Outlet,''JobsheetDelivery'',@Id,''BANK_RECEIPT'',''Repair payment received online'',@At,''BANK'',''REPAIR_REVENUE'',@Online,@By;
-  DECLARE @RefundAccount nvarchar(50)=CASE WHEN UPPER(@AdvanceMethod)=''CASH'' THEN ''CASH'' ELSE ''BANK'' END;
+  DECLARE @RefundAccount nvarchar(50)=CASE WHEN @Cash>0 THEN ''CASH'' WHEN @Online>0 THEN ''BANK'' WHEN UPPER(@AdvanceMethod)=''CASH'' THEN ''CASH'' ELSE ''BANK'' END;
   EXEC dbo.usp_Finance_PostPair @Tenant,@Outlet,''JobsheetDelivery'',@Id,''CUSTOMER_REFUND'',''Repair payment refunded'',@At,''REPAIR_REVENUE'',@RefundAccount,@Return,@By;
   FETCH NEXT FROM c INTO @Id,@Tenant,@Outlet,@Repair,@Parts,@Advance,@Cash,@Online,@Return,@At,@By,@AdvanceMethod;
  END CLOSE c;DEALLOCATE c;
@@ -166,7 +166,7 @@ BEGIN TRY BEGIN TRAN;
  END;
  IF @Old<>''Ready for Delivery'' THROW 51000,''Jobsheet must be ready for delivery before settlement.'',1;
  SELECT @Parts=COALESCE(SUM(LineTotal),0) FROM dbo.JobsheetRepairItems WHERE JobsheetId=@JobsheetId;
- SET @Due=CASE WHEN @Repair+@Parts-@Advance<0 THEN 0 ELSE @Repair+@Parts-@Advance END;SET @Balance=@Due-@CashAmount-@OnlineAmount+@ReturnAmount;
+ SET @Due=@Repair+@Parts-@Advance;SET @Balance=@Due-@CashAmount-@OnlineAmount+@ReturnAmount;
  IF ABS(@Balance)>0.01 THROW 51000,''Payment must settle the jobsheet balance.'',1;
  INSERT dbo.JobsheetDeliveries(ClientTenantId,JobsheetId,OutletId,RepairAmount,PartsAmount,AdvanceAdjusted,CashAmount,OnlineAmount,ReturnAmount,BalanceAmount,Comment,DeliveredAt,DeliveredBy)
  VALUES(@ClientTenantId,@JobsheetId,@OutletId,@Repair,@Parts,@Advance,@CashAmount,@OnlineAmount,@ReturnAmount,@Balance,@Comment,SYSUTCDATETIME(),@DeliveredBy);
