@@ -67,10 +67,10 @@ BEGIN SET NOCOUNT ON;SET XACT_ABORT ON;BEGIN TRAN;
  IF @EffectiveTo<@EffectiveFrom THROW 51024,''Tax rule effective dates are invalid.'',1;
  DECLARE @Version int=1;
  IF @Id>0 BEGIN
-  DECLARE @OldName nvarchar(80),@OldVersion int; SELECT @OldName=Name,@OldVersion=Version FROM dbo.TaxRules WHERE Id=@Id AND (@ClientTenantId IS NULL OR ClientTenantId=@ClientTenantId);
+  DECLARE @OldName nvarchar(80),@OldVersion int,@OldTenantId int; SELECT @OldName=Name,@OldVersion=Version,@OldTenantId=ClientTenantId FROM dbo.TaxRules WHERE Id=@Id AND (@ClientTenantId IS NULL OR ClientTenantId=@ClientTenantId);
   IF @OldName IS NULL THROW 51025,''Tax rule was not found.'',1; IF NULLIF(LTRIM(RTRIM(@ChangeReason)),N'''') IS NULL THROW 51026,''A change reason is required for a new tax-rule version.'',1;
   UPDATE dbo.TaxRules SET IsActive=0,IsDefault=0,EffectiveTo=CASE WHEN @EffectiveFrom>EffectiveFrom THEN DATEADD(day,-1,@EffectiveFrom) ELSE EffectiveTo END,UpdatedAt=SYSUTCDATETIME() WHERE Id=@Id;
-  SET @Version=@OldVersion+1;
+  SET @Version=@OldVersion+1; SET @ClientTenantId=@OldTenantId;
  END ELSE SELECT @Version=COALESCE(MAX(Version),0)+1 FROM dbo.TaxRules WHERE ISNULL(ClientTenantId,-1)=ISNULL(@ClientTenantId,-1) AND Name=LTRIM(RTRIM(@Name));
  IF @IsDefault=1 UPDATE dbo.TaxRules SET IsDefault=0,UpdatedAt=SYSUTCDATETIME() WHERE ISNULL(ClientTenantId,-1)=ISNULL(@ClientTenantId,-1);
  INSERT dbo.TaxRules(ClientTenantId,Name,GstType,GstPercent,CessPercent,Version,EffectiveFrom,EffectiveTo,ChangeReason,IsDefault,IsActive,CreatedAt,UpdatedAt)
