@@ -66,6 +66,7 @@ BEGIN
  OPEN c; FETCH NEXT FROM c INTO @Id,@Tenant,@Outlet,@Return,@Amount,@Method,@At;
  WHILE @@FETCH_STATUS=0 BEGIN
   DECLARE @MethodName nvarchar(30),@Tender int,@Receivable int;
+  SELECT @Tender=NULL,@Receivable=NULL;
   SET @MethodName=CASE @Method WHEN 1 THEN ''Cash'' WHEN 2 THEN ''Card'' WHEN 3 THEN ''Upi'' END;
   SELECT TOP 1 @Tender=FinancialAccountId FROM dbo.PaymentAccountMappings WHERE ClientTenantId=@Tenant AND OutletId=@Outlet AND PaymentMethod=@MethodName;
   SELECT @Receivable=Id FROM dbo.FinancialAccounts WHERE ClientTenantId=@Tenant AND OutletId=@Outlet AND Code=''RECEIVABLE'';
