@@ -22,6 +22,21 @@ IF COL_LENGTH('dbo.InvoiceSeriesSettings', 'LastKotResetKey') IS NULL
     ALTER TABLE dbo.InvoiceSeriesSettings ADD LastKotResetKey NVARCHAR(12) NULL;
 """);
 
+            // Existing Daily, Monthly and Yearly series take the current period key, so their
+            // stored next numbers carry on in the current period.
+            migrationBuilder.Sql("""
+DECLARE @BackfillToday date = CONVERT(date, SYSDATETIME());
+DECLARE @BackfillDailyKey nvarchar(12) = CONVERT(nvarchar(8), @BackfillToday, 112);
+DECLARE @BackfillMonthlyKey nvarchar(12) = CONVERT(nvarchar(6), @BackfillToday, 112);
+DECLARE @BackfillYearlyKey nvarchar(12) = CONVERT(nvarchar(4), YEAR(@BackfillToday));
+
+UPDATE dbo.InvoiceSeriesSettings
+SET LastInvoiceResetKey = ISNULL(LastInvoiceResetKey, CASE ResetFrequency WHEN 'Daily' THEN @BackfillDailyKey WHEN 'Monthly' THEN @BackfillMonthlyKey WHEN 'Yearly' THEN @BackfillYearlyKey END),
+    LastKotResetKey = ISNULL(LastKotResetKey, CASE ResetFrequency WHEN 'Daily' THEN @BackfillDailyKey WHEN 'Monthly' THEN @BackfillMonthlyKey WHEN 'Yearly' THEN @BackfillYearlyKey END)
+WHERE ResetFrequency IN ('Daily', 'Monthly', 'Yearly')
+  AND (LastInvoiceResetKey IS NULL OR LastKotResetKey IS NULL);
+""");
+
             // A column that is bound by a default constraint cannot be altered, so the existing
             // default is found and dropped, the column is widened to 24 characters, and a named
             // default is put back. The prefix parameters of the procedures below are NVARCHAR(24)
@@ -190,7 +205,7 @@ BEGIN
         IF EXISTS (SELECT 1 FROM dbo.InvoiceSeriesSettings WITH (UPDLOCK, HOLDLOCK) WHERE OutletId = @OutletId AND Id <> ISNULL(NULLIF(@Id, 0), -1))
             SELECT @Id = Id FROM dbo.InvoiceSeriesSettings WHERE OutletId = @OutletId;
 
-        IF @Id > 0 AND EXISTS (SELECT 1 FROM dbo.InvoiceSeriesSettings WHERE Id = @Id)
+        IF @Id > 0 AND EXISTS (SELECT 1 FROM dbo.InvoiceSeriesSettings WHERE Id = @Id AND OutletId = @OutletId)
         BEGIN
             UPDATE dbo.InvoiceSeriesSettings
             SET OutletId = @OutletId,
