@@ -55,7 +55,7 @@ BEGIN
  OPEN c; FETCH NEXT FROM c INTO @Id,@InvoiceId,@Tenant,@Outlet,@Return,@Amount,@Method,@At,@Sub,@Discount,@Tax,@InvoiceAt;
  WHILE @@FETCH_STATUS=0 BEGIN
   DECLARE @MethodName nvarchar(30),@Tender int,@Receivable int;
-  SET @MethodName=CASE @Method WHEN 1 THEN ''Cash'' WHEN 2 THEN ''Card'' WHEN 3 THEN ''Upi'' ELSE ''Online'' END;
+  SELECT @Tender=NULL,@Receivable=NULL,@MethodName=CASE @Method WHEN 1 THEN ''Cash'' WHEN 2 THEN ''Card'' WHEN 3 THEN ''Upi'' ELSE ''Online'' END;
   SELECT TOP 1 @Tender=FinancialAccountId FROM dbo.PaymentAccountMappings WHERE ClientTenantId=@Tenant AND OutletId=@Outlet AND PaymentMethod=@MethodName;
   SELECT @Receivable=Id FROM dbo.FinancialAccounts WHERE ClientTenantId=@Tenant AND OutletId=@Outlet AND Code=''RECEIVABLE'';
   IF @Return=0 BEGIN
