@@ -94,7 +94,7 @@ BEGIN
   N'Renewal',CASE WHEN d.Days<=3 THEN N'Warning' ELSE N'Info' END,
   CONCAT(N'Subscription ends in ',d.Days,N' day',CASE WHEN d.Days=1 THEN N'' ELSE N's' END),
   CONCAT(N'Your ',COALESCE(p.Name,s.PlanCode),N' plan remains active through ',
-   CONVERT(nvarchar(10),DATEADD(minute,330,s.EndsAt),106),N'. Renew now to protect service continuity.'),
+   CONVERT(nvarchar(11),DATEADD(minute,330,s.EndsAt),106),N'. Renew now to protect service continuity.'),
   N'View plans'
  FROM dbo.TenantSubscriptions s LEFT JOIN dbo.SubscriptionPlans p ON p.Code=s.PlanCode
  CROSS APPLY(SELECT DATEDIFF(day,CONVERT(date,DATEADD(minute,330,@Now)),CONVERT(date,DATEADD(minute,330,s.EndsAt))) Days)d
