@@ -22,13 +22,13 @@ public sealed class ExpandJobsheetTemplateIdentityAndTerms : Migration
  WhatsAppNumber nvarchar(40) NOT NULL CONSTRAINT DF_JobsheetTemplate_WhatsApp DEFAULT N'',
  Address nvarchar(600) NOT NULL CONSTRAINT DF_JobsheetTemplate_Address DEFAULT N'',
  TermsJson nvarchar(max) NOT NULL CONSTRAINT DF_JobsheetTemplate_TermsJson DEFAULT N'[]';", suppressTransaction: false);
-        // The single terms text becomes a one-element JSON array. Backslash is escaped before
-        // quotes so the added escapes are not doubled, so a"b becomes ["a\"b"]. Only rows still at
+        // The single terms text becomes a one-element JSON array. STRING_ESCAPE escapes backslash,
+        // quotes and control characters, so a"b becomes ["a\"b"]. Only rows still at
         // '[]' are rewritten. BusinessName copies HeaderText, which is the tenant name in seeded
         // rows.
         migrationBuilder.Sql(@"UPDATE dbo.JobsheetTemplateSettings
 SET BusinessName=HeaderText,
-    TermsJson=N'[""'+REPLACE(REPLACE(TermsAndConditions,N'\',N'\\'),N'""',N'\""')+N'""]'
+    TermsJson=N'[""'+STRING_ESCAPE(TermsAndConditions,'json')+N'""]'
 WHERE TermsJson=N'[]';", suppressTransaction: false);
     }
     protected override void Down(MigrationBuilder migrationBuilder)
