@@ -48,8 +48,7 @@ BEGIN
 END
 """, false);
     /// <summary>
-    /// Down is empty, so a rollback does not bring back the version that lets parts without a stock
-    /// record pass.
+    /// Down is empty, so a rollback leaves this version of the procedure in place.
     /// </summary>
     protected override void Down(MigrationBuilder migrationBuilder) { }
 }

@@ -10,9 +10,9 @@ namespace POS.Infrastructure.Migrations;
 [DbContext(typeof(PosDbContext)),Migration("20260802031000_FixFinalizeRepairLegacyStock")]
 public sealed class FixFinalizeRepairLegacyStock:Migration
 {protected override void Up(MigrationBuilder m){ m.Sql("SET QUOTED_IDENTIFIER ON;",false);
- // The stock check uses an inner join to InventoryBalances, so a part with no balance row at the
- // jobsheet's outlet passes the check. The update then matches no row for it, yet a repair item
- // and a stock movement are still recorded. XACT_ABORT plus the catch block roll back every step
+ // The stock check totals each part across item lines and requires a balance row at the
+ // jobsheet's outlet, so a part with no balance row fails the check. The update deducts the same
+ // per-part totals. XACT_ABORT plus the catch block roll back every step
  // if any statement fails.
  m.Sql("CREATE OR ALTER PROCEDURE dbo.usp_Jobsheet_FinalizeRepair\r\n"+
 " @ClientTenantId int,@JobsheetId int,@Status nvarchar(40),@Comment nvarchar(1000),@ItemsJson nvarchar(max),@UpdatedBy nvarchar(150)\r\n"+
@@ -26,8 +26,8 @@ public sealed class FixFinalizeRepairLegacyStock:Migration
 "  IF NOT EXISTS(SELECT 1 FROM @Items) THROW 51000,'Add at least one repaired item.',1;\r\n"+
 "  IF EXISTS(SELECT 1 FROM @Items WHERE Quantity<=0 OR UnitPrice<0) THROW 51000,'Repair item quantity or price is invalid.',1;\r\n"+
 "  IF EXISTS(SELECT 1 FROM @Items i LEFT JOIN dbo.Products p ON p.Id=i.ProductId AND p.ClientTenantId=@ClientTenantId AND p.IsActive=1 LEFT JOIN dbo.ProductVariants v ON v.Id=i.ProductVariantId AND v.ProductId=p.Id AND v.IsActive=1 WHERE p.Id IS NULL OR(i.ProductVariantId IS NOT NULL AND v.Id IS NULL)) THROW 51000,'A selected repair product is no longer available.',1;\r\n"+
-"  IF EXISTS(SELECT 1 FROM @Items i JOIN dbo.InventoryBalances b WITH(UPDLOCK,ROWLOCK) ON b.ClientTenantId=@ClientTenantId AND b.OutletId=@OutletId AND b.ProductId=i.ProductId AND ((b.ProductVariantId=i.ProductVariantId) OR(b.ProductVariantId IS NULL AND i.ProductVariantId IS NULL)) WHERE b.Quantity-b.ReservedQuantity<i.Quantity) THROW 51000,'Insufficient available stock for one or more repair items.',1;\r\n"+
-"  UPDATE b SET Quantity=b.Quantity-i.Quantity,UpdatedAt=SYSUTCDATETIME() FROM dbo.InventoryBalances b JOIN @Items i ON i.ProductId=b.ProductId AND ((i.ProductVariantId=b.ProductVariantId) OR(i.ProductVariantId IS NULL AND b.ProductVariantId IS NULL)) WHERE b.ClientTenantId=@ClientTenantId AND b.OutletId=@OutletId;\r\n"+
+"  IF EXISTS(SELECT 1 FROM (SELECT ProductId,ProductVariantId,SUM(Quantity) Quantity FROM @Items GROUP BY ProductId,ProductVariantId) i LEFT JOIN dbo.InventoryBalances b WITH(UPDLOCK,ROWLOCK) ON b.ClientTenantId=@ClientTenantId AND b.OutletId=@OutletId AND b.ProductId=i.ProductId AND ((b.ProductVariantId=i.ProductVariantId) OR(b.ProductVariantId IS NULL AND i.ProductVariantId IS NULL)) WHERE b.ProductId IS NULL OR b.Quantity-b.ReservedQuantity<i.Quantity) THROW 51000,'Insufficient available stock for one or more repair items.',1;\r\n"+
+"  UPDATE b SET Quantity=b.Quantity-i.Quantity,UpdatedAt=SYSUTCDATETIME() FROM dbo.InventoryBalances b JOIN (SELECT ProductId,ProductVariantId,SUM(Quantity) Quantity FROM @Items GROUP BY ProductId,ProductVariantId) i ON i.ProductId=b.ProductId AND ((i.ProductVariantId=b.ProductVariantId) OR(i.ProductVariantId IS NULL AND b.ProductVariantId IS NULL)) WHERE b.ClientTenantId=@ClientTenantId AND b.OutletId=@OutletId;\r\n"+
 "  INSERT dbo.JobsheetRepairItems(ClientTenantId,JobsheetId,OutletId,ProductId,ProductVariantId,ProductName,VariantName,Quantity,UnitPrice,CreatedAt,CreatedBy)\r\n"+
 "  SELECT @ClientTenantId,@JobsheetId,@OutletId,i.ProductId,i.ProductVariantId,p.Name,COALESCE(v.Name,N''),i.Quantity,i.UnitPrice,SYSUTCDATETIME(),@UpdatedBy FROM @Items i JOIN dbo.Products p ON p.Id=i.ProductId LEFT JOIN dbo.ProductVariants v ON v.Id=i.ProductVariantId;\r\n"+
 "  INSERT dbo.StockMovements(ClientTenantId,OutletId,ProductId,ProductVariantId,MovementType,Quantity,ReferenceType,ReferenceId,Reason,CreatedAt)\r\n"+
