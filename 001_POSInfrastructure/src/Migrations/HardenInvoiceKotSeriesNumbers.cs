@@ -201,10 +201,14 @@ BEGIN
         IF EXISTS (SELECT 1 FROM dbo.InvoiceSeriesSettings WITH (UPDLOCK, HOLDLOCK) WHERE OutletId = @OutletId AND Id <> ISNULL(NULLIF(@Id, 0), -1))
             THROW 51001, 'Invoice series already exists for this outlet.', 1;
 
+        IF @Id > 0 AND @ClientTenantId IS NOT NULL AND EXISTS (SELECT 1 FROM dbo.InvoiceSeriesSettings WHERE Id = @Id AND NOT (ClientTenantId = @ClientTenantId))
+            THROW 51005, 'Invoice series was not found for this client.', 1;
+
         IF @Id > 0 AND EXISTS (SELECT 1 FROM dbo.InvoiceSeriesSettings WHERE Id = @Id)
         BEGIN
             UPDATE dbo.InvoiceSeriesSettings
-            SET OutletId = @OutletId,
+            SET ClientTenantId = (SELECT ClientTenantId FROM dbo.Outlets WHERE Id = @OutletId),
+                OutletId = @OutletId,
                 InvoicePrefix = @InvoicePrefix,
                 NextInvoiceNumber = @NextInvoiceNumber,
                 InvoicePadding = @InvoicePadding,
