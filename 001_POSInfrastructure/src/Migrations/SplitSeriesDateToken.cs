@@ -204,7 +204,7 @@ BEGIN
         IF EXISTS (SELECT 1 FROM dbo.InvoiceSeriesSettings WITH (UPDLOCK, HOLDLOCK) WHERE OutletId = @OutletId AND Id <> ISNULL(NULLIF(@Id, 0), -1))
             SELECT @Id = Id FROM dbo.InvoiceSeriesSettings WHERE OutletId = @OutletId;
 
-        IF @Id > 0 AND EXISTS (SELECT 1 FROM dbo.InvoiceSeriesSettings WHERE Id = @Id)
+        IF @Id > 0 AND EXISTS (SELECT 1 FROM dbo.InvoiceSeriesSettings WHERE Id = @Id AND OutletId = @OutletId)
         BEGIN
             UPDATE dbo.InvoiceSeriesSettings
             SET OutletId = @OutletId,
