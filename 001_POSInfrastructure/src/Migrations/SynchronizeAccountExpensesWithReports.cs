@@ -31,7 +31,7 @@ EXEC(N'CREATE OR ALTER TRIGGER dbo.trg_Finance_OperatingExpense ON dbo.Operating
 
 EXEC(N'CREATE OR ALTER TRIGGER dbo.trg_Finance_OperatingExpenseUpdate ON dbo.OperatingExpenses AFTER UPDATE AS BEGIN SET NOCOUNT ON;
  DECLARE @Id int,@Tenant int,@Outlet int,@Csv nvarchar(400),@Amount decimal(18,2),@Method nvarchar(40),@At datetime2,@Updated datetime2,@Prefix nvarchar(40);
- DECLARE c CURSOR LOCAL FAST_FORWARD FOR SELECT d.Id,d.ClientTenantId,d.OutletId,d.OutletIdsCsv,d.Amount+d.TaxAmount,d.PaymentMethod,i.UpdatedAt FROM deleted d JOIN inserted i ON i.Id=d.Id WHERE d.ClientTenantId IS NOT NULL AND d.FinancialOperationId IS NULL;
+ DECLARE c CURSOR LOCAL FAST_FORWARD FOR SELECT d.Id,d.ClientTenantId,d.OutletId,d.OutletIdsCsv,d.Amount+d.TaxAmount,d.PaymentMethod,i.UpdatedAt FROM deleted d JOIN inserted i ON i.Id=d.Id WHERE d.ClientTenantId IS NOT NULL AND d.IsDeleted=0 AND d.FinancialOperationId IS NULL;
  OPEN c;FETCH NEXT FROM c INTO @Id,@Tenant,@Outlet,@Csv,@Amount,@Method,@Updated;WHILE @@FETCH_STATUS=0 BEGIN SET @Prefix=CONCAT(''REV'',FORMAT(@Updated,''yyyyMMddHHmmssfff''));EXEC dbo.usp_Finance_PostExpense @Id,@Tenant,@Outlet,@Csv,@Amount,@Method,@Updated,@Prefix,1;FETCH NEXT FROM c INTO @Id,@Tenant,@Outlet,@Csv,@Amount,@Method,@Updated;END CLOSE c;DEALLOCATE c;
  DECLARE n CURSOR LOCAL FAST_FORWARD FOR SELECT i.Id,i.ClientTenantId,i.OutletId,i.OutletIdsCsv,i.Amount+i.TaxAmount,i.PaymentMethod,i.ExpenseDate,i.UpdatedAt FROM inserted i WHERE i.ClientTenantId IS NOT NULL AND i.IsDeleted=0 AND i.FinancialOperationId IS NULL;
  OPEN n;FETCH NEXT FROM n INTO @Id,@Tenant,@Outlet,@Csv,@Amount,@Method,@At,@Updated;WHILE @@FETCH_STATUS=0 BEGIN SET @Prefix=CONCAT(''NEW'',FORMAT(@Updated,''yyyyMMddHHmmssfff''));EXEC dbo.usp_Finance_PostExpense @Id,@Tenant,@Outlet,@Csv,@Amount,@Method,@At,@Prefix,0;FETCH NEXT FROM n INTO @Id,@Tenant,@Outlet,@Csv,@Amount,@Method,@At,@Updated;END CLOSE n;DEALLOCATE n;END');
@@ -54,13 +54,15 @@ FROM dbo.FinancialOperations f JOIN dbo.FinancialAccounts c ON c.Id=f.CounterAcc
 WHERE NOT EXISTS(SELECT 1 FROM dbo.OperatingExpenses e WHERE e.FinancialOperationId=f.Id);");
     }
     /// <summary>
-    /// Drops only the accounts-to-report trigger. Rows created by the sync are deleted because they
+    /// Drops the three triggers. Rows created by the sync are deleted because they
     /// reference the column being dropped, so report expenses copied from accounts are lost on
     /// rollback.
     /// </summary>
     protected override void Down(MigrationBuilder migrationBuilder)
     {
         migrationBuilder.Sql(@"DROP TRIGGER IF EXISTS dbo.trg_FinancialOperations_ExpenseReportSync;
+DROP TRIGGER IF EXISTS dbo.trg_Finance_OperatingExpense;
+DROP TRIGGER IF EXISTS dbo.trg_Finance_OperatingExpenseUpdate;
 DELETE FROM dbo.OperatingExpenses WHERE FinancialOperationId IS NOT NULL;
 DROP INDEX IF EXISTS UX_OperatingExpenses_FinancialOperationId ON dbo.OperatingExpenses;
 ALTER TABLE dbo.OperatingExpenses DROP COLUMN FinancialOperationId;");
