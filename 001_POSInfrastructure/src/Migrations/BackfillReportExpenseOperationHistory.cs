@@ -48,8 +48,8 @@ BEGIN
   SELECT TOP(1) @CounterAccountId=Id FROM dbo.FinancialAccounts WHERE ClientTenantId=@TenantId AND OutletId=@OutletId AND Code='OPERATING_EXPENSE' AND IsActive=1;
   IF @PaymentAccountId IS NOT NULL AND @CounterAccountId IS NOT NULL
   BEGIN
-   INSERT dbo.FinancialOperations(ClientTenantId,OutletId,OperationId,OperationType,Category,StaffUserId,PartyName,GrossAmount,DeductionAmount,PaymentAccountId,CounterAccountId,OccurredAt,ReferenceNumber,Note,Status,CreatedAt,CreatedBy)
-   VALUES(@TenantId,@OutletId,NEWID(),'MoneyOut',@Category,NULL,@Party,@Gross,0,@PaymentAccountId,@CounterAccountId,@OccurredAt,@Reference,@Note,'Migrated',SYSUTCDATETIME(),'Expense history migration');
+   INSERT dbo.FinancialOperations(ClientTenantId,OutletId,OperationId,OperationType,Category,StaffUserId,PartyName,GrossAmount,DeductionAmount,GstAmount,PaymentAccountId,CounterAccountId,OccurredAt,ReferenceNumber,Note,Status,CreatedAt,CreatedBy)
+   VALUES(@TenantId,@OutletId,NEWID(),'MoneyOut',@Category,NULL,@Party,@Gross,0,(SELECT TaxAmount FROM dbo.OperatingExpenses WHERE Id=@ExpenseId),@PaymentAccountId,@CounterAccountId,@OccurredAt,@Reference,@Note,'Migrated',SYSUTCDATETIME(),'Expense history migration');
    SET @OperationRowId=SCOPE_IDENTITY();
    UPDATE dbo.OperatingExpenses SET OutletId=@OutletId,FinancialOperationId=@OperationRowId,UpdatedAt=SYSUTCDATETIME() WHERE Id=@ExpenseId;
   END;

@@ -48,8 +48,8 @@ BEGIN
  IF @PaymentAccountId IS NOT NULL AND @CounterAccountId IS NOT NULL
  BEGIN
   INSERT dbo.FinancialOperations(ClientTenantId,OutletId,OperationId,OperationType,Category,StaffUserId,PartyName,
-   GrossAmount,DeductionAmount,PaymentAccountId,CounterAccountId,OccurredAt,ReferenceNumber,Note,Status,CreatedAt,CreatedBy)
-  VALUES(@TenantId,@OutletId,NEWID(),'MoneyOut',@Category,NULL,@Party,@Gross,0,@PaymentAccountId,@CounterAccountId,
+   GrossAmount,DeductionAmount,GstAmount,PaymentAccountId,CounterAccountId,OccurredAt,ReferenceNumber,Note,Status,CreatedAt,CreatedBy)
+  VALUES(@TenantId,@OutletId,NEWID(),'MoneyOut',@Category,NULL,@Party,@Gross,0,(SELECT TaxAmount FROM dbo.OperatingExpenses WHERE Id=@ExpenseId),@PaymentAccountId,@CounterAccountId,
    @OccurredAt,@Reference,@Note,'Migrated',SYSUTCDATETIME(),'Expense history migration');
   SET @OperationRowId=SCOPE_IDENTITY();
   UPDATE dbo.OperatingExpenses SET FinancialOperationId=@OperationRowId,UpdatedAt=SYSUTCDATETIME() WHERE Id=@ExpenseId;
