@@ -19,9 +19,9 @@ public class CustomerRepository : ICustomerRepository
 
     private IQueryable<Customer> ScopedCustomers()
     {
-        // Super admins, and users without a tenant, see customers of every tenant; everyone else
+        // Super admins see customers of every tenant; everyone else
         // sees only rows whose ClientTenantId matches their own.
-        return _currentUser.IsSuperAdmin || !_currentUser.ClientTenantId.HasValue
+        return _currentUser.IsSuperAdmin
             ? _dbContext.Customers
             : _dbContext.Customers.Where(x => x.ClientTenantId == _currentUser.ClientTenantId);
     }
