@@ -9,9 +9,9 @@ public partial class FinancialAccountRepository
 {
     public async Task<FinancialGovernanceDto> GetGovernanceAsync(int tenantId, int? outletId, DateTime fromDate, DateTime toDate, CancellationToken token = default)
     {
-        // Every count uses a half-open range, from inclusive and to exclusive, so a range from the
-        // 1st to the 31st excludes anything dated on the 31st itself, since both bounds are
-        // truncated to midnight below. ClosedOverlaps instead compares whole dates inclusively on
+        // Every count uses a half-open range, from inclusive and to exclusive, where @to is midnight
+        // after the to date, so a range from the 1st to the 31st includes everything dated on the
+        // 31st itself. ClosedOverlaps instead compares whole dates inclusively on
         // both ends, so a closed period ending on the to date still counts as an overlap.
         // ReceivableDifference ignores the date range entirely: it compares all-time invoice
         // outstanding with the all-time RECEIVABLE ledger balance, and the ABS makes the sign of
@@ -31,7 +31,7 @@ SELECT
  (SELECT COUNT(*) FROM dbo.JobsheetDeliveries d WHERE d.ClientTenantId=@tenant AND (@outlet IS NULL OR d.OutletId=@outlet) AND d.DeliveredAt>=@from AND d.DeliveredAt<@to AND COALESCE(d.AdvanceAdjusted,0)+COALESCE(d.CashAmount,0)+COALESCE(d.OnlineAmount,0)+COALESCE(d.ReturnAmount,0)>0 AND NOT EXISTS(SELECT 1 FROM dbo.FinancialJournals j WHERE j.ClientTenantId=@tenant AND j.ReferenceType='JobsheetDelivery' AND j.ReferenceId=d.Id)) MissingJobsheetPostings,
  (SELECT COUNT(*) FROM dbo.FinancialOperations f WHERE f.ClientTenantId=@tenant AND (@outlet IS NULL OR f.OutletId=@outlet) AND f.OccurredAt>=@from AND f.OccurredAt<@to AND f.Status IN('Posted','Migrated') AND NOT EXISTS(SELECT 1 FROM dbo.FinancialJournals j WHERE j.ClientTenantId=@tenant AND j.ReferenceType='FinancialOperation' AND j.ReferenceId=CONVERT(int,f.Id) AND j.PostingKey IN('POST','MIGRATION_RESTORE'))) MissingOperationPostings,
  (SELECT COUNT(*) FROM dbo.OperatingExpenses e WHERE e.ClientTenantId=@tenant AND (@outlet IS NULL OR e.OutletId=@outlet) AND e.ExpenseDate>=@from AND e.ExpenseDate<@to AND e.IsDeleted=0 AND (e.FinancialOperationId IS NULL OR NOT EXISTS(SELECT 1 FROM dbo.FinancialJournals j WHERE j.ClientTenantId=@tenant AND ((j.ReferenceType='FinancialOperation' AND j.ReferenceId=CONVERT(int,e.FinancialOperationId) AND j.PostingKey IN('POST','MIGRATION_RESTORE')) OR (j.ReferenceType='OperatingExpense' AND j.ReferenceId=e.Id))))) MissingExpensePostings,
- (SELECT COUNT(*) FROM dbo.AccountingPeriods p WHERE p.ClientTenantId=@tenant AND p.Status='Closed' AND p.StartDate<=CONVERT(date,@to) AND p.EndDate>=CONVERT(date,@from)) ClosedOverlaps,
+ (SELECT COUNT(*) FROM dbo.AccountingPeriods p WHERE p.ClientTenantId=@tenant AND p.Status='Closed' AND p.StartDate<CONVERT(date,@to) AND p.EndDate>=CONVERT(date,@from)) ClosedOverlaps,
  ABS(CAST(COALESCE((SELECT SUM(i.GrandTotal-COALESCE(p.Paid,0)) FROM dbo.Invoices i OUTER APPLY(SELECT SUM(Amount) Paid FROM dbo.Payments p WHERE p.InvoiceId=i.Id) p WHERE i.ClientTenantId=@tenant AND i.IsSalesReturn=0 AND (@outlet IS NULL OR i.OutletId=@outlet)),0)-COALESCE((SELECT SUM(l.DebitAmount-l.CreditAmount) FROM dbo.FinancialJournalLines l JOIN dbo.FinancialAccounts a ON a.Id=l.FinancialAccountId WHERE a.ClientTenantId=@tenant AND a.Code='RECEIVABLE' AND (@outlet IS NULL OR a.OutletId=@outlet)),0) AS decimal(18,2))) ReceivableDifference,
  (SELECT COUNT(*) FROM dbo.FinancialAuditExports e WHERE e.ClientTenantId=@tenant AND (@outlet IS NULL OR e.OutletId=@outlet)) AuditCount,
  (SELECT MAX(e.CreatedAt) FROM dbo.FinancialAuditExports e WHERE e.ClientTenantId=@tenant AND (@outlet IS NULL OR e.OutletId=@outlet)) LastAuditAt
@@ -40,7 +40,7 @@ SELECT
         // aggregates over no rows yield 0 counts and a null LastAuditAt.
         var metrics = await db.Database.SqlQueryRaw<GovernanceMetrics>(sql,
             new SqlParameter("@tenant", tenantId),
-            P("@outlet", outletId), new SqlParameter("@from", fromDate.Date), new SqlParameter("@to", toDate.Date))
+            P("@outlet", outletId), new SqlParameter("@from", fromDate.Date), new SqlParameter("@to", toDate.Date.AddDays(1)))
             .SingleAsync(token);
 
         // Journals are LEFT JOINed with the date filter in the ON clause, so lines outside the
@@ -59,7 +59,7 @@ FROM dbo.Outlets o LEFT JOIN dbo.FinancialAccounts a ON a.OutletId=o.Id AND a.Cl
 WHERE o.ClientTenantId=@tenant AND o.IsActive=1 AND (@outlet IS NULL OR o.Id=@outlet) GROUP BY o.Id,o.Name ORDER BY o.Name
 """;
         var kpis = await db.Database.SqlQueryRaw<OutletFinancialKpiDto>(kpiSql,
-            new SqlParameter("@tenant", tenantId), P("@outlet", outletId), new SqlParameter("@from", fromDate.Date), new SqlParameter("@to", toDate.Date)).ToListAsync(token);
+            new SqlParameter("@tenant", tenantId), P("@outlet", outletId), new SqlParameter("@from", fromDate.Date), new SqlParameter("@to", toDate.Date.AddDays(1))).ToListAsync(token);
 
         // This interpolated SqlQuery turns each embedded value into a parameter rather than text.
         // Only periods in the Closing state are listed; COUNT of the acknowledgement column counts
