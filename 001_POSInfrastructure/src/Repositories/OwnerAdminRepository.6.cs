@@ -232,9 +232,12 @@ public partial class OwnerAdminRepository : IOwnerAdminRepository
             .Where(x => x.TenantId == tenantId)
             .ToListAsync(ct);
 
-        // This runs before menu health is merged into the outlets, so the outlets passed in do not
-        // yet carry the merged service-mode fields.
-        var hallMapDebugEnabled = IsHallMapDebugEnabled(devices, tenantId, outlets);
+        // The outlets passed in carry the service-mode fields from menu health.
+        var hallMapDebugEnabled = IsHallMapDebugEnabled(devices, tenantId, outlets.Select(o =>
+        {
+            var modeHealth = outletMenuHealth.TryGetValue(o.Id, out var found) ? found : ZeroMenuHealth;
+            return o with { ServiceModesCsv = modeHealth.ServiceModesCsv, LiveServiceModesCsv = modeHealth.LiveServiceModesCsv };
+        }).ToList());
 
         return new OwnerTenantDetailDto
         {
