@@ -89,7 +89,7 @@ public class ParkedBillRepository : IParkedBillRepository
         // A single conditional UPDATE runs in the database, so the Open check and the status
         // change happen together. It bypasses the change tracker, and no SaveChanges call is
         // needed.
-        var affectedRows = await _dbContext.ParkedBills
+        var affectedRows = await ScopedParkedBills()
             .Where(x => x.Id == id && x.Status == "Open")
             .ExecuteUpdateAsync(
                 setters => setters
