@@ -194,11 +194,11 @@ public class StockMovementRepository : IStockMovementRepository
     }
 
     /// <summary>
-    /// A user without a tenant id is not filtered by tenant here.
+    /// A user without a tenant id sees no movements here.
     /// </summary>
     private IQueryable<StockMovement> ScopedMovements() =>
         currentUser.IsSuperAdmin ? dbContext.StockMovements
-            : currentUser.ClientTenantId is null ? dbContext.StockMovements
+            : currentUser.ClientTenantId is null ? dbContext.StockMovements.Where(x => false)
             : dbContext.StockMovements.Where(x => x.ClientTenantId == currentUser.ClientTenantId);
 
     public Task<List<StockMovement>> GetRecentAsync(
