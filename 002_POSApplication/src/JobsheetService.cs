@@ -104,7 +104,8 @@ public class JobsheetService(IJobsheetRepository repository, IFinancialAccountRe
             row = await repository.GetByIdAsync(request.Id, cancellationToken) ?? throw new BusinessRuleException("Jobsheet was not found.");
             // The advance is compared after rounding to 2 places, the same way Apply stores it. A
             // request such as 100.004 against a stored 100.00 therefore counts as unchanged.
-            if (row.AdvanceAmount != Math.Round(request.AdvanceAmount, 2) || !string.Equals(row.AdvancePaymentMethod, request.AdvancePaymentMethod, StringComparison.OrdinalIgnoreCase))
+            var requestedMethod = string.Equals(request.AdvancePaymentMethod, "Cash", StringComparison.OrdinalIgnoreCase) ? "Cash" : "Online";
+            if (row.AdvanceAmount != Math.Round(request.AdvanceAmount, 2) || !string.Equals(row.AdvancePaymentMethod, requestedMethod, StringComparison.OrdinalIgnoreCase))
                 throw new BusinessRuleException("A recorded advance cannot be edited. Cancel the jobsheet and refund it from Repair Delivery so the account audit remains complete.");
             // The original receiver is kept on edit. Only a row with a blank receiver takes the
             // current user's name.
@@ -465,11 +466,11 @@ public class JobsheetService(IJobsheetRepository repository, IFinancialAccountRe
                 if (accepted is { } existingToken) { if (existingToken != job.PublicToken) throw new InvalidOperationException("The command belongs to another jobsheet."); return action == "Unlock" ? (T)(object)Map(job, url) : (T)(object)(await GetWorkflowAsync(job.Id, url, ct))!; }
             }
             // Deleting a jobsheet that no longer exists is treated as already done. It still
-            // requires jobsheet.delete, and it returns the id so a retried delete succeeds without
+            // requires jobsheet.update, and it returns the id so a retried delete succeeds without
             // error.
             if (action == "Delete" && before.Job is null)
             {
-                Require("jobsheet.delete");
+                Require("jobsheet.update");
                 return (T)(object)id;
             }
             // A receivable collection already recorded for this jobsheet is skipped, so a retried
