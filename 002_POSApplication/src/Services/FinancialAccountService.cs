@@ -92,6 +92,10 @@ public class FinancialAccountService(
         var outlet = await repository.GetOutletAsync(request.OutletId.Value, token)
             ?? throw new BusinessRuleException("Outlet was not found.");
         var tenantId = ResolveTenant(outlet.ClientTenantId);
+        if (outlet.ClientTenantId != tenantId)
+        {
+            throw new BusinessRuleException("Outlet was not found.");
+        }
 
         FinancialAccount account;
         if (request.Id > 0)
