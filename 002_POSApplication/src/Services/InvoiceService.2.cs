@@ -40,12 +40,12 @@ public partial class InvoiceService : IInvoiceService
         // 900 net, 100 repair and 600 cost, gross profit is 400 and the margin is 40%.
         var combinedRevenue = netRevenue + repairRevenue;
         var grossProfit = combinedRevenue - cogs;
-        // Take caps expenses at 1000 rows, so operating expense totals cover at most that many
-        // entries.
+        // Take asks for the repository's cap of 5000 rows, so operating expense totals cover up to
+        // that many entries.
         var expenses = await _operatingExpenseRepository.GetAsync(new OperatingExpenseFilterDto
         {
             FromDate = fromDate.Date, ToDate = toDate.Date,
-            OutletId = request.OutletId is > 0 ? request.OutletId : null, Take = 1000,
+            OutletId = request.OutletId is > 0 ? request.OutletId : null, Take = 5000,
         }, cancellationToken);
         var operatingExpenseTotal = expenses.Sum(expense => expense.Amount);
         var operatingExpenseTax = expenses.Sum(expense => expense.TaxAmount);
