@@ -69,7 +69,7 @@ public class PurchaseOrderService : IPurchaseOrderService
             // below one, so a repeat of a request that had zero-quantity lines fails the count or
             // match check rather than returning the original.
             if (retained.OutletId != request.OutletId || retained.SupplierId != request.SupplierId
-                || retained.OrderDate.Date != request.OrderDate.Date
+                || (request.OrderDate != default && retained.OrderDate.Date != request.OrderDate.Date)
                 || retained.Notes != request.Notes.Trim() || retained.Lines.Count != request.Lines.Count
                 || request.Lines.Any(line => !retained.Lines.Any(saved => saved.ProductId == line.ProductId
                     && saved.ProductVariantId == line.ProductVariantId
