@@ -1142,7 +1142,8 @@ public class ShiftService : IShiftService
             return openedBusinessDate.AddDays(1).Add(endTime);
         }
 
-        return openedBusinessDate.Add(endTime);
+        var sameDayClose = openedBusinessDate.Add(endTime);
+        return sameDayClose < openedLocal ? sameDayClose.AddDays(1) : sameDayClose;
     }
 
     private static bool IsWithinWindow(TimeSpan current, TimeSpan start, TimeSpan end, bool allowOvernightShift)
