@@ -421,12 +421,17 @@ public class TableOrderService : ITableOrderService
 
         foreach (var sourceItem in order.Items)
         {
+            var taggedSourceNote = AddSourceMetadata(
+                sourceItem.Note,
+                order.Id,
+                order.Token,
+                QrOrderSource);
             var existingItem = target.Items.FirstOrDefault(item =>
                 item.ProductId == sourceItem.ProductId
                 && item.ProductVariantId == sourceItem.ProductVariantId
                 && string.Equals(
                     SourceKey(item.Note),
-                    SourceKey(sourceItem.Note),
+                    SourceKey(taggedSourceNote),
                     StringComparison.OrdinalIgnoreCase)
                 && string.Equals(
                     CleanNote(item.Note),
