@@ -107,6 +107,10 @@ public class WorkspaceRoutes : ComponentBase
         {
             await Auth.GetCurrentUserAsync();
         }
+        catch (Exception)
+        {
+            // A failed restore leaves the user unauthenticated; the router shows its auth fallback.
+        }
         finally
         {
             _ready = true;
