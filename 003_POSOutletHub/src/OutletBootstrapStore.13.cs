@@ -206,7 +206,7 @@ LEFT JOIN cloud_sync.CloudToLocalIdentityMap target WITH(HOLDLOCK)
 			foreach (var parentKey in parentMetadata.PrimaryKeys)
 			{
 				var childIndex = foreignKey.ParentColumns.FindIndex(column => column.Equals(parentKey, StringComparison.OrdinalIgnoreCase));
-				var value = childIndex < 0 ? null : FindJsonProperty(rewritten, foreignKey.ChildColumns[childIndex]);
+				var value = childIndex < 0 ? null : FindJsonProperty(source, foreignKey.ChildColumns[childIndex]);
 				if (value is null)
 				{
 					hasIdentity = false;
