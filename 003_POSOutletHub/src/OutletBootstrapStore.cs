@@ -22,8 +22,8 @@ public sealed partial class OutletBootstrapStore
     private static readonly Dictionary<string, string> AuthorizationReferenceParents =
         new(StringComparer.OrdinalIgnoreCase)
         {
-            ["RolePermissions"] = "Permissions",
-            ["UserRoles"] = "Roles",
+            ["PermissionId"] = "Permissions",
+            ["RoleId"] = "Roles",
         };
 
     private static readonly JsonSerializerOptions CloudFeedJson;
