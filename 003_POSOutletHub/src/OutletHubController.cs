@@ -393,9 +393,9 @@ public sealed class OutletHubController : ControllerBase
             return LocalManagementOnly("Hub enrollment restricted");
         }
 
-        // Plain http is accepted here even though the message asks for HTTPS.
+        // Only an HTTPS cloud address is accepted, matching the message below.
         if (!Uri.TryCreate(request.CloudApiBaseUrl, UriKind.Absolute, out Uri? cloudUri)
-            || cloudUri.Scheme is not ("http" or "https"))
+            || cloudUri.Scheme is not "https")
         {
             return BadRequest(new
             {
