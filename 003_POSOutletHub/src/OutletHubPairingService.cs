@@ -82,6 +82,12 @@ public sealed class OutletHubPairingService
                 CryptographicOperations.FixedTimeEquals(
                     Convert.FromHexString(item.Value.CodeHash),
                     Convert.FromHexString(codeHash))).Key ?? string.Empty;
+            // A code that matches no live ticket uses up every live session.
+            if (id.Length == 0)
+            {
+                _tickets.Clear();
+                return false;
+            }
         }
 
         // TryRemove lets only one of several concurrent callers win a ticket. Expiry is checked
