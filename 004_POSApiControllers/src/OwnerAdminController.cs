@@ -516,7 +516,7 @@ public class OwnerAdminController : ControllerBase
             Status = printer.PrinterStatus?.ToString() ?? string.Empty,
             IsShared = printer.Shared,
             ShareName = printer.ShareName ?? string.Empty,
-            Type = printer.Type ?? string.Empty
+            Type = printer.Type?.ToString() ?? string.Empty
         };
     }
 
@@ -530,6 +530,6 @@ public class OwnerAdminController : ControllerBase
         public bool Shared { get; set; }
         public string? ShareName { get; set; }
         public bool Local { get; set; }
-        public string? Type { get; set; }
+        public object? Type { get; set; }
     }
 }
