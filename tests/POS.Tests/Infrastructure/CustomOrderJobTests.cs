@@ -95,6 +95,17 @@ public sealed class CustomOrderJobTests : IDisposable
     }
 
     [Fact]
+    public async Task A_status_in_other_letter_case_meets_the_same_gates_and_is_stored_as_listed()
+    {
+        var order = await _service.CreateAsync(1, _outlet, Brief(Guid.NewGuid()), "Staff", default);
+        order = await _service.QuoteAsync(1, _outlet, new CustomOrderQuoteRequest
+        { CommandId = Guid.NewGuid(), OrderId = order.Id, ExpectedUpdatedAtUtc = order.UpdatedAtUtc, ProductId = _productId, Price = 1000m, AdvanceRequired = 500m }, "Staff", default);
+        order = await Move(order, "confirmed");
+        Assert.Equal("Confirmed", order.Status);
+        Assert.Contains("advance and design approval", (await Assert.ThrowsAsync<InvalidOperationException>(() => Move(order, "production"))).Message);
+    }
+
+    [Fact]
     public async Task Commands_replay_once_and_stale_or_foreign_requests_are_refused()
     {
         var command = Guid.NewGuid();
