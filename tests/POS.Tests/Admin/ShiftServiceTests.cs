@@ -157,6 +157,13 @@ public class ShiftServiceTests
         _replay.OccurredAtUtc = today.AddHours(17).AddMinutes(16);
         var error = await Assert.ThrowsAsync<BusinessRuleException>(() => Service(Cashier()).RequireUsableOpenShiftAsync(3));
         Assert.Contains("past its late-close allowance", error.Message);
+
+        // A manual open after the window's end closes at the next day's end time.
+        _outlet.AllowManualShiftOpen = true;
+        shift.OpenedAt = today.AddHours(18);
+        _replay.OccurredAtUtc = today.AddHours(18).AddMinutes(30);
+        summary = await Service(Cashier()).RequireUsableOpenShiftAsync(3);
+        Assert.Equal(today.AddDays(1).AddHours(17), summary.ExpectedCloseAtUtc);
     }
 
     [Fact]
