@@ -121,6 +121,15 @@ public class TableAndParkedBillTests
 
         _tables.On["TryAcceptExternalOrderAsync"] = _ => false;
         await Assert.ThrowsAsync<BusinessRuleException>(() => Tables().AcceptExternalAsync(12));
+
+        // A counter line with the same product and plain note stays apart from the digital line.
+        qr.Items.Single().Note = "No onion";
+        bill.Items.Clear();
+        bill.Items.Add(new TableOrderItem { ProductId = 1, Quantity = 1, UnitPrice = 80, Note = "No onion" });
+        _tables.On["TryAcceptExternalOrderAsync"] = _ => true;
+        await Tables().AcceptExternalAsync(12);
+        Assert.Equal(new[] { (1, 80m, "No onion"), (2, 90m, "No onion | SrcId:12 | KOT:QR7 | Src:QR") },
+            bill.Items.Select(item => (item.Quantity, item.UnitPrice, item.Note)).ToArray());
     }
 
     [Fact]
