@@ -117,6 +117,11 @@ public class JobsheetServiceTests
         Assert.Same(_stored, _repository.CallsTo("Update").Single()[0]);
         Assert.Equal("Original Clerk", _stored.ReceivedBy);
         Assert.Equal("RAVI KUMAR", _stored.CustomerName);
+
+        // A non-cash method sent again matches the advance stored as "Online".
+        _stored.AdvancePaymentMethod = "Online"; edit.AdvancePaymentMethod = "upi";
+        await Service(Owner()).SaveAsync(edit, BaseUrl);
+        Assert.Equal(2, _repository.CallsTo("Update").Count());
     }
 
     [Fact]
