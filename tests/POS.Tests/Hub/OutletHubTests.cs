@@ -42,6 +42,17 @@ public class OutletHubPairingTests
     }
 
     [Fact]
+    public void A_wrong_code_alone_burns_the_live_passes()
+    {
+        var pairing = new OutletHubPairingService();
+        var session = pairing.Create("HUB-1", "http://192.168.1.20:5167/", "CAPTAIN", TimeSpan.FromMinutes(5));
+        var wrong = session.PairingCode == "999999" ? "100000" : "999999";
+
+        Assert.False(pairing.Consume(null, wrong, out _));
+        Assert.False(pairing.Consume(null, session.PairingCode, out _));
+    }
+
+    [Fact]
     public void An_expired_pass_is_refused_even_by_code_alone()
     {
         var pairing = new OutletHubPairingService();
