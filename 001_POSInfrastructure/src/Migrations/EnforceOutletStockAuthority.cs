@@ -35,8 +35,8 @@ BEGIN
   IF NOT EXISTS(SELECT 1 FROM @Items) THROW 51000,'Add at least one repaired item.',1;
   IF EXISTS(SELECT 1 FROM @Items WHERE Quantity<=0 OR UnitPrice<0) THROW 51000,'Repair item quantity or price is invalid.',1;
   IF EXISTS(SELECT 1 FROM @Items i LEFT JOIN dbo.Products p ON p.Id=i.ProductId AND p.ClientTenantId=@ClientTenantId AND p.IsActive=1 LEFT JOIN dbo.ProductVariants v ON v.Id=i.ProductVariantId AND v.ProductId=p.Id AND v.IsActive=1 WHERE p.Id IS NULL OR(i.ProductVariantId IS NOT NULL AND v.Id IS NULL)) THROW 51000,'A selected repair product is no longer available.',1;
-  IF EXISTS(SELECT 1 FROM @Items i LEFT JOIN dbo.InventoryBalances b WITH(UPDLOCK,ROWLOCK) ON b.ClientTenantId=@ClientTenantId AND b.OutletId=@OutletId AND b.ProductId=i.ProductId AND ((b.ProductVariantId=i.ProductVariantId) OR(b.ProductVariantId IS NULL AND i.ProductVariantId IS NULL)) WHERE ISNULL(b.Quantity-b.ReservedQuantity,0)<i.Quantity) THROW 51000,'Insufficient available stock at the jobsheet outlet for one or more repair items.',1;
-  UPDATE b SET Quantity=b.Quantity-i.Quantity,UpdatedAt=SYSUTCDATETIME() FROM dbo.InventoryBalances b JOIN @Items i ON i.ProductId=b.ProductId AND ((i.ProductVariantId=b.ProductVariantId) OR(i.ProductVariantId IS NULL AND b.ProductVariantId IS NULL)) WHERE b.ClientTenantId=@ClientTenantId AND b.OutletId=@OutletId;
+  IF EXISTS(SELECT 1 FROM (SELECT ProductId,ProductVariantId,SUM(Quantity) AS Quantity FROM @Items GROUP BY ProductId,ProductVariantId) i LEFT JOIN dbo.InventoryBalances b WITH(UPDLOCK,ROWLOCK) ON b.ClientTenantId=@ClientTenantId AND b.OutletId=@OutletId AND b.ProductId=i.ProductId AND ((b.ProductVariantId=i.ProductVariantId) OR(b.ProductVariantId IS NULL AND i.ProductVariantId IS NULL)) WHERE ISNULL(b.Quantity-b.ReservedQuantity,0)<i.Quantity) THROW 51000,'Insufficient available stock at the jobsheet outlet for one or more repair items.',1;
+  UPDATE b SET Quantity=b.Quantity-i.Quantity,UpdatedAt=SYSUTCDATETIME() FROM dbo.InventoryBalances b JOIN (SELECT ProductId,ProductVariantId,SUM(Quantity) AS Quantity FROM @Items GROUP BY ProductId,ProductVariantId) i ON i.ProductId=b.ProductId AND ((i.ProductVariantId=b.ProductVariantId) OR(i.ProductVariantId IS NULL AND b.ProductVariantId IS NULL)) WHERE b.ClientTenantId=@ClientTenantId AND b.OutletId=@OutletId;
   INSERT dbo.JobsheetRepairItems(ClientTenantId,JobsheetId,OutletId,ProductId,ProductVariantId,ProductName,VariantName,Quantity,UnitPrice,CreatedAt,CreatedBy)
   SELECT @ClientTenantId,@JobsheetId,@OutletId,i.ProductId,i.ProductVariantId,p.Name,COALESCE(v.Name,N''),i.Quantity,i.UnitPrice,SYSUTCDATETIME(),@UpdatedBy FROM @Items i JOIN dbo.Products p ON p.Id=i.ProductId LEFT JOIN dbo.ProductVariants v ON v.Id=i.ProductVariantId;
   INSERT dbo.StockMovements(ClientTenantId,OutletId,ProductId,ProductVariantId,MovementType,Quantity,ReferenceType,ReferenceId,Reason,CreatedAt)
@@ -48,8 +48,7 @@ BEGIN
 END
 """, false);
     /// <summary>
-    /// Down is empty, so a rollback does not bring back the version that lets parts without a stock
-    /// record pass.
+    /// Down is empty, so a rollback leaves this version of the procedure in place.
     /// </summary>
     protected override void Down(MigrationBuilder migrationBuilder) { }
 }
