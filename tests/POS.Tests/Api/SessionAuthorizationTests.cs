@@ -124,7 +124,7 @@ public class SessionAuthorizationTests
     [MemberData(nameof(PermissionCases))]
     public async Task A_permission_policy_is_granted_only_by_the_users_permissions(string _, ClaimsPrincipal user, bool allowed)
     {
-        // The services are joined as Program.2.cs joins them.
+        // The services are joined as Program.cs joins them.
         var services = new ServiceCollection().AddLogging().AddAuthorization()
             .AddSingleton<IAuthorizationPolicyProvider, PermissionPolicyProvider>()
             .AddSingleton<IAuthorizationHandler, PermissionAuthorizationHandler>()
