@@ -43,8 +43,8 @@ public sealed partial class OutletCloudChangeFeed
                     // the hash.
                     var stateMatches = !state.MaintenanceMode
                         && state.CaptureEnabled == captureEnabled
-                        && state.ContractVersion == 3
-                        && state.FeedSchemaVersion == 1
+                        && state.ContractVersion == OutletCloudFeedValidator.ProtocolVersion
+                        && state.FeedSchemaVersion == OutletCloudFeedValidator.FeedSchemaVersion
                         && CryptographicEquals(state.ContractHash, liveHash);
                     // Non-short-circuit & still runs each check, but all three were already
                     // awaited above; every one of the state, trigger and parent-scope checks must

@@ -259,11 +259,11 @@ WHERE HubId=@hub AND ClientTenantId=@tenant AND OutletId=@outlet;", connection, 
     {
         var windows = await ReadVisibleBatchWindowsAsync(
             connection, transaction, hubId, tenantId, outletId,
-            previousSequence, throughSequence, 251, ct);
+            previousSequence, throughSequence, OutletCloudFeedValidator.MaximumBatches + 1, ct);
 
         // An exact replay is refused, by returning null, when it would exceed 250 batches or when
         // any transaction crosses either boundary of the requested range.
-        if (windows.Count > 250 ||
+        if (windows.Count > OutletCloudFeedValidator.MaximumBatches ||
             windows.Any(x => x.FirstSequence <= previousSequence || x.LastSequence > throughSequence))
         {
             return null;

@@ -168,7 +168,7 @@ GROUP BY JournalSequence,AudienceType,ClientTenantId,OutletId;";
                 throw new InvalidOperationException(
                     "Cloud operation-feed capture is disabled. Complete Cloud startup validation before a Hub requests protocol-v3 changes.");
             }
-            if (state.FeedSchemaVersion != 1)
+            if (state.FeedSchemaVersion != OutletCloudFeedValidator.FeedSchemaVersion)
             {
                 throw new InvalidOperationException(
                     "The enabled Cloud operation-feed schema differs from this API release. Refresh capture before serving Hub changes.");
@@ -182,7 +182,7 @@ GROUP BY JournalSequence,AudienceType,ClientTenantId,OutletId;";
                 response = BaselineRequired(request, state, now, "BaselineRequired",
                     "This Hub must apply one atomic protocol-v3 full baseline before requesting operation-only changes.");
             }
-            else if (request.FeedSchemaVersion != 1)
+            else if (request.FeedSchemaVersion != OutletCloudFeedValidator.FeedSchemaVersion)
             {
                 response = BaselineRequired(request, state, now, "SchemaMismatch",
                     $"Hub feed schema {request.FeedSchemaVersion} does not match required schema 1.");
@@ -230,7 +230,7 @@ GROUP BY JournalSequence,AudienceType,ClientTenantId,OutletId;";
                         ThroughSequence = through,
                         HighWatermark = state.HighWatermark,
                         RetentionFloorSequence = state.RetentionFloorSequence,
-                        FeedSchemaVersion = 1,
+                        FeedSchemaVersion = OutletCloudFeedValidator.FeedSchemaVersion,
                         ContractHash = state.ContractHash,
                         HasMore = through < state.HighWatermark,
                         RequiresBaseline = false,
@@ -249,7 +249,7 @@ GROUP BY JournalSequence,AudienceType,ClientTenantId,OutletId;";
                         ThroughSequence = request.PreviousSequence,
                         HighWatermark = state.HighWatermark,
                         RetentionFloorSequence = state.RetentionFloorSequence,
-                        FeedSchemaVersion = 1,
+                        FeedSchemaVersion = OutletCloudFeedValidator.FeedSchemaVersion,
                         ContractHash = state.ContractHash,
                         HasMore = true,
                         RequiresBaseline = false,
@@ -258,8 +258,8 @@ GROUP BY JournalSequence,AudienceType,ClientTenantId,OutletId;";
                         {
                             Code = "BatchTooLarge",
                             Detail =
-                                $"The next complete Cloud transaction {exception.BatchId:D} requires {exception.RequiredBytes:N0} bytes, exceeding this request's {request.MaxBytes:N0}-byte limit. Retry the same checkpoint with MaxBytes at least {exception.RequiredBytes:N0} (maximum {67108864:N0}); no checkpoint was advanced.",
-                            RequiredFeedSchemaVersion = 1,
+                                $"The next complete Cloud transaction {exception.BatchId:D} requires {exception.RequiredBytes:N0} bytes, exceeding this request's {request.MaxBytes:N0}-byte limit. Retry the same checkpoint with MaxBytes at least {exception.RequiredBytes:N0} (maximum {OutletCloudFeedValidator.MaximumBytes:N0}); no checkpoint was advanced.",
+                            RequiredFeedSchemaVersion = OutletCloudFeedValidator.FeedSchemaVersion,
                             SuppliedFeedSchemaVersion = request.FeedSchemaVersion,
                             RequiredContractHash = state.ContractHash,
                             SuppliedContractHash = request.KnownContractHash,
@@ -292,13 +292,13 @@ GROUP BY JournalSequence,AudienceType,ClientTenantId,OutletId;";
         RequireAuthenticatedScope(hubId, tenantId, outletId, request.HubId, request.ClientTenantId, request.OutletId);
         // Everything that can be checked without the database is rejected up front. Batch ids must
         // be distinct and at most 250, and the applied time must be a UTC DateTime.
-        if (request.ProtocolVersion != 3)
+        if (request.ProtocolVersion != OutletCloudFeedValidator.ProtocolVersion)
         {
             throw new InvalidOperationException($"Acknowledgement protocol {request.ProtocolVersion} is not galdano-cloud-feed-v3.");
         }
         if (request.DeliveryId == Guid.Empty || !OutletCloudFeedValidator.IsSha256Hex(request.ContentHash) ||
             request.PreviousSequence < 0L || request.ThroughSequence <= request.PreviousSequence ||
-            request.AppliedBatchIds is null || request.AppliedBatchIds.Count > 250 ||
+            request.AppliedBatchIds is null || request.AppliedBatchIds.Count > OutletCloudFeedValidator.MaximumBatches ||
             request.AppliedBatchIds.Count != request.AppliedBatchIds.Distinct().Count() ||
             request.AppliedAtUtc == default || request.AppliedAtUtc.Kind != DateTimeKind.Utc)
         {
@@ -442,7 +442,7 @@ WHERE HubId=@hub AND ClientTenantId=@tenant AND OutletId=@outlet
             ThroughSequence = request.PreviousSequence,
             HighWatermark = state.HighWatermark,
             RetentionFloorSequence = state.RetentionFloorSequence,
-            FeedSchemaVersion = 1,
+            FeedSchemaVersion = OutletCloudFeedValidator.FeedSchemaVersion,
             ContractHash = state.ContractHash,
             HasMore = false,
             RequiresBaseline = true,
@@ -452,7 +452,7 @@ WHERE HubId=@hub AND ClientTenantId=@tenant AND OutletId=@outlet
                 Code = code,
                 Detail = detail,
                 RetentionFloorSequence = state.RetentionFloorSequence,
-                RequiredFeedSchemaVersion = 1,
+                RequiredFeedSchemaVersion = OutletCloudFeedValidator.FeedSchemaVersion,
                 SuppliedFeedSchemaVersion = request.FeedSchemaVersion,
                 RequiredContractHash = state.ContractHash,
                 SuppliedContractHash = request.KnownContractHash,
@@ -499,8 +499,8 @@ WHERE HubId=@hub AND ClientTenantId=@tenant AND OutletId=@outlet
                 Code = code,
                 Detail = detail,
                 RetentionFloorSequence = retentionFloor,
-                RequiredFeedSchemaVersion = 1,
-                SuppliedFeedSchemaVersion = 1,
+                RequiredFeedSchemaVersion = OutletCloudFeedValidator.FeedSchemaVersion,
+                SuppliedFeedSchemaVersion = OutletCloudFeedValidator.FeedSchemaVersion,
                 RequiredContractHash = requiredContractHash,
                 SuppliedContractHash = requiredContractHash,
             },

@@ -46,7 +46,7 @@ public sealed partial class OutletBootstrapStore
         string contractHash,
         CancellationToken cancellationToken)
     {
-        if (feedSchemaVersion != 1)
+        if (feedSchemaVersion != OutletCloudFeedValidator.FeedSchemaVersion)
         {
             throw new InvalidOperationException(
                 $"Cloud feed schema {feedSchemaVersion} is incompatible with this Hub " +

@@ -124,7 +124,7 @@ public sealed partial class OutletBootstrapStore
         OutletCloudFeedValidator.ValidateDelivery(value);
         // This only accepts deliveries recorded under contract version 3, and any other stored
         // version is rejected.
-        if (protocolVersion != 3)
+        if (protocolVersion != OutletCloudFeedValidator.ProtocolVersion)
         {
             throw new System.InvalidOperationException($"Retained Cloud delivery protocol {protocolVersion} is incompatible with this Hub.");
         }

@@ -317,12 +317,12 @@ WHERE r.ClientTenantId=@tenant AND r.SourceOutletId=@outlet AND (@after IS NULL 
             snapshot.ContentHash,contractHash,authorityEpoch);
         var response=new OutletCloudFeedBaselineResponseDto
         {
-            ProtocolVersion=3,
+            ProtocolVersion=OutletCloudFeedValidator.ProtocolVersion,
             BaselineId=baselineId,
             ClientTenantId=registration.Value.TenantId,
             OutletId=registration.Value.OutletId,
             HubId=registration.Value.HubId,
-            FeedSchemaVersion=1,
+            FeedSchemaVersion=OutletCloudFeedValidator.FeedSchemaVersion,
             ContractHash=contractHash,
             ContentHash=snapshot.ContentHash,
             ServerTimeUtc=captured,
@@ -336,7 +336,7 @@ WHERE r.ClientTenantId=@tenant AND r.SourceOutletId=@outlet AND (@after IS NULL 
                 ThroughSequence=throughSequence,
                 HighWatermark=throughSequence,
                 RetentionFloorSequence=retentionFloor,
-                FeedSchemaVersion=1,
+                FeedSchemaVersion=OutletCloudFeedValidator.FeedSchemaVersion,
                 ContractHash=contractHash,
                 CapturedAtUtc=captured
             }
