@@ -9,9 +9,9 @@ namespace POS.Infrastructure;
 
 public sealed class OutletReconciliationService
 {
-    private string cfx;
+    private string _connectionString;
     public OutletReconciliationService(string connectionString)
-        => cfx = connectionString;
+        => _connectionString = connectionString;
 
     /// <summary>
     /// Every query sorts on stable sync keys rather than identity columns, so both databases emit
@@ -75,7 +75,7 @@ public sealed class OutletReconciliationService
     {
         // Pooling is disabled so the session settings and session context set below die with this
         // connection instead of being handed to a later pooled user.
-        var builder = new SqlConnectionStringBuilder(cfx) { Pooling = false };
+        var builder = new SqlConnectionStringBuilder(_connectionString) { Pooling = false };
         await using var c = new SqlConnection(builder.ConnectionString);
         await c.OpenAsync(cancellationToken);
         // Low deadlock priority and a one-second lock timeout make this read-only capture yield to
@@ -207,7 +207,7 @@ public sealed class OutletReconciliationService
     /// </summary>
     public async Task SaveLocalResultAsync(OutletReconciliationResult result, CancellationToken ct)
     {
-        await using var c = new SqlConnection(cfx);
+        await using var c = new SqlConnection(_connectionString);
         await c.OpenAsync(ct);
         await using var command = new SqlCommand(
             "UPDATE outlet_sync.ReconciliationState SET ResultJson=@json WHERE Id=1",
