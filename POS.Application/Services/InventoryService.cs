@@ -965,9 +965,9 @@ public class InventoryService : IInventoryService
         // max(5, 11) = 11 and the coverage target is max(10, 21) = 21.
         var averageDailySale = Math.Round(sold30Days / 30m, 2);
         var coverDays7 = (int)Math.Ceiling(averageDailySale * 7m);
-        var covertDays14 = (int)Math.Ceiling(averageDailySale * 14m);
+        var coverDays14 = (int)Math.Ceiling(averageDailySale * 14m);
         var targetStock = Math.Max(reorderLevel, coverDays7);
-        var coverageTarget = Math.Max(reorderLevel * 2, covertDays14);
+        var coverageTarget = Math.Max(reorderLevel * 2, coverDays14);
         // This is reached only when the reorder level is 0 and nothing was sold, so the coverage
         // target stays 0.
         if (coverageTarget <= 0)
