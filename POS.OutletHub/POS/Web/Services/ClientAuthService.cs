@@ -274,14 +274,12 @@ public class ClientAuthService : IClientAuthService
     private async Task<ProtectedBrowserStorageResult<AuthUserDto>> GetStoredUserAsync()
     {
         // Only tab-scoped session storage is read, so each browser tab holds its own sign-in.
-        var sHot = await _sessionStorage.GetAsync<AuthUserDto>(UserKey);
-        return sHot;
+        return await _sessionStorage.GetAsync<AuthUserDto>(UserKey);
     }
 
     private async Task<ProtectedBrowserStorageResult<string>> GetStoredTokenAsync()
     {
-        var sHot = await _sessionStorage.GetAsync<string>(TokenKey);
-        return sHot;
+        return await _sessionStorage.GetAsync<string>(TokenKey);
     }
 
     private void NotifyAuthChanged(AuthUserDto? user)
