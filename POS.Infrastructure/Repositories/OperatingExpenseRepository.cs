@@ -59,11 +59,11 @@ public class OperatingExpenseRepository : IOperatingExpenseRepository
             .Take(Math.Clamp(filter.Take, 20, 5000))
             .ToListAsync(cancellationToken);
 
-        var polish = await SharedExpenseReportProjection.ReadAsync(_dbContext, _currentUser.IsSuperAdmin ? null : _currentUser.ClientTenantId, filter.OutletId, cancellationToken);
+        var shared = await SharedExpenseReportProjection.ReadAsync(_dbContext, _currentUser.IsSuperAdmin ? null : _currentUser.ClientTenantId, filter.OutletId, cancellationToken);
         // A shared record replaces any native row with the same SyncId, so the same expense is
         // never listed twice.
-        var identities = polish.Select(x => x.SyncId).ToHashSet();
-        return native.Where(x => !identities.Contains(x.SyncId)).Concat(polish.Where(x =>
+        var identities = shared.Select(x => x.SyncId).ToHashSet();
+        return native.Where(x => !identities.Contains(x.SyncId)).Concat(shared.Where(x =>
         {
             if (x.IsDeleted) return false;
             if (filter.FromDate.HasValue && x.ExpenseDate < filter.FromDate.Value.Date) return false;
