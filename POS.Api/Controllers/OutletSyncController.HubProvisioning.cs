@@ -167,8 +167,8 @@ namespace POS.Api.Controllers
                 return NotFound();
             // The mapping row is read from the peer's own tenant database, not from the hub's
             // context.
-            var csb = GetTenantConnectionString(hubOps.Config, peer.Id);
-            var row = await LoadCatalogMapRowAsync(csb, productId, parentSaleProductId, cancellationToken)
+            var connectionString = GetTenantConnectionString(hubOps.Config, peer.Id);
+            var row = await LoadCatalogMapRowAsync(connectionString, productId, parentSaleProductId, cancellationToken)
                 .ConfigureAwait(false);
             // A missing peer and a missing mapping row both give a bare 404 with no body.
             if (row is null)
