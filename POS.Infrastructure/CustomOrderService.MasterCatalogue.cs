@@ -315,7 +315,7 @@ public sealed partial class CustomOrderService(PosDbContext db)
                 .SortByStoredOrderAsync(db, "flavours", tenantId, outletId, flavours, ct))
             .ToArray();
 
-        var oCap = await db.GeneralMasters
+        var otherCapText = await db.GeneralMasters
             .AsNoTracking()
             .Where(m => m.ClientTenantId == tenantId
                         && (m.OutletId == null || m.OutletId == outletId)
@@ -328,11 +328,11 @@ public sealed partial class CustomOrderService(PosDbContext db)
         // The cap is read as an invariant-culture decimal, rounded, and clamped to 1..5. For
         // example, "2.6" gives 3 and "12" gives 5. Math.Round rounds halves to even, so "2.5"
         // gives 2. A blank, unparsable, zero or negative value gives null.
-        int? otherCap = decimal.TryParse(oCap,
+        int? otherCap = decimal.TryParse(otherCapText,
             System.Globalization.NumberStyles.Number,
             System.Globalization.CultureInfo.InvariantCulture,
-            out var ox) && ox > 0
-            ? (int)Math.Clamp(Math.Round(ox), 1, 5)
+            out var parsedCap) && parsedCap > 0
+            ? (int)Math.Clamp(Math.Round(parsedCap), 1, 5)
             : null;
         return Data.MasterCustomizationExtensions.WithOtherFlavour(flavours, otherCap);
     }
