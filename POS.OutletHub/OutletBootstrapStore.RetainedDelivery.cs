@@ -32,24 +32,24 @@ public sealed partial class OutletBootstrapStore
             Microsoft.Data.SqlClient.SqlCommand command = new Microsoft.Data.SqlClient.SqlCommand("SELECT ContractVersion,FeedSchemaVersion,ContractHash,PreviousSequence,ThroughSequence,\r\n       BatchCount,ChangeCount,ContentHash,Status\r\nFROM cloud_sync.HubInboxDeliveries WITH(UPDLOCK,HOLDLOCK)\r\nWHERE HubId=@HubId AND DeliveryId=@DeliveryId;", connection, transaction);
             await using (command.ConfigureAwait(false))
             {
-                command.Parameters.AddWithValue("@HubId", (object)hubId);
-                command.Parameters.AddWithValue("@DeliveryId", (object)deliveryId);
+                command.Parameters.AddWithValue("@HubId", hubId);
+                command.Parameters.AddWithValue("@DeliveryId", deliveryId);
                 Microsoft.Data.SqlClient.SqlDataReader reader = await command.ExecuteReaderAsync(System.Data.CommandBehavior.SingleRow, cancellationToken).ConfigureAwait(false);
-                await using (((System.Data.Common.DbDataReader)reader).ConfigureAwait(false))
+                await using (reader.ConfigureAwait(false))
                 {
-                    if (!await ((System.Data.Common.DbDataReader)reader).ReadAsync(cancellationToken).ConfigureAwait(false))
+                    if (!await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
                     {
                         return null;
                     }
-                    protocolVersion = ((System.Data.Common.DbDataReader)reader).GetInt16(0);
-                    feedSchemaVersion = ((System.Data.Common.DbDataReader)reader).GetInt32(1);
-                    contractHash = ((System.Data.Common.DbDataReader)reader).GetString(2);
-                    previousSequence = ((System.Data.Common.DbDataReader)reader).GetInt64(3);
-                    throughSequence = ((System.Data.Common.DbDataReader)reader).GetInt64(4);
-                    batchCount = ((System.Data.Common.DbDataReader)reader).GetInt32(5);
-                    changeCount = ((System.Data.Common.DbDataReader)reader).GetInt32(6);
-                    contentHash = ((System.Data.Common.DbDataReader)reader).GetString(7);
-                    status = ((System.Data.Common.DbDataReader)reader).GetString(8);
+                    protocolVersion = reader.GetInt16(0);
+                    feedSchemaVersion = reader.GetInt32(1);
+                    contractHash = reader.GetString(2);
+                    previousSequence = reader.GetInt64(3);
+                    throughSequence = reader.GetInt64(4);
+                    batchCount = reader.GetInt32(5);
+                    changeCount = reader.GetInt32(6);
+                    contentHash = reader.GetString(7);
+                    status = reader.GetString(8);
                 }
             }
         }
@@ -62,18 +62,18 @@ public sealed partial class OutletBootstrapStore
             Microsoft.Data.SqlClient.SqlCommand command2 = new Microsoft.Data.SqlClient.SqlCommand("SELECT BatchId,TransactionId,ServerBootId,FirstJournalSequence,LastJournalSequence,\r\n       ChangeCount,ContentHash,PayloadJson\r\nFROM cloud_sync.HubInboxBatches WITH(UPDLOCK,HOLDLOCK)\r\nWHERE HubId=@HubId AND DeliveryId=@DeliveryId\r\nORDER BY FirstJournalSequence,BatchId;", connection, transaction);
             await using (command2.ConfigureAwait(false))
             {
-                command2.Parameters.AddWithValue("@HubId", (object)hubId);
-                command2.Parameters.AddWithValue("@DeliveryId", (object)deliveryId);
+                command2.Parameters.AddWithValue("@HubId", hubId);
+                command2.Parameters.AddWithValue("@DeliveryId", deliveryId);
                 Microsoft.Data.SqlClient.SqlDataReader reader = await command2.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-                await using (((System.Data.Common.DbDataReader)reader).ConfigureAwait(false))
+                await using (reader.ConfigureAwait(false))
                 {
-                    while (await ((System.Data.Common.DbDataReader)reader).ReadAsync(cancellationToken).ConfigureAwait(false))
+                    while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
                     {
-                        OutletCloudSourceTransactionBatchDto deserialize = JsonSerializer.Deserialize<OutletCloudSourceTransactionBatchDto>(((System.Data.Common.DbDataReader)reader).GetString(7), OutletBootstrapStore.CloudFeedJson) ?? throw new System.InvalidOperationException("A retained Cloud transaction batch is not valid JSON.");
+                        OutletCloudSourceTransactionBatchDto deserialize = JsonSerializer.Deserialize<OutletCloudSourceTransactionBatchDto>(reader.GetString(7), OutletBootstrapStore.CloudFeedJson) ?? throw new System.InvalidOperationException("A retained Cloud transaction batch is not valid JSON.");
                         // The stored JSON has to agree field by field with the columns written
                         // next to it. The content hash is compared without regard to case, so an
                         // upper-case and a lower-case hex form count as equal.
-                        if ((deserialize.BatchId != ((System.Data.Common.DbDataReader)reader).GetGuid(0)) || deserialize.SourceTransactionId != ((System.Data.Common.DbDataReader)reader).GetInt64(1) || deserialize.SourceInstanceId != ((System.Data.Common.DbDataReader)reader).GetGuid(2) || deserialize.FirstSequence != ((System.Data.Common.DbDataReader)reader).GetInt64(3) || deserialize.LastSequence != ((System.Data.Common.DbDataReader)reader).GetInt64(4) || deserialize.ChangeCount != ((System.Data.Common.DbDataReader)reader).GetInt32(5) || !deserialize.ContentHash.Equals(((System.Data.Common.DbDataReader)reader).GetString(6), System.StringComparison.OrdinalIgnoreCase))
+                        if ((deserialize.BatchId != reader.GetGuid(0)) || deserialize.SourceTransactionId != reader.GetInt64(1) || deserialize.SourceInstanceId != reader.GetGuid(2) || deserialize.FirstSequence != reader.GetInt64(3) || deserialize.LastSequence != reader.GetInt64(4) || deserialize.ChangeCount != reader.GetInt32(5) || !deserialize.ContentHash.Equals(reader.GetString(6), System.StringComparison.OrdinalIgnoreCase))
                         {
                             throw new System.InvalidOperationException("A retained Cloud transaction batch no longer matches its immutable staging header.");
                         }
@@ -87,7 +87,7 @@ public sealed partial class OutletBootstrapStore
         // When there are batches, the outlet scope comes from the first batch. The fallbacks of
         // zero and the passed hub id only apply when the list is empty, and the next step replaces
         // them.
-        OutletCloudSourceTransactionBatchDto firstBatch = System.Linq.Enumerable.FirstOrDefault<OutletCloudSourceTransactionBatchDto>((System.Collections.Generic.IEnumerable<OutletCloudSourceTransactionBatchDto>)batches);
+        OutletCloudSourceTransactionBatchDto firstBatch = System.Linq.Enumerable.FirstOrDefault<OutletCloudSourceTransactionBatchDto>(batches);
         POS.Shared.Dtos.OutletCloudFeedDeliveryDto value = new OutletCloudFeedDeliveryDto
         {
             DeliveryId = deliveryId,
@@ -114,7 +114,7 @@ public sealed partial class OutletBootstrapStore
         // A header row stored without all of its batches fails here. For example, a header that
         // records 3 batches and 120 changes, with only 2 batch rows totalling 80 changes, is
         // rejected.
-        if (batches.Count != batchCount || System.Linq.Enumerable.Sum<OutletCloudSourceTransactionBatchDto>((System.Collections.Generic.IEnumerable<OutletCloudSourceTransactionBatchDto>)batches, (System.Func<OutletCloudSourceTransactionBatchDto, int>)((OutletCloudSourceTransactionBatchDto batch) => batch.ChangeCount)) != changeCount)
+        if (batches.Count != batchCount || System.Linq.Enumerable.Sum<OutletCloudSourceTransactionBatchDto>(batches, (OutletCloudSourceTransactionBatchDto batch) => batch.ChangeCount) != changeCount)
         {
             throw new System.InvalidOperationException("The retained Cloud delivery is incomplete; its checkpoint was not advanced.");
         }
