@@ -104,11 +104,10 @@ public sealed partial class OutletBootstrapStore
         // is read within the same transaction.
         if (batches.Count == 0)
         {
-            POS.Shared.Dtos.OutletCloudFeedDeliveryDto outletCloudFeedDeliveryDto = value;
             var cmd = await OutletBootstrapStore.ReadCloudFeedScopeAsync(connection, transaction, cancellationToken).ConfigureAwait(false);
-            outletCloudFeedDeliveryDto.ClientTenantId = cmd.ClientTenantId;
-            outletCloudFeedDeliveryDto.OutletId = cmd.OutletId;
-            outletCloudFeedDeliveryDto.HubId = cmd.HubId;
+            value.ClientTenantId = cmd.ClientTenantId;
+            value.OutletId = cmd.OutletId;
+            value.HubId = cmd.HubId;
         }
 
         // A header row stored without all of its batches fails here. For example, a header that
