@@ -69,16 +69,16 @@ public sealed partial class OutletBootstrapStore
                 {
                     while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
                     {
-                        OutletCloudSourceTransactionBatchDto deserialize = JsonSerializer.Deserialize<OutletCloudSourceTransactionBatchDto>(reader.GetString(7), OutletBootstrapStore.CloudFeedJson) ?? throw new System.InvalidOperationException("A retained Cloud transaction batch is not valid JSON.");
+                        OutletCloudSourceTransactionBatchDto batch = JsonSerializer.Deserialize<OutletCloudSourceTransactionBatchDto>(reader.GetString(7), OutletBootstrapStore.CloudFeedJson) ?? throw new System.InvalidOperationException("A retained Cloud transaction batch is not valid JSON.");
                         // The stored JSON has to agree field by field with the columns written
                         // next to it. The content hash is compared without regard to case, so an
                         // upper-case and a lower-case hex form count as equal.
-                        if ((deserialize.BatchId != reader.GetGuid(0)) || deserialize.SourceTransactionId != reader.GetInt64(1) || deserialize.SourceInstanceId != reader.GetGuid(2) || deserialize.FirstSequence != reader.GetInt64(3) || deserialize.LastSequence != reader.GetInt64(4) || deserialize.ChangeCount != reader.GetInt32(5) || !deserialize.ContentHash.Equals(reader.GetString(6), System.StringComparison.OrdinalIgnoreCase))
+                        if ((batch.BatchId != reader.GetGuid(0)) || batch.SourceTransactionId != reader.GetInt64(1) || batch.SourceInstanceId != reader.GetGuid(2) || batch.FirstSequence != reader.GetInt64(3) || batch.LastSequence != reader.GetInt64(4) || batch.ChangeCount != reader.GetInt32(5) || !batch.ContentHash.Equals(reader.GetString(6), System.StringComparison.OrdinalIgnoreCase))
                         {
                             throw new System.InvalidOperationException("A retained Cloud transaction batch no longer matches its immutable staging header.");
                         }
 
-                        batches.Add(deserialize);
+                        batches.Add(batch);
                     }
                 }
             }
@@ -104,10 +104,10 @@ public sealed partial class OutletBootstrapStore
         // is read within the same transaction.
         if (batches.Count == 0)
         {
-            var cmd = await OutletBootstrapStore.ReadCloudFeedScopeAsync(connection, transaction, cancellationToken).ConfigureAwait(false);
-            value.ClientTenantId = cmd.ClientTenantId;
-            value.OutletId = cmd.OutletId;
-            value.HubId = cmd.HubId;
+            var scope = await OutletBootstrapStore.ReadCloudFeedScopeAsync(connection, transaction, cancellationToken).ConfigureAwait(false);
+            value.ClientTenantId = scope.ClientTenantId;
+            value.OutletId = scope.OutletId;
+            value.HubId = scope.HubId;
         }
 
         // A header row stored without all of its batches fails here. For example, a header that
