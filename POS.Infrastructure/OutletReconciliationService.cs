@@ -81,27 +81,27 @@ public sealed class OutletReconciliationService
         // Low deadlock priority and a one-second lock timeout make this read-only capture yield to
         // business writes. A blocked read fails fast instead of stalling the outlet. The session
         // context scopes the session to the tenant and clears super-admin.
-        await using (var scope = new SqlCommand(
+        await using (var command = new SqlCommand(
                      "SET DEADLOCK_PRIORITY LOW; SET LOCK_TIMEOUT 1000; EXEC sys.sp_set_session_context @key=N'ClientTenantId',@value=@tenant; EXEC sys.sp_set_session_context @key=N'IsSuperAdmin',@value=0;",
                      c))
         {
             // The tenant is passed as a parameter, never concatenated, so it always reaches
             // sp_set_session_context as an int value.
-            scope.Parameters.AddWithValue("@tenant", tenant);
-            await scope.ExecuteNonQueryAsync(cancellationToken);
+            command.Parameters.AddWithValue("@tenant", tenant);
+            await command.ExecuteNonQueryAsync(cancellationToken);
         }
 
         // Serializable isolation holds range locks until commit, so every data set and both
         // sequence reads describe one consistent point in time; a lower level could let rows
         // change between queries and produce digests that never match.
         await using var tx = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, cancellationToken);
-        await using (var scope = Cmd(
+        await using (var command = Cmd(
                          "SELECT COUNT(*) FROM dbo.Outlets WHERE Id=@outlet AND ClientTenantId=@tenant"))
         {
             // Exactly one outlet row must exist for this tenant and outlet pair. Zero means a
             // wrong or foreign outlet, and capture stops before any data is hashed under a scope
             // that does not exist.
-            if (Convert.ToInt32(await scope.ExecuteScalarAsync(cancellationToken)) != 1)
+            if (Convert.ToInt32(await command.ExecuteScalarAsync(cancellationToken)) != 1)
                 throw new InvalidOperationException("Reconciliation outlet scope is invalid.");
         }
 
@@ -121,8 +121,8 @@ public sealed class OutletReconciliationService
         var sql = local
             ? "SELECT ISNULL(MAX(LocalSequence),0),CAST(CASE WHEN EXISTS(SELECT 1 FROM dbo.OutletSyncOutbox WHERE Status<>N'Acknowledged')\r\nOR EXISTS(SELECT 1 FROM outlet_sync.Journal WHERE Sequence>(SELECT AcknowledgedSequence FROM outlet_sync.State WHERE Id=1)) THEN 1 ELSE 0 END AS bit)\r\nFROM dbo.OutletSyncOutbox WHERE ClientTenantId=@tenant AND OutletId=@outlet;\r\nSELECT AcknowledgedSequence FROM outlet_sync.State WHERE Id=1;"
             : "SELECT ISNULL(MAX(LocalSequence),0),CAST(0 AS bit) FROM dbo.OutletCloudSyncOperations WHERE ClientTenantId=@tenant AND OutletId=@outlet AND HubId=@hub AND ProcessingStatus=N'Applied';\r\nSELECT ISNULL(MAX(LastSequence),0) FROM outlet_sync.Receipts WHERE ClientTenantId=@tenant AND OutletId=@outlet AND HubId=@hub;";
-        await using (var scope = Cmd(sql))
-        await using (var r = await scope.ExecuteReaderAsync(cancellationToken))
+        await using (var command = Cmd(sql))
+        await using (var r = await command.ExecuteReaderAsync(cancellationToken))
         {
             // Each result set is assumed to have one row. ISNULL turns an empty outbox into 0, but
             // the acknowledged sequence comes straight from outlet_sync.State row 1, so a missing
@@ -136,8 +136,8 @@ public sealed class OutletReconciliationService
         // complete evidence.
         if (!s.HasPendingWork) foreach (var q in Queries)
         {
-            await using var scope = Cmd(q.Value);
-            await using var r = await scope.ExecuteReaderAsync(cancellationToken);
+            await using var command = Cmd(q.Value);
+            await using var r = await command.ExecuteReaderAsync(cancellationToken);
             var output = new StringBuilder();
             while (await r.ReadAsync(cancellationToken)) output.Append(r.GetString(0));
             // Each digest is uppercase hex SHA-256 of the UTF-8 JSON text, so both sides must
