@@ -42,8 +42,8 @@ IF NOT EXISTS (SELECT 1 FROM sys.foreign_keys WHERE name = N'FK_Invoices_Invoice
         }
 
         /// <summary>
-        /// The foreign key and index are dropped before the columns, because SQL Server will not
-        /// drop a column that a constraint or index still uses.
+        /// The foreign key, index and defaults are dropped before the columns, because SQL Server
+        /// will not drop a column that a constraint or index still uses.
         /// </summary>
         protected override void Down(MigrationBuilder migrationBuilder)
         {
@@ -52,6 +52,8 @@ IF EXISTS (SELECT 1 FROM sys.foreign_keys WHERE name = N'FK_Invoices_Invoices_Or
     ALTER TABLE dbo.Invoices DROP CONSTRAINT FK_Invoices_Invoices_OriginalInvoiceId;
 IF EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'IX_Invoices_OriginalInvoiceId' AND object_id = OBJECT_ID(N'dbo.Invoices'))
     DROP INDEX IX_Invoices_OriginalInvoiceId ON dbo.Invoices;
+IF OBJECT_ID(N'dbo.DF_Invoices_RefundStatus','D') IS NOT NULL ALTER TABLE dbo.Invoices DROP CONSTRAINT DF_Invoices_RefundStatus;
+IF OBJECT_ID(N'dbo.DF_Invoices_RefundAmount','D') IS NOT NULL ALTER TABLE dbo.Invoices DROP CONSTRAINT DF_Invoices_RefundAmount;
 IF COL_LENGTH('dbo.Invoices', 'RefundStatus') IS NOT NULL ALTER TABLE dbo.Invoices DROP COLUMN RefundStatus;
 IF COL_LENGTH('dbo.Invoices', 'RefundReferenceNumber') IS NOT NULL ALTER TABLE dbo.Invoices DROP COLUMN RefundReferenceNumber;
 IF COL_LENGTH('dbo.Invoices', 'RefundAmount') IS NOT NULL ALTER TABLE dbo.Invoices DROP COLUMN RefundAmount;
