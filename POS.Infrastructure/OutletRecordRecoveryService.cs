@@ -790,8 +790,9 @@ WHERE OBJECT_SCHEMA_NAME(fk.parent_object_id)='dbo' ORDER BY fk.name,f.constrain
     {
         var columns = table.Columns.Where(x => x.Writable && !x.Identity).ToArray();
         var identity = table.Columns.SingleOrDefault(x => x.Identity);
-        // OUTPUT returns the generated identity value, which ExecuteScalar reads.
-        await using var cmd = Command(c, tx, $"INSERT dbo.{Q(table.Name)} ({string.Join(',', columns.Select(x => Q(x.Name)))}) {(identity is null ? "" : "OUTPUT INSERTED." + Q(identity.Name) + " ")}VALUES ({string.Join(',', columns.Select((_, i) => "@p" + i))});");
+        // SCOPE_IDENTITY returns the generated identity value, which ExecuteScalar reads. Unlike
+        // OUTPUT without INTO, it is allowed on a table whose cloud feed trigger stays enabled.
+        await using var cmd = Command(c, tx, $"INSERT dbo.{Q(table.Name)} ({string.Join(',', columns.Select(x => Q(x.Name)))}) VALUES ({string.Join(',', columns.Select((_, i) => "@p" + i))});{(identity is null ? "" : " SELECT SCOPE_IDENTITY();")}");
         try
         {
             for (var i = 0; i < columns.Length; i++)
