@@ -24,9 +24,9 @@ public sealed class DashboardRepository : IDashboardRepository
         var today = DateTime.Today;
         var tomorrow = today.AddDays(1);
         var monthStart = new DateTime(today.Year, today.Month, 1);
-        // Null means no tenant filter: super admins always get it, and so does a non-super-admin
-        // whose ClientTenantId is unset.
-        int? tenantId = _currentUser.IsSuperAdmin ? null : _currentUser.ClientTenantId;
+        // Null means no tenant filter, which only super admins get. A non-super-admin whose
+        // ClientTenantId is unset filters on 0, which matches no tenant.
+        int? tenantId = _currentUser.IsSuperAdmin ? null : _currentUser.ClientTenantId ?? 0;
 
         var productsQuery = _db.Products.AsNoTracking().Where(x => x.IsActive);
         if (tenantId.HasValue)
