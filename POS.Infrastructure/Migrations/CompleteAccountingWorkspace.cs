@@ -59,5 +59,55 @@ IF NOT EXISTS(SELECT 1 FROM sys.security_predicates WHERE target_object_id=OBJEC
 DECLARE @P TABLE(Code nvarchar(80),Name nvarchar(100),Description nvarchar(250),DisplayOrder int);INSERT @P VALUES(N'accounts.transfer',N'Transfer funds',N'Transfer money between approved cash and bank accounts.',642),(N'accounts.journal',N'Post manual journals',N'Create controlled debit and credit journal entries.',643),(N'accounts.reconcile',N'Reconcile bank accounts',N'Compare bank statements with ledger balances.',644),(N'accounts.period.close',N'Close accounting periods',N'Lock or reopen financial posting periods.',645);MERGE dbo.Permissions t USING @P s ON t.Code=s.Code WHEN MATCHED THEN UPDATE SET Name=s.Name,GroupName=N'Finance',Description=s.Description,DisplayOrder=s.DisplayOrder,IsActive=1 WHEN NOT MATCHED THEN INSERT(Code,Name,GroupName,Description,DisplayOrder,IsActive)VALUES(s.Code,s.Name,N'Finance',s.Description,s.DisplayOrder,1);INSERT dbo.RolePermissions(RoleId,PermissionId,IsAllowed)SELECT r.Id,p.Id,1 FROM dbo.Roles r CROSS JOIN dbo.Permissions p WHERE r.Code=N'OWNER' AND p.Code IN(N'accounts.transfer',N'accounts.journal',N'accounts.reconcile',N'accounts.period.close') AND NOT EXISTS(SELECT 1 FROM dbo.RolePermissions x WHERE x.RoleId=r.Id AND x.PermissionId=p.Id);",
 false);
     }
-    protected override void Down(MigrationBuilder m)=>m.Sql("DROP TRIGGER IF EXISTS dbo.trg_Finance_ShiftClose;DROP TRIGGER IF EXISTS dbo.trg_Finance_GrnComplete;DROP PROCEDURE IF EXISTS dbo.usp_Finance_SaveReconciliation;DROP PROCEDURE IF EXISTS dbo.usp_Finance_SavePeriod;DROP PROCEDURE IF EXISTS dbo.usp_Finance_SavePaymentMapping;DROP PROCEDURE IF EXISTS dbo.usp_Finance_ManualJournal;DROP PROCEDURE IF EXISTS dbo.usp_Finance_Transfer;DROP PROCEDURE IF EXISTS dbo.usp_Finance_PostAccounts;DROP PROCEDURE IF EXISTS dbo.usp_Finance_ValidateOpenPeriod;DROP TABLE IF EXISTS dbo.FinancialTransfers;DROP TABLE IF EXISTS dbo.BankReconciliations;DROP TABLE IF EXISTS dbo.AccountingPeriods;DROP TABLE IF EXISTS dbo.PaymentAccountMappings;",false);
+    /// <summary>
+    /// Down takes the four tables out of the tenant security policy, which would otherwise block
+    /// their drop, and restores the earlier PostPair and payment, advance and delivery triggers,
+    /// which post without usp_Finance_PostAccounts or the payment mappings.
+    /// </summary>
+    protected override void Down(MigrationBuilder m)=>m.Sql(@"IF EXISTS(SELECT 1 FROM sys.security_predicates WHERE target_object_id=OBJECT_ID(N'dbo.PaymentAccountMappings')) EXEC(N'ALTER SECURITY POLICY Security.TenantFoundationPolicy DROP FILTER PREDICATE ON dbo.PaymentAccountMappings, DROP BLOCK PREDICATE ON dbo.PaymentAccountMappings AFTER INSERT');
+IF EXISTS(SELECT 1 FROM sys.security_predicates WHERE target_object_id=OBJECT_ID(N'dbo.AccountingPeriods')) EXEC(N'ALTER SECURITY POLICY Security.TenantFoundationPolicy DROP FILTER PREDICATE ON dbo.AccountingPeriods, DROP BLOCK PREDICATE ON dbo.AccountingPeriods AFTER INSERT');
+IF EXISTS(SELECT 1 FROM sys.security_predicates WHERE target_object_id=OBJECT_ID(N'dbo.BankReconciliations')) EXEC(N'ALTER SECURITY POLICY Security.TenantFoundationPolicy DROP FILTER PREDICATE ON dbo.BankReconciliations, DROP BLOCK PREDICATE ON dbo.BankReconciliations AFTER INSERT');
+IF EXISTS(SELECT 1 FROM sys.security_predicates WHERE target_object_id=OBJECT_ID(N'dbo.FinancialTransfers')) EXEC(N'ALTER SECURITY POLICY Security.TenantFoundationPolicy DROP FILTER PREDICATE ON dbo.FinancialTransfers, DROP BLOCK PREDICATE ON dbo.FinancialTransfers AFTER INSERT');
+EXEC(N'CREATE OR ALTER PROCEDURE dbo.usp_Finance_PostPair @ClientTenantId int,@OutletId int=NULL,@ReferenceType nvarchar(50),@ReferenceId int,@PostingKey nvarchar(100),@Description nvarchar(300),@OccurredAt datetime2,@DebitCode nvarchar(50),@CreditCode nvarchar(50),@Amount decimal(18,2),@CreatedBy nvarchar(150)=''SYSTEM'' AS
+BEGIN SET NOCOUNT ON;SET XACT_ABORT ON;IF @Amount<=0 RETURN;EXEC dbo.usp_Finance_EnsureAccounts @ClientTenantId,@OutletId;
+IF EXISTS(SELECT 1 FROM dbo.FinancialJournals WITH(UPDLOCK,HOLDLOCK) WHERE ClientTenantId=@ClientTenantId AND ReferenceType=@ReferenceType AND ReferenceId=@ReferenceId AND PostingKey=@PostingKey) RETURN;
+DECLARE @DebitId int=(SELECT Id FROM dbo.FinancialAccounts WHERE ClientTenantId=@ClientTenantId AND ((OutletId=@OutletId)OR(OutletId IS NULL AND @OutletId IS NULL)) AND Code=@DebitCode);DECLARE @CreditId int=(SELECT Id FROM dbo.FinancialAccounts WHERE ClientTenantId=@ClientTenantId AND ((OutletId=@OutletId)OR(OutletId IS NULL AND @OutletId IS NULL)) AND Code=@CreditCode);
+IF @DebitId IS NULL OR @CreditId IS NULL THROW 51000,''Financial account configuration is incomplete.'',1;DECLARE @J bigint;
+INSERT dbo.FinancialJournals(ClientTenantId,OutletId,TransactionGroupId,ReferenceType,ReferenceId,PostingKey,Description,OccurredAt,CreatedAt,CreatedBy)VALUES(@ClientTenantId,@OutletId,NEWID(),@ReferenceType,@ReferenceId,@PostingKey,@Description,@OccurredAt,SYSUTCDATETIME(),@CreatedBy);SET @J=SCOPE_IDENTITY();
+INSERT dbo.FinancialJournalLines(FinancialJournalId,FinancialAccountId,DebitAmount,CreditAmount,Memo)VALUES(@J,@DebitId,@Amount,0,@Description),(@J,@CreditId,0,@Amount,@Description);END');
+EXEC(N'CREATE OR ALTER TRIGGER dbo.trg_Finance_Payments ON dbo.Payments AFTER INSERT AS
+BEGIN SET NOCOUNT ON;
+ DECLARE @Id int,@Invoice int,@Tenant int,@Outlet int,@Return bit,@Amount decimal(18,2),@Method int,@At datetime2;
+ DECLARE c CURSOR LOCAL FAST_FORWARD FOR SELECT p.Id,p.InvoiceId,i.ClientTenantId,i.OutletId,i.IsSalesReturn,p.Amount,p.Method,p.PaymentDate FROM inserted p JOIN dbo.Invoices i ON i.Id=p.InvoiceId WHERE i.ClientTenantId IS NOT NULL AND i.OutletId IS NOT NULL;
+ OPEN c;FETCH NEXT FROM c INTO @Id,@Invoice,@Tenant,@Outlet,@Return,@Amount,@Method,@At;
+ WHILE @@FETCH_STATUS=0 BEGIN
+  DECLARE @Tender nvarchar(50)=CASE WHEN @Method=1 THEN ''CASH'' ELSE ''BANK'' END;
+  IF @Return=0 EXEC dbo.usp_Finance_PostPair @Tenant,@Outlet,''Payment'',@Id,''SETTLEMENT'',''Invoice payment received'',@At,@Tender,''RECEIVABLE'',@Amount;
+  ELSE EXEC dbo.usp_Finance_PostPair @Tenant,@Outlet,''Refund'',@Id,''SETTLEMENT'',''Sales return refund'',@At,''RECEIVABLE'',@Tender,@Amount;
+  FETCH NEXT FROM c INTO @Id,@Invoice,@Tenant,@Outlet,@Return,@Amount,@Method,@At;
+ END CLOSE c;DEALLOCATE c;
+END');
+EXEC(N'CREATE OR ALTER TRIGGER dbo.trg_Finance_JobsheetAdvance ON dbo.Jobsheets AFTER INSERT AS
+BEGIN SET NOCOUNT ON;
+ DECLARE @Id int,@Tenant int,@Outlet int,@Amount decimal(18,2),@At datetime2,@Method nvarchar(20);
+ DECLARE c CURSOR LOCAL FAST_FORWARD FOR SELECT Id,ClientTenantId,OutletId,AdvanceAmount,ReceivedAt,AdvancePaymentMethod FROM inserted WHERE AdvanceAmount>0;
+ OPEN c;FETCH NEXT FROM c INTO @Id,@Tenant,@Outlet,@Amount,@At,@Method;
+ WHILE @@FETCH_STATUS=0 BEGIN DECLARE @Tender nvarchar(50)=CASE WHEN UPPER(@Method)=''CASH'' THEN ''CASH'' ELSE ''BANK'' END;EXEC dbo.usp_Finance_PostPair @Tenant,@Outlet,''Jobsheet'',@Id,''ADVANCE'',''Jobsheet customer advance'',@At,@Tender,''CUSTOMER_ADVANCE'',@Amount;FETCH NEXT FROM c INTO @Id,@Tenant,@Outlet,@Amount,@At,@Method;END
+ CLOSE c;DEALLOCATE c;
+END');
+EXEC(N'CREATE OR ALTER TRIGGER dbo.trg_Finance_JobsheetDelivery ON dbo.JobsheetDeliveries AFTER INSERT AS
+BEGIN SET NOCOUNT ON;
+ DECLARE @Id int,@Tenant int,@Outlet int,@Repair decimal(18,2),@Parts decimal(18,2),@Advance decimal(18,2),@Cash decimal(18,2),@Online decimal(18,2),@Return decimal(18,2),@At datetime2,@By nvarchar(150),@AdvanceMethod nvarchar(20);
+ DECLARE c CURSOR LOCAL FAST_FORWARD FOR SELECT d.Id,d.ClientTenantId,d.OutletId,d.RepairAmount,d.PartsAmount,d.AdvanceAdjusted,d.CashAmount,d.OnlineAmount,d.ReturnAmount,d.DeliveredAt,d.DeliveredBy,j.AdvancePaymentMethod FROM inserted d JOIN dbo.Jobsheets j ON j.Id=d.JobsheetId;
+ OPEN c;FETCH NEXT FROM c INTO @Id,@Tenant,@Outlet,@Repair,@Parts,@Advance,@Cash,@Online,@Return,@At,@By,@AdvanceMethod;
+ WHILE @@FETCH_STATUS=0 BEGIN
+  EXEC dbo.usp_Finance_PostPair @Tenant,@Outlet,''JobsheetDelivery'',@Id,''ADVANCE_APPLIED'',''Customer advance applied'',@At,''CUSTOMER_ADVANCE'',''REPAIR_REVENUE'',@Advance,@By;
+  EXEC dbo.usp_Finance_PostPair @Tenant,@Outlet,''JobsheetDelivery'',@Id,''CASH_RECEIPT'',''Repair payment received in cash'',@At,''CASH'',''REPAIR_REVENUE'',@Cash,@By;
+  EXEC dbo.usp_Finance_PostPair @Tenant,@Outlet,''JobsheetDelivery'',@Id,''BANK_RECEIPT'',''Repair payment received online'',@At,''BANK'',''REPAIR_REVENUE'',@Online,@By;
+  DECLARE @RefundAccount nvarchar(50)=CASE WHEN @Cash>0 THEN ''CASH'' WHEN @Online>0 THEN ''BANK'' WHEN UPPER(@AdvanceMethod)=''CASH'' THEN ''CASH'' ELSE ''BANK'' END;
+  EXEC dbo.usp_Finance_PostPair @Tenant,@Outlet,''JobsheetDelivery'',@Id,''CUSTOMER_REFUND'',''Repair payment refunded'',@At,''REPAIR_REVENUE'',@RefundAccount,@Return,@By;
+  FETCH NEXT FROM c INTO @Id,@Tenant,@Outlet,@Repair,@Parts,@Advance,@Cash,@Online,@Return,@At,@By,@AdvanceMethod;
+ END CLOSE c;DEALLOCATE c;
+END');
+DROP TRIGGER IF EXISTS dbo.trg_Finance_ShiftClose;DROP TRIGGER IF EXISTS dbo.trg_Finance_GrnComplete;DROP PROCEDURE IF EXISTS dbo.usp_Finance_SaveReconciliation;DROP PROCEDURE IF EXISTS dbo.usp_Finance_SavePeriod;DROP PROCEDURE IF EXISTS dbo.usp_Finance_SavePaymentMapping;DROP PROCEDURE IF EXISTS dbo.usp_Finance_ManualJournal;DROP PROCEDURE IF EXISTS dbo.usp_Finance_Transfer;DROP PROCEDURE IF EXISTS dbo.usp_Finance_PostAccounts;DROP PROCEDURE IF EXISTS dbo.usp_Finance_ValidateOpenPeriod;DROP TABLE IF EXISTS dbo.FinancialTransfers;DROP TABLE IF EXISTS dbo.BankReconciliations;DROP TABLE IF EXISTS dbo.AccountingPeriods;DROP TABLE IF EXISTS dbo.PaymentAccountMappings;",false);
 }
