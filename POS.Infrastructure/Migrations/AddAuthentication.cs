@@ -9,64 +9,10 @@ namespace POS.Infrastructure.Migrations;
 [Migration("20260430110000_AddAuthentication")]
 public class AddAuthentication : Migration
 {
-    protected override void Up(MigrationBuilder migrationBuilder)
-    {
-        migrationBuilder.Sql(@"
-IF OBJECT_ID('dbo.AuthUsers', 'U') IS NULL
-BEGIN
-    CREATE TABLE dbo.AuthUsers
-    (
-        Id int IDENTITY(1,1) NOT NULL CONSTRAINT PK_AuthUsers PRIMARY KEY,
-        UserName nvarchar(80) NOT NULL,
-        DisplayName nvarchar(120) NOT NULL,
-        PasswordHash varbinary(32) NOT NULL,
-        RoleCode nvarchar(40) NOT NULL,
-        RoleName nvarchar(80) NOT NULL,
-        UserType nvarchar(40) NOT NULL,
-        IsActive bit NOT NULL CONSTRAINT DF_AuthUsers_IsActive DEFAULT 1,
-        CreatedAt datetime2 NOT NULL CONSTRAINT DF_AuthUsers_CreatedAt DEFAULT SYSUTCDATETIME(),
-        UpdatedAt datetime2 NULL
-    );
-END
-
-IF OBJECT_ID('dbo.AuthSessions', 'U') IS NULL
-BEGIN
-    CREATE TABLE dbo.AuthSessions
-    (
-        Id bigint IDENTITY(1,1) NOT NULL CONSTRAINT PK_AuthSessions PRIMARY KEY,
-        TokenHash nvarchar(64) NOT NULL,
-        AuthUserId int NULL,
-        StaffUserId int NULL,
-        CreatedAt datetime2 NOT NULL CONSTRAINT DF_AuthSessions_CreatedAt DEFAULT SYSUTCDATETIME(),
-        ExpiresAt datetime2 NOT NULL,
-        RevokedAt datetime2 NULL,
-        CONSTRAINT FK_AuthSessions_AuthUsers_AuthUserId FOREIGN KEY (AuthUserId) REFERENCES dbo.AuthUsers(Id),
-        CONSTRAINT FK_AuthSessions_StaffUsers_StaffUserId FOREIGN KEY (StaffUserId) REFERENCES dbo.StaffUsers(Id)
-    );
-END");
-
-        migrationBuilder.Sql(@"
-IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = 'UX_AuthUsers_UserName' AND object_id = OBJECT_ID('dbo.AuthUsers'))
-    CREATE UNIQUE INDEX UX_AuthUsers_UserName ON dbo.AuthUsers(UserName);
-IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = 'UX_AuthSessions_TokenHash' AND object_id = OBJECT_ID('dbo.AuthSessions'))
-    CREATE UNIQUE INDEX UX_AuthSessions_TokenHash ON dbo.AuthSessions(TokenHash);
-IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = 'IX_AuthSessions_Active' AND object_id = OBJECT_ID('dbo.AuthSessions'))
-    CREATE INDEX IX_AuthSessions_Active ON dbo.AuthSessions(TokenHash, ExpiresAt, RevokedAt);");
-
-        migrationBuilder.Sql(@"
-IF NOT EXISTS (SELECT 1 FROM dbo.AuthUsers WHERE UserName = 'superadmin')
-BEGIN
-    INSERT INTO dbo.AuthUsers (UserName, DisplayName, PasswordHash, RoleCode, RoleName, UserType, IsActive)
-    VALUES ('superadmin',
-            'Super Admin',
-            HASHBYTES('SHA2_256', CONVERT(varbinary(max), N'<SUPERADMIN_PASSWORD>')),
-            'SuperAdmin',
-            'Super Admin',
-            'SuperAdmin',
-            1);
-END");
-
-        migrationBuilder.Sql(@"
+    /// <summary>
+    /// AddStaffPasswordLogin's Down restores this definition.
+    /// </summary>
+    internal const string AuthLoginSql = @"
 CREATE OR ALTER PROCEDURE dbo.usp_Auth_Login
     @UserName nvarchar(80),
     @Password nvarchar(120),
@@ -176,7 +122,66 @@ BEGIN
         DECLARE @ErrorState int = ERROR_STATE();
         RAISERROR(@ErrorMessage, @ErrorSeverity, @ErrorState);
     END CATCH
+END";
+
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+        migrationBuilder.Sql(@"
+IF OBJECT_ID('dbo.AuthUsers', 'U') IS NULL
+BEGIN
+    CREATE TABLE dbo.AuthUsers
+    (
+        Id int IDENTITY(1,1) NOT NULL CONSTRAINT PK_AuthUsers PRIMARY KEY,
+        UserName nvarchar(80) NOT NULL,
+        DisplayName nvarchar(120) NOT NULL,
+        PasswordHash varbinary(32) NOT NULL,
+        RoleCode nvarchar(40) NOT NULL,
+        RoleName nvarchar(80) NOT NULL,
+        UserType nvarchar(40) NOT NULL,
+        IsActive bit NOT NULL CONSTRAINT DF_AuthUsers_IsActive DEFAULT 1,
+        CreatedAt datetime2 NOT NULL CONSTRAINT DF_AuthUsers_CreatedAt DEFAULT SYSUTCDATETIME(),
+        UpdatedAt datetime2 NULL
+    );
+END
+
+IF OBJECT_ID('dbo.AuthSessions', 'U') IS NULL
+BEGIN
+    CREATE TABLE dbo.AuthSessions
+    (
+        Id bigint IDENTITY(1,1) NOT NULL CONSTRAINT PK_AuthSessions PRIMARY KEY,
+        TokenHash nvarchar(64) NOT NULL,
+        AuthUserId int NULL,
+        StaffUserId int NULL,
+        CreatedAt datetime2 NOT NULL CONSTRAINT DF_AuthSessions_CreatedAt DEFAULT SYSUTCDATETIME(),
+        ExpiresAt datetime2 NOT NULL,
+        RevokedAt datetime2 NULL,
+        CONSTRAINT FK_AuthSessions_AuthUsers_AuthUserId FOREIGN KEY (AuthUserId) REFERENCES dbo.AuthUsers(Id),
+        CONSTRAINT FK_AuthSessions_StaffUsers_StaffUserId FOREIGN KEY (StaffUserId) REFERENCES dbo.StaffUsers(Id)
+    );
 END");
+
+        migrationBuilder.Sql(@"
+IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = 'UX_AuthUsers_UserName' AND object_id = OBJECT_ID('dbo.AuthUsers'))
+    CREATE UNIQUE INDEX UX_AuthUsers_UserName ON dbo.AuthUsers(UserName);
+IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = 'UX_AuthSessions_TokenHash' AND object_id = OBJECT_ID('dbo.AuthSessions'))
+    CREATE UNIQUE INDEX UX_AuthSessions_TokenHash ON dbo.AuthSessions(TokenHash);
+IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = 'IX_AuthSessions_Active' AND object_id = OBJECT_ID('dbo.AuthSessions'))
+    CREATE INDEX IX_AuthSessions_Active ON dbo.AuthSessions(TokenHash, ExpiresAt, RevokedAt);");
+
+        migrationBuilder.Sql(@"
+IF NOT EXISTS (SELECT 1 FROM dbo.AuthUsers WHERE UserName = 'superadmin')
+BEGIN
+    INSERT INTO dbo.AuthUsers (UserName, DisplayName, PasswordHash, RoleCode, RoleName, UserType, IsActive)
+    VALUES ('superadmin',
+            'Super Admin',
+            HASHBYTES('SHA2_256', CONVERT(varbinary(max), N'<SUPERADMIN_PASSWORD>')),
+            'SuperAdmin',
+            'Super Admin',
+            'SuperAdmin',
+            1);
+END");
+
+        migrationBuilder.Sql(AuthLoginSql);
 
         migrationBuilder.Sql(@"
 CREATE OR ALTER PROCEDURE dbo.usp_Auth_GetSessionUser

@@ -280,8 +280,15 @@ END
 """);
     }
 
+    /// <summary>
+    /// The procedures go back to their earlier forms, which do not read PasswordHash, before the
+    /// column is dropped.
+    /// </summary>
     protected override void Down(MigrationBuilder migrationBuilder)
     {
+        migrationBuilder.Sql(AddOwnerAdminPermissions.GetStaffUsersSql);
+        migrationBuilder.Sql(AddOwnerAdminPermissions.UpsertStaffUserSql);
+        migrationBuilder.Sql(AddAuthentication.AuthLoginSql);
         migrationBuilder.Sql("""
 IF COL_LENGTH('dbo.StaffUsers', 'PasswordHash') IS NOT NULL
 BEGIN
