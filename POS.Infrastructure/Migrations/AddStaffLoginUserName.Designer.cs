@@ -337,9 +337,16 @@ END");
         migrationBuilder.Sql(AuthGetSessionUserSql);
     }
 
-    /// <inheritdoc />
+    /// <summary>
+    /// The procedures go back to their earlier forms, which do not read UserName, before the
+    /// column is dropped.
+    /// </summary>
     protected override void Down(MigrationBuilder migrationBuilder)
     {
+        migrationBuilder.Sql(AddTenantScopeToOwnerSetup.GetStaffUsersSql);
+        migrationBuilder.Sql(AddTenantScopeToOwnerSetup.UpsertStaffUserSql);
+        migrationBuilder.Sql(AddTenantScopeToOwnerSetup.AuthLoginSql);
+        migrationBuilder.Sql(FixOwnerSessionTenantRecovery.AuthGetSessionUserSql);
         migrationBuilder.Sql(@"IF EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'UX_StaffUsers_ClientTenantId_UserName' AND object_id = OBJECT_ID(N'dbo.StaffUsers'))
 BEGIN
     DROP INDEX UX_StaffUsers_ClientTenantId_UserName ON dbo.StaffUsers;

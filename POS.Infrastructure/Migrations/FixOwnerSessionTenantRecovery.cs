@@ -11,18 +11,10 @@ namespace POS.Infrastructure.Migrations
     [Migration("20260504123500_FixOwnerSessionTenantRecovery")]
     public class FixOwnerSessionTenantRecovery : Migration
     {
-        /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
-        {
-            migrationBuilder.Sql("""
-                UPDATE au
-                SET au.ClientTenantId = ct.Id
-                FROM dbo.AuthUsers au
-                INNER JOIN dbo.ClientTenants ct ON ct.OwnerAuthUserId = au.Id
-                WHERE au.ClientTenantId IS NULL;
-                """);
-
-            migrationBuilder.Sql("""
+        /// <summary>
+        /// AddStaffLoginUserName's Down restores this definition.
+        /// </summary>
+        internal const string AuthGetSessionUserSql = """
                 CREATE OR ALTER PROCEDURE dbo.usp_Auth_GetSessionUser
                     @SessionTokenHash nvarchar(64)
                 AS
@@ -90,7 +82,20 @@ namespace POS.Infrastructure.Migrations
                         THROW;
                     END CATCH
                 END
+                """;
+
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.Sql("""
+                UPDATE au
+                SET au.ClientTenantId = ct.Id
+                FROM dbo.AuthUsers au
+                INNER JOIN dbo.ClientTenants ct ON ct.OwnerAuthUserId = au.Id
+                WHERE au.ClientTenantId IS NULL;
                 """);
+
+            migrationBuilder.Sql(AuthGetSessionUserSql);
         }
 
         /// <inheritdoc />
