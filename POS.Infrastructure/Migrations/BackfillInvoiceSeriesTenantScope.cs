@@ -15,29 +15,9 @@ namespace POS.Infrastructure.Migrations
     public class BackfillInvoiceSeriesTenantScope : Migration
     {
         /// <summary>
-        /// The one-off backfill updates only rows whose tenant is still NULL and whose outlet has a
-        /// tenant. Rows that already hold a tenant are never overwritten, even if it differs from
-        /// the outlet's tenant.
+        /// DateAwareOutletSeries's Down restores this definition.
         /// </summary>
-        protected override void Up(MigrationBuilder migrationBuilder)
-        {
-            migrationBuilder.Sql(
-                """
-                UPDATE s
-                SET ClientTenantId = o.ClientTenantId,
-                    UpdatedAt = SYSUTCDATETIME()
-                FROM dbo.InvoiceSeriesSettings s
-                INNER JOIN dbo.Outlets o ON o.Id = s.OutletId
-                WHERE s.ClientTenantId IS NULL
-                  AND o.ClientTenantId IS NOT NULL;
-                """);
-
-            // The listing procedure repeats the same backfill before reading. This covers
-            // NULL-tenant rows written after this migration runs, so they are not left out of the
-            // client-filtered result. A NULL @ClientTenantId repairs and returns rows for every
-            // client.
-            migrationBuilder.Sql(
-                """
+        internal const string GetInvoiceSeriesSettingsSql = """
                 CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_GetInvoiceSeriesSettings
                     @ClientTenantId INT = NULL
                 AS
@@ -98,7 +78,31 @@ namespace POS.Infrastructure.Migrations
                         THROW;
                     END CATCH
                 END;
+                """;
+
+        /// <summary>
+        /// The one-off backfill updates only rows whose tenant is still NULL and whose outlet has a
+        /// tenant. Rows that already hold a tenant are never overwritten, even if it differs from
+        /// the outlet's tenant.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.Sql(
+                """
+                UPDATE s
+                SET ClientTenantId = o.ClientTenantId,
+                    UpdatedAt = SYSUTCDATETIME()
+                FROM dbo.InvoiceSeriesSettings s
+                INNER JOIN dbo.Outlets o ON o.Id = s.OutletId
+                WHERE s.ClientTenantId IS NULL
+                  AND o.ClientTenantId IS NOT NULL;
                 """);
+
+            // The listing procedure repeats the same backfill before reading. This covers
+            // NULL-tenant rows written after this migration runs, so they are not left out of the
+            // client-filtered result. A NULL @ClientTenantId repairs and returns rows for every
+            // client.
+            migrationBuilder.Sql(GetInvoiceSeriesSettingsSql);
         }
 
         /// <summary>

@@ -9,66 +9,10 @@ namespace POS.Infrastructure.Migrations
     [Migration("20260702191500_DateAwareOutletSeries")]
     public class DateAwareOutletSeries : Migration
     {
-        protected override void Up(MigrationBuilder migrationBuilder)
-        {
-            // The reset keys hold the period a counter last belonged to: yyyyMMdd for Daily,
-            // yyyyMM for Monthly, yyyy for Yearly. NVARCHAR(12) fits the longest of these. The
-            // COL_LENGTH guards let the script run again without failing.
-            migrationBuilder.Sql("""
-IF COL_LENGTH('dbo.InvoiceSeriesSettings', 'LastInvoiceResetKey') IS NULL
-    ALTER TABLE dbo.InvoiceSeriesSettings ADD LastInvoiceResetKey NVARCHAR(12) NULL;
-
-IF COL_LENGTH('dbo.InvoiceSeriesSettings', 'LastKotResetKey') IS NULL
-    ALTER TABLE dbo.InvoiceSeriesSettings ADD LastKotResetKey NVARCHAR(12) NULL;
-""");
-
-            // Existing Daily, Monthly and Yearly series take the current period key, so their
-            // stored next numbers carry on in the current period.
-            migrationBuilder.Sql("""
-DECLARE @BackfillToday date = CONVERT(date, SYSDATETIME());
-DECLARE @BackfillDailyKey nvarchar(12) = CONVERT(nvarchar(8), @BackfillToday, 112);
-DECLARE @BackfillMonthlyKey nvarchar(12) = CONVERT(nvarchar(6), @BackfillToday, 112);
-DECLARE @BackfillYearlyKey nvarchar(12) = CONVERT(nvarchar(4), YEAR(@BackfillToday));
-
-UPDATE dbo.InvoiceSeriesSettings
-SET LastInvoiceResetKey = ISNULL(LastInvoiceResetKey, CASE ResetFrequency WHEN 'Daily' THEN @BackfillDailyKey WHEN 'Monthly' THEN @BackfillMonthlyKey WHEN 'Yearly' THEN @BackfillYearlyKey END),
-    LastKotResetKey = ISNULL(LastKotResetKey, CASE ResetFrequency WHEN 'Daily' THEN @BackfillDailyKey WHEN 'Monthly' THEN @BackfillMonthlyKey WHEN 'Yearly' THEN @BackfillYearlyKey END)
-WHERE ResetFrequency IN ('Daily', 'Monthly', 'Yearly')
-  AND (LastInvoiceResetKey IS NULL OR LastKotResetKey IS NULL);
-""");
-
-            // A column that is bound by a default constraint cannot be altered, so the existing
-            // default is found and dropped, the column is widened to 24 characters, and a named
-            // default is put back. The prefix parameters of the procedures below are NVARCHAR(24)
-            // to match.
-            migrationBuilder.Sql("""
-DECLARE @DefaultConstraintName sysname;
-SELECT @DefaultConstraintName = dc.name
-FROM sys.default_constraints dc
-INNER JOIN sys.columns c ON c.object_id = dc.parent_object_id AND c.column_id = dc.parent_column_id
-WHERE dc.parent_object_id = OBJECT_ID('dbo.InvoiceSeriesSettings') AND c.name = 'InvoicePrefix';
-IF @DefaultConstraintName IS NOT NULL EXEC('ALTER TABLE dbo.InvoiceSeriesSettings DROP CONSTRAINT [' + @DefaultConstraintName + ']');
-ALTER TABLE dbo.InvoiceSeriesSettings ALTER COLUMN InvoicePrefix NVARCHAR(24) NOT NULL;
-ALTER TABLE dbo.InvoiceSeriesSettings ADD CONSTRAINT DF_InvoiceSeriesSettings_InvoicePrefix DEFAULT('INV') FOR InvoicePrefix;
-
-SET @DefaultConstraintName = NULL;
-SELECT @DefaultConstraintName = dc.name
-FROM sys.default_constraints dc
-INNER JOIN sys.columns c ON c.object_id = dc.parent_object_id AND c.column_id = dc.parent_column_id
-WHERE dc.parent_object_id = OBJECT_ID('dbo.InvoiceSeriesSettings') AND c.name = 'KotPrefix';
-IF @DefaultConstraintName IS NOT NULL EXEC('ALTER TABLE dbo.InvoiceSeriesSettings DROP CONSTRAINT [' + @DefaultConstraintName + ']');
-ALTER TABLE dbo.InvoiceSeriesSettings ALTER COLUMN KotPrefix NVARCHAR(24) NOT NULL;
-ALTER TABLE dbo.InvoiceSeriesSettings ADD CONSTRAINT DF_InvoiceSeriesSettings_KotPrefix DEFAULT('KOT') FOR KotPrefix;
-""");
-
-            // Returns the settings for every outlet of a tenant, or of all tenants when
-            // @ClientTenantId is NULL. First it inserts default rows for outlets that have none:
-            // INV with padding 6, KOT with padding 4, next number 1, reset Never. The UPDLOCK and
-            // HOLDLOCK hint in NOT EXISTS stops two concurrent calls from both inserting a row for
-            // the same outlet. The next numbers shown are the ones the generator would issue now:
-            // 1 when the period key has changed, otherwise the stored value. The stored values
-            // themselves are not changed here.
-            migrationBuilder.Sql("""
+        /// <summary>
+        /// SplitSeriesDateToken's Down restores this definition.
+        /// </summary>
+        internal const string GetInvoiceSeriesSettingsSql = """
 CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_GetInvoiceSeriesSettings
     @ClientTenantId int = NULL
 AS
@@ -152,15 +96,12 @@ BEGIN
         THROW;
     END CATCH
 END
-""");
+""";
 
-            // Inserts or updates the single settings row for an outlet. Inputs are normalized
-            // first. Blank prefixes fall back to INV and KOT. Next numbers below 1 become 1.
-            // Padding is clamped to 1..18, so 0 becomes 1 and 25 becomes 18. Saving always stamps
-            // both reset keys with the current period key, or NULL for frequencies other than
-            // Daily, Monthly and Yearly. That makes the saved next numbers take effect in the
-            // current period instead of being reset on the next call.
-            migrationBuilder.Sql("""
+        /// <summary>
+        /// SplitSeriesDateToken's Down restores this definition.
+        /// </summary>
+        internal const string UpsertInvoiceSeriesSettingsSql = """
 CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_UpsertInvoiceSeriesSettings
     @Id int,
     @OutletId int,
@@ -287,19 +228,12 @@ BEGIN
         THROW;
     END CATCH
 END
-""");
+""";
 
-            // Hands out one number per call. The settings row is read under UPDLOCK and HOLDLOCK
-            // and written back in the same transaction, so concurrent callers for the same outlet
-            // queue on that row and never receive the same value. A reset happens here when the
-            // stored reset key differs from today's key, or is NULL while the frequency is Daily,
-            // Monthly or Yearly. The number then restarts at 1 and the stored key becomes today's
-            // key. Example: a Monthly series whose stored key is 202606, called on 2026-07-02,
-            // issues 1, stores 2 as the next number and stores 202607 as the key. If the digits
-            // are longer than the padding, the call throws instead of widening the number. The
-            // result is selected only after COMMIT, so a caller never sees a number whose
-            // increment was rolled back.
-            migrationBuilder.Sql("""
+        /// <summary>
+        /// SplitSeriesDateToken's Down restores this definition.
+        /// </summary>
+        internal const string GetNextSeriesNumberSql = """
 CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_GetNextSeriesNumber
     @OutletId INT,
     @SeriesType NVARCHAR(20),
@@ -407,15 +341,99 @@ BEGIN
         THROW;
     END CATCH
 END
+""";
+
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // The reset keys hold the period a counter last belonged to: yyyyMMdd for Daily,
+            // yyyyMM for Monthly, yyyy for Yearly. NVARCHAR(12) fits the longest of these. The
+            // COL_LENGTH guards let the script run again without failing.
+            migrationBuilder.Sql("""
+IF COL_LENGTH('dbo.InvoiceSeriesSettings', 'LastInvoiceResetKey') IS NULL
+    ALTER TABLE dbo.InvoiceSeriesSettings ADD LastInvoiceResetKey NVARCHAR(12) NULL;
+
+IF COL_LENGTH('dbo.InvoiceSeriesSettings', 'LastKotResetKey') IS NULL
+    ALTER TABLE dbo.InvoiceSeriesSettings ADD LastKotResetKey NVARCHAR(12) NULL;
 """);
+
+            // Existing Daily, Monthly and Yearly series take the current period key, so their
+            // stored next numbers carry on in the current period.
+            migrationBuilder.Sql("""
+DECLARE @BackfillToday date = CONVERT(date, SYSDATETIME());
+DECLARE @BackfillDailyKey nvarchar(12) = CONVERT(nvarchar(8), @BackfillToday, 112);
+DECLARE @BackfillMonthlyKey nvarchar(12) = CONVERT(nvarchar(6), @BackfillToday, 112);
+DECLARE @BackfillYearlyKey nvarchar(12) = CONVERT(nvarchar(4), YEAR(@BackfillToday));
+
+UPDATE dbo.InvoiceSeriesSettings
+SET LastInvoiceResetKey = ISNULL(LastInvoiceResetKey, CASE ResetFrequency WHEN 'Daily' THEN @BackfillDailyKey WHEN 'Monthly' THEN @BackfillMonthlyKey WHEN 'Yearly' THEN @BackfillYearlyKey END),
+    LastKotResetKey = ISNULL(LastKotResetKey, CASE ResetFrequency WHEN 'Daily' THEN @BackfillDailyKey WHEN 'Monthly' THEN @BackfillMonthlyKey WHEN 'Yearly' THEN @BackfillYearlyKey END)
+WHERE ResetFrequency IN ('Daily', 'Monthly', 'Yearly')
+  AND (LastInvoiceResetKey IS NULL OR LastKotResetKey IS NULL);
+""");
+
+            // A column that is bound by a default constraint cannot be altered, so the existing
+            // default is found and dropped, the column is widened to 24 characters, and a named
+            // default is put back. The prefix parameters of the procedures below are NVARCHAR(24)
+            // to match.
+            migrationBuilder.Sql("""
+DECLARE @DefaultConstraintName sysname;
+SELECT @DefaultConstraintName = dc.name
+FROM sys.default_constraints dc
+INNER JOIN sys.columns c ON c.object_id = dc.parent_object_id AND c.column_id = dc.parent_column_id
+WHERE dc.parent_object_id = OBJECT_ID('dbo.InvoiceSeriesSettings') AND c.name = 'InvoicePrefix';
+IF @DefaultConstraintName IS NOT NULL EXEC('ALTER TABLE dbo.InvoiceSeriesSettings DROP CONSTRAINT [' + @DefaultConstraintName + ']');
+ALTER TABLE dbo.InvoiceSeriesSettings ALTER COLUMN InvoicePrefix NVARCHAR(24) NOT NULL;
+ALTER TABLE dbo.InvoiceSeriesSettings ADD CONSTRAINT DF_InvoiceSeriesSettings_InvoicePrefix DEFAULT('INV') FOR InvoicePrefix;
+
+SET @DefaultConstraintName = NULL;
+SELECT @DefaultConstraintName = dc.name
+FROM sys.default_constraints dc
+INNER JOIN sys.columns c ON c.object_id = dc.parent_object_id AND c.column_id = dc.parent_column_id
+WHERE dc.parent_object_id = OBJECT_ID('dbo.InvoiceSeriesSettings') AND c.name = 'KotPrefix';
+IF @DefaultConstraintName IS NOT NULL EXEC('ALTER TABLE dbo.InvoiceSeriesSettings DROP CONSTRAINT [' + @DefaultConstraintName + ']');
+ALTER TABLE dbo.InvoiceSeriesSettings ALTER COLUMN KotPrefix NVARCHAR(24) NOT NULL;
+ALTER TABLE dbo.InvoiceSeriesSettings ADD CONSTRAINT DF_InvoiceSeriesSettings_KotPrefix DEFAULT('KOT') FOR KotPrefix;
+""");
+
+            // Returns the settings for every outlet of a tenant, or of all tenants when
+            // @ClientTenantId is NULL. First it inserts default rows for outlets that have none:
+            // INV with padding 6, KOT with padding 4, next number 1, reset Never. The UPDLOCK and
+            // HOLDLOCK hint in NOT EXISTS stops two concurrent calls from both inserting a row for
+            // the same outlet. The next numbers shown are the ones the generator would issue now:
+            // 1 when the period key has changed, otherwise the stored value. The stored values
+            // themselves are not changed here.
+            migrationBuilder.Sql(GetInvoiceSeriesSettingsSql);
+
+            // Inserts or updates the single settings row for an outlet. Inputs are normalized
+            // first. Blank prefixes fall back to INV and KOT. Next numbers below 1 become 1.
+            // Padding is clamped to 1..18, so 0 becomes 1 and 25 becomes 18. Saving always stamps
+            // both reset keys with the current period key, or NULL for frequencies other than
+            // Daily, Monthly and Yearly. That makes the saved next numbers take effect in the
+            // current period instead of being reset on the next call.
+            migrationBuilder.Sql(UpsertInvoiceSeriesSettingsSql);
+
+            // Hands out one number per call. The settings row is read under UPDLOCK and HOLDLOCK
+            // and written back in the same transaction, so concurrent callers for the same outlet
+            // queue on that row and never receive the same value. A reset happens here when the
+            // stored reset key differs from today's key, or is NULL while the frequency is Daily,
+            // Monthly or Yearly. The number then restarts at 1 and the stored key becomes today's
+            // key. Example: a Monthly series whose stored key is 202606, called on 2026-07-02,
+            // issues 1, stores 2 as the next number and stores 202607 as the key. If the digits
+            // are longer than the padding, the call throws instead of widening the number. The
+            // result is selected only after COMMIT, so a caller never sees a number whose
+            // increment was rolled back.
+            migrationBuilder.Sql(GetNextSeriesNumberSql);
         }
 
         /// <summary>
-        /// Only the reset key columns are removed. The widened prefix columns, their defaults and
-        /// the procedures stay in their new form.
+        /// The procedures go back to their earlier forms, which keep no reset key, and the reset
+        /// key columns are removed. The widened prefix columns and their defaults stay.
         /// </summary>
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            migrationBuilder.Sql(BackfillInvoiceSeriesTenantScope.GetInvoiceSeriesSettingsSql);
+            migrationBuilder.Sql(HardenInvoiceKotSeriesNumbers.UpsertInvoiceSeriesSettingsSql);
+            migrationBuilder.Sql(ValidateSeriesPaddingLimits.GetNextSeriesNumberSql);
             migrationBuilder.Sql("""
 IF COL_LENGTH('dbo.InvoiceSeriesSettings', 'LastInvoiceResetKey') IS NOT NULL
     ALTER TABLE dbo.InvoiceSeriesSettings DROP COLUMN LastInvoiceResetKey;

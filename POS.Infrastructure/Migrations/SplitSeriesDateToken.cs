@@ -390,10 +390,17 @@ END
 
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            // Default constraints are found through the catalog by column and dropped by their
-            // actual name, because a column with a default cannot be dropped first. Only the
-            // columns are removed here; prefixes keep their current text and the procedures stay
-            // as altered by Up.
+            // The procedures go back to the forms that read the date token from the prefix, and
+            // each stored token goes back onto its prefix as "-{token}". Default constraints are
+            // found through the catalog by column and dropped by their actual name, because a
+            // column with a default cannot be dropped first.
+            migrationBuilder.Sql(DateAwareOutletSeries.GetInvoiceSeriesSettingsSql);
+            migrationBuilder.Sql(DateAwareOutletSeries.UpsertInvoiceSeriesSettingsSql);
+            migrationBuilder.Sql(DateAwareOutletSeries.GetNextSeriesNumberSql);
+            migrationBuilder.Sql("""
+UPDATE dbo.InvoiceSeriesSettings SET InvoicePrefix = CONCAT(InvoicePrefix, '-{', InvoiceDateToken, '}') WHERE InvoiceDateToken <> '';
+UPDATE dbo.InvoiceSeriesSettings SET KotPrefix = CONCAT(KotPrefix, '-{', KotDateToken, '}') WHERE KotDateToken <> '';
+""");
             migrationBuilder.Sql("""
 IF COL_LENGTH('dbo.InvoiceSeriesSettings', 'InvoiceDateToken') IS NOT NULL
 BEGIN

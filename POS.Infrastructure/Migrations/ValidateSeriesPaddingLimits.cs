@@ -15,18 +15,9 @@ namespace POS.Infrastructure.Migrations
     public class ValidateSeriesPaddingLimits : Migration
     {
         /// <summary>
-        /// The width check sits before the UPDATE, so a rejected request does not consume a number.
-        /// The counter stays stuck at the first number that is too wide until the padding is raised
-        /// or the counter is changed. For example, with KotPadding 4, 9999 is issued as KOT-9999,
-        /// and 10000 then throws on every call.
+        /// DateAwareOutletSeries's Down restores this definition.
         /// </summary>
-        protected override void Up(MigrationBuilder migrationBuilder)
-        {
-            // With the overflow case already rejected, the final RIGHT(REPLICATE(...)) never
-            // truncates digits. For example, padding 6 and next number 42 gives 000042. Both
-            // series raise the same 51007 code, and only the message tells them apart.
-            migrationBuilder.Sql(
-                """
+        internal const string GetNextSeriesNumberSql = """
                 CREATE OR ALTER PROCEDURE dbo.usp_OwnerAdmin_GetNextSeriesNumber
                     @OutletId INT,
                     @SeriesType NVARCHAR(20),
@@ -108,7 +99,20 @@ namespace POS.Infrastructure.Migrations
                         THROW;
                     END CATCH
                 END;
-                """);
+                """;
+
+        /// <summary>
+        /// The width check sits before the UPDATE, so a rejected request does not consume a number.
+        /// The counter stays stuck at the first number that is too wide until the padding is raised
+        /// or the counter is changed. For example, with KotPadding 4, 9999 is issued as KOT-9999,
+        /// and 10000 then throws on every call.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // With the overflow case already rejected, the final RIGHT(REPLICATE(...)) never
+            // truncates digits. For example, padding 6 and next number 42 gives 000042. Both
+            // series raise the same 51007 code, and only the message tells them apart.
+            migrationBuilder.Sql(GetNextSeriesNumberSql);
         }
 
         /// <summary>
