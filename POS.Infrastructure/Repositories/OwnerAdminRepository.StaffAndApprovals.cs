@@ -312,7 +312,7 @@ IF EXISTS
       AND FailedAttempts < 5
       AND Amount = @Amount AND CustomerName = @CustomerName
       AND BillToken = COALESCE(@BillToken,N'') AND TableCode = COALESCE(@TableCode,N'')
-      AND RequestedByUserId = @RequestingUserId
+      AND EXISTS(SELECT RequestedByUserId, RequestedByStaffUserId INTERSECT SELECT @RequestingUserId, @RequestingStaffUserId)
       AND ConsumedAt IS NULL
       AND ExpiresAt >= SYSUTCDATETIME()
       AND (@ClientTenantId IS NULL OR ClientTenantId = @ClientTenantId)
@@ -352,12 +352,13 @@ SELECT CAST(1 AS bit) AS IsRequired,
        @ActionName AS ActionName,
        @Message AS Message;";
         // Every field bound here must match what was stored at creation, including the requesting
-        // user, so a code cannot be redeemed by another user or for a different amount, customer,
-        // bill or table.
+        // user and staff user, compared so that a missing id matches a missing id, so a code cannot
+        // be redeemed by another user or for a different amount, customer, bill or table.
         Add(command, "@RequestId", request.RequestId);
         Add(command, "@Amount", request.Amount);
         Add(command, "@CustomerName", request.CustomerName.Trim());
         Add(command, "@RequestingUserId", currentUser.UserId.HasValue ? currentUser.UserId.Value : DBNull.Value);
+        Add(command, "@RequestingStaffUserId", currentUser.StaffUserId.HasValue ? currentUser.StaffUserId.Value : DBNull.Value);
         Add(command, "@ActionCode", request.ActionCode.Trim());
         Add(command, "@OtpCode", request.OtpCode.Trim());
         Add(command, "@OutletId", request.OutletId);
