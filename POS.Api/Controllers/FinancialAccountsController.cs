@@ -51,9 +51,9 @@ public class FinancialAccountsController(IFinancialAccountService service) : Mic
     }
 
     [HttpPost("operations/{id:long}/reverse")]
-    public async Task<IActionResult> ReverseOperation(long id, [FromQuery] string reason = "", CancellationToken cancellationToken = default)
+    public async Task<IActionResult> ReverseOperation(long id, [FromQuery] string reason = "", [FromQuery] int? clientTenantId = null, CancellationToken cancellationToken = default)
     {
-        await service.ReverseStructuredOperationAsync(id, reason, cancellationToken);
+        await service.ReverseStructuredOperationAsync(id, reason, clientTenantId, cancellationToken);
         return NoContent();
     }
 

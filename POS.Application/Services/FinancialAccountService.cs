@@ -309,14 +309,14 @@ public class FinancialAccountService(
         return await repository.ReconcileCashCountAsync(tenant, request, currentUser.DisplayName, token);
     }
 
-    public async Task ReverseStructuredOperationAsync(long id, string reason, CancellationToken token = default)
+    public async Task ReverseStructuredOperationAsync(long id, string reason, int? clientTenantId = null, CancellationToken token = default)
     {
         Require("accounts.operation.reverse");
         if (id <= 0 || string.IsNullOrWhiteSpace(reason))
         {
             throw new BusinessRuleException("A reversal reason is required.");
         }
-        await repository.ReverseStructuredOperationAsync(ResolveTenant(null), id, reason.Trim(), currentUser.DisplayName, token);
+        await repository.ReverseStructuredOperationAsync(ResolveTenant(clientTenantId), id, reason.Trim(), currentUser.DisplayName, token);
     }
     public async Task PostTransferAsync(FinancialTransferRequestDto request, CancellationToken token = default)
     {

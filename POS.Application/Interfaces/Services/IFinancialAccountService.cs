@@ -31,7 +31,7 @@ public interface IFinancialAccountService
     /// Reverses by id with a required reason rather than deleting, so the original operation stays
     /// in the journal.
     /// </summary>
-    Task ReverseStructuredOperationAsync(long id, string reason, CancellationToken cancellationToken = default);
+    Task ReverseStructuredOperationAsync(long id, string reason, int? clientTenantId = null, CancellationToken cancellationToken = default);
     Task PostTransferAsync(FinancialTransferRequestDto request, CancellationToken cancellationToken = default);
     Task PostManualJournalAsync(ManualJournalRequestDto request, CancellationToken cancellationToken = default);
     Task SaveMappingAsync(PaymentAccountMappingDto request, CancellationToken cancellationToken = default);

@@ -163,6 +163,18 @@ public class FinancialAccountServiceTests
     }
 
     [Fact]
+    public async Task A_super_admin_reverses_an_operation_in_the_client_named_and_others_in_their_own()
+    {
+        var admin = new TestUser { IsSuperAdmin = true, DisplayName = "Admin" };
+
+        await Service(admin).ReverseStructuredOperationAsync(5, " Posted twice ", clientTenantId: 7);
+        await Service(Manager("accounts.operation.reverse")).ReverseStructuredOperationAsync(6, "Wrong outlet", clientTenantId: 7);
+
+        Assert.Equal([(7, 5L, "Posted twice"), (1, 6L, "Wrong outlet")],
+            _repository.CallsTo("ReverseStructuredOperationAsync").Select(call => ((int)call[0]!, (long)call[1]!, (string)call[2]!)));
+    }
+
+    [Fact]
     public async Task Governed_close_is_blocked_only_by_critical_readiness_checks()
     {
         var governance = new FinancialGovernanceDto
